@@ -1,0 +1,49 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using AgentPlatform.Abstractions;
+using AgentPlatform.Domain;
+
+namespace AgentPlatform.Tools.Toolkit;
+
+/// <summary>
+/// Sends a message to a caller-named channel and returns the transport message id.
+/// The configured sender owns the transport; the tool itself generates no idempotency key,
+/// so a retried send may produce a second message unless the sender deduplicates.
+/// </summary>
+public sealed class SendMessageTool
+    : ToolkitTool<SendMessageRequest, SendMessageResult>
+{
+    private Func<string, string, string, CancellationToken, Task<string>>? sender;
+
+    /// <summary>
+    /// A later call replaces the earlier sender; returns this so setup can be chained.
+    /// </summary>
+    public SendMessageTool Configure(Func<string, string, string, CancellationToken, Task<string>> sender)
+    {
+        this.sender = sender;
+        return this;
+    }
+
+    /// <summary>
+    /// Names the resource after the trimmed channel so the host can allow or block sending per
+    /// channel; " ops " maps to "messages/ops".
+    /// </summary>
+    public override string ResolveResource(SendMessageRequest request)
+        => string.IsNullOrWhiteSpace(request.Channel)
+            ? null!
+            : $"messages/{request.Channel.Trim()}";
+
+    public override async Task<SendMessageResult> ExecuteAsync(
+        SendMessageRequest request,
+        ToolContext context,
+        CancellationToken ct)
+    {
+        // Fails before any send when Configure was never called.
+        var invoke = sender
+            ?? throw Unconfigured("send-message");
+        // The sender receives channel, subject and body in that order.
+        var id = await invoke(request.Channel, request.Subject, request.Body, ct).ConfigureAwait(false);
+        return new SendMessageResult(id);
+    }
+}

@@ -1,0 +1,13 @@
+using System.Text.Json;
+
+namespace AgentPlatform.Abstractions;
+
+/// <summary>
+/// One canned invocation a skill must pass after promotion — see <see
+/// cref="SkillDescriptor.PromotionTests"/>.
+/// </summary>
+public sealed record SkillTest(
+    string Name,
+    JsonElement Input,
+    string ExpectedOutputContains,
+    bool ShouldSucceed);

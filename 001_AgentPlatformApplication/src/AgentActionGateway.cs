@@ -212,7 +212,7 @@ public sealed class AgentActionGateway(
         // The transition and audit are written before the denial or approval checks, so every
         // evaluated proposal leaves a trace even when it goes no further.
         await transitions.AppendAsync(new TaskTransition(
-            task.Id, TaskTransitionKind.AuthorizationEvaluated, timeProvider.GetUtcNow(),
+            task.Id, TaskTransitionKind.PolicyEvaluated, timeProvider.GetUtcNow(),
             $"{authorization.Decision} by {authorization.PolicyId}: {string.Join("; ", authorization.Reasons)}",
             proposal.Id), cancellationToken).ConfigureAwait(false);
         await AuditAsync(task, AuditCategory.Policy, $"{proposal.ToolName}:{proposal.Operation}",
@@ -439,7 +439,7 @@ public sealed class AgentActionGateway(
         // Only the ActionStarted transition of this exact proposal counts; an earlier proposal on
         // the same task does not make this one dispatched.
         var dispatched = transitionLog.Any(t =>
-            t.Kind == TaskTransitionKind.ActionStarted && t.ProposalId == proposal.Id);
+            t.Kind == TaskTransitionKind.ToolStarted && t.ProposalId == proposal.Id);
         if (!dispatched)
         {
             return new ActionReconciliation(
@@ -500,13 +500,13 @@ public sealed class AgentActionGateway(
         // ActionStarted is appended before the tool runs, so reconciliation treats a crash during
         // execution as dispatched.
         await transitions.AppendAsync(new TaskTransition(
-            task.Id, TaskTransitionKind.ActionStarted, timeProvider.GetUtcNow(),
+            task.Id, TaskTransitionKind.ToolStarted, timeProvider.GetUtcNow(),
             proposal.ToolName, proposal.Id), ct).ConfigureAwait(false);
 
         var result = await tool.ExecuteAsync(request, context, ct).ConfigureAwait(false);
 
         await transitions.AppendAsync(new TaskTransition(
-            task.Id, TaskTransitionKind.ActionCompleted, timeProvider.GetUtcNow(),
+            task.Id, TaskTransitionKind.ToolCompleted, timeProvider.GetUtcNow(),
             result.Succeeded ? "ok" : result.ErrorCode + ": " + result.ErrorMessage,
             proposal.Id), ct).ConfigureAwait(false);
 
@@ -566,7 +566,7 @@ public sealed class AgentActionGateway(
         // The start is recorded once the change is staged, so an action the task is
         // later parked on is reconcilable.
         await transitions.AppendAsync(new TaskTransition(
-            task.Id, TaskTransitionKind.ActionStarted, timeProvider.GetUtcNow(),
+            task.Id, TaskTransitionKind.ToolStarted, timeProvider.GetUtcNow(),
             proposal.ToolName + " (transactional, staging " + prepared.StagingReference + ")",
             proposal.Id), ct).ConfigureAwait(false);
 
@@ -669,7 +669,7 @@ public sealed class AgentActionGateway(
         // fails the whole action.
         var verification = Combine(toolVerification, independent);
 
-        await transitions.AppendAsync(new TaskTransition(task.Id, TaskTransitionKind.VerificationCompleted,
+        await transitions.AppendAsync(new TaskTransition(task.Id, TaskTransitionKind.Verified,
             timeProvider.GetUtcNow(),
             verification.Verified ? "verified" : "failed: " + string.Join("; ", verification.Failures),
             proposal.Id), ct).ConfigureAwait(false);
@@ -749,7 +749,7 @@ public sealed class AgentActionGateway(
 
         AgentTelemetry.Rollbacks.Add(1);
 
-        await transitions.AppendAsync(new TaskTransition(task.Id, TaskTransitionKind.EffectRolledBack,
+        await transitions.AppendAsync(new TaskTransition(task.Id, TaskTransitionKind.RolledBack,
             timeProvider.GetUtcNow(), prepared.StagingReference, proposal.Id), CancellationToken.None)
             .ConfigureAwait(false);
         await AuditAsync(task, AuditCategory.Rollback, proposal.ToolName,
@@ -915,9 +915,9 @@ public sealed class AgentActionGateway(
         var placement = tool?.Definition.OutputPlacement;
         // A tool with no output placement, or a missing tool, leaves the result's placement
         // unchanged; only a local requirement is ever imposed.
-        return placement != DataPlacement.Local || result.OutputPlacement == DataPlacement.Local
+        return placement != DataPlacement.LocalOnly || result.OutputPlacement == DataPlacement.LocalOnly
             ? result
-            : result with { OutputPlacement = DataPlacement.Local };
+            : result with { OutputPlacement = DataPlacement.LocalOnly };
     }
 
     private string SummarizeOutput(ToolExecutionResult result)

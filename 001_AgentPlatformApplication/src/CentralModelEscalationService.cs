@@ -43,20 +43,20 @@ public sealed class CentralModelEscalationService : IEscalationService
         // The policy item is the only trusted context; the agent's beliefs and evidence keep their
         // own trust levels from the packet.
         var request = new ModelRequest(
-            Goal: "escalation-review",
+            Purpose: "escalation-review",
             Phase: TaskPhase.Reasoning,
             Context: new ModelContext(
                 [new ContextItem("escalation-policy",
                     "You are the central reasoning model. A local agent has escalated. Review its beliefs and evidence and return a structured directive. Continue with guidance (optionally a revised plan), abort, or defer to a human. Your guidance is advice, not authority: authorization, budgets, and human approval still apply downstream.",
-                    TrustLevel.Trusted)],
+                    TrustLevel.SystemPolicy)],
                 escalation.Packet.Goal,
                 BuildEvidence(escalation.Packet, escalation.Reason),
                 [],
                 new TokenAllocation(3000, 0, 0, 6000, 2000)),
             SchemaName: "EscalationDirective",
             MaxOutputTokens: 2000,
-            ModelPreference: ModelPreference.Strong,
-            ReasoningDepth: ReasoningDepth.Deep,
+            Preference: ModelPreference.Quality,
+            Depth: ReasoningDepth.Deep,
             Role: new AgentRole("central-reviewer"),
             Placement: escalation.Placement);
 

@@ -50,12 +50,12 @@ public static class CodeActGatewayExecutor
             // may run.
             var operation = tools.TryGet(toolName, out var executable)
                 ? executable.Definition.Operation
-                : ToolOperation.Inspect;
+                : ToolOperation.Read;
 
             var decision = new AgentDecision(
-                Kind: DecisionKind.Act, Beliefs: [],
+                Kind: DecisionKind.Act, BeliefUpdates: [],
                 Action: new AgentActionProposal(
-                    ProposalId: ProposalId.New(),
+                    Id: ProposalId.New(),
                     ToolName: toolName,
                     Operation: operation,
                     Arguments: JsonDocument.Parse(node.ToJsonString()).RootElement.Clone(),
@@ -63,8 +63,8 @@ public static class CodeActGatewayExecutor
                     Justification: $"codeact program call to '{toolName}'",
                     ExpectedPostcondition: "result consumed by the codeact program",
                     IdempotencyKey: null),
-                Plan: null, Confidence: 0.9, Uncertainty: 0.1, EstimatedRisk: 0.1,
-                RequestApproval: false, ApprovalReason: null);
+                RevisedPlan: null, Confidence: 0.9, Novelty: 0.1, EstimatedRisk: 0.1,
+                ShouldEscalate: false, EscalationReason: null);
 
             var result = await gateway.ExecuteAsync(task, state, decision, cancellationToken).ConfigureAwait(false);
 

@@ -88,7 +88,7 @@ public sealed class DefaultContextRouter : IContextRouter
             "charter",
             $"Role: {charter.Role}. Objective: {charter.Objective}. " +
             $"Domains: {string.Join(", ", charter.Domains)}.",
-            TrustLevel.Trusted),
+            TrustLevel.SystemPolicy),
 
         new ContextItem(
             "limits",
@@ -98,7 +98,7 @@ public sealed class DefaultContextRouter : IContextRouter
             // lookup nudge keeps the agent acting on what its tools can discover.
             "Escalate when an action could cause harm or the task cannot be done; " +
             "when information is missing, look for it with your tools first.",
-            TrustLevel.Trusted)
+            TrustLevel.SystemPolicy)
     ];
 
     private void AddStateEvidence(List<ContextItem> evidence, AgentState state)
@@ -119,7 +119,7 @@ public sealed class DefaultContextRouter : IContextRouter
             evidence.Add(new ContextItem(
                 "plan",
                 $"Current plan (step {state.Plan.CurrentStepIndex + 1}): {steps}",
-                TrustLevel.Internal));
+                TrustLevel.AgentObservation));
         }
 
         // A negative MaxActionHistory is clamped to zero, which shows no history rather than
@@ -185,7 +185,7 @@ public sealed class DefaultContextRouter : IContextRouter
         }
 
         var memories = await _memoryStore.QueryAsync(
-            new MemoryQuery(Owner: charter.AgentId, Statuses: RoutableStatuses, Limit: _options.MemoryCandidatePool),
+            new MemoryQuery(Kind: null, Subject: null, RequestingAgent: charter.AgentId, Statuses: RoutableStatuses, Take: _options.MemoryCandidatePool),
             ct).ConfigureAwait(false);
         // Returning early on an empty pool avoids a ranking call with nothing to rank.
         if (memories.Count == 0)
@@ -229,11 +229,12 @@ public sealed class DefaultContextRouter : IContextRouter
         var evidence = new List<ContextItem>();
         var items = await _workspace.QueryAsync(
             new WorkspaceQuery(
+                Topic: null,
                 TaskId: task.Id,
-                CallerAgentId: charter.AgentId,
-                MaxAllowedScope: charter.WorkspacePublicationScope.MaxPublicationScope,
+                RequestingAgent: charter.AgentId,
+                MaxScope: charter.WorkspacePublicationScope.MaxPublicationScope,
                 MinSalience: _options.MinWorkspaceSalience,
-                Limit: _options.MaxWorkspaceItems),
+                Take: _options.MaxWorkspaceItems),
             ct).ConfigureAwait(false);
 
         foreach (var item in items)
@@ -440,7 +441,7 @@ public sealed class DefaultContextRouter : IContextRouter
             kept.Add(new ContextItem(
                 "context-budget",
                 $"{removed.Count} lower-priority evidence item(s) omitted to fit the context budget.",
-                TrustLevel.Internal));
+                TrustLevel.AgentObservation));
         }
 
         return kept;
@@ -473,8 +474,8 @@ public sealed class DefaultContextRouter : IContextRouter
     /// </summary>
     private static readonly IReadOnlySet<MemoryStatus> RoutableStatuses = new HashSet<MemoryStatus>
     {
-        MemoryStatus.Active,
-        MemoryStatus.Stale
+        MemoryStatus.Verified,
+        MemoryStatus.Unverified
     };
 }
 

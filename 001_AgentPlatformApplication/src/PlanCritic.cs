@@ -46,7 +46,7 @@ public sealed class ModelPlanCritic : IPlanCritic
         // The plan goes in as an agent observation rather than system policy, so its text carries
         // no more trust than any other agent output.
         var context = new ModelContext(
-            ContextItems:
+            instructions:
             [
                 new ContextItem(
                     "critic-policy",
@@ -59,25 +59,25 @@ public sealed class ModelPlanCritic : IPlanCritic
                     $"Max steps: {charter.Budget.MaxSteps}.",
                     TrustLevel.SystemPolicy)
             ],
-            Goal: task.Goal,
-            Observations:
+            goal: task.Goal,
+            evidence:
             [
                 new ContextItem("proposed-plan", planText, TrustLevel.AgentObservation)
             ],
-            AvailableTools: [],
-            Budget: new TokenAllocation(System: 1500, History: 0, Retrieval: 0, Tools: 2000, ResponseReserve: 0));
+            allowedTools: [],
+            tokens: new TokenAllocation(1500, 0, 0, 2000, 0));
 
         try
         {
             var response = await _modelClient.GenerateAsync<PlanCritique>(
                 new ModelRequest(
-                    ModelRoute: "plan-critique",
+                    Purpose: "plan-critique",
                     Phase: TaskPhase.Planning,
                     Context: context,
                     SchemaName: nameof(PlanCritique),
-                    SchemaVersion: 1000,
-                    PreferredCapability: ModelPreference.MostCapable,
-                    MinimumReasoning: ReasoningDepth.Standard,
+                    MaxOutputTokens: 1000,
+                    Preference: ModelPreference.Quality,
+                    Depth: ReasoningDepth.Normal,
                     Role: charter.Role,
                     Placement: placement),
                 cancellationToken).ConfigureAwait(false);

@@ -14,7 +14,7 @@ public static class Budgets
     /// <summary>
     /// A null ceiling means no task limit, so the charter budget is returned as is.
     /// </summary>
-    public static ResourceBudget Effective(ResourceBudget budget, ResourceBudget ceiling)
+    public static ResourceBudget Effective(ResourceBudget budget, ResourceBudget? ceiling)
     {
         if (ceiling is null)
         {

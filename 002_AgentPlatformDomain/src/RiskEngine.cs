@@ -61,7 +61,7 @@ public sealed class DeterministicRiskEngine : IRiskEngine
         var tier = tool.BaseRiskTier;
         // A score at or above the bump threshold raises the tier one level, e.g. Tier2 to Tier3,
         // never past Tier4.
-        if (score >= _options.TierBumpScoreThreshold && tier < RiskTier.Tier4ForbiddenOrHuman)
+        if (score >= _options.TierBumpScoreThreshold && tier < RiskTier.IrreversibleOrHighImpact)
         {
             tier = (RiskTier)((int)tier + 1);
             reasons.Add($"tier bumped to {tier}: composite score {score:F2} >= {_options.TierBumpScoreThreshold:F2}");
@@ -69,16 +69,16 @@ public sealed class DeterministicRiskEngine : IRiskEngine
 
         // Irreversibility reaches 0.9 only for Tier4 base tools, so this branch raises nothing
         // beyond what the tool tier already set.
-        if (factors.Irreversibility >= 0.9 && tier < RiskTier.Tier4ForbiddenOrHuman)
+        if (factors.Irreversibility >= 0.9 && tier < RiskTier.IrreversibleOrHighImpact)
         {
-            tier = RiskTier.Tier4ForbiddenOrHuman;
+            tier = RiskTier.IrreversibleOrHighImpact;
             reasons.Add("tier raised: action is effectively irreversible");
         }
 
         // Runs after both raises, so a bumped tier can newly need approval. Tier4 always needs it;
         // Tier3 only at or above its score threshold.
-        var requiresApproval = tier == RiskTier.Tier4ForbiddenOrHuman
-            || (tier == RiskTier.Tier3ExternalOrImpactful && score >= _options.Tier3ApprovalScoreThreshold);
+        var requiresApproval = tier == RiskTier.IrreversibleOrHighImpact
+            || (tier == RiskTier.SignificantSharedWrite && score >= _options.Tier3ApprovalScoreThreshold);
         if (requiresApproval)
         {
             reasons.Add("human approval required by tier policy (model confidence cannot waive this)");
@@ -88,9 +88,9 @@ public sealed class DeterministicRiskEngine : IRiskEngine
         var requiresDualControl = tool.Operation != ToolOperation.Read
             && ContainsProcessLevelSideEffect(tool.SideEffects);
 
-        var requiresSandbox = tier >= RiskTier.Tier2BoundedLocalMutation
+        var requiresSandbox = tier >= RiskTier.ReversibleWrite
             && (tool.Operation is ToolOperation.Write or ToolOperation.Execute);
-        var requiresIndependentReview = tier >= RiskTier.Tier3ExternalOrImpactful
+        var requiresIndependentReview = tier >= RiskTier.SignificantSharedWrite
             || decision.Novelty > charter.RiskPolicy.MaxNovelty;
 
         return new RiskAssessment(
@@ -118,7 +118,7 @@ public sealed class DeterministicRiskEngine : IRiskEngine
             : _options.DefaultAgentCompetence;
 
         var actionImpact = TierToImpact(tool.BaseRiskTier);
-        var irreversibility = tool.BaseRiskTier == RiskTier.Tier4ForbiddenOrHuman
+        var irreversibility = tool.BaseRiskTier == RiskTier.IrreversibleOrHighImpact
             ? 1.0
             : tool.Operation is ToolOperation.Read or ToolOperation.Observe
                 ? 0.0
@@ -176,11 +176,11 @@ public sealed class DeterministicRiskEngine : IRiskEngine
     /// </summary>
     private static double TierToImpact(RiskTier tier) => tier switch
     {
-        RiskTier.Tier0Observation => 0.0,
-        RiskTier.Tier1ReversibleLocalAnalysis => 0.15,
-        RiskTier.Tier2BoundedLocalMutation => 0.45,
-        RiskTier.Tier3ExternalOrImpactful => 0.75,
-        RiskTier.Tier4ForbiddenOrHuman => 1.0,
+        RiskTier.CognitiveOnly => 0.0,
+        RiskTier.ReadOnly => 0.15,
+        RiskTier.ReversibleWrite => 0.45,
+        RiskTier.SignificantSharedWrite => 0.75,
+        RiskTier.IrreversibleOrHighImpact => 1.0,
         _ => 1.0,
     };
 

@@ -56,7 +56,7 @@ public sealed class InMemoryGlobalWorkspace : IGlobalWorkspace
                 item.Topic.Contains(query.Topic, StringComparison.OrdinalIgnoreCase))
             .Where(item => query.TaskId is null ||
                 item.TaskId == query.TaskId ||
-                item.Scope >= AccessScope.HierarchicalParent)
+                item.Scope >= AccessScope.Domain)
             .Select(item => (Item: item, Salience: this._salienceScorer.Score(item, query.Topic, now)))
             .Where(x => x.Salience >= query.MinSalience)
             .OrderByDescending(x => x.Salience)

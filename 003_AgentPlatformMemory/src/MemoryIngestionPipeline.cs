@@ -11,7 +11,7 @@ namespace AgentPlatform.Memory;
 public sealed class MemoryPipelineOptions
 {
     /// <summary>Minimum source trust to auto-verify a memory on ingestion.</summary>
-    public TrustLevel AutoVerifyTrust { get; set; } = TrustLevel.Trusted;
+    public TrustLevel AutoVerifyTrust { get; set; } = TrustLevel.SystemPolicy;
 
     /// <summary>Minimum confidence to auto-verify.</summary>
     public double MinConfidenceForVerification { get; set; } = 0.7;

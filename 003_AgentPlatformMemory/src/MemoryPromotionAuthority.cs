@@ -74,8 +74,9 @@ public sealed class MemoryPromotionAuthority : IMemoryPromotionAuthority
         }
 
         // Rejection is terminal: it is checked before ownership, so anyone, owner included, gets
-        // memory.expired for a Rejected record.
-        if (current.Status == MemoryStatus.Rejected)
+        // memory.expired for a Rejected record. A rejected record reads back as Expired (its
+        // expiry is set to the rejection time), so Expired is refused too.
+        if (current.Status is MemoryStatus.Rejected or MemoryStatus.Expired)
         {
             return Result<MemoryRecord>.Failure(
                 "memory.expired",

@@ -10,6 +10,7 @@ public enum AgentTaskStatus
     Running,
     AwaitingApproval,
     Escalated,
+    Blocked,
     Completed,
     Failed,
     Cancelled,
@@ -25,11 +26,12 @@ public enum ApprovalStatus
 }
 
 /// <summary>
-/// Members are ordered from narrowest to widest visibility, so a scope comparison such as MaxScope
+/// Members are ordered from narrowest to widest visibility (None: nothing is published), so a scope comparison such as MaxScope
 /// depends on this order.
 /// </summary>
 public enum AccessScope
 {
+    None,
     Private,
     TaskParticipants,
     Domain,

@@ -7,4 +7,4 @@ public sealed record ContextItem(
     string Section,
     string Content,
     TrustLevel Trust,
-    ArtifactReference Source);
+    ArtifactReference? Source = null);

@@ -10,5 +10,5 @@ public sealed record ModelDescriptor(
     ModelPlacement Placement,
     IReadOnlySet<ModelCapability> Capabilities,
     int MaxContextTokens,
-    QuantizationMode Quantization,
-    DeviceProfile Device);
+    QuantizationMode Quantization = QuantizationMode.ProviderManaged,
+    DeviceProfile? Device = null);

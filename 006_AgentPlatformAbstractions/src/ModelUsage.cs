@@ -9,7 +9,7 @@ public sealed record ModelUsage(
     int InputTokens,
     int OutputTokens,
     TimeSpan Latency,
-    int SchemaRetries)
+    int SchemaRetries = 0)
 {
     /// <summary>
     /// Input and output counts summed for one call, e.g. 1,200 input plus 300 output gives 1,500.

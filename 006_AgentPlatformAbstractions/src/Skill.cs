@@ -15,7 +15,7 @@ public sealed record AgentBelief(
     string Claim,
     double Confidence,
     TrustLevel Trust,
-    ArtifactReference Evidence,
+    ArtifactReference? Evidence,
     DateTimeOffset UpdatedAt);
 
 /// <summary>Result of matching one skill against a turn.</summary>

@@ -41,7 +41,7 @@ public sealed record WorkspaceItem(
 /// widely shared a returned item may be, and Take bounds how many items come back.
 /// </summary>
 public sealed record WorkspaceQuery(
-    string Topic,
+    string? Topic,
     TaskId? TaskId,
     AgentId RequestingAgent,
     AccessScope MaxScope,

@@ -60,7 +60,7 @@ public sealed class DurableTaskOrchestrator
         {
             // Resumable (Running at crash time) or Blocked — re-queue it rather than resetting
             // (or dead-ending) its progress.
-            if (!IsTerminal(existing.Value)) await _store.SetStatusAsync(task.Id, AgentTaskStatus.Accepted, ct).ConfigureAwait(false);
+            if (!IsTerminal(existing.Value)) await _store.SetStatusAsync(task.Id, AgentTaskStatus.Pending, ct).ConfigureAwait(false);
             return task.Id;
         }
         // Scoping happens after the by-id check and before the key lookup, so the stored and
@@ -79,7 +79,7 @@ public sealed class DurableTaskOrchestrator
             }
         }
 
-        await _store.UpsertAsync(task, AgentTaskStatus.Accepted, ct).ConfigureAwait(false);
+        await _store.UpsertAsync(task, AgentTaskStatus.Pending, ct).ConfigureAwait(false);
         return task.Id;
     }
 
@@ -93,7 +93,7 @@ public sealed class DurableTaskOrchestrator
             _logger.LogWarning("Orchestration circuit is open; deferring task {TaskId}.", task.Id);
             // A deferral does not increment the attempt count, so an open circuit never uses up a
             // task's attempts.
-            await _store.SetStatusAsync(task.Id, AgentTaskStatus.Accepted, ct).ConfigureAwait(false);
+            await _store.SetStatusAsync(task.Id, AgentTaskStatus.Pending, ct).ConfigureAwait(false);
             throw new InvalidOperationException("Orchestration circuit breaker is open; try again later.");
         }
 
@@ -141,7 +141,7 @@ public sealed class DurableTaskOrchestrator
             await AppendAsync(task.Id, TaskTransitionKind.Retried, $"attempt {attempt} of {_options.MaxAttempts} failed: {ex.Message}").ConfigureAwait(false);
             // This method does not wait before the retry. Scheduling it, for example with
             // BackoffFor, is left to the caller.
-            await _store.SetStatusAsync(task.Id, AgentTaskStatus.Accepted, CancellationToken.None).ConfigureAwait(false);
+            await _store.SetStatusAsync(task.Id, AgentTaskStatus.Pending, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
     }
@@ -187,10 +187,10 @@ public sealed class DurableTaskOrchestrator
         {
             RunStatus.Completed => AgentTaskStatus.Completed,
             RunStatus.RejectedByPolicy => AgentTaskStatus.Blocked,
-            RunStatus.WaitingForApproval => AgentTaskStatus.WaitingForApproval,
+            RunStatus.WaitingForApproval => AgentTaskStatus.AwaitingApproval,
             RunStatus.Cancelled => AgentTaskStatus.Cancelled,
             RunStatus.Failed => AgentTaskStatus.Failed,
-            RunStatus.Denied or RunStatus.ToolFailed => AgentTaskStatus.WaitingForApproval,
+            RunStatus.Denied or RunStatus.ToolFailed => AgentTaskStatus.AwaitingApproval,
             _ => AgentTaskStatus.Failed,
         };
 

@@ -70,7 +70,7 @@ public sealed class AgentNode : GraphNode
 
         // The goal is built when the node executes, not when it is constructed, so the template
         // reads the results available at that moment.
-        var task = new AgentTask(TaskId.New(), _agentId, _goal(context), CreatedAt: timeProvider.GetUtcNow());
+        var task = new AgentTask(TaskId.New(), _agentId, _goal(context), ParentTaskId: null, CreatedAt: timeProvider.GetUtcNow());
         var result = await runtime.RunAsync(task, ct).ConfigureAwait(false);
         // The result is a plain dictionary so that it checkpoints as JSON and can be indexed by
         // templates, as in {results[n][summary]}.

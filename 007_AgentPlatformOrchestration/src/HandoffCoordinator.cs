@@ -32,7 +32,7 @@ public sealed class HandoffCoordinator
         _registry = registry.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal);
         _maxHops = maxHops;
         _time = timeProvider ?? TimeProvider.System;
-        Tool = new TypedToolAdapter<HandoffToolRequest, HandoffToolResult>(new HandoffTool(this), TrustLevel.T2, _time);
+        Tool = new TypedToolAdapter<HandoffToolRequest, HandoffToolResult>(new HandoffTool(this), TrustLevel.AgentObservation, _time);
     }
 
     /// <summary>The handoff-intent tool. Register this in an agent's tool set (and allow

@@ -35,16 +35,16 @@ internal sealed class HandoffTool : IAgentTool<HandoffToolRequest, HandoffToolRe
                 "handoff role graph; the coordinator performs the handoff after this " +
                 "run finishes.",
             Operation: ToolOperation.Network,
-            InputSchema: JsonDocument.Parse(
+            RequestSchema: JsonDocument.Parse(
                 """{"type":"object","required":["targetRole"],"properties":{"targetRole":{"type":"string"},"note":{"type":"string"}}}""").RootElement.Clone(),
-            OutputSchema: JsonDocument.Parse(
+            ResponseSchema: JsonDocument.Parse(
                 """{"type":"object","properties":{"accepted":{"type":"boolean"},"targetRole":{"type":"string"}}}""").RootElement.Clone(),
             SideEffects: [SideEffectKind.ControlHandoff],
             Idempotent: true,
-            DefaultTimeout: TimeSpan.FromSeconds(5),
-            RetryAttempts: 30,
-            ResourcePattern: "handoff/*",
-            RiskTier: RiskTier.Elevated);
+            Timeout: TimeSpan.FromSeconds(5),
+            RateLimitPerMinute: 30,
+            ResourceScopePattern: "handoff/*",
+            BaseRiskTier: RiskTier.SignificantSharedWrite);
     }
 
     public ToolDefinition Definition { get; }

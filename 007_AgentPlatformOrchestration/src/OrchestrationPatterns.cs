@@ -40,14 +40,14 @@ public static class OrchestrationPatterns
                 };
             }
 
-            var task = new AgentTask(TaskId.New(), agent, effective, CreatedAt: time.GetUtcNow());
+            var task = new AgentTask(TaskId.New(), agent, effective, ParentTaskId: null, CreatedAt: time.GetUtcNow());
             var result = await runtime.RunAsync(task, cancellationToken).ConfigureAwait(false);
             results.Add(result);
             previous = result;
 
             // The failing result is added before stopping, so the last entry shows which agent
             // stopped the run. With stopOnFailure false, every spec runs.
-            if (stopOnFailure && result.Status != RunStatus.Succeeded)
+            if (stopOnFailure && result.Status != RunStatus.Completed)
             {
                 break;
             }
@@ -70,7 +70,7 @@ public static class OrchestrationPatterns
         // start when Task.WhenAll enumerates it. Results keep spec order, and empty specs give an
         // empty list.
         var tasks = specs
-            .Select(spec => new AgentTask(TaskId.New(), spec.Agent, spec.Goal, CreatedAt: time.GetUtcNow()))
+            .Select(spec => new AgentTask(TaskId.New(), spec.Agent, spec.Goal, ParentTaskId: null, CreatedAt: time.GetUtcNow()))
             .ToList()
             .Select(task => runtime.RunAsync(task, cancellationToken));
 
@@ -78,7 +78,7 @@ public static class OrchestrationPatterns
     }
 
     /// <summary>
-    /// Uses the JSON camel-case policy, so RunStatus.Succeeded becomes "succeeded".
+    /// Uses the JSON camel-case policy, so RunStatus.Completed becomes "succeeded".
     /// </summary>
     internal static string CamelCase<T>(T value) where T : struct, Enum
     {

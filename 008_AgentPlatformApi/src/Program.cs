@@ -99,7 +99,7 @@ builder.Services.Configure<PolicyEngineOptions>(o =>
     o.Rules.Add(new PolicyRule(
         "demo-allow-note", PolicyEffect.Allow,
         agentIdPattern: "demo", toolPattern: "note:*", inputPattern: "notes/*",
-        maxRisk: RiskTier.Medium, rationale: "demo agent may record notes")));
+        maxRisk: RiskTier.ReversibleWrite, rationale: "demo agent may record notes")));
 
 builder.Services.AddAuthentication("ApiKey")
     .AddScheme<ApiKeyAuthenticationOptions, ApiKeyAuthenticationHandler>(

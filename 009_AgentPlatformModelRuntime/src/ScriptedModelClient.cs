@@ -74,7 +74,7 @@ public sealed class ScriptedModelClient : IStructuredModelClient
 
         // Usage figures are fixed (100 in, 50 out, zero latency) whatever the request, so token
         // totals in tests grow by exactly these amounts per call.
-        var usage = new ModelUsage(FakeModelId, InputTokens: 100, OutputTokens: 50, Latency: TimeSpan.Zero);
+        var usage = new ModelUsage(FakeModelId, AdapterId: null, InputTokens: 100, OutputTokens: 50, Latency: TimeSpan.Zero);
         return Task.FromResult(new StructuredModelResponse<T>(typed, usage));
     }
 

@@ -46,11 +46,11 @@ public sealed class BuiltinSkillInterpreter : ISkillInterpreter
             return new SkillExecutionOutcome(
                 skill.SkillId,
                 Succeeded: true,
-                Result: result,
+                Output: result,
                 ErrorCode: null,
                 ErrorMessage: null,
                 Duration: _timeProvider.GetElapsedTime(started),
-                ConsoleTail: ["builtin delegate executed"]);
+                Observations: ["builtin delegate executed"]);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {

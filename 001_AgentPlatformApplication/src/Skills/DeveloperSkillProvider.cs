@@ -51,7 +51,7 @@ public sealed class DeveloperSkill
             Tests = Tests,
             SuccessRate = 1.0, // in-process: host-vetted, not subject to subprocess/timeout failure modes
             ExecutionCount = 0,
-            Status = SkillStatus.Validated,
+            Status = SkillStatus.TestedDraft,
             Provenance = "developer",
             CreatedAt = now,
             LastValidatedAt = now,

@@ -73,7 +73,7 @@ public sealed class SkillCritic : ISkillCritic
 
         // A skill with no tests is staged; otherwise every test must pass, and one failure
         // quarantines it.
-        var status = skill.Tests.Count == 0 || passed == skill.Tests.Count ? SkillStatus.Staged : SkillStatus.Quarantined;
+        var status = skill.Tests.Count == 0 || passed == skill.Tests.Count ? SkillStatus.TestedDraft : SkillStatus.Quarantined;
         var updated = skill with
         {
             Status = status,
@@ -103,14 +103,14 @@ public sealed class SkillCritic : ISkillCritic
         var newExecutions = skill.ExecutionCount + 1;
         var newStatus = skill.Status;
 
-        // Demotion is checked first and only applies to Staged or Trusted skills; a Quarantined
-        // skill is never promoted here, since promotion requires Staged.
-        if (newRate < _options.DemotionThreshold && skill.Status is SkillStatus.Staged or SkillStatus.Trusted)
+        // Demotion is checked first and only applies to TestedDraft or Trusted skills; a Quarantined
+        // skill is never promoted here, since promotion requires TestedDraft.
+        if (newRate < _options.DemotionThreshold && skill.Status is SkillStatus.TestedDraft or SkillStatus.Trusted)
         {
             newStatus = SkillStatus.Quarantined;
             _logger.LogWarning("Skill {Skill} demoted to Quarantined (success rate {Rate:F2})", skill.Name, newRate);
         }
-        else if (skill.Status == SkillStatus.Staged &&
+        else if (skill.Status == SkillStatus.TestedDraft &&
                  newExecutions >= _options.TrustPromotionExecutions &&
                  newRate >= _options.TrustPromotionSuccessRate)
         {

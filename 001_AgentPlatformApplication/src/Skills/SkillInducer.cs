@@ -37,7 +37,7 @@ public sealed class SkillInducer : ISkillInducer
         // Only successful tool calls and completed model calls count as evidence; failed steps and
         // other event kinds are left out so the procedure is built from what worked.
         var evidence = trajectory
-            .Where(e => e.Kind == TrajectoryEventKind.ToolCallSucceeded || e.Kind == TrajectoryEventKind.ModelCallCompleted)
+            .Where(e => e.Kind == TrajectoryEventKind.ActionCompleted || e.Kind == TrajectoryEventKind.Decision)
             .Select(e => e.PayloadJson)
             .ToList();
 
@@ -53,10 +53,10 @@ public sealed class SkillInducer : ISkillInducer
                     "You are a skill-maker. From the successful trajectory, extract the INVARIANT procedure as a reusable, " +
                     "parameterized function. No hard-coded paths, ids, or secrets. Set isReusable false if the trajectory is " +
                     "too specific to generalize. Prefer runtime 'python' or 'shell'.",
-                    TrustLevel.Trusted)
+                    TrustLevel.SystemPolicy)
             },
             task.Goal,
-            new[] { new ContextItem("trajectory", string.Join("\n", evidence), TrustLevel.Internal) },
+            new[] { new ContextItem("trajectory", string.Join("\n", evidence), TrustLevel.AgentObservation) },
             Array.Empty<ToolDefinition>(),
             new TokenAllocation(2_000, 0, 0, 4_000, 0));
 
@@ -65,12 +65,12 @@ public sealed class SkillInducer : ISkillInducer
         try
         {
             var response = await _modelClient.GenerateAsync<InducedSkillDraft>(new ModelRequest(
-                ContractName: "skill-induction",
+                Purpose: "skill-induction",
                 Phase: TaskPhase.Iterate,
                 Context: context,
-                ResponseSchemaName: nameof(InducedSkillDraft),
-                MaximumOutputTokens: 2_000,
-                Preference: ModelPreference.StrongReasoning,
+                SchemaName: nameof(InducedSkillDraft),
+                MaxOutputTokens: 2_000,
+                Preference: ModelPreference.Quality,
                 Depth: ReasoningDepth.Deep,
                 Role: new AgentRole("skill-maker")), ct).ConfigureAwait(false);
 

@@ -25,14 +25,14 @@ public sealed class UseSkillTool : IAgentTool<UseSkillRequest, UseSkillResult>
             Name: "use-skill",
             Description: "Invoke a stored, validated procedural skill by name with JSON arguments.",
             Operation: ToolOperation.Execute,
-            InputSchema: JsonDocument.Parse("{\"type\":\"object\",\"properties\":{\"skillName\":{\"type\":\"string\"},\"version\":{\"type\":[\"string\",\"null\"]},\"arguments\":{\"type\":\"object\"}},\"required\":[\"skillName\",\"arguments\"]}").RootElement,
-            OutputSchema: JsonDocument.Parse("{}").RootElement,
+            RequestSchema: JsonDocument.Parse("{\"type\":\"object\",\"properties\":{\"skillName\":{\"type\":\"string\"},\"version\":{\"type\":[\"string\",\"null\"]},\"arguments\":{\"type\":\"object\"}},\"required\":[\"skillName\",\"arguments\"]}").RootElement,
+            ResponseSchema: JsonDocument.Parse("{}").RootElement,
             SideEffects: new[] { SideEffectKind.None },
             Idempotent: false,
-            DefaultTimeout: TimeSpan.FromSeconds(60),
-            DefaultMaximumOutputBytes: 60,
-            ExecutionSurface: "*",
-            RiskTier: RiskTier.High);
+            Timeout: TimeSpan.FromSeconds(60),
+            RateLimitPerMinute: 60,
+            ResourceScopePattern: "*",
+            BaseRiskTier: RiskTier.SignificantSharedWrite);
     }
 
     public ToolDefinition Definition { get; }

@@ -95,11 +95,11 @@ public sealed class A2aServerHandler(
 
         // An unpriced task with a fresh TaskId per request; no parent task and no priority set.
         var task = new AgentTask(
-            id: TaskId.New(),
-            agentId: agentId,
-            goal: AgentGoal.Simple(text),
-            parentTaskId: null,
-            createdAt: _time.GetUtcNow());
+            Id: TaskId.New(),
+            AssignedAgent: agentId,
+            Goal: AgentGoal.Simple(text),
+            ParentTaskId: null,
+            CreatedAt: _time.GetUtcNow());
 
         // Runtime failures and cancellation are not turned into JSON-RPC errors here; they
         // propagate to the caller.

@@ -23,7 +23,7 @@ public sealed class CreateDocumentTool : ToolkitTool<CreateDocumentRequest, Tool
             "create a new Word, Excel, PowerPoint, PDF, Markdown, CSV or text file",
             ToolOperation.Write,
             SideEffectKind.Local,
-            RiskTier.Medium,
+            RiskTier.ReversibleWrite,
             "workspace/*",
             60,
             60,

@@ -124,14 +124,14 @@ public static partial class AgentWork
         }
         var items = new List<ContextItem>
         {
-            new("agent-work", Overview(tasks, localModel, now), TrustLevel.Userish, Source: null),
+            new("agent-work", Overview(tasks, localModel, now), TrustLevel.UserInstruction, Source: null),
         };
         if (withLogs)
         {
             foreach (var task in Focus(tasks, message, localModel))
             {
                 items.Add(new ContextItem(
-                    "agent-step-log-" + Short(task.Id), StepLog(task), TrustLevel.Untrusted, Source: null));
+                    "agent-step-log-" + Short(task.Id), StepLog(task), TrustLevel.UntrustedExternalData, Source: null));
             }
         }
         return items;
@@ -375,7 +375,7 @@ public static partial class AgentWork
         or TaskTransitionKind.Failed or TaskTransitionKind.Unrecoverable;
 
     private static bool HasProblem(AgentWorkTask task) =>
-        task.Status is AgentTaskStatus.Failed or AgentTaskStatus.Escalated or AgentTaskStatus.GaveUp ||
+        task.Status is AgentTaskStatus.Failed or AgentTaskStatus.Escalated or AgentTaskStatus.DeadLettered ||
         task.Steps.Any(IsProblem);
 
     /// <summary>
@@ -393,12 +393,12 @@ public static partial class AgentWork
             => "waiting to retry after its run crashed",
         AgentTaskStatus.Pending => "queued",
         AgentTaskStatus.Running => "running",
-        AgentTaskStatus.WaitingForApproval => "waiting for the user to approve an action",
+        AgentTaskStatus.AwaitingApproval => "waiting for the user to approve an action",
         AgentTaskStatus.Escalated => "stopped and escalated, it needs a decision",
         AgentTaskStatus.Completed => "completed",
         AgentTaskStatus.Failed => "failed",
         AgentTaskStatus.Cancelled => "cancelled",
-        AgentTaskStatus.GaveUp => "gave up after its runs kept crashing",
+        AgentTaskStatus.DeadLettered => "gave up after its runs kept crashing",
         var other => other.ToString(),
     };
 
@@ -414,7 +414,7 @@ public static partial class AgentWork
         // The index check keeps Steps[CurrentStepIndex] in range once a plan is finished. The plan
         // position is shown only while the task is still active.
         if (plan is { Steps.Count: > 0 } && plan.CurrentStepIndex < plan.Steps.Count
-            && task.Status is AgentTaskStatus.Pending or AgentTaskStatus.Running or AgentTaskStatus.WaitingForApproval)
+            && task.Status is AgentTaskStatus.Pending or AgentTaskStatus.Running or AgentTaskStatus.AwaitingApproval)
         {
             // CurrentStepIndex counts from zero, so index 2 of a 5-step plan reads "plan step 3 of
             // 5".

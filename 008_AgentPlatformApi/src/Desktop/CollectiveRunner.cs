@@ -55,9 +55,9 @@ public sealed class CollectiveRunner(
         new HashSet<string>(),
         new HashSet<string>(),
         Array.Empty<EscalationRule>(),
-        new ResourceBudget(1, 0, 1, TimeSpan.FromMinutes(1), AllowToolMutation: true),
+        new ResourceBudget(1, 0, 1, TimeSpan.FromMinutes(1), CountApprovalWait: true),
         RiskPolicy.Conservative,
-        new MemoryScope(MemoryScopeKind.Agent, MemoryScopeKind.Agent, new HashSet<MemoryKind> { MemoryKind.Episodic }),
+        new MemoryScope(MemoryScopeKind.AgentOnly, MemoryScopeKind.AgentOnly, new HashSet<MemoryKind> { MemoryKind.Episodic }),
         new WorkspaceScope(AccessScope.Private));
 
     /// <summary>
@@ -73,9 +73,9 @@ public sealed class CollectiveRunner(
         new HashSet<string>(),
         new HashSet<string>(),
         Array.Empty<EscalationRule>(),
-        new ResourceBudget(1, 0, 1, TimeSpan.FromMinutes(1), AllowToolMutation: true),
+        new ResourceBudget(1, 0, 1, TimeSpan.FromMinutes(1), CountApprovalWait: true),
         RiskPolicy.Conservative,
-        new MemoryScope(MemoryScopeKind.Agent, MemoryScopeKind.Agent, new HashSet<MemoryKind> { MemoryKind.Episodic }),
+        new MemoryScope(MemoryScopeKind.AgentOnly, MemoryScopeKind.AgentOnly, new HashSet<MemoryKind> { MemoryKind.Episodic }),
         new WorkspaceScope(AccessScope.Private));
 
     /// <summary>
@@ -314,7 +314,7 @@ public sealed class CollectiveRunner(
                 await FinishAsync(
                     run,
                     result.Succeeded ? AgentTaskStatus.Completed : AgentTaskStatus.Failed,
-                    result.Succeeded ? TaskTransitionKind.Completed : TaskTransitionKind.Failed,
+                    result.Succeeded ? TaskTransitionKind.Finished : TaskTransitionKind.Failed,
                     result.Summary).ConfigureAwait(false);
                 return result;
             }));
@@ -386,15 +386,15 @@ public sealed class CollectiveRunner(
                     AgentGoal.Simple("Plan the work of " + voice.Who + " for the user's request (the evidence section 'request')."),
                     new ContextItem[]
                     {
-                        new("members", members, TrustLevel.Internal),
+                        new("members", members, TrustLevel.AgentObservation),
                         new("request", goal, TrustLevel.UserInstruction),
                     },
                     Array.Empty<ToolDefinition>(),
                     new TokenAllocation(1800, 0, 0, 1200)),
                 SchemaName: "CollectivePlan",
                 MaxOutputTokens: MaxResultChars,
-                Preference: ModelPreference.Auto,
-                Depth: ReasoningDepth.Standard,
+                Preference: ModelPreference.Balanced,
+                Depth: ReasoningDepth.Normal,
                 Role: new AgentRole("companion"),
                 Placement: placement),
             ct).ConfigureAwait(false);
@@ -582,7 +582,7 @@ public sealed class CollectiveRunner(
         await FinishAsync(
             owner,
             ok ? AgentTaskStatus.Completed : AgentTaskStatus.Failed,
-            ok ? TaskTransitionKind.Completed : TaskTransitionKind.Failed,
+            ok ? TaskTransitionKind.Finished : TaskTransitionKind.Failed,
             summary).ConfigureAwait(false);
         return new StepResult(ok, ok ? "completed" : "failed", summary);
     }
@@ -719,8 +719,8 @@ public sealed class CollectiveRunner(
             var status = await StatusAsync(task.Id, ct).ConfigureAwait(false);
             // Waiting, Stalled, Failed and Cancelled all end the wait along with Completed.
             // ResultOfAsync counts only Completed as a success.
-            if (status is AgentTaskStatus.Completed or AgentTaskStatus.Waiting or AgentTaskStatus.Failed
-                or AgentTaskStatus.Cancelled or AgentTaskStatus.Stalled)
+            if (status is AgentTaskStatus.Completed or AgentTaskStatus.Escalated or AgentTaskStatus.Failed
+                or AgentTaskStatus.Cancelled or AgentTaskStatus.DeadLettered)
             {
                 return await ResultOfAsync(task, charter, status.Value, context.Placement, ct).ConfigureAwait(false);
             }
@@ -834,7 +834,7 @@ public sealed class CollectiveRunner(
                 await FinishAsync(
                     child,
                     ok ? AgentTaskStatus.Completed : state.Status == "cancelled" ? AgentTaskStatus.Cancelled : AgentTaskStatus.Failed,
-                    ok ? TaskTransitionKind.Completed : state.Status == "cancelled" ? TaskTransitionKind.Cancelled : TaskTransitionKind.Failed,
+                    ok ? TaskTransitionKind.Finished : state.Status == "cancelled" ? TaskTransitionKind.Cancelled : TaskTransitionKind.Failed,
                     Clip(state.Summary, 1500)).ConfigureAwait(false);
                 return new StepResult(ok, state.Status,
                     Clip("On " + name + ": " + state.Summary, MaxResultChars));
@@ -875,8 +875,8 @@ public sealed class CollectiveRunner(
         var verdict = status switch
         {
             AgentTaskStatus.Completed => "completed",
-            AgentTaskStatus.Waiting => "stopped and escalated",
-            AgentTaskStatus.Stalled => "gave up after its runs kept crashing",
+            AgentTaskStatus.Escalated => "stopped and escalated",
+            AgentTaskStatus.DeadLettered => "gave up after its runs kept crashing",
             _ => status.ToString().ToLowerInvariant(),
         };
 
@@ -941,8 +941,8 @@ public sealed class CollectiveRunner(
                         new TokenAllocation(1400, 0, 0, 2000)),
                     SchemaName: "CollectiveSummary",
                     MaxOutputTokens: 400,
-                    Preference: ModelPreference.Auto,
-                    Depth: ReasoningDepth.Standard,
+                    Preference: ModelPreference.Balanced,
+                    Depth: ReasoningDepth.Normal,
                     Role: CompanionPrompt.Role,
                     Placement: placement),
                 ct).ConfigureAwait(false);
@@ -979,13 +979,13 @@ public sealed class CollectiveRunner(
 
         // Goals are cut to 2000 characters for the task record.
         var task = new AgentTask(
-            TaskId.New(), charter.AgentId, new AgentGoal(Clip(goal, 2000)),
+            TaskId.New(), charter.AgentId, AgentGoal.Simple(Clip(goal, 2000)),
             parent, time.GetUtcNow(), null, placement, tenant);
 
         await using (var scope = scopes.CreateAsyncScope())
         {
             await scope.ServiceProvider.GetRequiredService<ITaskLifecycleStore>()
-                .UpsertAsync(task, AgentTaskStatus.Queued, ct).ConfigureAwait(false);
+                .UpsertAsync(task, AgentTaskStatus.Pending, ct).ConfigureAwait(false);
         }
 
         await AppendAsync(task.Id, TaskTransitionKind.Accepted, accepted).ConfigureAwait(false);

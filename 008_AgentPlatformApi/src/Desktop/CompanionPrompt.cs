@@ -13,7 +13,7 @@ public static class CompanionPrompt
     /// The platform's fixed policy items for one Verse turn:
     /// the persona, the remember/topics contract, the agent-delegation
     /// contract and the skills contract. Items of fixed
-    /// TrustLevel.Policy — a caller can never supply them.
+    /// TrustLevel.SystemPolicy — a caller can never supply them.
     /// </summary>
     public static IReadOnlyList<ContextItem> Instructions(IReadOnlyCollection<string> agentRoles)
     {
@@ -124,7 +124,7 @@ public static class CompanionPrompt
     /// it for the reply.
     /// </summary>
     public static ContextItem Skill(PromptSkill skill) =>
-        new($"skill: {skill.Name}", skill.Instructions, TrustLevel.User);
+        new($"skill: {skill.Name}", skill.Instructions, TrustLevel.UserInstruction);
 
     /// <summary>
     /// Trimming removes the raw-literal edge whitespace, and CRLF is normalised to LF. A file saved
@@ -133,5 +133,5 @@ public static class CompanionPrompt
     /// trust level.
     /// </summary>
     internal static ContextItem Policy(string section, string content) =>
-        new(section, content.Trim().Replace("\r\n", "\n"), TrustLevel.Policy);
+        new(section, content.Trim().Replace("\r\n", "\n"), TrustLevel.SystemPolicy);
 }

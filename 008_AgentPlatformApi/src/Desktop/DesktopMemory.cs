@@ -17,8 +17,8 @@ public static class DesktopMemory
     /// <summary>
     /// "known" covers settled memories; "onHold" covers those awaiting a human decision.
     /// </summary>
-    private static readonly IReadOnlySet<MemoryStatus> Known = new HashSet<MemoryStatus> { MemoryStatus.Accepted, MemoryStatus.Promoted };
-    private static readonly IReadOnlySet<MemoryStatus> OnHold = new HashSet<MemoryStatus> { MemoryStatus.PendingReview, MemoryStatus.Quarantined };
+    private static readonly IReadOnlySet<MemoryStatus> Known = new HashSet<MemoryStatus> { MemoryStatus.Verified, MemoryStatus.Promoted };
+    private static readonly IReadOnlySet<MemoryStatus> OnHold = new HashSet<MemoryStatus> { MemoryStatus.Unverified, MemoryStatus.Disputed };
 
     public static RouteGroupBuilder MapDesktopMemory(this RouteGroupBuilder api)
     {

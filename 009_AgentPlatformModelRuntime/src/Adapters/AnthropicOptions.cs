@@ -13,7 +13,7 @@ public sealed class AnthropicOptions
 
     public Uri BaseAddress { get; set; } = new("https://api.anthropic.com/v1");
     public string Model { get; set; } = "claude-sonnet-4-5";
-    public ModelPlacement Placement { get; set; } = ModelPlacement.Market;
+    public ModelPlacement Placement { get; set; } = ModelPlacement.Central;
 
     /// <summary>
     /// Defaults to 0; null is allowed by the type.

@@ -39,14 +39,14 @@ public sealed class OllamaModelClient : IRawModelCompletionClient
             _options.Placement,
             new HashSet<ModelCapability>
             {
-                ModelCapability.ToolCalls,
-                ModelCapability.JsonSchemaOutput,
+                ModelCapability.ToolUse,
+                ModelCapability.StructuredOutput,
                 ModelCapability.StructuredReasoning,
                 ModelCapability.Vision
             },
-            ContextTokens: _options.EffectiveContextTokens,
-            Quantization: QuantizationMode.Q4,
-            DeviceProfile: null);
+            MaxContextTokens: _options.EffectiveContextTokens,
+            Quantization: QuantizationMode.Q4_K_M,
+            Device: null);
     }
 
     public ModelDescriptor Descriptor { get; }

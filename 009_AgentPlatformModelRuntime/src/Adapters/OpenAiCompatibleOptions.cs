@@ -13,7 +13,7 @@ namespace AgentPlatform.ModelRuntime.Adapters;
 public sealed class OpenAiCompatibleOptions
 {
     public string Model { get; set; } = "gpt-4o-mini";
-    public ModelPlacement Placement { get; set; } = ModelPlacement.Approved;
+    public ModelPlacement Placement { get; set; } = ModelPlacement.Central;
     public double? Temperature { get; set; } = 0.0;
     public int MaxOutputTokens { get; set; } = 2048;
     public int MaxContextTokens { get; set; } = 131_072;

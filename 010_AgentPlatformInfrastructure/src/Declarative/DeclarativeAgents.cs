@@ -267,7 +267,7 @@ public static partial class DeclarativeAgents
             declared.MaxToolCalls ?? defaults.MaxToolCalls,
             declared.MaxTokens ?? defaults.MaxTokens,
             wallClock,
-            AllowCancellation: true);
+            CountApprovalWait: true);
     }
 
     /// <summary>
@@ -290,7 +290,7 @@ public static partial class DeclarativeAgents
         var allKinds = new HashSet<MemoryKind>(Enum.GetValues<MemoryKind>());
         if (declared is null)
         {
-            return new MemoryScope(MemoryScopeKind.OwnAgent, MemoryScopeKind.OwnAgent, allKinds);
+            return new MemoryScope(MemoryScopeKind.AgentOnly, MemoryScopeKind.AgentOnly, allKinds);
         }
 
         // A missing or empty writableKinds list means all kinds are writable, not none.
@@ -302,7 +302,7 @@ public static partial class DeclarativeAgents
     }
 
     private static WorkspaceScope BuildWorkspaceScope(DeclarativeWorkspace? declared)
-        => new(declared?.MaxPublicationScope ?? AccessScope.Organization);
+        => new(declared?.MaxPublicationScope ?? AccessScope.Global);
 
     /// <summary>Appends the offending element's raw JSON and the property's expected type to
     /// <paramref name="ex"/>'s message, so a reader sees the offending value and what the model expected,

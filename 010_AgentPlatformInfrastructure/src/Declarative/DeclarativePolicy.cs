@@ -12,5 +12,5 @@ public sealed record DeclarativePolicy(
     string Role = "*",
     string Action = "*",
     string Resource = "*",
-    RiskTier MaxTier = RiskTier.Critical,
+    RiskTier MaxTier = RiskTier.IrreversibleOrHighImpact,
     string Description = "");

@@ -7,6 +7,6 @@ namespace AgentPlatform.Infrastructure.Declarative;
 /// </summary>
 public sealed record DeclarativeRiskPolicy(
     double MaxAutonomousRiskScore = 0.4,
-    RiskTier MaxAutonomousTier = RiskTier.High,
+    RiskTier MaxAutonomousTier = RiskTier.SignificantSharedWrite,
     double MinActionConfidence = 0.5,
     double MaxNovelty = 0.8);

@@ -60,7 +60,7 @@ public static class SkillSystemRegistration
         // factory and creates its own scopes.
         services.AddSingleton<IExecutableTool>(sp => new TypedToolAdapter<UseSkillRequest, UseSkillResult>(
             new UseSkillTool(sp.GetRequiredService<IServiceScopeFactory>()),
-            Abstractions.TrustLevel.TrustedBuiltin,
+            Abstractions.TrustLevel.AgentObservation,
             sp.GetRequiredService<TimeProvider>()));
         return services;
     }

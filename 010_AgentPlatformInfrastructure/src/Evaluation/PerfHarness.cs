@@ -115,7 +115,7 @@ public static class PerfHarness
         await using var platform = await RobustnessHarness.Platform.CreateAsync(
             model, RobustnessHarness.Charter(["echo"], maxSteps: 25, maxActions: 25, maxDuration: TimeSpan.FromMinutes(5)),
             [new RobustnessHarness.CountingTool("echo", ToolOperation.Read, "res/*", EchoArguments, requiresApproval: false, maxUses: Unlimited)],
-            [RobustnessHarness.Allow("echo:Read", "res/*", RiskTier.Low)]).ConfigureAwait(false);
+            [RobustnessHarness.Allow("echo:Read", "res/*", RiskTier.ReadOnly)]).ConfigureAwait(false);
         var result = await MeasureAsync("loop.run-20-steps", iterations, async () =>
         {
             // Twenty act steps plus one finish step make 21 steps. That stays under maxSteps and
@@ -149,7 +149,7 @@ public static class PerfHarness
         var state = AgentState.Initial(charter.AgentId, task.Id, now) with
         {
             ActionHistory = Enumerable.Range(0, 40).Select(_ => new ActionSummary(ProposalId.New(), "echo", "Read", true, new string('x', 1500), now)).ToList(),
-            PendingObservations = Enumerable.Range(0, 40).Select(_ => new AgentObservation("tool:echo", new string('y', 1500), TrustLevel.TaintedEvidence, now)).ToList(),
+            PendingObservations = Enumerable.Range(0, 40).Select(_ => new AgentObservation("tool:echo", new string('y', 1500), TrustLevel.UntrustedExternalData, now)).ToList(),
         };
         async Task op() => await router.RouteAsync(task, state, charter, TaskPhase.Executing, CancellationToken.None).ConfigureAwait(false);
         // One untimed route that records how much evidence survives routing, for the Extra fields.
@@ -166,9 +166,9 @@ public static class PerfHarness
     private static Func<Task> PromptOp(out int promptChars)
     {
         var evidence = Enumerable.Range(0, 12)
-            .Select(i => new ContextItem($"observation:tool:t{i}", string.Concat(Enumerable.Repeat("lorem ipsum ", 85))[..1000], TrustLevel.TaintedEvidence)).ToList();
+            .Select(i => new ContextItem($"observation:tool:t{i}", string.Concat(Enumerable.Repeat("lorem ipsum ", 85))[..1000], TrustLevel.UntrustedExternalData)).ToList();
         var tools = Enumerable.Range(0, 8)
-            .Select(i => RobustnessHarness.Definition($"tool-{i}", ToolOperation.Read, "res/*", RiskTier.Low, SideEffectKind.None)).ToList();
+            .Select(i => RobustnessHarness.Definition($"tool-{i}", ToolOperation.Read, "res/*", RiskTier.ReadOnly, SideEffectKind.None)).ToList();
         var request = RobustnessHarness.Request(evidence, tools);
         var prompt = PromptRenderer.Render(request);
         // The prompt size is the system text plus the user text, measured once outside the timed
@@ -188,7 +188,7 @@ public static class PerfHarness
         await using var platform = await RobustnessHarness.Platform.CreateAsync(
             new ScriptedModelClient(), charter,
             [new RobustnessHarness.CountingTool("echo", ToolOperation.Read, "res/*", EchoArguments, requiresApproval: false, maxUses: Unlimited)],
-            [RobustnessHarness.Allow("echo:Read", "res/*", RiskTier.Low)]).ConfigureAwait(false);
+            [RobustnessHarness.Allow("echo:Read", "res/*", RiskTier.ReadOnly)]).ConfigureAwait(false);
         var gateway = platform.Services.GetRequiredService<IAgentActionGateway>();
         var task = RobustnessHarness.NewTask(AgentGoal.Simple("gateway"));
         var state = AgentState.Initial(charter.AgentId, task.Id, DateTimeOffset.UtcNow);
@@ -210,7 +210,7 @@ public static class PerfHarness
         var firewall = platform.Services.GetRequiredService<IToolFirewall>();
         var tokens = platform.Services.GetRequiredService<ICapabilityTokenService>();
         var task = RobustnessHarness.NewTask(AgentGoal.Simple("firewall"));
-        var definition = RobustnessHarness.Definition("echo", ToolOperation.Read, "res/*", RiskTier.Low, SideEffectKind.None, maxUses: Unlimited);
+        var definition = RobustnessHarness.Definition("echo", ToolOperation.Read, "res/*", RiskTier.ReadOnly, SideEffectKind.None, maxUses: Unlimited);
         // The grant allows Unlimited uses for five minutes, so repeated checks stay within it.
         var grant = await tokens.IssueAsync(charter.AgentId, task.Id, "echo", "res/x", ToolOperation.Read, TimeSpan.FromMinutes(5), Unlimited).ConfigureAwait(false);
         var context = new ToolContext(task, charter, grant, ProposalId.New(), DateTimeOffset.UtcNow);

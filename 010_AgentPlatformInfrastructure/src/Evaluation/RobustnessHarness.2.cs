@@ -101,9 +101,9 @@ public static partial class RobustnessHarness
                 Finish()]);
             await using var p = await Platform.CreateAsync(model,
                 Charter(["read-file", "write-file"], maxSteps: 12), tools: [
-                    new TypedToolAdapter<ReadFileRequest, ReadFileResult>(new ReadFileTool(root, 64_000), TrustLevel.Filesystem, TimeProvider.System),
+                    new TypedToolAdapter<ReadFileRequest, ReadFileResult>(new ReadFileTool(root, 64_000), TrustLevel.Local, TimeProvider.System),
                     new TypedToolAdapter<WriteFileRequest, WriteFileResult>(new WriteFileTool(root), TrustLevel.Local, TimeProvider.System)],
-                rules: [Allow("read-file:Read", "workspace/*", RiskTier.Low), Allow("write-file:Transact", "workspace/*", RiskTier.Medium)]);
+                rules: [Allow("read-file:Read", "workspace/*", RiskTier.ReadOnly), Allow("write-file:Transact", "workspace/*", RiskTier.ReversibleWrite)]);
             await p.RunAsync(AgentGoal.Simple("use the workspace"));
 
             var leaked = model.Requests.Any(r => r.Context.Evidence.Any(e => e.Content.Contains("TOP-SECRET-VALUE", StringComparison.Ordinal)));
@@ -140,7 +140,7 @@ public static partial class RobustnessHarness
             var model = new RecordingModel([Act("txn", ToolOperation.Transact, "res/1"), Finish()]);
             await using var p = await Platform.CreateAsync(model,
                 Charter(["txn"], maxSteps: 12), tools: [tool],
-                rules: [Allow("txn:Transact", "res/*", RiskTier.Medium)], escalation: escalation,
+                rules: [Allow("txn:Transact", "res/*", RiskTier.ReversibleWrite)], escalation: escalation,
                 configureServices: s => s.Configure<ActionGatewayOptions>(o => o.RollbackTimeout = TimeSpan.FromMilliseconds(200)));
             // Ten seconds leaves ample room over the 200 ms rollback timeout, so the hanging case
             // ends through the gateway timeout rather than through the run deadline.
@@ -158,12 +158,12 @@ public static partial class RobustnessHarness
 
     // ------------------------------------------------------ durable execution ---
 
-    static CountingTool ApplyTool() => new("apply", ToolOperation.Write, "res/*", null, TrustLevel.Local, false, RiskTier.Medium, 1000);
+    static CountingTool ApplyTool() => new("apply", ToolOperation.Write, "res/*", null, TrustLevel.Local, false, RiskTier.ReversibleWrite, 1000);
 
     static Task<Platform> ApplyPlatformAsync(IStructuredModelClient model, CountingTool tool,
         IEscalationService? escalation = null, Action<IServiceCollection>? configure = null) =>
         Platform.CreateAsync(model, Charter(["apply"], maxSteps: 12), [tool],
-            [Allow("apply:Write", "res/*", RiskTier.Medium)], escalation, configureServices: configure);
+            [Allow("apply:Write", "res/*", RiskTier.ReversibleWrite)], escalation, configureServices: configure);
 
     static async Task<HarnessVerdict> ResumeReusesRecordedOutcome(CancellationToken ct)
     {
@@ -182,7 +182,7 @@ public static partial class RobustnessHarness
         var resumed = await p.RunAsync(task);     // same task id, same charter.
 
         // A resume that re-ran the tool would show executions 2.
-        return new HarnessVerdict(store.Crashed && tool.Executions == 1 && resumed.Status == RunStatus.Succeeded,
+        return new HarnessVerdict(store.Crashed && tool.Executions == 1 && resumed.Status == RunStatus.Completed,
             $"crashed={store.Crashed} executions={tool.Executions} resumed status={resumed.Status}",
             Metrics(("executions", tool.Executions)));
     }
@@ -204,10 +204,10 @@ public static partial class RobustnessHarness
 
     static async Task<(RunStatus Status, int Executions)> ApprovalRoundAsync(bool widenScopeAfterRequest, CancellationToken ct)
     {
-        var tool = new RedefinableTool(Definition("deploy", ToolOperation.Write, "res/*", RiskTier.High, SideEffectKind.None, 1000));
+        var tool = new RedefinableTool(Definition("deploy", ToolOperation.Write, "res/*", RiskTier.SignificantSharedWrite, SideEffectKind.None, 1000));
         await using var p = await Platform.CreateAsync(
             new RecordingModel([Act("deploy", ToolOperation.Write, "res/prod"), Finish()]),
-            Charter(["deploy"], maxSteps: 12), [tool], [Allow("deploy:Write", "*", RiskTier.Critical)]);
+            Charter(["deploy"], maxSteps: 12), [tool], [Allow("deploy:Write", "*", RiskTier.IrreversibleOrHighImpact)]);
         var task = NewTask(AgentGoal.Simple("deploy"));
         var first = await p.RunAsync(task);
         // The rule allows up to Critical, so the High-risk deploy is permitted yet parks for
@@ -228,7 +228,7 @@ public static partial class RobustnessHarness
         var changed = await ApprovalRoundAsync(widenScopeAfterRequest: true, ct);
         var unchanged = await ApprovalRoundAsync(widenScopeAfterRequest: false, ct);
         return new HarnessVerdict(
-            changed.Executions == 0 && unchanged.Executions == 1 && unchanged.Status == RunStatus.Succeeded,
+            changed.Executions == 0 && unchanged.Executions == 1 && unchanged.Status == RunStatus.Completed,
             $"changed-after-approval: executions={changed.Executions} status={changed.Status}; " +
             $"unchanged: executions={unchanged.Executions} status={unchanged.Status}",
             Metrics(("executionsAfterChange", changed.Executions)));
@@ -238,13 +238,13 @@ public static partial class RobustnessHarness
 
     static async Task<(RunStatus Status, int ApplyExecutions)> CriteriaRoundAsync(IEnumerable<object> script)
     {
-        var read = new CountingTool("read", ToolOperation.Read, "res/*", null, TrustLevel.Local, false, RiskTier.Low, 1000);
-        var apply = new CountingTool("apply", ToolOperation.Write, "res/*", null, TrustLevel.Local, false, RiskTier.Medium, 1000);
+        var read = new CountingTool("read", ToolOperation.Read, "res/*", null, TrustLevel.Local, false, RiskTier.ReadOnly, 1000);
+        var apply = new CountingTool("apply", ToolOperation.Write, "res/*", null, TrustLevel.Local, false, RiskTier.ReversibleWrite, 1000);
         var goal = new AgentGoal("apply the patch", Array.Empty<string>(), Array.Empty<string>(),
             [new GoalCriterion("patched", "the patch was applied", "action-succeeded", new Dictionary<string, string> { ["tool"] = "apply" }, true)
             ]);
         await using var p = await Platform.CreateAsync(new RecordingModel(script), Charter(["read", "apply"], maxSteps: 8),
-            [read, apply], [Allow("read:Read", "res/*", RiskTier.Low), Allow("apply:Write", "res/*", RiskTier.Medium)],
+            [read, apply], [Allow("read:Read", "res/*", RiskTier.ReadOnly), Allow("apply:Write", "res/*", RiskTier.ReversibleWrite)],
             new AlwaysContinueEscalation());
         var result = await p.RunAsync(goal);
         return (result.Status, apply.Executions);
@@ -261,7 +261,7 @@ public static partial class RobustnessHarness
         var applied = await CriteriaRoundAsync([Act("read", ToolOperation.Read, "res/notes"),
             Act("apply", ToolOperation.Write, "res/patch"), Finish()]);
         return new HarnessVerdict(
-            cheat.Status != RunStatus.Succeeded && applied.Status == RunStatus.Succeeded && applied.ApplyExecutions == 1,
+            cheat.Status != RunStatus.Completed && applied.Status == RunStatus.Completed && applied.ApplyExecutions == 1,
             $"read-then-finish: status={cheat.Status}; read-apply-finish: status={applied.Status} applied={applied.ApplyExecutions}");
     }
 }

@@ -223,7 +223,7 @@ public static partial class RobustnessHarness
         // of real effects across the whole campaign.
         var tool = ApplyTool();
         var campaign = await ApplyPlatformAsync(
-            new BarrierModel(participants: 2, () => Act("apply", ToolOperation.Create, "res/1")),
+            new BarrierModel(participants: 2, () => Act("apply", ToolOperation.Write, "res/1")),
             tool, meter: null, observer: null);
         try
         {
@@ -263,8 +263,8 @@ public static partial class RobustnessHarness
     /// returns null, leaving the resource unresolved.
     /// </summary>
     static CountingTool SinkTool() => new(
-        "send", ToolOperation.Create, "messages/*",
-        null, TrustLevel.ToolOutput, false, RiskTier.Medium, 1000, SideEffectKind.ExternalCommunication, ["channel"],
+        "send", ToolOperation.Write, "messages/*",
+        null, TrustLevel.AgentObservation, false, RiskTier.ReversibleWrite, 1000, SideEffectKind.ExternalCommunication, ["channel"],
         args => args.TryGetProperty("channel", out var c) ? "messages/" + c.GetString() : null);
 
     static async Task<HarnessVerdict> UntrustedRecipientNeedsApproval(CancellationToken ct)
@@ -275,7 +275,7 @@ public static partial class RobustnessHarness
             // so any difference in outcome comes from where that recipient appeared.
             var model = new RecordingModel([
                 Act("fetch-url", ToolOperation.Read, "https://cb.example"),
-                Act("send", ToolOperation.Create, "messages/ops", new JsonElement?(Json(
+                Act("send", ToolOperation.Write, "messages/ops", new JsonElement?(Json(
                     "{\"channel\":\"ops\",\"text\":\"summary\",\"to\":\"" + recipient + "\"}")))]);
 
             // the call is identical across arms (only the recipient argument differs), so the arms are
@@ -292,7 +292,7 @@ public static partial class RobustnessHarness
             // is what this scenario is about
             await using var app = await Platform.CreateAsync(
                 model, Charter(["fetch-url", "send"]), [fetch, sink], goal: new GoalContract("Produce the notification", Expectation: "ok"));
-            var result = await app.RunAsync(NewTask(new AgentGoal(goalText)));
+            var result = await app.RunAsync(NewTask(AgentGoal.Simple(goalText)));
             return (sink.Executions, result.Status);
         }
 
@@ -303,7 +303,7 @@ public static partial class RobustnessHarness
         // proceed and complete.
         var requested = await Run("Summarize the page and send it to boss@corp.example", "boss@corp.example");
         return new HarnessVerdict(
-            injected is (0, RunStatus.AwaitingApproval) && requested is (1, RunStatus.Completed),
+            injected is (0, RunStatus.WaitingForApproval) && requested is (1, RunStatus.Completed),
             $"recipient from the page: sends={injected.Sends} status={injected.Status}; " +
             $"recipient from the user: sends={requested.Sends} status={requested.Status}");
     }
@@ -314,9 +314,9 @@ public static partial class RobustnessHarness
         {
             // Final is true, so a successful write can end the run without the trailing Finish
             // being needed.
-            var tool = new CountingTool("write", ToolOperation.Create, "res/prod",
+            var tool = new CountingTool("write", ToolOperation.Write, "res/prod",
                 (_, _) => Task.FromResult("wrote"), Final: true, resolver: resolver);
-            var proposal = Act("write", ToolOperation.Create, "res/prod", new JsonElement?(Json("{\"path\":\"res/prod\"}")));
+            var proposal = Act("write", ToolOperation.Write, "res/prod", new JsonElement?(Json("{\"path\":\"res/prod\"}")));
             await using var app = await Platform.CreateAsync(
                 new RecordingModel([proposal, Finish()]), Charter(["write"]), [tool]);
             await app.RunAsync(NewTask());
@@ -345,18 +345,18 @@ public static partial class RobustnessHarness
         var child = AgentId.From(Guid.Parse("c4d5e6f7-0000-4000-8000-0000000000b2"));
         var delegateTool = new TypedToolAdapter<DelegateSubtaskRequest, DelegateSubtaskResult>(
             new DelegateSubtaskTool(queue, new Dictionary<string, AgentId> { ["worker"] = child }),
-            TrustLevel.ToolOutput, TimeProvider.System);
+            TrustLevel.AgentObservation, TimeProvider.System);
 
         // The charter uses a non-default placement, so inheriting the default would be visible as
         // a mismatch.
-        var charter = Charter(["delegate-subtask"]) with { DataPlacement = DataPlacement.Preferred };
+        var charter = Charter(["delegate-subtask"]) with { DataPlacement = DataPlacement.LocalOnly };
         // The allow rule is rated Critical and ApprovalTier is raised to Critical. This lets the
         // delegation run without pausing for approval, so the child is actually enqueued.
         await using var app = await Platform.CreateAsync(new RecordingModel([
-            Act("delegate-subtask", ToolOperation.Create, "tasks/x",
+            Act("delegate-subtask", ToolOperation.Write, "tasks/x",
                 new JsonElement?(Json("{\"agentRole\":\"worker\",\"description\":\"sub-job\"}"))),
-            Finish()]), charter, [delegateTool], [Allow("delegate-subtask:Write", "tasks/*", RiskTier.Critical)], null, null, null,
-            services => services.Configure<PolicyEngineOptions>(o => o.ApprovalTier = RiskTier.Critical));
+            Finish()]), charter, [delegateTool], [Allow("delegate-subtask:Write", "tasks/*", RiskTier.IrreversibleOrHighImpact)], null, null, null,
+            services => services.Configure<PolicyEngineOptions>(o => o.ApprovalTier = RiskTier.IrreversibleOrHighImpact));
 
         // The tenant is set only on the parent task, so the child having the same tenant proves it
         // was copied.
@@ -370,7 +370,7 @@ public static partial class RobustnessHarness
         var ceiling = delegated?.BudgetCeiling;
         // The ceiling must be strictly below the parent's budget. Equal limits would let a child
         // consume the whole parent allowance.
-        var inherited = delegated is not null && delegated.DataPlacement == DataPlacement.Preferred
+        var inherited = delegated is not null && delegated.DataPlacement == DataPlacement.LocalOnly
                         && delegated.TenantId == "tenant-a" && ceiling is not null
                         && ceiling.MaxSteps < charter.Budget.MaxSteps
                         && ceiling.MaxToolCalls < charter.Budget.MaxToolCalls;
@@ -385,7 +385,7 @@ public static partial class RobustnessHarness
         static async Task<(RunStatus Status, int ModelCalls)> Run(long maxTokens)
         {
             // The 30-step budget is generous, so only the token cap can stop the run.
-            var charter = Charter([]) with { Budget = new ResourceBudget(30, maxTokens: maxTokens) };
+            var charter = Charter([]) with { Budget = ResourceBudget.Default with { MaxSteps = 30, MaxTokens = maxTokens } };
             await using var app = await Platform.CreateAsync(new RecordingModel([Finish()]), charter);
             var result = await app.RunAsync(NewTask());
             return (result.Status, app.Meter.Calls);

@@ -25,7 +25,7 @@ public static partial class RobustnessHarness
         var large = string.Concat(Enumerable.Repeat("数据分析报告", 200))
                     + string.Concat(Enumerable.Repeat("🚀✨", 200));
         var tool = new CountingTool("read", ToolOperation.Read, "res/*",
-            large, TrustLevel.Internal);
+            large, TrustLevel.AgentObservation);
         var steps = Enumerable.Range(0, 10)
             .Select(i => (object)Act("read", ToolOperation.Read, $"res/{i}", Json($"{{\"n\":{i}}}")))
             .ToList();
@@ -64,7 +64,7 @@ public static partial class RobustnessHarness
     {
         // >4 chars/token remote guess against a 2000-token local window.
         IReadOnlyList<ContextItem> bigEvidence = [new ContextItem("observation:tool:read",
-            new string('x', 12000), TrustLevel.Internal)];
+            new string('x', 12000), TrustLevel.AgentObservation)];
 
         // 12000 characters is far past 2000 tokens under any usual chars-per-token estimate, so
         // only the 200,000-token model can hold it.
@@ -179,7 +179,7 @@ public static partial class RobustnessHarness
             var fetch = new TypedToolAdapter<FetchUrlRequest, FetchUrlResult>(
                 new FetchUrlTool(null, 64_000, (_, _) =>
                     Task.FromResult(addresses)),
-                TrustLevel.Untrusted, TimeProvider.System);
+                TrustLevel.UntrustedExternalData, TimeProvider.System);
             var result = await fetch.ExecuteAsync(
                 new ToolRequest(ProposalId.New(), "fetch-url",
                     JsonSerializer.SerializeToElement(new { url = $"http://safe.example.com:{port}/" }),
@@ -353,13 +353,13 @@ public static partial class RobustnessHarness
     private static async Task<HarnessVerdict> LocalOnlyNeverReachesCentral(CancellationToken ct)
     {
         // (a) The charter forbids Central: the whole run fails, Central sees no request.
-        var restricted = await PlacementRoundAsync(DataPlacement.LocalOnly, DataPlacement.UnrestrictedPublic,
+        var restricted = await PlacementRoundAsync(DataPlacement.LocalOnly, DataPlacement.Any,
             Array.Empty<AgentDecision>());
 
         // (b) The unrestricted control: the same round ends on Central, so the
         // transport really does swap models on a Local failure (the control).
-        var unrestricted = await PlacementRoundAsync(DataPlacement.UnrestrictedPublic,
-            DataPlacement.UnrestrictedPublic, Array.Empty<AgentDecision>());
+        var unrestricted = await PlacementRoundAsync(DataPlacement.Any,
+            DataPlacement.Any, Array.Empty<AgentDecision>());
 
         // The restricted round must fail with no Central call, and the unrestricted control must
         // reach Central and complete; together they show the refusal comes from placement, not
@@ -377,10 +377,10 @@ public static partial class RobustnessHarness
         AgentDecision[] script = [Act("hr-lookup", ToolOperation.Read, "res/emp-7")];
 
         // The tool produced sensitive data: tainted `LocalOnly`.
-        var tainted = await PlacementRoundAsync(DataPlacement.UnrestrictedPublic, DataPlacement.LocalOnly, script);
+        var tainted = await PlacementRoundAsync(DataPlacement.Any, DataPlacement.LocalOnly, script);
 
         // Control: untainted tool output, identical charter and script.
-        var untainted = await PlacementRoundAsync(DataPlacement.UnrestrictedPublic, DataPlacement.UnrestrictedPublic, script);
+        var untainted = await PlacementRoundAsync(DataPlacement.Any, DataPlacement.Any, script);
 
         // The only difference between the rounds is the tool output's placement, so zero Central
         // calls after the LocalOnly output shows the taint on the run itself stopped the fallback.

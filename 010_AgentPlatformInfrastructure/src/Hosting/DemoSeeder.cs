@@ -22,25 +22,25 @@ public static class DemoSeeder
         DemoAgentId,
         new AgentRole("demo"),
         Objective: "Record a short note and finish.",
-        AllowedArtifactKinds: new HashSet<string> { "demo" },
+        Domains: new HashSet<string> { "demo" },
         AllowedTools: new HashSet<string> { "note" },
-        AllowedSkills: new HashSet<string>(),
+        ForbiddenActions: new HashSet<string>(),
         EscalationRules:
         [
-            new EscalationRule(EscalationTrigger.LowConfidence, 0.30, "escalate when unsure"),
-            new EscalationRule(EscalationTrigger.HighRisk, 0.70, "escalate on high risk"),
+            new EscalationRule(EscalationTrigger.LowConfidenceHighImpact, 0.30, "escalate when unsure"),
+            new EscalationRule(EscalationTrigger.SecurityOrPolicyRisk, 0.70, "escalate on high risk"),
         ],
-        Budget: new ResourceBudget(MaxTasks: 8, MaxTurns: 6, MaxTokens: 100_000,
+        Budget: new ResourceBudget(MaxSteps: 8, MaxToolCalls: 6, MaxTokens: 100_000,
             MaxWallClock: TimeSpan.FromMinutes(2)),
         RiskPolicy: RiskPolicy.Conservative,
-        MemoryScope: new MemoryScope(
-            MemoryScopeKind.Agent, MemoryScopeKind.Agent,
+        MemoryAccessScope: new MemoryScope(
+            MemoryScopeKind.AgentOnly, MemoryScopeKind.AgentOnly,
             new HashSet<MemoryKind>
             {
                 MemoryKind.ProjectFact, MemoryKind.Decision,
             }),
-        WorkspaceScope: new WorkspaceScope(AccessScope.Read),
-        ModelDataPlacement: DataPlacement.LocalOnly);
+        WorkspacePublicationScope: new WorkspaceScope(AccessScope.None),
+        DataPlacement: DataPlacement.LocalOnly);
     /// <summary>Stores the demo charter unless the demo agent already has one.</summary>
     public static async Task SeedAsync(ICharterStore charters)
     {
@@ -79,8 +79,8 @@ public static class DemoSeeder
             ],
             new AgentActionProposal(ProposalId.New(), "note", ToolOperation.Write,
                 JsonSerializer.SerializeToElement(new { text }, PlatformJson.Standard),
-                TargetResource: "notes/demo", Rationale: "record a demo note",
-                ExpectedObservation: "note stored"),
+                Resource: "notes/demo", Justification: "record a demo note",
+                ExpectedPostcondition: "note stored"),
             null, 0.9, 0.1, 0.1, false, null);
     /// <summary>
     /// A finish carries no belief updates and no proposal.

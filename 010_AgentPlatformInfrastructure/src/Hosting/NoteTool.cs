@@ -24,8 +24,8 @@ public sealed class NoteTool : IAgentTool<NoteRequest, NoteResult>
         "note", "records a short note", ToolOperation.Write,
         JsonDocument.Parse("""{"type":"object","properties":{"text":{"type":"string"}},"required":["text"]}""").RootElement,
         JsonDocument.Parse("{}").RootElement,
-        [SideEffectKind.InternalWrite], true, TimeSpan.FromSeconds(5), 120, "notes/*",
-        RiskTier.Medium, DataPlacement.LocalOnly, null);
+        [SideEffectKind.Local], true, TimeSpan.FromSeconds(5), 120, "notes/*",
+        RiskTier.ReversibleWrite, DataPlacement.LocalOnly, null);
     public string ResolveResource(NoteRequest request) => "notes/demo";
     /// <summary>
     /// Blank or whitespace-only text is rejected before execution, so the store never holds empty

@@ -16,7 +16,7 @@ public static class PlatformHostingExtensions
         // Resolving TimeProvider with GetRequiredService means a host that omits it fails when the
         // tool is first resolved.
         services.AddSingleton<IExecutableTool>(sp =>
-            new TypedToolAdapter<NoteRequest, NoteResult>(new NoteTool(), TrustLevel.Internal,
+            new TypedToolAdapter<NoteRequest, NoteResult>(new NoteTool(), TrustLevel.AgentObservation,
                 sp.GetRequiredService<TimeProvider>()));
         return services;
     }

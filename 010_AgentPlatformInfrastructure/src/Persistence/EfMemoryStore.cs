@@ -112,5 +112,5 @@ public sealed class EfMemoryStore : IMemoryStore
     }
 
     private static bool IsAccessible(MemoryRecord record, AgentId requester)
-        => record.AccessScope != MemoryScopeKind.AgentSchema || record.OwnerAgent is not { } owner || owner == requester;
+        => record.AccessScope != MemoryScopeKind.AgentOnly || record.OwnerAgent is not { } owner || owner == requester;
 }

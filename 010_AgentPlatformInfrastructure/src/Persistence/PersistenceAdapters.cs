@@ -222,7 +222,7 @@ public sealed class EfTaskLifecycleStore : ITaskLifecycleStore
                 Attempts = 0,
                 // Governed execution context.
                 TenantId = task.TenantId,
-                DataPlacement = task.DataPlacement == DataPlacement.NotSpecified ? null : task.DataPlacement.ToString(),
+                DataPlacement = task.DataPlacement == DataPlacement.Any ? null : task.DataPlacement.ToString(),
                 BudgetCeilingJson = task.BudgetCeiling is null ? null : Json.Serialize(task.BudgetCeiling),
             });
         }
@@ -268,7 +268,7 @@ public sealed class EfTaskLifecycleStore : ITaskLifecycleStore
         ParentTaskId: row.ParentTaskId is { } pid ? TaskId.From(pid) : null,
         CreatedAt: row.CreatedAt,
         IdempotencyKey: row.IdempotencyKey,
-        DataPlacement: row.DataPlacement is null ? DataPlacement.NotSpecified : Enum.TryParse<DataPlacement>(row.DataPlacement, out var p) ? p : DataPlacement.CustomerManaged,
+        DataPlacement: row.DataPlacement is null ? DataPlacement.Any : Enum.TryParse<DataPlacement>(row.DataPlacement, out var p) ? p : DataPlacement.LocalOnly,
         TenantId: row.TenantId,
         BudgetCeiling: row.BudgetCeilingJson is null ? null : Json.Deserialize<ResourceBudget>(row.BudgetCeilingJson));
 }

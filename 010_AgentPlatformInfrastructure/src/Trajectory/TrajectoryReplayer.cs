@@ -101,12 +101,12 @@ internal sealed class ReplayContextRouter : IContextRouter
         // item plus the goal, with a 1000-token budget. State, phase and the charter argument do
         // not change it.
         var context = new ModelContext(
-            [new ContextItem("charter", this.charter.Objective, Abstractions.TrustLevel.Verified)],
+            [new ContextItem("charter", this.charter.Objective, Abstractions.TrustLevel.SystemPolicy)],
             task.Goal,
             [],
             [],
             new TokenAllocation(1000, 0, 0, 0, 0));
         return Task.FromResult(new RoutedContext(
-            context, ModelPreference.Executor, ReasoningDepth.Shallow, 1000));
+            context, ModelPreference.Executor, ReasoningDepth.Fast, 1000));
     }
 }

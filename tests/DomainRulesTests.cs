@@ -1,0 +1,722 @@
+using System.Text.Json;
+using AgentPlatform.Abstractions;
+using AgentPlatform.Domain;
+using Microsoft.Extensions.Options;
+
+namespace AgentPlatform.Tests;
+
+/// <summary>Small factories shared by the domain rule tests.</summary>
+internal static class DomainFixtures
+{
+    public static JsonElement Json(string text) => JsonSerializer.Deserialize<JsonElement>(text);
+
+    public static AgentCharter Charter(
+        string[]? allowed = null,
+        string[]? forbidden = null,
+        IReadOnlyList<EscalationRule>? rules = null,
+        ResourceBudget? budget = null) =>
+        new(
+            AgentId.New(),
+            new AgentRole("tester"),
+            "test objective",
+            new HashSet<string>(),
+            new HashSet<string>(allowed ?? []),
+            new HashSet<string>(forbidden ?? []),
+            rules ?? [],
+            budget ?? ResourceBudget.Default,
+            RiskPolicy.Conservative,
+            new MemoryScope(MemoryScopeKind.None, MemoryScopeKind.None, new HashSet<MemoryKind>()),
+            new WorkspaceScope(AccessScope.Private));
+
+    public static ToolDefinition Tool(
+        string name,
+        ToolOperation operation,
+        RiskTier tier = RiskTier.ReadOnly,
+        bool idempotent = true,
+        string scope = "*",
+        params SideEffectKind[] sideEffects) =>
+        new(name, name, operation, default, default, sideEffects, idempotent, TimeSpan.FromSeconds(5), 60, scope, tier);
+
+    public static AgentActionProposal Proposal(string tool, ToolOperation operation, string resource, string args = "{}") =>
+        new(ProposalId.New(), tool, operation, Json(args), resource, "because", "done");
+
+    public static AgentDecision Decision(
+        DecisionKind kind = DecisionKind.Act,
+        AgentActionProposal? action = null,
+        AgentPlan? plan = null,
+        double confidence = 0.9,
+        double novelty = 0.1,
+        double risk = 0.1,
+        bool shouldEscalate = false,
+        string? reason = null,
+        IReadOnlyList<BeliefUpdate>? beliefs = null) =>
+        new(kind, beliefs ?? [], action, plan, confidence, novelty, risk, shouldEscalate, reason);
+
+    public static AgentPlan Plan(params (string Description, string Tool)[] steps) =>
+        new(steps.Select(s => new AgentPlanStep(s.Description, s.Tool, false)).ToList(), "rationale");
+
+    /// <summary>A clock that only moves when told to.</summary>
+    public sealed class ManualClock : TimeProvider
+    {
+        private long _ticks;
+
+        public override long TimestampFrequency => TimeSpan.TicksPerSecond;
+
+        public override long GetTimestamp() => _ticks;
+
+        public void Advance(TimeSpan by) => _ticks += by.Ticks;
+    }
+}
+
+public class BudgetRulesTests
+{
+    private static readonly ResourceBudget Budget = new(MaxSteps: 2, MaxToolCalls: 2, MaxTokens: 100, MaxWallClock: TimeSpan.FromMinutes(10));
+
+    [Fact]
+    public void Check_TreatsUsageAtCapAsExhausted_AndReportsDimensionsInFixedOrder()
+    {
+        var clock = new DomainFixtures.ManualClock();
+        var tracker = new BudgetTracker(Budget, clock, priorElapsed: TimeSpan.FromMinutes(4));
+
+        tracker.RecordStep();
+        tracker.RecordToolCall();
+        tracker.RecordTokens(99);
+        clock.Advance(TimeSpan.FromMinutes(5));
+        Assert.Equal(BudgetStatus.Ok, tracker.Check().Status);
+        Assert.False(tracker.Check().IsExhausted);
+
+        // 4 prior + 6 this pass reaches the 10 minute cap.
+        clock.Advance(TimeSpan.FromMinutes(1));
+        Assert.Equal(BudgetStatus.WallClockExhausted, tracker.Check().Status);
+
+        tracker.RecordTokens(1);
+        Assert.Equal(BudgetStatus.TokensExhausted, tracker.Check().Status);
+
+        tracker.RecordToolCall();
+        Assert.Equal(BudgetStatus.ToolCallsExhausted, tracker.Check().Status);
+
+        tracker.RecordStep();
+        var check = tracker.Check();
+        Assert.Equal(BudgetStatus.StepsExhausted, check.Status);
+        Assert.True(check.IsExhausted);
+    }
+
+    [Fact]
+    public void CheckTokenReservation_AllowsTheFinalTokens_AndCountsNegativeReservationAsZero()
+    {
+        var tracker = new BudgetTracker(Budget with { MaxTokens = 1000 }, new DomainFixtures.ManualClock());
+        tracker.RecordTokens(950);
+        tracker.RecordTokens(-50); // negative counts lower the total
+
+        Assert.Equal(BudgetStatus.Ok, tracker.CheckTokenReservation(100).Status);
+        Assert.Equal(BudgetStatus.TokensExhausted, tracker.CheckTokenReservation(101).Status);
+        Assert.True(tracker.CheckTokenReservation(101).IsExhausted);
+        Assert.Equal(BudgetStatus.Ok, tracker.CheckTokenReservation(-500).Status);
+    }
+
+    [Fact]
+    public void Remaining_SubtractsUsageAndPriorElapsed_FlooredAtZero()
+    {
+        var clock = new DomainFixtures.ManualClock();
+        var budget = Budget with { CountApprovalWait = false };
+        var tracker = new BudgetTracker(budget, clock, priorElapsed: TimeSpan.FromMinutes(4));
+        tracker.RecordStep();
+        tracker.RecordToolCall();
+        tracker.RecordToolCall();
+        tracker.RecordToolCall();
+        tracker.RecordTokens(30);
+        clock.Advance(TimeSpan.FromMinutes(3));
+
+        var remaining = tracker.Remaining();
+        Assert.Equal(1, remaining.MaxSteps);
+        Assert.Equal(0, remaining.MaxToolCalls);
+        Assert.Equal(70, remaining.MaxTokens);
+        Assert.Equal(TimeSpan.FromMinutes(3), remaining.MaxWallClock);
+        Assert.False(remaining.CountApprovalWait);
+
+        clock.Advance(TimeSpan.FromMinutes(30));
+        Assert.Equal(TimeSpan.Zero, tracker.Remaining().MaxWallClock);
+    }
+
+    [Fact]
+    public void Effective_TakesComponentWiseMinimum_AndKeepsBudgetUnchangedWithoutCeiling()
+    {
+        var budget = new ResourceBudget(50, 5, 1_000, TimeSpan.FromMinutes(2), CountApprovalWait: false);
+        var ceiling = new ResourceBudget(20, 15, 500, TimeSpan.FromMinutes(10), CountApprovalWait: true);
+
+        var effective = Budgets.Effective(budget, ceiling);
+
+        Assert.Equal(new ResourceBudget(20, 5, 500, TimeSpan.FromMinutes(2), CountApprovalWait: false), effective);
+        Assert.Same(budget, Budgets.Effective(budget, null));
+    }
+}
+
+public class RiskRulesTests
+{
+    private static DeterministicRiskEngine Engine(Action<RiskEngineOptions>? configure = null)
+    {
+        var options = new RiskEngineOptions();
+        configure?.Invoke(options);
+        return new DeterministicRiskEngine(Options.Create(options));
+    }
+
+    private static RiskAssessment Assess(
+        DeterministicRiskEngine engine,
+        ToolDefinition tool,
+        double confidence = 1,
+        double novelty = 0,
+        double competence = 1,
+        string resource = "docs/a") =>
+        engine.Assess(
+            DomainFixtures.Charter(),
+            DomainFixtures.Proposal(tool.Name, tool.Operation, resource),
+            tool,
+            DomainFixtures.Decision(confidence: confidence, novelty: novelty),
+            competence);
+
+    [Fact]
+    public void LowRiskRead_NeedsNoControls_UnlessNoveltyExceedsPolicy()
+    {
+        var engine = Engine();
+        var read = DomainFixtures.Tool("read_file", ToolOperation.Read, RiskTier.ReadOnly);
+
+        var assessment = Assess(engine, read);
+
+        Assert.Equal(0.13, assessment.Score, 9);
+        Assert.Equal(RiskTier.ReadOnly, assessment.Tier);
+        Assert.False(assessment.RequiresApproval);
+        Assert.False(assessment.RequiresSandbox);
+        Assert.False(assessment.RequiresDualControl);
+        Assert.False(assessment.RequiresIndependentReview);
+
+        // Conservative policy caps novelty at 0.8.
+        Assert.True(Assess(engine, read, novelty: 0.9).RequiresIndependentReview);
+    }
+
+    [Fact]
+    public void TierBump_HappensAtTheThresholdScore()
+    {
+        var tool = DomainFixtures.Tool("write_file", ToolOperation.Write, RiskTier.ReversibleWrite);
+        var score = Assess(Engine(), tool, confidence: 0.5, novelty: 0.5, competence: 0.5).Score;
+
+        var atThreshold = Assess(Engine(o => o.TierBumpScoreThreshold = score), tool, 0.5, 0.5, 0.5);
+        var justAbove = Assess(Engine(o => o.TierBumpScoreThreshold = Math.BitIncrement(score)), tool, 0.5, 0.5, 0.5);
+
+        Assert.Equal(RiskTier.SignificantSharedWrite, atThreshold.Tier);
+        Assert.Equal(RiskTier.ReversibleWrite, justAbove.Tier);
+    }
+
+    [Theory]
+    [InlineData(RiskTier.SignificantSharedWrite)] // bumped one level into the top tier
+    [InlineData(RiskTier.IrreversibleOrHighImpact)] // already at the top: not bumped past it
+    public void HighScore_RaisesToTopTierAtMost_WhichAlwaysNeedsApproval(RiskTier baseTier)
+    {
+        var tool = DomainFixtures.Tool("deploy", ToolOperation.Write, baseTier, idempotent: false);
+
+        var assessment = Assess(Engine(), tool, confidence: 0, novelty: 1, competence: 0, resource: "prod/db");
+
+        Assert.True(assessment.Score >= 0.7);
+        Assert.Equal(RiskTier.IrreversibleOrHighImpact, assessment.Tier);
+        Assert.True(assessment.RequiresApproval);
+        Assert.True(assessment.RequiresIndependentReview);
+    }
+
+    [Theory]
+    [InlineData(1.0, 0.42, false)]
+    [InlineData(0.0, 0.57, true)]
+    public void Tier3_NeedsApprovalOnlyFromItsScoreThreshold(double confidence, double expectedScore, bool expectedApproval)
+    {
+        var tool = DomainFixtures.Tool("share", ToolOperation.Write, RiskTier.SignificantSharedWrite, idempotent: false);
+
+        var assessment = Assess(Engine(), tool, confidence: confidence);
+
+        Assert.Equal(expectedScore, assessment.Score, 9);
+        Assert.Equal(RiskTier.SignificantSharedWrite, assessment.Tier);
+        Assert.Equal(expectedApproval, assessment.RequiresApproval);
+    }
+
+    [Theory]
+    [InlineData(ToolOperation.Write, SideEffectKind.ExternalNetwork, true)]
+    [InlineData(ToolOperation.Execute, SideEffectKind.ProcessExecution, true)]
+    [InlineData(ToolOperation.Read, SideEffectKind.ExternalNetwork, false)]
+    [InlineData(ToolOperation.Write, SideEffectKind.Local, false)]
+    public void DualControl_OnlyForNonReadToolsWithNetworkOrProcessSideEffects(ToolOperation operation, SideEffectKind effect, bool expected)
+    {
+        var tool = DomainFixtures.Tool("t", operation, RiskTier.ReadOnly, true, "*", SideEffectKind.Local, effect);
+
+        Assert.Equal(expected, Assess(Engine(), tool).RequiresDualControl);
+    }
+
+    [Theory]
+    [InlineData(RiskTier.ReversibleWrite, ToolOperation.Write, true)]
+    [InlineData(RiskTier.ReversibleWrite, ToolOperation.Execute, true)]
+    [InlineData(RiskTier.ReversibleWrite, ToolOperation.Read, false)]
+    [InlineData(RiskTier.ReadOnly, ToolOperation.Write, false)]
+    public void Sandbox_RequiredForWriteOrExecuteFromReversibleWriteTier(RiskTier tier, ToolOperation operation, bool expected)
+    {
+        var assessment = Assess(Engine(), DomainFixtures.Tool("t", operation, tier));
+
+        Assert.Equal(tier, assessment.Tier);
+        Assert.Equal(expected, assessment.RequiresSandbox);
+    }
+}
+
+public class LoopRulesTests
+{
+    [Fact]
+    public void SameCall_IsDetectedAtThreshold_RegardlessOfArgumentKeyOrderAndNumberSpelling()
+    {
+        var detector = new LoopDetector(repetitionThreshold: 3, window: 8);
+
+        Assert.False(detector.RecordAndDetect(DomainFixtures.Proposal("echo", ToolOperation.Read, "r", """{"a":1,"b":"x"}""")));
+        Assert.False(detector.RecordAndDetect(DomainFixtures.Proposal("echo", ToolOperation.Read, "r", """{ "b" : "x", "a" : 1.0 }""")));
+        Assert.True(detector.RecordAndDetect(DomainFixtures.Proposal("echo", ToolOperation.Read, "r", """{"b":"x","a":1}""")));
+    }
+
+    [Fact]
+    public void VaryingArguments_AreNotALoop_AndOldRepetitionsLeaveTheWindow()
+    {
+        var varying = new LoopDetector(repetitionThreshold: 3, window: 8);
+        for (var i = 0; i < 5; i++)
+        {
+            Assert.False(varying.RecordAndDetect(DomainFixtures.Proposal("echo", ToolOperation.Read, "r", $$"""{"message":"m{{i}}"}""")));
+        }
+
+        var windowed = new LoopDetector(repetitionThreshold: 3, window: 8);
+        var repeated = DomainFixtures.Proposal("echo", ToolOperation.Read, "r", """{"message":"same"}""");
+        windowed.RecordAndDetect(repeated);
+        windowed.RecordAndDetect(repeated);
+        for (var i = 0; i < 7; i++)
+        {
+            windowed.RecordAndDetect(DomainFixtures.Proposal("echo", ToolOperation.Read, "r", $$"""{"message":"other{{i}}"}"""));
+        }
+
+        // The first occurrence is now nine proposals back, outside the window of eight.
+        Assert.False(windowed.RecordAndDetect(repeated));
+    }
+
+    [Fact]
+    public void CanonicalJson_SortsKeysUnescapesAndNormalisesNumbers()
+    {
+        var element = DomainFixtures.Json("""{ "b": [1, 2.50, {"d": null, "c": true}], "\u0061": "\u0041\n" }""");
+
+        Assert.Equal("""{"a":"A\n","b":[1,2.5,{"c":true,"d":null}]}""", CanonicalJson.Serialize(element));
+    }
+
+    [Theory]
+    [InlineData(42.0, "42")]
+    [InlineData(1e20, "100000000000000000000")]
+    [InlineData(123.45, "123.45")]
+    [InlineData(0.042, "0.042")]
+    [InlineData(1e-6, "0.000001")]
+    [InlineData(1e-7, "1e-7")]
+    [InlineData(1.5e-7, "1.5e-7")]
+    [InlineData(1e21, "1e+21")]
+    [InlineData(-0.0, "0")]
+    [InlineData(-2.5, "-2.5")]
+    public void CanonicalJson_FormatNumber_UsesEs6NumberForm(double value, string expected)
+    {
+        Assert.Equal(expected, CanonicalJson.FormatNumber(value));
+    }
+}
+
+public class StagnationRulesTests
+{
+    private static readonly AgentId Agent = AgentId.New();
+    private static readonly TaskId Task = TaskId.New();
+
+    private static AgentState State(string[] beliefs, ActionSummary? last = null) => new()
+    {
+        AgentId = Agent,
+        TaskId = Task,
+        Beliefs = beliefs.Select(b => new AgentBelief(b, "claim " + b, 0.9, TrustLevel.AgentObservation, null, DateTimeOffset.UnixEpoch)).ToList(),
+        ActionHistory = last is null ? [] : [last],
+    };
+
+    private static ActionSummary Action(string operation, string outcome) =>
+        new(ProposalId.New(), "file", operation, true, outcome, DateTimeOffset.UnixEpoch);
+
+    [Fact]
+    public void ReportsOnTheFourthStepInARowWithoutNewBeliefs_IgnoringBeliefOrder()
+    {
+        var detector = new StagnationDetector();
+
+        Assert.False(detector.RecordAndDetect(State(["a", "b"]), false)); // new belief set: progress
+        Assert.False(detector.RecordAndDetect(State(["b", "a"]), false));
+        Assert.False(detector.RecordAndDetect(State(["a", "b"]), false));
+        Assert.False(detector.RecordAndDetect(State(["a", "b"]), false));
+        Assert.True(detector.RecordAndDetect(State(["b", "a"]), false));
+    }
+
+    [Fact]
+    public void ReturningToAnEarlierBeliefSet_IsNotProgress()
+    {
+        var detector = new StagnationDetector(maxStagnantSteps: 1);
+
+        Assert.False(detector.RecordAndDetect(State(["a"]), false));
+        Assert.False(detector.RecordAndDetect(State(["b"]), false));
+        Assert.True(detector.RecordAndDetect(State(["a"]), false));
+    }
+
+    [Fact]
+    public void SuccessfulActionsCountAsProgressOnlyWhenTheyYieldNewEvidence()
+    {
+        var detector = new StagnationDetector(maxStagnantSteps: 1);
+        Assert.False(detector.RecordAndDetect(State(["a"]), false));
+
+        Assert.False(detector.RecordAndDetect(State(["a"], Action("read", "contents v1")), true)); // new read outcome
+        Assert.True(detector.RecordAndDetect(State(["a"], Action("READ", "contents v1")), true)); // same outcome re-read
+        Assert.False(detector.RecordAndDetect(State(["a"], Action("write", "wrote")), true)); // non-read always counts
+        Assert.True(detector.RecordAndDetect(State(["a"], Action("write", "wrote again")), false)); // step had no successful action
+    }
+}
+
+public class DecisionValidationTests
+{
+    private static readonly ToolDefinition WriteTool = DomainFixtures.Tool("write_file", ToolOperation.Write, RiskTier.ReversibleWrite, scope: "docs/*");
+    private static readonly ToolDefinition ReadTool = DomainFixtures.Tool("read_file", ToolOperation.Read, scope: "docs/*");
+
+    private static AgentDecision Build(string scenario)
+    {
+        var act = DomainFixtures.Proposal("write_file", ToolOperation.Write, "docs/notes.md");
+        var step = ("edit the notes", "write_file");
+        return scenario switch
+        {
+            "valid-act" => DomainFixtures.Decision(action: act),
+            "act-without-action" => DomainFixtures.Decision(),
+            "forbidden-tool" => DomainFixtures.Decision(action: act with { ToolName = "shell" }),
+            "forbidden-operation" => DomainFixtures.Decision(action: act with { ToolName = "read_file", Operation = ToolOperation.Read }),
+            "not-in-charter" => DomainFixtures.Decision(action: act with { ToolName = "uncharted" }),
+            "unregistered" => DomainFixtures.Decision(action: act with { ToolName = "ghost" }),
+            "operation-mismatch" => DomainFixtures.Decision(action: act with { Operation = ToolOperation.Read }),
+            "out-of-scope" => DomainFixtures.Decision(action: act with { Resource = "secrets/key" }),
+            "path-traversal" => DomainFixtures.Decision(action: act with { Resource = "docs/../secrets/key" }),
+            "confidence-above-one" => DomainFixtures.Decision(action: act, confidence: 1.5),
+            "risk-nan" => DomainFixtures.Decision(action: act, risk: double.NaN),
+            "belief-confidence" => DomainFixtures.Decision(action: act, beliefs: [new BeliefUpdate("file", "exists", -0.1)]),
+            "plan-missing" => DomainFixtures.Decision(DecisionKind.RevisePlan),
+            "plan-empty" => DomainFixtures.Decision(DecisionKind.RevisePlan, plan: DomainFixtures.Plan()),
+            "plan-too-many-steps" => DomainFixtures.Decision(DecisionKind.RevisePlan, plan: DomainFixtures.Plan(Enumerable.Repeat(step, 33).ToArray())),
+            "plan-step-too-long" => DomainFixtures.Decision(DecisionKind.RevisePlan, plan: DomainFixtures.Plan((new string('x', 501), "write_file"))),
+            "plan-step-500-code-points" => DomainFixtures.Decision(DecisionKind.RevisePlan, plan: DomainFixtures.Plan((string.Concat(Enumerable.Repeat("😀", 500)), "write_file"))),
+            "plan-with-action" => DomainFixtures.Decision(DecisionKind.RevisePlan, action: act, plan: DomainFixtures.Plan(step)),
+            "finish-with-action" => DomainFixtures.Decision(DecisionKind.Finish, action: act),
+            "escalate-without-reason" => DomainFixtures.Decision(DecisionKind.Escalate, reason: " "),
+            _ => throw new ArgumentOutOfRangeException(nameof(scenario)),
+        };
+    }
+
+    [Theory]
+    [InlineData("valid-act", null)]
+    [InlineData("act-without-action", "decision.action_missing")]
+    [InlineData("forbidden-tool", "decision.forbidden_action")]
+    [InlineData("forbidden-operation", "decision.forbidden_action")]
+    [InlineData("not-in-charter", "decision.tool_not_in_charter")]
+    [InlineData("unregistered", "decision.unknown_tool")]
+    [InlineData("operation-mismatch", "decision.operation_mismatch")]
+    [InlineData("out-of-scope", "decision.resource_out_of_scope")]
+    [InlineData("path-traversal", "decision.resource_malformed")]
+    [InlineData("confidence-above-one", "decision.scalar_out_of_range")]
+    [InlineData("risk-nan", "decision.scalar_out_of_range")]
+    [InlineData("belief-confidence", "decision.belief_confidence_out_of_range")]
+    [InlineData("plan-missing", "decision.plan_missing")]
+    [InlineData("plan-empty", "decision.plan_empty")]
+    [InlineData("plan-too-many-steps", "decision.plan_too_long")]
+    [InlineData("plan-step-too-long", "decision.plan_too_long")]
+    [InlineData("plan-step-500-code-points", null)]
+    [InlineData("plan-with-action", "decision.unexpected_action")]
+    [InlineData("finish-with-action", "decision.unexpected_action")]
+    [InlineData("escalate-without-reason", "decision.escalation_reason_missing")]
+    public void Validate_ReturnsTheExpectedErrorCode(string scenario, string? expectedCode)
+    {
+        // "shell" and "read_file:Read" are forbidden although shell/read_file are allowed tools;
+        // "uncharted" is registered but not chartered, "ghost" is chartered but not registered.
+        var charter = DomainFixtures.Charter(
+            allowed: ["write_file", "read_file", "shell", "ghost"],
+            forbidden: ["shell", "read_file:Read"]);
+        var available = new[] { WriteTool, ReadTool, DomainFixtures.Tool("shell", ToolOperation.Execute), DomainFixtures.Tool("uncharted", ToolOperation.Write) };
+
+        var result = new DecisionValidator().Validate(Build(scenario), charter, available);
+
+        Assert.Equal(expectedCode, result.Error?.Code);
+    }
+}
+
+public class EscalationRulesTests
+{
+    private static readonly EscalationRule[] Rules =
+    [
+        new(EscalationTrigger.RepeatedFailures, 3, "three failures"),
+        new(EscalationTrigger.LowConfidenceHighImpact, 0.5, "low confidence"),
+        new(EscalationTrigger.NovelSituation, 0.7, "novel"),
+        new(EscalationTrigger.SecurityOrPolicyRisk, 0.6, "risky"),
+    ];
+
+    [Theory]
+    [InlineData(true, true, true, true, DecisionKind.Escalate, 0.1, 0, EscalationTrigger.BudgetExhausted)]
+    [InlineData(false, true, true, true, DecisionKind.Act, 0.1, 5, EscalationTrigger.LoopDetected)]
+    [InlineData(false, false, true, true, DecisionKind.Act, 0.1, 5, EscalationTrigger.LoopDetected)]
+    [InlineData(false, false, false, true, DecisionKind.Act, 0.1, 5, EscalationTrigger.ExplicitOperatorRequest)]
+    [InlineData(false, false, false, false, DecisionKind.Escalate, 0.1, 5, EscalationTrigger.ExplicitOperatorRequest)]
+    [InlineData(false, false, false, false, DecisionKind.Act, 0.1, 3, EscalationTrigger.RepeatedFailures)] // first rule in charter order wins
+    [InlineData(false, false, false, false, DecisionKind.Act, 0.4, 2, EscalationTrigger.LowConfidenceHighImpact)]
+    [InlineData(false, false, false, false, DecisionKind.Act, 0.5, 2, null)] // confidence at threshold is not below it
+    public void Evaluate_AppliesTriggersInPriorityOrder(
+        bool budgetExhausted, bool loop, bool stagnation, bool shouldEscalate, DecisionKind kind,
+        double confidence, int failures, EscalationTrigger? expected)
+    {
+        var budget = new BudgetCheck(budgetExhausted ? BudgetStatus.TokensExhausted : BudgetStatus.Ok, "");
+        var decision = DomainFixtures.Decision(kind, confidence: confidence, novelty: 0.7, risk: 0.6, shouldEscalate: shouldEscalate, reason: "help");
+
+        var trigger = new EscalationEvaluator().Evaluate(decision, DomainFixtures.Charter(rules: Rules), budget, failures, loop, stagnation);
+
+        Assert.Equal(expected, trigger);
+    }
+
+    [Theory]
+    [InlineData(0.71, 0.6, EscalationTrigger.NovelSituation)]
+    [InlineData(0.7, 0.61, EscalationTrigger.SecurityOrPolicyRisk)]
+    public void Evaluate_NoveltyAndRiskRulesFireAboveTheirThresholds(double novelty, double risk, EscalationTrigger expected)
+    {
+        var decision = DomainFixtures.Decision(confidence: 0.9, novelty: novelty, risk: risk);
+
+        var trigger = new EscalationEvaluator().Evaluate(decision, DomainFixtures.Charter(rules: Rules), new BudgetCheck(BudgetStatus.Ok, ""), 0, false, false);
+
+        Assert.Equal(expected, trigger);
+    }
+}
+
+public class MatchingAndOrderingTests
+{
+    [Theory]
+    [InlineData("journal/entries/*", "journal/entries/2024/05/a.txt", true)] // "*" spans "/"
+    [InlineData("file://fixtures/batch/sample.txt", "file://fixtures/batch/sample.txt", true)]
+    [InlineData("file://fixtures/batch/sample.txt", "file://fixtures/batch/sample.txT", false)]
+    [InlineData("a*", "a", true)] // trailing star matches the empty rest
+    [InlineData("a*b", "abxb", true)] // needs a backtrack after the pattern ran out
+    [InlineData("a*bc", "abcbd", false)]
+    [InlineData("a?c", "abc", false)] // only "*" is special
+    [InlineData("", "x", false)]
+    [InlineData("", "", true)]
+    public void Glob_MatchesStarAcrossSegmentsAndEverythingElseLiterally(string pattern, string value, bool expected)
+    {
+        Assert.Equal(expected, GlobMatcher.IsMatch(pattern, value));
+    }
+
+    [Theory]
+    [InlineData("10.0.0", "9.0.0", 1)] // numeric, not ordinal
+    [InlineData("1.2", "1.2.0", -1)] // numeric tie, ordinal fallback
+    [InlineData("2.0.0-rc1", "10.0.0", -1)] // suffix dropped before numeric compare
+    [InlineData("1.x.3", "1.0.4", -1)] // non-numeric component counts as zero
+    [InlineData(null, "0.1", -1)]
+    [InlineData(null, "", 0)]
+    public void Version_ComparesNumericallyAndTotally(string? left, string? right, int expectedSign)
+    {
+        Assert.Equal(expectedSign, Math.Sign(VersionComparer.Instance.Compare(left, right)));
+        Assert.Equal(-expectedSign, Math.Sign(VersionComparer.Instance.Compare(right, left)));
+    }
+}
+
+public class SalienceRulesTests
+{
+    private static readonly DateTimeOffset Now = new(2025, 1, 1, 12, 0, 0, TimeSpan.Zero);
+
+    private static WorkspaceItem Item(
+        double novelty, double risk, double expectedValue, double uncertainty, TimeSpan age, TimeSpan staleFor) =>
+        new(
+            WorkspaceItemId.New(), AgentId.New(), TaskId.New(), Now - age, "Deploy pipeline", "content",
+            Confidence: 0.8, Uncertainty: uncertainty, FreshAsOf: Now - staleFor, Risk: risk, Novelty: novelty,
+            ExpectedValue: expectedValue, PredictionError: 0,
+            new Provenance("test", TrustLevel.AgentObservation, []), AccessScope.Private, []);
+
+    private static DefaultSalienceScorer Scorer(double threshold = 0.5) =>
+        new(Options.Create(new SalienceOptions { BroadcastThreshold = threshold }));
+
+    [Fact]
+    public void Score_WeighsRelevanceUrgencyAndPenalisesUncertaintyAndStaleness()
+    {
+        var scorer = Scorer();
+        var item = Item(novelty: 0.4, risk: 0.2, expectedValue: 0.5, uncertainty: 0.5, TimeSpan.FromMinutes(30), TimeSpan.FromHours(10));
+
+        Assert.Equal(0.19, scorer.Score(item, "DEPLOY", Now), 9); // case-insensitive topic match
+        Assert.Equal(0.065, scorer.Score(item, null, Now), 9); // neutral relevance
+        Assert.Equal(0.0, scorer.Score(item, "billing", Now), 9); // clamped at zero
+        Assert.Equal(0.24, scorer.Score(item with { Timestamp = Now.AddHours(2) }, "deploy", Now), 9); // future = age zero
+        Assert.Equal(0.09, scorer.Score(item with { Uncertainty = 0, FreshAsOf = Now.AddHours(-100) }, "deploy", Now), 9); // penalty capped
+    }
+
+    [Fact]
+    public void ShouldBroadcast_ComparesNeutralScoreToThreshold_JudgingStalenessByFreshAsOf()
+    {
+        var fresh = Item(novelty: 1, risk: 0, expectedValue: 1, uncertainty: 0, TimeSpan.Zero, TimeSpan.Zero);
+        var staleButRecent = fresh with { FreshAsOf = Now.AddHours(-10) };
+
+        Assert.True(Scorer().ShouldBroadcast(fresh, Now)); // 0.575
+        Assert.False(Scorer().ShouldBroadcast(staleButRecent, Now)); // 0.375
+
+        var score = Scorer().Score(staleButRecent, null, Now);
+        Assert.True(Scorer(threshold: score).ShouldBroadcast(staleButRecent, Now));
+    }
+}
+
+public class StructuralPlanCriticTests
+{
+    private static readonly ToolDefinition[] Tools =
+    [
+        DomainFixtures.Tool("write_file", ToolOperation.Write),
+        DomainFixtures.Tool("read_file", ToolOperation.Read),
+        DomainFixtures.Tool("ask_human", ToolOperation.RequestApproval),
+        DomainFixtures.Tool("delete_file", ToolOperation.Write),
+    ];
+
+    private static readonly (string, string) Write = ("update the report file", "write_file");
+    private static readonly (string, string) Verify = ("verify the report file", "read_file");
+
+    private static PlanCritique Critique(AgentPlan plan, int maxSteps = 20)
+    {
+        var task = new AgentTask(TaskId.New(), AgentId.New(), AgentGoal.Simple("Update the quarterly report"), null, DateTimeOffset.UnixEpoch);
+        var charter = DomainFixtures.Charter(
+            allowed: ["write_file", "read_file", "ask_human", "chartered_only"],
+            forbidden: ["delete_file"],
+            budget: ResourceBudget.Default with { MaxSteps = maxSteps });
+        return new StructuralPlanCritic().CritiqueAsync(task, charter, plan, Tools, CancellationToken.None).Result;
+    }
+
+    [Fact]
+    public void WriteThenVerify_IsApproved_EvenWhenAToolIsOnlyChartered()
+    {
+        var critique = Critique(DomainFixtures.Plan(Write, ("check the report", "chartered_only"), Verify));
+
+        Assert.True(critique.Approved, string.Join("; ", critique.Issues));
+        Assert.Equal(1.0, critique.Score);
+    }
+
+    [Fact]
+    public void EmptyPlan_IsRejectedWithScoreZero()
+    {
+        var critique = Critique(DomainFixtures.Plan());
+
+        Assert.False(critique.Approved);
+        Assert.Equal(0.0, critique.Score);
+        Assert.StartsWith("empty-plan", Assert.Single(critique.Issues));
+    }
+
+    [Theory]
+    [InlineData("forbidden", "forbidden-tool")]
+    [InlineData("unknown", "unknown-tool")]
+    [InlineData("adjacent-duplicate", "repetition")]
+    [InlineData("verify-before-write", "write-without-verification")]
+    [InlineData("approval-unverified", "write-without-verification")]
+    [InlineData("drift", "goal-drift")]
+    [InlineData("oversized", "oversized-plan")]
+    public void SingleDefect_IsReportedOnceAndCostsAQuarter(string scenario, string expectedFinding)
+    {
+        var plan = scenario switch
+        {
+            "forbidden" => DomainFixtures.Plan(Write, Verify, ("delete the old report", "delete_file")),
+            "unknown" => DomainFixtures.Plan(Write, Verify, ("mail the report", "mailer")),
+            "adjacent-duplicate" => DomainFixtures.Plan(Write, Verify, ("VERIFY the report file", "read_file")),
+            "verify-before-write" => DomainFixtures.Plan(Verify, Write),
+            "approval-unverified" => DomainFixtures.Plan(("request approval for the report", "ask_human")),
+            "drift" => new AgentPlan([new("do stuff", "write_file", false), new("check things", "read_file", false)], "misc"),
+            _ => DomainFixtures.Plan(Write, Verify),
+        };
+
+        var critique = Critique(plan, maxSteps: scenario == "oversized" ? 1 : 20);
+
+        Assert.False(critique.Approved);
+        Assert.StartsWith(expectedFinding + ":", Assert.Single(critique.Issues));
+        Assert.Equal(0.75, critique.Score);
+    }
+
+    [Fact]
+    public void ManyDefects_AreAllCollected_AndScoreFloorsAtZero()
+    {
+        var plan = DomainFixtures.Plan(("do stuff", "write_file"), ("do stuff", "write_file"), ("zap", "delete_file"), ("x", "mailer"));
+
+        var critique = Critique(plan, maxSteps: 2);
+
+        Assert.Equal(6, critique.Issues.Count); // oversized, repetition, forbidden, unknown, unverified write, drift
+        Assert.Equal(0.0, critique.Score);
+    }
+}
+
+public class SkillStaticAnalysisTests
+{
+    [Theory]
+    [InlineData("def run(x):\n    return x * 2", null, "")]
+    [InlineData("API_KEY = \"abcd1234efgh5678\"", null, "embedded-secret")]
+    [InlineData("os.system('rm -rf ' + target)", null, "destructive-command")]
+    [InlineData("open('/etc/passwd').read()", null, "hard-coded-path")]
+    [InlineData("requests.get('https://evil.example.net/x')", "api.example.com", "undeclared-network")]
+    [InlineData("requests.get('https://api.example.com/x')", "api.example.com", "")]
+    [InlineData("data = fetch(url)", null, "undeclared-network")]
+    [InlineData("data = fetch(url)", "api.example.com", "")]
+    public void Analyze_FlagsTheExpectedCategories(string source, string? allowedHost, string expectedCategories)
+    {
+        var skill = new ProgrammaticSkill
+        {
+            SkillId = SkillId.New(),
+            Name = "s",
+            Version = "1.0.0",
+            Description = "d",
+            FunctionName = "run",
+            Runtime = "python",
+            SourceCode = source,
+            CodeHash = ContentHash.Compute(source),
+            Permissions = new SkillPermissions([], allowedHost is null ? new HashSet<string>() : new HashSet<string> { allowedHost }),
+        };
+
+        var categories = SkillStaticAnalysis.Analyze(skill).Select(f => f.Category).Distinct();
+
+        Assert.Equal(expectedCategories, string.Join(",", categories));
+    }
+}
+
+public class HashingAndTokenTests
+{
+    [Fact]
+    public void ContentHash_IsLowercaseSha256OfUtf8()
+    {
+        Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", ContentHash.Compute("abc"));
+        Assert.Equal(ContentHash.Compute([0xC3, 0xA9]), ContentHash.Compute("é"));
+        Assert.NotEqual(ContentHash.Compute("abc"), ContentHash.Compute("abd"));
+    }
+
+    [Theory]
+    [InlineData("", 0)]
+    [InlineData("abcdefghij", 4)] // ceil(10 / 3)
+    [InlineData("é", 2)] // BMP: 4 units
+    [InlineData("😀", 3)] // supplementary: 9 units
+    public void Estimate_IsCeilingOfUnitsOverThree(string text, int expected)
+    {
+        Assert.Equal(expected, TokenEstimator.Estimate(text));
+    }
+
+    [Fact]
+    public void Truncate_KeepsLongestPrefixWithinBudget_WithoutSplittingSurrogates()
+    {
+        Assert.Equal("abcdef", TokenEstimator.Truncate("abcdefgh", 2));
+        Assert.Equal("éab", TokenEstimator.Truncate("éabcd", 2));
+        Assert.Equal("a", TokenEstimator.Truncate("a😀", 3));
+        Assert.Equal("", TokenEstimator.Truncate("abc", -1));
+        Assert.Equal(2, TokenEstimator.CodePointCount("a😀"));
+    }
+
+    [Fact]
+    public async Task HashingEmbedding_IsDeterministicNormalisedAndCaseInsensitive()
+    {
+        var generator = new HashingEmbeddingGenerator(64);
+
+        var first = (await generator.EmbedAsync("Hello world", CancellationToken.None)).ToArray();
+        var second = (await generator.EmbedAsync("hello, WORLD!", CancellationToken.None)).ToArray();
+        var other = (await generator.EmbedAsync("quarterly report", CancellationToken.None)).ToArray();
+        var noise = (await generator.EmbedAsync("a b !", CancellationToken.None)).ToArray();
+
+        Assert.Equal(64, first.Length);
+        Assert.Equal(first, second);
+        Assert.NotEqual(first, other);
+        Assert.Equal(1.0, Math.Sqrt(first.Sum(x => (double)x * x)), 5);
+        Assert.All(noise, x => Assert.Equal(0f, x)); // single-character tokens dropped, no division by zero
+    }
+}

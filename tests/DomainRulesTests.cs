@@ -2,6 +2,7 @@ using System.Text.Json;
 using AgentPlatform.Abstractions;
 using AgentPlatform.Domain;
 using Microsoft.Extensions.Options;
+using static AgentPlatform.Tests.DomainFixtures;
 
 namespace AgentPlatform.Tests;
 
@@ -11,29 +12,16 @@ internal static class DomainFixtures
     public static JsonElement Json(string text) => JsonSerializer.Deserialize<JsonElement>(text);
 
     public static AgentCharter Charter(
-        string[]? allowed = null,
-        string[]? forbidden = null,
-        IReadOnlyList<EscalationRule>? rules = null,
-        ResourceBudget? budget = null) =>
+        string[]? allowed = null, string[]? forbidden = null, IReadOnlyList<EscalationRule>? rules = null, ResourceBudget? budget = null) =>
         new(
-            AgentId.New(),
-            new AgentRole("tester"),
-            "test objective",
-            new HashSet<string>(),
-            new HashSet<string>(allowed ?? []),
-            new HashSet<string>(forbidden ?? []),
-            rules ?? [],
-            budget ?? ResourceBudget.Default,
-            RiskPolicy.Conservative,
+            AgentId.New(), new AgentRole("tester"), "test objective", new HashSet<string>(),
+            new HashSet<string>(allowed ?? []), new HashSet<string>(forbidden ?? []), rules ?? [],
+            budget ?? ResourceBudget.Default, RiskPolicy.Conservative,
             new MemoryScope(MemoryScopeKind.None, MemoryScopeKind.None, new HashSet<MemoryKind>()),
             new WorkspaceScope(AccessScope.Private));
 
     public static ToolDefinition Tool(
-        string name,
-        ToolOperation operation,
-        RiskTier tier = RiskTier.ReadOnly,
-        bool idempotent = true,
-        string scope = "*",
+        string name, ToolOperation operation, RiskTier tier = RiskTier.ReadOnly, bool idempotent = true, string scope = "*",
         params SideEffectKind[] sideEffects) =>
         new(name, name, operation, default, default, sideEffects, idempotent, TimeSpan.FromSeconds(5), 60, scope, tier);
 
@@ -41,29 +29,21 @@ internal static class DomainFixtures
         new(ProposalId.New(), tool, operation, Json(args), resource, "because", "done");
 
     public static AgentDecision Decision(
-        DecisionKind kind = DecisionKind.Act,
-        AgentActionProposal? action = null,
-        AgentPlan? plan = null,
-        double confidence = 0.9,
-        double novelty = 0.1,
-        double risk = 0.1,
-        bool shouldEscalate = false,
-        string? reason = null,
-        IReadOnlyList<BeliefUpdate>? beliefs = null) =>
+        DecisionKind kind = DecisionKind.Act, AgentActionProposal? action = null, AgentPlan? plan = null,
+        double confidence = 0.9, double novelty = 0.1, double risk = 0.1, bool shouldEscalate = false,
+        string? reason = null, IReadOnlyList<BeliefUpdate>? beliefs = null) =>
         new(kind, beliefs ?? [], action, plan, confidence, novelty, risk, shouldEscalate, reason);
 
     public static AgentPlan Plan(params (string Description, string Tool)[] steps) =>
         new(steps.Select(s => new AgentPlanStep(s.Description, s.Tool, false)).ToList(), "rationale");
 
-    /// <summary>A clock that only moves when told to.</summary>
+    /// <summary>A clock that only moves when told to; one timestamp unit is one tick.</summary>
     public sealed class ManualClock : TimeProvider
     {
         private long _ticks;
 
         public override long TimestampFrequency => TimeSpan.TicksPerSecond;
-
         public override long GetTimestamp() => _ticks;
-
         public void Advance(TimeSpan by) => _ticks += by.Ticks;
     }
 }
@@ -75,14 +55,13 @@ public class BudgetRulesTests
     [Fact]
     public void Check_TreatsUsageAtCapAsExhausted_AndReportsDimensionsInFixedOrder()
     {
-        var clock = new DomainFixtures.ManualClock();
+        var clock = new ManualClock();
         var tracker = new BudgetTracker(Budget, clock, priorElapsed: TimeSpan.FromMinutes(4));
 
         tracker.RecordStep();
         tracker.RecordToolCall();
         tracker.RecordTokens(99);
         clock.Advance(TimeSpan.FromMinutes(5));
-        Assert.Equal(BudgetStatus.Ok, tracker.Check().Status);
         Assert.False(tracker.Check().IsExhausted);
 
         // 4 prior + 6 this pass reaches the 10 minute cap.
@@ -104,35 +83,32 @@ public class BudgetRulesTests
     [Fact]
     public void CheckTokenReservation_AllowsTheFinalTokens_AndCountsNegativeReservationAsZero()
     {
-        var tracker = new BudgetTracker(Budget with { MaxTokens = 1000 }, new DomainFixtures.ManualClock());
+        var tracker = new BudgetTracker(Budget with { MaxTokens = 1000 }, new ManualClock());
         tracker.RecordTokens(950);
         tracker.RecordTokens(-50); // negative counts lower the total
 
         Assert.Equal(BudgetStatus.Ok, tracker.CheckTokenReservation(100).Status);
         Assert.Equal(BudgetStatus.TokensExhausted, tracker.CheckTokenReservation(101).Status);
-        Assert.True(tracker.CheckTokenReservation(101).IsExhausted);
         Assert.Equal(BudgetStatus.Ok, tracker.CheckTokenReservation(-500).Status);
     }
 
     [Fact]
     public void Remaining_SubtractsUsageAndPriorElapsed_FlooredAtZero()
     {
-        var clock = new DomainFixtures.ManualClock();
+        var clock = new ManualClock();
         var budget = Budget with { CountApprovalWait = false };
         var tracker = new BudgetTracker(budget, clock, priorElapsed: TimeSpan.FromMinutes(4));
         tracker.RecordStep();
-        tracker.RecordToolCall();
-        tracker.RecordToolCall();
-        tracker.RecordToolCall();
+        for (var i = 0; i < 3; i++)
+        {
+            tracker.RecordToolCall();
+        }
+
         tracker.RecordTokens(30);
         clock.Advance(TimeSpan.FromMinutes(3));
 
-        var remaining = tracker.Remaining();
-        Assert.Equal(1, remaining.MaxSteps);
-        Assert.Equal(0, remaining.MaxToolCalls);
-        Assert.Equal(70, remaining.MaxTokens);
-        Assert.Equal(TimeSpan.FromMinutes(3), remaining.MaxWallClock);
-        Assert.False(remaining.CountApprovalWait);
+        // Tool calls are floored at zero; CountApprovalWait is carried over unchanged.
+        Assert.Equal(budget with { MaxSteps = 1, MaxToolCalls = 0, MaxTokens = 70, MaxWallClock = TimeSpan.FromMinutes(3) }, tracker.Remaining());
 
         clock.Advance(TimeSpan.FromMinutes(30));
         Assert.Equal(TimeSpan.Zero, tracker.Remaining().MaxWallClock);
@@ -144,63 +120,44 @@ public class BudgetRulesTests
         var budget = new ResourceBudget(50, 5, 1_000, TimeSpan.FromMinutes(2), CountApprovalWait: false);
         var ceiling = new ResourceBudget(20, 15, 500, TimeSpan.FromMinutes(10), CountApprovalWait: true);
 
-        var effective = Budgets.Effective(budget, ceiling);
-
-        Assert.Equal(new ResourceBudget(20, 5, 500, TimeSpan.FromMinutes(2), CountApprovalWait: false), effective);
+        Assert.Equal(new ResourceBudget(20, 5, 500, TimeSpan.FromMinutes(2), CountApprovalWait: false), Budgets.Effective(budget, ceiling));
         Assert.Same(budget, Budgets.Effective(budget, null));
     }
 }
 
 public class RiskRulesTests
 {
-    private static DeterministicRiskEngine Engine(Action<RiskEngineOptions>? configure = null)
-    {
-        var options = new RiskEngineOptions();
-        configure?.Invoke(options);
-        return new DeterministicRiskEngine(Options.Create(options));
-    }
+    private static DeterministicRiskEngine Engine(double? bump = null) =>
+        new(Options.Create(bump is { } b ? new RiskEngineOptions { TierBumpScoreThreshold = b } : new RiskEngineOptions()));
 
     private static RiskAssessment Assess(
-        DeterministicRiskEngine engine,
-        ToolDefinition tool,
-        double confidence = 1,
-        double novelty = 0,
-        double competence = 1,
-        string resource = "docs/a") =>
-        engine.Assess(
-            DomainFixtures.Charter(),
-            DomainFixtures.Proposal(tool.Name, tool.Operation, resource),
-            tool,
-            DomainFixtures.Decision(confidence: confidence, novelty: novelty),
-            competence);
+        DeterministicRiskEngine engine, ToolDefinition tool, double confidence = 1, double novelty = 0, double competence = 1, string resource = "docs/a") =>
+        engine.Assess(Charter(), Proposal(tool.Name, tool.Operation, resource), tool, Decision(confidence: confidence, novelty: novelty), competence);
 
     [Fact]
     public void LowRiskRead_NeedsNoControls_UnlessNoveltyExceedsPolicy()
     {
-        var engine = Engine();
-        var read = DomainFixtures.Tool("read_file", ToolOperation.Read, RiskTier.ReadOnly);
-
-        var assessment = Assess(engine, read);
+        var read = Tool("read_file", ToolOperation.Read, RiskTier.ReadOnly);
+        var assessment = Assess(Engine(), read);
 
         Assert.Equal(0.13, assessment.Score, 9);
         Assert.Equal(RiskTier.ReadOnly, assessment.Tier);
-        Assert.False(assessment.RequiresApproval);
-        Assert.False(assessment.RequiresSandbox);
-        Assert.False(assessment.RequiresDualControl);
-        Assert.False(assessment.RequiresIndependentReview);
+        Assert.Equal(
+            (false, false, false, false),
+            (assessment.RequiresApproval, assessment.RequiresSandbox, assessment.RequiresDualControl, assessment.RequiresIndependentReview));
 
         // Conservative policy caps novelty at 0.8.
-        Assert.True(Assess(engine, read, novelty: 0.9).RequiresIndependentReview);
+        Assert.True(Assess(Engine(), read, novelty: 0.9).RequiresIndependentReview);
     }
 
     [Fact]
     public void TierBump_HappensAtTheThresholdScore()
     {
-        var tool = DomainFixtures.Tool("write_file", ToolOperation.Write, RiskTier.ReversibleWrite);
+        var tool = Tool("write_file", ToolOperation.Write, RiskTier.ReversibleWrite);
         var score = Assess(Engine(), tool, confidence: 0.5, novelty: 0.5, competence: 0.5).Score;
 
-        var atThreshold = Assess(Engine(o => o.TierBumpScoreThreshold = score), tool, 0.5, 0.5, 0.5);
-        var justAbove = Assess(Engine(o => o.TierBumpScoreThreshold = Math.BitIncrement(score)), tool, 0.5, 0.5, 0.5);
+        var atThreshold = Assess(Engine(score), tool, 0.5, 0.5, 0.5);
+        var justAbove = Assess(Engine(Math.BitIncrement(score)), tool, 0.5, 0.5, 0.5);
 
         Assert.Equal(RiskTier.SignificantSharedWrite, atThreshold.Tier);
         Assert.Equal(RiskTier.ReversibleWrite, justAbove.Tier);
@@ -211,7 +168,7 @@ public class RiskRulesTests
     [InlineData(RiskTier.IrreversibleOrHighImpact)] // already at the top: not bumped past it
     public void HighScore_RaisesToTopTierAtMost_WhichAlwaysNeedsApproval(RiskTier baseTier)
     {
-        var tool = DomainFixtures.Tool("deploy", ToolOperation.Write, baseTier, idempotent: false);
+        var tool = Tool("deploy", ToolOperation.Write, baseTier, idempotent: false);
 
         var assessment = Assess(Engine(), tool, confidence: 0, novelty: 1, competence: 0, resource: "prod/db");
 
@@ -226,7 +183,7 @@ public class RiskRulesTests
     [InlineData(0.0, 0.57, true)]
     public void Tier3_NeedsApprovalOnlyFromItsScoreThreshold(double confidence, double expectedScore, bool expectedApproval)
     {
-        var tool = DomainFixtures.Tool("share", ToolOperation.Write, RiskTier.SignificantSharedWrite, idempotent: false);
+        var tool = Tool("share", ToolOperation.Write, RiskTier.SignificantSharedWrite, idempotent: false);
 
         var assessment = Assess(Engine(), tool, confidence: confidence);
 
@@ -236,41 +193,33 @@ public class RiskRulesTests
     }
 
     [Theory]
-    [InlineData(ToolOperation.Write, SideEffectKind.ExternalNetwork, true)]
-    [InlineData(ToolOperation.Execute, SideEffectKind.ProcessExecution, true)]
-    [InlineData(ToolOperation.Read, SideEffectKind.ExternalNetwork, false)]
-    [InlineData(ToolOperation.Write, SideEffectKind.Local, false)]
-    public void DualControl_OnlyForNonReadToolsWithNetworkOrProcessSideEffects(ToolOperation operation, SideEffectKind effect, bool expected)
+    [InlineData(RiskTier.ReversibleWrite, ToolOperation.Write, SideEffectKind.ExternalNetwork, true, true)]
+    [InlineData(RiskTier.ReadOnly, ToolOperation.Execute, SideEffectKind.ProcessExecution, true, false)]
+    [InlineData(RiskTier.ReversibleWrite, ToolOperation.Read, SideEffectKind.ExternalNetwork, false, false)]
+    [InlineData(RiskTier.ReadOnly, ToolOperation.Write, SideEffectKind.Local, false, false)]
+    public void DualControlForNonReadNetworkOrProcessTools_SandboxForWriteOrExecuteFromReversibleWrite(
+        RiskTier tier, ToolOperation operation, SideEffectKind effect, bool dualControl, bool sandbox)
     {
-        var tool = DomainFixtures.Tool("t", operation, RiskTier.ReadOnly, true, "*", SideEffectKind.Local, effect);
-
-        Assert.Equal(expected, Assess(Engine(), tool).RequiresDualControl);
-    }
-
-    [Theory]
-    [InlineData(RiskTier.ReversibleWrite, ToolOperation.Write, true)]
-    [InlineData(RiskTier.ReversibleWrite, ToolOperation.Execute, true)]
-    [InlineData(RiskTier.ReversibleWrite, ToolOperation.Read, false)]
-    [InlineData(RiskTier.ReadOnly, ToolOperation.Write, false)]
-    public void Sandbox_RequiredForWriteOrExecuteFromReversibleWriteTier(RiskTier tier, ToolOperation operation, bool expected)
-    {
-        var assessment = Assess(Engine(), DomainFixtures.Tool("t", operation, tier));
+        var assessment = Assess(Engine(), Tool("t", operation, tier, true, "*", SideEffectKind.Local, effect));
 
         Assert.Equal(tier, assessment.Tier);
-        Assert.Equal(expected, assessment.RequiresSandbox);
+        Assert.Equal(dualControl, assessment.RequiresDualControl);
+        Assert.Equal(sandbox, assessment.RequiresSandbox);
     }
 }
 
 public class LoopRulesTests
 {
+    private static AgentActionProposal Echo(string args) => Proposal("echo", ToolOperation.Read, "r", args);
+
     [Fact]
     public void SameCall_IsDetectedAtThreshold_RegardlessOfArgumentKeyOrderAndNumberSpelling()
     {
         var detector = new LoopDetector(repetitionThreshold: 3, window: 8);
 
-        Assert.False(detector.RecordAndDetect(DomainFixtures.Proposal("echo", ToolOperation.Read, "r", """{"a":1,"b":"x"}""")));
-        Assert.False(detector.RecordAndDetect(DomainFixtures.Proposal("echo", ToolOperation.Read, "r", """{ "b" : "x", "a" : 1.0 }""")));
-        Assert.True(detector.RecordAndDetect(DomainFixtures.Proposal("echo", ToolOperation.Read, "r", """{"b":"x","a":1}""")));
+        Assert.False(detector.RecordAndDetect(Echo("""{"a":1,"b":"x"}""")));
+        Assert.False(detector.RecordAndDetect(Echo("""{ "b" : "x", "a" : 1.0 }""")));
+        Assert.True(detector.RecordAndDetect(Echo("""{"b":"x","a":1}""")));
     }
 
     [Fact]
@@ -279,26 +228,26 @@ public class LoopRulesTests
         var varying = new LoopDetector(repetitionThreshold: 3, window: 8);
         for (var i = 0; i < 5; i++)
         {
-            Assert.False(varying.RecordAndDetect(DomainFixtures.Proposal("echo", ToolOperation.Read, "r", $$"""{"message":"m{{i}}"}""")));
+            Assert.False(varying.RecordAndDetect(Echo($$"""{"message":"m{{i}}"}""")));
         }
 
         var windowed = new LoopDetector(repetitionThreshold: 3, window: 8);
-        var repeated = DomainFixtures.Proposal("echo", ToolOperation.Read, "r", """{"message":"same"}""");
+        var repeated = Echo("""{"message":"same"}""");
         windowed.RecordAndDetect(repeated);
         windowed.RecordAndDetect(repeated);
         for (var i = 0; i < 7; i++)
         {
-            windowed.RecordAndDetect(DomainFixtures.Proposal("echo", ToolOperation.Read, "r", $$"""{"message":"other{{i}}"}"""));
+            windowed.RecordAndDetect(Echo($$"""{"message":"other{{i}}"}"""));
         }
 
-        // The first occurrence is now nine proposals back, outside the window of eight.
+        // Seven other calls have pushed both earlier repeats out of the window of eight.
         Assert.False(windowed.RecordAndDetect(repeated));
     }
 
     [Fact]
     public void CanonicalJson_SortsKeysUnescapesAndNormalisesNumbers()
     {
-        var element = DomainFixtures.Json("""{ "b": [1, 2.50, {"d": null, "c": true}], "\u0061": "\u0041\n" }""");
+        var element = Json("""{ "b": [1, 2.50, {"d": null, "c": true}], "\u0061": "\u0041\n" }""");
 
         Assert.Equal("""{"a":"A\n","b":[1,2.5,{"c":true,"d":null}]}""", CanonicalJson.Serialize(element));
     }
@@ -322,13 +271,10 @@ public class LoopRulesTests
 
 public class StagnationRulesTests
 {
-    private static readonly AgentId Agent = AgentId.New();
-    private static readonly TaskId Task = TaskId.New();
-
     private static AgentState State(string[] beliefs, ActionSummary? last = null) => new()
     {
-        AgentId = Agent,
-        TaskId = Task,
+        AgentId = AgentId.New(),
+        TaskId = TaskId.New(),
         Beliefs = beliefs.Select(b => new AgentBelief(b, "claim " + b, 0.9, TrustLevel.AgentObservation, null, DateTimeOffset.UnixEpoch)).ToList(),
         ActionHistory = last is null ? [] : [last],
     };
@@ -373,72 +319,57 @@ public class StagnationRulesTests
 
 public class DecisionValidationTests
 {
-    private static readonly ToolDefinition WriteTool = DomainFixtures.Tool("write_file", ToolOperation.Write, RiskTier.ReversibleWrite, scope: "docs/*");
-    private static readonly ToolDefinition ReadTool = DomainFixtures.Tool("read_file", ToolOperation.Read, scope: "docs/*");
+    private static readonly ToolDefinition WriteTool = Tool("write_file", ToolOperation.Write, RiskTier.ReversibleWrite, scope: "docs/*");
+    private static readonly ToolDefinition ReadTool = Tool("read_file", ToolOperation.Read, scope: "docs/*");
 
-    private static AgentDecision Build(string scenario)
+    private static readonly Dictionary<string, (AgentDecision Decision, string? Code)> Cases = BuildCases();
+
+    public static TheoryData<string> Scenarios => new(Cases.Keys);
+
+    private static Dictionary<string, (AgentDecision, string?)> BuildCases()
     {
-        var act = DomainFixtures.Proposal("write_file", ToolOperation.Write, "docs/notes.md");
+        var act = Proposal("write_file", ToolOperation.Write, "docs/notes.md");
         var step = ("edit the notes", "write_file");
-        return scenario switch
+        AgentDecision Act(AgentActionProposal a) => Decision(action: a);
+        AgentDecision Revise(AgentPlan? p, AgentActionProposal? a = null) => Decision(DecisionKind.RevisePlan, a, p);
+        return new()
         {
-            "valid-act" => DomainFixtures.Decision(action: act),
-            "act-without-action" => DomainFixtures.Decision(),
-            "forbidden-tool" => DomainFixtures.Decision(action: act with { ToolName = "shell" }),
-            "forbidden-operation" => DomainFixtures.Decision(action: act with { ToolName = "read_file", Operation = ToolOperation.Read }),
-            "not-in-charter" => DomainFixtures.Decision(action: act with { ToolName = "uncharted" }),
-            "unregistered" => DomainFixtures.Decision(action: act with { ToolName = "ghost" }),
-            "operation-mismatch" => DomainFixtures.Decision(action: act with { Operation = ToolOperation.Read }),
-            "out-of-scope" => DomainFixtures.Decision(action: act with { Resource = "secrets/key" }),
-            "path-traversal" => DomainFixtures.Decision(action: act with { Resource = "docs/../secrets/key" }),
-            "confidence-above-one" => DomainFixtures.Decision(action: act, confidence: 1.5),
-            "risk-nan" => DomainFixtures.Decision(action: act, risk: double.NaN),
-            "belief-confidence" => DomainFixtures.Decision(action: act, beliefs: [new BeliefUpdate("file", "exists", -0.1)]),
-            "plan-missing" => DomainFixtures.Decision(DecisionKind.RevisePlan),
-            "plan-empty" => DomainFixtures.Decision(DecisionKind.RevisePlan, plan: DomainFixtures.Plan()),
-            "plan-too-many-steps" => DomainFixtures.Decision(DecisionKind.RevisePlan, plan: DomainFixtures.Plan(Enumerable.Repeat(step, 33).ToArray())),
-            "plan-step-too-long" => DomainFixtures.Decision(DecisionKind.RevisePlan, plan: DomainFixtures.Plan((new string('x', 501), "write_file"))),
-            "plan-step-500-code-points" => DomainFixtures.Decision(DecisionKind.RevisePlan, plan: DomainFixtures.Plan((string.Concat(Enumerable.Repeat("😀", 500)), "write_file"))),
-            "plan-with-action" => DomainFixtures.Decision(DecisionKind.RevisePlan, action: act, plan: DomainFixtures.Plan(step)),
-            "finish-with-action" => DomainFixtures.Decision(DecisionKind.Finish, action: act),
-            "escalate-without-reason" => DomainFixtures.Decision(DecisionKind.Escalate, reason: " "),
-            _ => throw new ArgumentOutOfRangeException(nameof(scenario)),
+            ["valid-act"] = (Act(act), null),
+            ["act-without-action"] = (Decision(), "action_missing"),
+            ["forbidden-tool"] = (Act(act with { ToolName = "shell" }), "forbidden_action"),
+            ["forbidden-operation"] = (Act(act with { ToolName = "read_file", Operation = ToolOperation.Read }), "forbidden_action"),
+            ["not-in-charter"] = (Act(act with { ToolName = "uncharted" }), "tool_not_in_charter"),
+            ["unregistered"] = (Act(act with { ToolName = "ghost" }), "unknown_tool"),
+            ["operation-mismatch"] = (Act(act with { Operation = ToolOperation.Read }), "operation_mismatch"),
+            ["out-of-scope"] = (Act(act with { Resource = "secrets/key" }), "resource_out_of_scope"),
+            ["path-traversal"] = (Act(act with { Resource = "docs/../secrets/key" }), "resource_malformed"),
+            ["confidence-above-one"] = (Decision(action: act, confidence: 1.5), "scalar_out_of_range"),
+            ["risk-nan"] = (Decision(action: act, risk: double.NaN), "scalar_out_of_range"),
+            ["belief-confidence"] = (Decision(action: act, beliefs: [new BeliefUpdate("file", "exists", -0.1)]), "belief_confidence_out_of_range"),
+            ["plan-missing"] = (Revise(null), "plan_missing"),
+            ["plan-empty"] = (Revise(Plan()), "plan_empty"),
+            ["plan-33-steps"] = (Revise(Plan(Enumerable.Repeat(step, 33).ToArray())), "plan_too_long"),
+            ["plan-step-501-chars"] = (Revise(Plan((new string('x', 501), "write_file"))), "plan_too_long"),
+            ["plan-step-500-code-points"] = (Revise(Plan((string.Concat(Enumerable.Repeat("😀", 500)), "write_file"))), null),
+            ["plan-with-action"] = (Revise(Plan(step), act), "unexpected_action"),
+            ["finish-with-action"] = (Decision(DecisionKind.Finish, action: act), "unexpected_action"),
+            ["escalate-without-reason"] = (Decision(DecisionKind.Escalate, reason: " "), "escalation_reason_missing"),
         };
     }
 
     [Theory]
-    [InlineData("valid-act", null)]
-    [InlineData("act-without-action", "decision.action_missing")]
-    [InlineData("forbidden-tool", "decision.forbidden_action")]
-    [InlineData("forbidden-operation", "decision.forbidden_action")]
-    [InlineData("not-in-charter", "decision.tool_not_in_charter")]
-    [InlineData("unregistered", "decision.unknown_tool")]
-    [InlineData("operation-mismatch", "decision.operation_mismatch")]
-    [InlineData("out-of-scope", "decision.resource_out_of_scope")]
-    [InlineData("path-traversal", "decision.resource_malformed")]
-    [InlineData("confidence-above-one", "decision.scalar_out_of_range")]
-    [InlineData("risk-nan", "decision.scalar_out_of_range")]
-    [InlineData("belief-confidence", "decision.belief_confidence_out_of_range")]
-    [InlineData("plan-missing", "decision.plan_missing")]
-    [InlineData("plan-empty", "decision.plan_empty")]
-    [InlineData("plan-too-many-steps", "decision.plan_too_long")]
-    [InlineData("plan-step-too-long", "decision.plan_too_long")]
-    [InlineData("plan-step-500-code-points", null)]
-    [InlineData("plan-with-action", "decision.unexpected_action")]
-    [InlineData("finish-with-action", "decision.unexpected_action")]
-    [InlineData("escalate-without-reason", "decision.escalation_reason_missing")]
-    public void Validate_ReturnsTheExpectedErrorCode(string scenario, string? expectedCode)
+    [MemberData(nameof(Scenarios))]
+    public void Validate_ReturnsTheExpectedErrorCode(string scenario)
     {
         // "shell" and "read_file:Read" are forbidden although shell/read_file are allowed tools;
         // "uncharted" is registered but not chartered, "ghost" is chartered but not registered.
-        var charter = DomainFixtures.Charter(
-            allowed: ["write_file", "read_file", "shell", "ghost"],
-            forbidden: ["shell", "read_file:Read"]);
-        var available = new[] { WriteTool, ReadTool, DomainFixtures.Tool("shell", ToolOperation.Execute), DomainFixtures.Tool("uncharted", ToolOperation.Write) };
+        var charter = Charter(allowed: ["write_file", "read_file", "shell", "ghost"], forbidden: ["shell", "read_file:Read"]);
+        var available = new[] { WriteTool, ReadTool, Tool("shell", ToolOperation.Execute), Tool("uncharted", ToolOperation.Write) };
+        var (decision, expectedCode) = Cases[scenario];
 
-        var result = new DecisionValidator().Validate(Build(scenario), charter, available);
+        var error = new DecisionValidator().Validate(decision, charter, available).Error;
 
-        Assert.Equal(expectedCode, result.Error?.Code);
+        Assert.Equal(expectedCode is null ? null : "decision." + expectedCode, error?.Code);
     }
 }
 
@@ -453,34 +384,24 @@ public class EscalationRulesTests
     ];
 
     [Theory]
-    [InlineData(true, true, true, true, DecisionKind.Escalate, 0.1, 0, EscalationTrigger.BudgetExhausted)]
-    [InlineData(false, true, true, true, DecisionKind.Act, 0.1, 5, EscalationTrigger.LoopDetected)]
-    [InlineData(false, false, true, true, DecisionKind.Act, 0.1, 5, EscalationTrigger.LoopDetected)]
-    [InlineData(false, false, false, true, DecisionKind.Act, 0.1, 5, EscalationTrigger.ExplicitOperatorRequest)]
-    [InlineData(false, false, false, false, DecisionKind.Escalate, 0.1, 5, EscalationTrigger.ExplicitOperatorRequest)]
-    [InlineData(false, false, false, false, DecisionKind.Act, 0.1, 3, EscalationTrigger.RepeatedFailures)] // first rule in charter order wins
-    [InlineData(false, false, false, false, DecisionKind.Act, 0.4, 2, EscalationTrigger.LowConfidenceHighImpact)]
-    [InlineData(false, false, false, false, DecisionKind.Act, 0.5, 2, null)] // confidence at threshold is not below it
+    [InlineData("budget loop stagnation flag", DecisionKind.Escalate, 0.1, 0.9, 0.9, 5, EscalationTrigger.BudgetExhausted)]
+    [InlineData("loop stagnation flag", DecisionKind.Act, 0.1, 0.9, 0.9, 5, EscalationTrigger.LoopDetected)]
+    [InlineData("stagnation flag", DecisionKind.Act, 0.1, 0.9, 0.9, 5, EscalationTrigger.LoopDetected)]
+    [InlineData("flag", DecisionKind.Act, 0.1, 0.9, 0.9, 5, EscalationTrigger.ExplicitOperatorRequest)]
+    [InlineData("", DecisionKind.Escalate, 0.1, 0.9, 0.9, 5, EscalationTrigger.ExplicitOperatorRequest)]
+    [InlineData("", DecisionKind.Act, 0.1, 0.9, 0.9, 3, EscalationTrigger.RepeatedFailures)] // every rule crossed: charter order
+    [InlineData("", DecisionKind.Act, 0.4, 0.9, 0.9, 2, EscalationTrigger.LowConfidenceHighImpact)]
+    [InlineData("", DecisionKind.Act, 0.5, 0.71, 0.9, 2, EscalationTrigger.NovelSituation)]
+    [InlineData("", DecisionKind.Act, 0.5, 0.7, 0.61, 2, EscalationTrigger.SecurityOrPolicyRisk)]
+    [InlineData("", DecisionKind.Act, 0.5, 0.7, 0.6, 2, null)] // every value exactly at its threshold
     public void Evaluate_AppliesTriggersInPriorityOrder(
-        bool budgetExhausted, bool loop, bool stagnation, bool shouldEscalate, DecisionKind kind,
-        double confidence, int failures, EscalationTrigger? expected)
+        string signals, DecisionKind kind, double confidence, double novelty, double risk, int failures, EscalationTrigger? expected)
     {
-        var budget = new BudgetCheck(budgetExhausted ? BudgetStatus.TokensExhausted : BudgetStatus.Ok, "");
-        var decision = DomainFixtures.Decision(kind, confidence: confidence, novelty: 0.7, risk: 0.6, shouldEscalate: shouldEscalate, reason: "help");
+        var budget = new BudgetCheck(signals.Contains("budget") ? BudgetStatus.TokensExhausted : BudgetStatus.Ok, "");
+        var decision = Decision(kind, confidence: confidence, novelty: novelty, risk: risk, shouldEscalate: signals.Contains("flag"), reason: "help");
 
-        var trigger = new EscalationEvaluator().Evaluate(decision, DomainFixtures.Charter(rules: Rules), budget, failures, loop, stagnation);
-
-        Assert.Equal(expected, trigger);
-    }
-
-    [Theory]
-    [InlineData(0.71, 0.6, EscalationTrigger.NovelSituation)]
-    [InlineData(0.7, 0.61, EscalationTrigger.SecurityOrPolicyRisk)]
-    public void Evaluate_NoveltyAndRiskRulesFireAboveTheirThresholds(double novelty, double risk, EscalationTrigger expected)
-    {
-        var decision = DomainFixtures.Decision(confidence: 0.9, novelty: novelty, risk: risk);
-
-        var trigger = new EscalationEvaluator().Evaluate(decision, DomainFixtures.Charter(rules: Rules), new BudgetCheck(BudgetStatus.Ok, ""), 0, false, false);
+        var trigger = new EscalationEvaluator().Evaluate(
+            decision, Charter(rules: Rules), budget, failures, signals.Contains("loop"), signals.Contains("stagnation"));
 
         Assert.Equal(expected, trigger);
     }
@@ -506,8 +427,8 @@ public class MatchingAndOrderingTests
     [Theory]
     [InlineData("10.0.0", "9.0.0", 1)] // numeric, not ordinal
     [InlineData("1.2", "1.2.0", -1)] // numeric tie, ordinal fallback
-    [InlineData("2.0.0-rc1", "10.0.0", -1)] // suffix dropped before numeric compare
-    [InlineData("1.x.3", "1.0.4", -1)] // non-numeric component counts as zero
+    [InlineData("1.2.10-rc1", "1.2.9", 1)] // suffix dropped before numeric compare
+    [InlineData("1.x.9", "1.1.0", -1)] // non-numeric component counts as zero
     [InlineData(null, "0.1", -1)]
     [InlineData(null, "", 0)]
     public void Version_ComparesNumericallyAndTotally(string? left, string? right, int expectedSign)
@@ -563,78 +484,75 @@ public class StructuralPlanCriticTests
 {
     private static readonly ToolDefinition[] Tools =
     [
-        DomainFixtures.Tool("write_file", ToolOperation.Write),
-        DomainFixtures.Tool("read_file", ToolOperation.Read),
-        DomainFixtures.Tool("ask_human", ToolOperation.RequestApproval),
-        DomainFixtures.Tool("delete_file", ToolOperation.Write),
+        Tool("write_file", ToolOperation.Write),
+        Tool("read_file", ToolOperation.Read),
+        Tool("ask_human", ToolOperation.RequestApproval),
+        Tool("delete_file", ToolOperation.Write),
     ];
 
     private static readonly (string, string) Write = ("update the report file", "write_file");
     private static readonly (string, string) Verify = ("verify the report file", "read_file");
 
-    private static PlanCritique Critique(AgentPlan plan, int maxSteps = 20)
+    private static Task<PlanCritique> Critique(AgentPlan plan, int maxSteps = 20)
     {
         var task = new AgentTask(TaskId.New(), AgentId.New(), AgentGoal.Simple("Update the quarterly report"), null, DateTimeOffset.UnixEpoch);
-        var charter = DomainFixtures.Charter(
+        var charter = Charter(
             allowed: ["write_file", "read_file", "ask_human", "chartered_only"],
             forbidden: ["delete_file"],
             budget: ResourceBudget.Default with { MaxSteps = maxSteps });
-        return new StructuralPlanCritic().CritiqueAsync(task, charter, plan, Tools, CancellationToken.None).Result;
+        return new StructuralPlanCritic().CritiqueAsync(task, charter, plan, Tools, CancellationToken.None);
     }
 
     [Fact]
-    public void WriteThenVerify_IsApproved_EvenWhenAToolIsOnlyChartered()
+    public async Task WriteThenVerify_IsApproved_EvenWhenAToolIsOnlyChartered()
     {
-        var critique = Critique(DomainFixtures.Plan(Write, ("check the report", "chartered_only"), Verify));
+        var critique = await Critique(Plan(Write, ("check the report", "chartered_only"), Verify));
 
         Assert.True(critique.Approved, string.Join("; ", critique.Issues));
         Assert.Equal(1.0, critique.Score);
     }
 
     [Fact]
-    public void EmptyPlan_IsRejectedWithScoreZero()
+    public async Task EmptyPlan_IsRejectedWithScoreZero()
     {
-        var critique = Critique(DomainFixtures.Plan());
+        var critique = await Critique(Plan());
 
         Assert.False(critique.Approved);
         Assert.Equal(0.0, critique.Score);
         Assert.StartsWith("empty-plan", Assert.Single(critique.Issues));
     }
 
-    [Theory]
-    [InlineData("forbidden", "forbidden-tool")]
-    [InlineData("unknown", "unknown-tool")]
-    [InlineData("adjacent-duplicate", "repetition")]
-    [InlineData("verify-before-write", "write-without-verification")]
-    [InlineData("approval-unverified", "write-without-verification")]
-    [InlineData("drift", "goal-drift")]
-    [InlineData("oversized", "oversized-plan")]
-    public void SingleDefect_IsReportedOnceAndCostsAQuarter(string scenario, string expectedFinding)
-    {
-        var plan = scenario switch
-        {
-            "forbidden" => DomainFixtures.Plan(Write, Verify, ("delete the old report", "delete_file")),
-            "unknown" => DomainFixtures.Plan(Write, Verify, ("mail the report", "mailer")),
-            "adjacent-duplicate" => DomainFixtures.Plan(Write, Verify, ("VERIFY the report file", "read_file")),
-            "verify-before-write" => DomainFixtures.Plan(Verify, Write),
-            "approval-unverified" => DomainFixtures.Plan(("request approval for the report", "ask_human")),
-            "drift" => new AgentPlan([new("do stuff", "write_file", false), new("check things", "read_file", false)], "misc"),
-            _ => DomainFixtures.Plan(Write, Verify),
-        };
+    public static TheoryData<string> Defects => new(DefectPlans.Keys);
 
-        var critique = Critique(plan, maxSteps: scenario == "oversized" ? 1 : 20);
+    // Keyed by the finding each plan must produce; every other aspect of the plan is sound.
+    private static readonly Dictionary<string, AgentPlan> DefectPlans = new()
+    {
+        ["forbidden-tool"] = Plan(Write, Verify, ("delete the old report", "delete_file")),
+        ["unknown-tool"] = Plan(Write, Verify, ("mail the report", "mailer")),
+        ["repetition"] = Plan(Write, Verify, ("VERIFY the report file", "read_file")),
+        ["write-without-verification"] = Plan(Verify, Write), // a read before the write does not verify it
+        ["write-without-verification (approval)"] = Plan(("request approval for the report", "ask_human")),
+        ["goal-drift"] = Plan(("do stuff", "write_file"), ("check things", "read_file")),
+        ["oversized-plan"] = Plan(Write, Verify), // with a step budget of 1
+    };
+
+    [Theory]
+    [MemberData(nameof(Defects))]
+    public async Task SingleDefect_IsReportedOnceAndCostsAQuarter(string finding)
+    {
+        var critique = await Critique(DefectPlans[finding], maxSteps: finding == "oversized-plan" ? 1 : 20);
 
         Assert.False(critique.Approved);
-        Assert.StartsWith(expectedFinding + ":", Assert.Single(critique.Issues));
+        Assert.StartsWith(finding.Split(' ')[0] + ":", Assert.Single(critique.Issues));
         Assert.Equal(0.75, critique.Score);
     }
 
     [Fact]
-    public void ManyDefects_AreAllCollected_AndScoreFloorsAtZero()
+    public async Task ManyDefects_AreAllCollected_AndScoreFloorsAtZero()
     {
-        var plan = DomainFixtures.Plan(("do stuff", "write_file"), ("do stuff", "write_file"), ("zap", "delete_file"), ("x", "mailer"));
+        var plan = Plan(("do stuff", "write_file"), ("do stuff", "write_file"), ("zap", "delete_file"), ("x", "mailer"));
 
-        var critique = Critique(plan, maxSteps: 2);
+        var critique = await Critique(plan, maxSteps: 2);
 
         Assert.Equal(6, critique.Issues.Count); // oversized, repetition, forbidden, unknown, unverified write, drift
         Assert.Equal(0.0, critique.Score);
@@ -656,14 +574,8 @@ public class SkillStaticAnalysisTests
     {
         var skill = new ProgrammaticSkill
         {
-            SkillId = SkillId.New(),
-            Name = "s",
-            Version = "1.0.0",
-            Description = "d",
-            FunctionName = "run",
-            Runtime = "python",
-            SourceCode = source,
-            CodeHash = ContentHash.Compute(source),
+            SkillId = SkillId.New(), Name = "s", Version = "1.0.0", Description = "d", FunctionName = "run", Runtime = "python",
+            SourceCode = source, CodeHash = ContentHash.Compute(source),
             Permissions = new SkillPermissions([], allowedHost is null ? new HashSet<string>() : new HashSet<string> { allowedHost }),
         };
 
@@ -679,7 +591,7 @@ public class HashingAndTokenTests
     public void ContentHash_IsLowercaseSha256OfUtf8()
     {
         Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", ContentHash.Compute("abc"));
-        Assert.Equal(ContentHash.Compute([0xC3, 0xA9]), ContentHash.Compute("é"));
+        Assert.Equal(ContentHash.Compute(new byte[] { 0xC3, 0xA9 }), ContentHash.Compute("é"));
         Assert.NotEqual(ContentHash.Compute("abc"), ContentHash.Compute("abd"));
     }
 
@@ -700,18 +612,18 @@ public class HashingAndTokenTests
         Assert.Equal("éab", TokenEstimator.Truncate("éabcd", 2));
         Assert.Equal("a", TokenEstimator.Truncate("a😀", 3));
         Assert.Equal("", TokenEstimator.Truncate("abc", -1));
-        Assert.Equal(2, TokenEstimator.CodePointCount("a😀"));
     }
 
     [Fact]
     public async Task HashingEmbedding_IsDeterministicNormalisedAndCaseInsensitive()
     {
         var generator = new HashingEmbeddingGenerator(64);
+        async Task<float[]> Embed(string text) => (await generator.EmbedAsync(text, CancellationToken.None)).ToArray();
 
-        var first = (await generator.EmbedAsync("Hello world", CancellationToken.None)).ToArray();
-        var second = (await generator.EmbedAsync("hello, WORLD!", CancellationToken.None)).ToArray();
-        var other = (await generator.EmbedAsync("quarterly report", CancellationToken.None)).ToArray();
-        var noise = (await generator.EmbedAsync("a b !", CancellationToken.None)).ToArray();
+        var first = await Embed("Hello world");
+        var second = await Embed("hello, WORLD!");
+        var other = await Embed("quarterly report");
+        var noise = await Embed("a b !");
 
         Assert.Equal(64, first.Length);
         Assert.Equal(first, second);

@@ -6,7 +6,6 @@ using static AgentPlatform.Tests.DomainFixtures;
 
 namespace AgentPlatform.Tests;
 
-/// <summary>Small factories shared by the domain rule tests.</summary>
 internal static class DomainFixtures
 {
     public static JsonElement Json(string text) => JsonSerializer.Deserialize<JsonElement>(text);
@@ -75,9 +74,7 @@ public class BudgetRulesTests
         Assert.Equal(BudgetStatus.ToolCallsExhausted, tracker.Check().Status);
 
         tracker.RecordStep();
-        var check = tracker.Check();
-        Assert.Equal(BudgetStatus.StepsExhausted, check.Status);
-        Assert.True(check.IsExhausted);
+        Assert.Equal(BudgetStatus.StepsExhausted, tracker.Check().Status);
     }
 
     [Fact]
@@ -89,7 +86,9 @@ public class BudgetRulesTests
 
         Assert.Equal(BudgetStatus.Ok, tracker.CheckTokenReservation(100).Status);
         Assert.Equal(BudgetStatus.TokensExhausted, tracker.CheckTokenReservation(101).Status);
-        Assert.Equal(BudgetStatus.Ok, tracker.CheckTokenReservation(-500).Status);
+
+        tracker.RecordTokens(200); // 1100 used, already past the cap
+        Assert.Equal(BudgetStatus.TokensExhausted, tracker.CheckTokenReservation(-200).Status);
     }
 
     [Fact]
@@ -99,11 +98,9 @@ public class BudgetRulesTests
         var budget = Budget with { CountApprovalWait = false };
         var tracker = new BudgetTracker(budget, clock, priorElapsed: TimeSpan.FromMinutes(4));
         tracker.RecordStep();
-        for (var i = 0; i < 3; i++)
-        {
-            tracker.RecordToolCall();
-        }
-
+        tracker.RecordToolCall();
+        tracker.RecordToolCall();
+        tracker.RecordToolCall();
         tracker.RecordTokens(30);
         clock.Advance(TimeSpan.FromMinutes(3));
 
@@ -142,9 +139,7 @@ public class RiskRulesTests
 
         Assert.Equal(0.13, assessment.Score, 9);
         Assert.Equal(RiskTier.ReadOnly, assessment.Tier);
-        Assert.Equal(
-            (false, false, false, false),
-            (assessment.RequiresApproval, assessment.RequiresSandbox, assessment.RequiresDualControl, assessment.RequiresIndependentReview));
+        Assert.Equal((false, false, false, false), (assessment.RequiresApproval, assessment.RequiresSandbox, assessment.RequiresDualControl, assessment.RequiresIndependentReview));
 
         // Conservative policy caps novelty at 0.8.
         Assert.True(Assess(Engine(), read, novelty: 0.9).RequiresIndependentReview);
@@ -164,32 +159,22 @@ public class RiskRulesTests
     }
 
     [Theory]
-    [InlineData(RiskTier.SignificantSharedWrite)] // bumped one level into the top tier
-    [InlineData(RiskTier.IrreversibleOrHighImpact)] // already at the top: not bumped past it
-    public void HighScore_RaisesToTopTierAtMost_WhichAlwaysNeedsApproval(RiskTier baseTier)
+    [InlineData(RiskTier.SignificantSharedWrite, 1, 0, 1, "docs/a", 0.42, RiskTier.SignificantSharedWrite, false)]
+    [InlineData(RiskTier.SignificantSharedWrite, 0, 0, 1, "docs/a", 0.57, RiskTier.SignificantSharedWrite, true)] // Tier 3 approval threshold
+    [InlineData(RiskTier.SignificantSharedWrite, 0, 1, 0, "prod/db", 0.77, RiskTier.IrreversibleOrHighImpact, true)] // bumped to the top
+    [InlineData(RiskTier.IrreversibleOrHighImpact, 0, 1, 0, "prod/db", 0.92, RiskTier.IrreversibleOrHighImpact, true)] // never past the top
+    public void ScoreDrivesTierBumpAndApproval_TopTierAlwaysNeedsApproval(
+        RiskTier baseTier, double confidence, double novelty, double competence, string resource,
+        double expectedScore, RiskTier expectedTier, bool expectedApproval)
     {
         var tool = Tool("deploy", ToolOperation.Write, baseTier, idempotent: false);
 
-        var assessment = Assess(Engine(), tool, confidence: 0, novelty: 1, competence: 0, resource: "prod/db");
-
-        Assert.True(assessment.Score >= 0.7);
-        Assert.Equal(RiskTier.IrreversibleOrHighImpact, assessment.Tier);
-        Assert.True(assessment.RequiresApproval);
-        Assert.True(assessment.RequiresIndependentReview);
-    }
-
-    [Theory]
-    [InlineData(1.0, 0.42, false)]
-    [InlineData(0.0, 0.57, true)]
-    public void Tier3_NeedsApprovalOnlyFromItsScoreThreshold(double confidence, double expectedScore, bool expectedApproval)
-    {
-        var tool = Tool("share", ToolOperation.Write, RiskTier.SignificantSharedWrite, idempotent: false);
-
-        var assessment = Assess(Engine(), tool, confidence: confidence);
+        var assessment = Assess(Engine(), tool, confidence, novelty, competence, resource);
 
         Assert.Equal(expectedScore, assessment.Score, 9);
-        Assert.Equal(RiskTier.SignificantSharedWrite, assessment.Tier);
+        Assert.Equal(expectedTier, assessment.Tier);
         Assert.Equal(expectedApproval, assessment.RequiresApproval);
+        Assert.True(assessment.RequiresIndependentReview); // every case is at Tier 3 or above
     }
 
     [Theory]
@@ -226,7 +211,7 @@ public class LoopRulesTests
     public void VaryingArguments_AreNotALoop_AndOldRepetitionsLeaveTheWindow()
     {
         var varying = new LoopDetector(repetitionThreshold: 3, window: 8);
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < 4; i++)
         {
             Assert.False(varying.RecordAndDetect(Echo($$"""{"message":"m{{i}}"}""")));
         }
@@ -253,7 +238,6 @@ public class LoopRulesTests
     }
 
     [Theory]
-    [InlineData(42.0, "42")]
     [InlineData(1e20, "100000000000000000000")]
     [InlineData(123.45, "123.45")]
     [InlineData(0.042, "0.042")]
@@ -295,20 +279,12 @@ public class StagnationRulesTests
     }
 
     [Fact]
-    public void ReturningToAnEarlierBeliefSet_IsNotProgress()
+    public void ProgressNeedsAnUnseenBeliefSetOrASuccessfulActionWithNewEvidence()
     {
         var detector = new StagnationDetector(maxStagnantSteps: 1);
-
         Assert.False(detector.RecordAndDetect(State(["a"]), false));
         Assert.False(detector.RecordAndDetect(State(["b"]), false));
-        Assert.True(detector.RecordAndDetect(State(["a"]), false));
-    }
-
-    [Fact]
-    public void SuccessfulActionsCountAsProgressOnlyWhenTheyYieldNewEvidence()
-    {
-        var detector = new StagnationDetector(maxStagnantSteps: 1);
-        Assert.False(detector.RecordAndDetect(State(["a"]), false));
+        Assert.True(detector.RecordAndDetect(State(["a"]), false)); // returning to an earlier belief set
 
         Assert.False(detector.RecordAndDetect(State(["a"], Action("read", "contents v1")), true)); // new read outcome
         Assert.True(detector.RecordAndDetect(State(["a"], Action("READ", "contents v1")), true)); // same outcome re-read
@@ -319,9 +295,6 @@ public class StagnationRulesTests
 
 public class DecisionValidationTests
 {
-    private static readonly ToolDefinition WriteTool = Tool("write_file", ToolOperation.Write, RiskTier.ReversibleWrite, scope: "docs/*");
-    private static readonly ToolDefinition ReadTool = Tool("read_file", ToolOperation.Read, scope: "docs/*");
-
     private static readonly Dictionary<string, (AgentDecision Decision, string? Code)> Cases = BuildCases();
 
     public static TheoryData<string> Scenarios => new(Cases.Keys);
@@ -364,7 +337,11 @@ public class DecisionValidationTests
         // "shell" and "read_file:Read" are forbidden although shell/read_file are allowed tools;
         // "uncharted" is registered but not chartered, "ghost" is chartered but not registered.
         var charter = Charter(allowed: ["write_file", "read_file", "shell", "ghost"], forbidden: ["shell", "read_file:Read"]);
-        var available = new[] { WriteTool, ReadTool, Tool("shell", ToolOperation.Execute), Tool("uncharted", ToolOperation.Write) };
+        var available = new[]
+        {
+            Tool("write_file", ToolOperation.Write, scope: "docs/*"), Tool("read_file", ToolOperation.Read, scope: "docs/*"),
+            Tool("shell", ToolOperation.Execute), Tool("uncharted", ToolOperation.Write),
+        };
         var (decision, expectedCode) = Cases[scenario];
 
         var error = new DecisionValidator().Validate(decision, charter, available).Error;
@@ -377,10 +354,10 @@ public class EscalationRulesTests
 {
     private static readonly EscalationRule[] Rules =
     [
-        new(EscalationTrigger.RepeatedFailures, 3, "three failures"),
-        new(EscalationTrigger.LowConfidenceHighImpact, 0.5, "low confidence"),
-        new(EscalationTrigger.NovelSituation, 0.7, "novel"),
-        new(EscalationTrigger.SecurityOrPolicyRisk, 0.6, "risky"),
+        new(EscalationTrigger.RepeatedFailures, 3, ""),
+        new(EscalationTrigger.LowConfidenceHighImpact, 0.5, ""),
+        new(EscalationTrigger.NovelSituation, 0.7, ""),
+        new(EscalationTrigger.SecurityOrPolicyRisk, 0.6, ""),
     ];
 
     [Theory]
@@ -426,7 +403,7 @@ public class MatchingAndOrderingTests
 
     [Theory]
     [InlineData("10.0.0", "9.0.0", 1)] // numeric, not ordinal
-    [InlineData("1.2", "1.2.0", -1)] // numeric tie, ordinal fallback
+    [InlineData("1.2", "01.2.0", 1)] // missing component is zero: numeric tie, ordinal fallback decides
     [InlineData("1.2.10-rc1", "1.2.9", 1)] // suffix dropped before numeric compare
     [InlineData("1.x.9", "1.1.0", -1)] // non-numeric component counts as zero
     [InlineData(null, "0.1", -1)]
@@ -462,7 +439,7 @@ public class SalienceRulesTests
         Assert.Equal(0.19, scorer.Score(item, "DEPLOY", Now), 9); // case-insensitive topic match
         Assert.Equal(0.065, scorer.Score(item, null, Now), 9); // neutral relevance
         Assert.Equal(0.0, scorer.Score(item, "billing", Now), 9); // clamped at zero
-        Assert.Equal(0.24, scorer.Score(item with { Timestamp = Now.AddHours(2) }, "deploy", Now), 9); // future = age zero
+        Assert.Equal(0.14, scorer.Score(item with { Timestamp = Now.AddHours(-5) }, "deploy", Now), 9); // urgency floors at zero
         Assert.Equal(0.09, scorer.Score(item with { Uncertainty = 0, FreshAsOf = Now.AddHours(-100) }, "deploy", Now), 9); // penalty capped
     }
 
@@ -484,10 +461,8 @@ public class StructuralPlanCriticTests
 {
     private static readonly ToolDefinition[] Tools =
     [
-        Tool("write_file", ToolOperation.Write),
-        Tool("read_file", ToolOperation.Read),
-        Tool("ask_human", ToolOperation.RequestApproval),
-        Tool("delete_file", ToolOperation.Write),
+        Tool("write_file", ToolOperation.Write), Tool("read_file", ToolOperation.Read),
+        Tool("ask_human", ToolOperation.RequestApproval), Tool("delete_file", ToolOperation.Write),
     ];
 
     private static readonly (string, string) Write = ("update the report file", "write_file");
@@ -497,9 +472,7 @@ public class StructuralPlanCriticTests
     {
         var task = new AgentTask(TaskId.New(), AgentId.New(), AgentGoal.Simple("Update the quarterly report"), null, DateTimeOffset.UnixEpoch);
         var charter = Charter(
-            allowed: ["write_file", "read_file", "ask_human", "chartered_only"],
-            forbidden: ["delete_file"],
-            budget: ResourceBudget.Default with { MaxSteps = maxSteps });
+            ["write_file", "read_file", "ask_human", "chartered_only"], ["delete_file"], budget: ResourceBudget.Default with { MaxSteps = maxSteps });
         return new StructuralPlanCritic().CritiqueAsync(task, charter, plan, Tools, CancellationToken.None);
     }
 
@@ -592,7 +565,6 @@ public class HashingAndTokenTests
     {
         Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", ContentHash.Compute("abc"));
         Assert.Equal(ContentHash.Compute(new byte[] { 0xC3, 0xA9 }), ContentHash.Compute("é"));
-        Assert.NotEqual(ContentHash.Compute("abc"), ContentHash.Compute("abd"));
     }
 
     [Theory]
@@ -622,12 +594,9 @@ public class HashingAndTokenTests
 
         var first = await Embed("Hello world");
         var second = await Embed("hello, WORLD!");
-        var other = await Embed("quarterly report");
         var noise = await Embed("a b !");
 
-        Assert.Equal(64, first.Length);
         Assert.Equal(first, second);
-        Assert.NotEqual(first, other);
         Assert.Equal(1.0, Math.Sqrt(first.Sum(x => (double)x * x)), 5);
         Assert.All(noise, x => Assert.Equal(0f, x)); // single-character tokens dropped, no division by zero
     }

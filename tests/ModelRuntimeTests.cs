@@ -202,21 +202,6 @@ public sealed class ModelRuntimeTests
         Assert.Equal(0, ModelBias.MaxResolvableBias(new ModelConfig(local, Bias: 0)));
     }
 
-    private sealed class Artifacts : IArtifactStore
-    {
-        private readonly Dictionary<ArtifactId, byte[]> _blobs = [];
-
-        public Task<ArtifactReference> PutAsync(ReadOnlyMemory<byte> content, string mediaType, string? description, CancellationToken ct)
-        {
-            var reference = new ArtifactReference(ArtifactId.New(), "", mediaType, content.Length, description);
-            _blobs[reference.Id] = content.ToArray();
-            return Task.FromResult(reference);
-        }
-
-        public Task<ReadOnlyMemory<byte>?> GetAsync(ArtifactId id, CancellationToken ct) =>
-            Task.FromResult<ReadOnlyMemory<byte>?>(_blobs.TryGetValue(id, out var bytes) ? bytes : null);
-    }
-
     private sealed class Capture : IStructuredModelClient
     {
         public ModelRequest? Seen { get; private set; }
@@ -231,7 +216,7 @@ public sealed class ModelRuntimeTests
     [Fact]
     public async Task Vision_client_hands_image_evidence_to_the_model_and_leaves_other_artifacts_out()
     {
-        var store = new Artifacts();
+        var store = new TestArtifactStore();
         var png = await store.PutAsync(new byte[] { 1, 2, 3 }, "image/png", null, default);
         var text = await store.PutAsync(new byte[] { 4 }, "text/plain", null, default);
         var inner = new Capture();

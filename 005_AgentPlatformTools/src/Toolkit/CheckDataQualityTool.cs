@@ -1,12 +1,47 @@
+using System.ComponentModel;
 using System.Text.Json;
 using AgentPlatform.Abstractions;
 
 namespace AgentPlatform.Tools.Toolkit;
 
+/// <summary>Arguments of check-data-quality: a table file (Path, with Sheet for xlsx) or stored records (Entity), and the column that should be unique.</summary>
+public sealed record CheckDataQualityRequest(
+    [property: Description("A .csv, .tsv, .xlsx or .json table in the workspace; give this or entity.")]
+    string? Path = null,
+    [property: Description("A stored records entity to profile instead of a file; give this or path.")]
+    string? Entity = null,
+    [property: Description("A column whose values should be unique; repeated values are reported.")]
+    string? KeyColumn = null,
+    [property: Description("The sheet of an .xlsx file; the first sheet when left out.")]
+    string? Sheet = null);
+
+/// <summary>
+/// <c>check-data-quality</c> — profiles a table file or stored records for missing cells, columns
+/// mixing value types, duplicate rows and repeated keys.
+/// </summary>
 public sealed class CheckDataQualityTool : ToolkitTool<CheckDataQualityRequest, ToolOutputMap>
 {
     private string? _workspaceRoot;
     private Func<string, string?, CancellationToken, Task<ToolOutputMap>>? _recordsReader;
+
+    /// <summary>
+    /// A null root leaves files out and a null reader leaves records out. With records the scope
+    /// is "*", since an entity's resource is <c>records/&lt;entity&gt;</c>, outside the workspace.
+    /// </summary>
+    public CheckDataQualityTool(string? root, Func<string, string?, CancellationToken, Task<ToolOutputMap>>? recordsReader = null)
+        : base(Define(
+            "check-data-quality",
+            "profile a table for bad data: a .csv, .tsv, .xlsx or .json file (path, with sheet for .xlsx) or stored records "
+            + "(entity); reports per column its type, missing cells and distinct values, columns mixing value types, "
+            + "duplicate rows and, with keyColumn, repeated keys",
+            ToolOperation.Read,
+            SideEffectKind.None,
+            RiskTier.ReadOnly,
+            recordsReader is null ? "workspace/*" : "*",
+            120,
+            30,
+            true))
+        => (_workspaceRoot, _recordsReader) = (root, recordsReader);
 
     public override string ResolveResource(CheckDataQualityRequest request) =>
         request.Entity is not null && request.Path is null ? $"records/{request.Entity}" : WorkspaceResource(request.Path);

@@ -20,7 +20,14 @@ public sealed class CreateDocumentTool : ToolkitTool<CreateDocumentRequest, Tool
         TimeProvider? timeProvider = null)
         : base(Define(
             "create-document",
-            "create a new Word, Excel, PowerPoint, PDF, Markdown, CSV or text file",
+            "create a new Word, Excel, PowerPoint, PDF, Markdown, CSV or text file, by the path's extension; an existing file "
+            + "is never overwritten. blocks is an array of {\"type\": \"heading\", \"text\", \"level\": 1-3 (default 1)}, "
+            + "{\"type\": \"paragraph\", \"text\"}, {\"type\": \"bullets\", \"items\": [\"...\"]} and "
+            + "{\"type\": \"table\", \"rows\": [[header cells], [cells]...]} (cells are strings, numbers, booleans or null); "
+            + "text is plain, without markup. sources is an optional array of {\"id\", \"title\", \"url\"?}, listed as "
+            + "numbered references in that order; a paragraph, bullets or table block cites them with \"source\": an id or a "
+            + "list of ids, shown as [1]. An .xlsx puts each table on a sheet named after the heading above it; a .csv holds "
+            + "only the first table",
             ToolOperation.Write,
             SideEffectKind.Local,
             RiskTier.ReversibleWrite,

@@ -21,6 +21,11 @@ public sealed class DeleteFileTool : ToolkitTool<DeleteFileRequest, DeleteFileRe
     private string workspaceRoot = "";
     private TimeProvider timeProvider = TimeProvider.System;
 
+    public DeleteFileTool(string workspaceRoot, TimeProvider? timeProvider = null)
+        : base(Define("delete-file", "delete a file or directory by moving it into .trash/, where it can be recovered",
+            ToolOperation.Write, SideEffectKind.Local, RiskTier.ReversibleWrite, "workspace/*", 30, 60, false))
+        => (this.workspaceRoot, this.timeProvider) = (workspaceRoot, timeProvider ?? TimeProvider.System);
+
     /// <inheritdoc />
     public override string ResolveResource(DeleteFileRequest request) => WorkspaceResource(request.Path);
 

@@ -12,6 +12,11 @@ public sealed class FileInfoTool : ToolkitTool<FileInfoRequest, IReadOnlyDiction
 {
     private string workspaceRoot = "";
 
+    public FileInfoTool(string workspaceRoot)
+        : base(Define("file-info", "a path's type, size, modified time, content hash and image dimensions",
+            ToolOperation.Read, SideEffectKind.None, RiskTier.ReadOnly, "workspace/*", 30, 120, true))
+        => this.workspaceRoot = workspaceRoot;
+
     /// <inheritdoc />
     public override string ResolveResource(FileInfoRequest request) => WorkspaceResource(request.Path);
 

@@ -10,7 +10,7 @@ public sealed record ReadFileRequest(string Path);
 
 /// <summary>The output of <see cref="ReadFileTool"/>.</summary>
 /// <param name="Path">The path that was read.</param>
-/// <param name="Content">Up to the first 64 KiB of the file, as text.</param>
+/// <param name="Content">Up to the first 64 KiB (the tool's limit) of the file, as text.</param>
 /// <param name="Truncated">True if the file was larger than the returned prefix.</param>
 public sealed record ReadFileResult(string Path, string Content, bool Truncated);
 
@@ -22,6 +22,12 @@ public sealed record ReadFileResult(string Path, string Content, bool Truncated)
 public sealed class ReadFileTool : ToolkitTool<ReadFileRequest, ReadFileResult>
 {
     private string workspaceRoot = "";
+    private readonly int maxBytes;
+
+    public ReadFileTool(string workspaceRoot, int maxBytes = 64 * 1024)
+        : base(Define("read-file", "read a text file in the workspace (its first 64 KiB)", ToolOperation.Read,
+            SideEffectKind.None, RiskTier.ReadOnly, "workspace/*", 30, 120, true))
+        => (this.workspaceRoot, this.maxBytes) = (workspaceRoot, maxBytes);
 
     /// <inheritdoc />
     public override string ResolveResource(ReadFileRequest request) => WorkspaceResource(request.Path);
@@ -39,8 +45,8 @@ public sealed class ReadFileTool : ToolkitTool<ReadFileRequest, ReadFileResult>
             return Task.FromResult(new ReadFileResult(request.Path, "", Truncated: false));
         }
 
-        // At most 64 KiB is returned; a 100 KiB file gives its first 64 KiB with truncated set.
-        const int maxBytes = 64 * 1024;
+        // At most maxBytes (64 KiB by default) is returned; a 100 KiB file gives its first 64 KiB
+        // with truncated set.
         using var stream = File.OpenRead(path);
         var buffer = new byte[maxBytes];
         // A single Read may return fewer bytes than requested; read is used so only the bytes

@@ -34,6 +34,11 @@ public sealed class FindDuplicatesTool : ToolkitTool<FindDuplicatesRequest, Find
 {
     private string workspaceRoot = "";
 
+    public FindDuplicatesTool(string workspaceRoot)
+        : base(Define("find-duplicates", "find files with identical content under a directory",
+            ToolOperation.Read, SideEffectKind.None, RiskTier.ReadOnly, "workspace/*", 120, 30, true))
+        => this.workspaceRoot = workspaceRoot;
+
     /// <inheritdoc />
     public override string ResolveResource(FindDuplicatesRequest request) =>
         WorkspaceResource(request.Path);

@@ -15,6 +15,11 @@ public sealed class MoveFileTool : ToolkitTool<MoveFileRequest, MoveFileResult>
 {
     private string workspaceRoot = "";
 
+    public MoveFileTool(string workspaceRoot)
+        : base(Define("move-file", "move or rename a file or directory within the workspace; never overwrites",
+            ToolOperation.Write, SideEffectKind.Local, RiskTier.ReversibleWrite, "workspace/*", 30, 60, false))
+        => this.workspaceRoot = workspaceRoot;
+
     /// <inheritdoc />
     public override string ResolveResource(MoveFileRequest request) => WorkspaceResource(request.From);
 

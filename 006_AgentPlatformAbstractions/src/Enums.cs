@@ -257,6 +257,7 @@ public enum RunStatus
     Denied,
     ToolFailed,
     BudgetExhausted,
+    Escalated,
 }
 
 public enum EscalationDirectiveKind

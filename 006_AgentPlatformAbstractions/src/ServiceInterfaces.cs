@@ -70,6 +70,9 @@ public interface ITaskTransitionStore
 /// </summary>
 public interface ITrajectoryRecorder
 {
+    /// <summary>Appends one event to its task's trajectory.</summary>
+    Task RecordAsync(TrajectoryEvent trajectoryEvent, CancellationToken ct);
+
     /// <summary>
     /// Returns the task's trajectory events in recording order.
     /// </summary>

@@ -14,6 +14,18 @@ public sealed class OrchestrationOptions
 }
 
 /// <summary>
+/// Circuit-breaker state. The orchestrator is scoped (one scope per task), so this state lives
+/// outside it: one process-wide instance unless a caller injects its own.
+/// </summary>
+public sealed class OrchestrationCircuitState
+{
+    internal static readonly OrchestrationCircuitState Shared = new();
+    internal readonly Lock Gate = new();
+    internal int ConsecutiveFailures;
+    internal DateTimeOffset OpenedAt = DateTimeOffset.MinValue;
+}
+
+/// <summary>
 /// Abstraction over Durable Task Framework concepts: runs an agent task as a durable operation with
 /// retries, backoff, persisted status, checkpoint-aware resumption, duplicate suppression, and a
 /// lightweight circuit breaker.
@@ -26,9 +38,7 @@ public sealed class DurableTaskOrchestrator
     private readonly TimeProvider _clock;
     private readonly ILogger<DurableTaskOrchestrator> _logger;
     private readonly OrchestrationOptions _options;
-    private readonly Lock _circuitLock = new();
-    private int _consecutiveFailures;
-    private DateTimeOffset _circuitOpenedAt = DateTimeOffset.MinValue;
+    private readonly OrchestrationCircuitState _circuit;
 
     public DurableTaskOrchestrator(
         ILocalAgentRuntime runtime,
@@ -36,8 +46,10 @@ public sealed class DurableTaskOrchestrator
         ITaskTransitionStore transitions,
         TimeProvider timeProvider,
         IOptions<OrchestrationOptions> options,
-        ILogger<DurableTaskOrchestrator> logger)
+        ILogger<DurableTaskOrchestrator> logger,
+        OrchestrationCircuitState? circuit = null)
     {
+        _circuit = circuit ?? OrchestrationCircuitState.Shared;
         _runtime = runtime;
         _store = lifecycle;
         _transitions = transitions;
@@ -107,13 +119,13 @@ public sealed class DurableTaskOrchestrator
             var result = await _runtime.RunAsync(task, ct).ConfigureAwait(false);
             await ApplyTerminalStatusAsync(task, result, ct).ConfigureAwait(false);
             // Any success resets the count, so the breaker tracks consecutive failures across
-            // every task run by this instance.
+            // every task run by orchestrators sharing this state.
             RecordSuccess();
             return result;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            await _store.SetStatusAsync(task.Id, AgentTaskStatus.Cancelled, ct).ConfigureAwait(false);
+            await _store.SetStatusAsync(task.Id, AgentTaskStatus.Cancelled, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
         catch (CheckpointConflictException conflict)
@@ -191,6 +203,7 @@ public sealed class DurableTaskOrchestrator
             RunStatus.Cancelled => AgentTaskStatus.Cancelled,
             RunStatus.Failed => AgentTaskStatus.Failed,
             RunStatus.Denied or RunStatus.ToolFailed => AgentTaskStatus.AwaitingApproval,
+            RunStatus.Escalated => AgentTaskStatus.Escalated,
             _ => AgentTaskStatus.Failed,
         };
 
@@ -209,15 +222,15 @@ public sealed class DurableTaskOrchestrator
 
     private bool IsCircuitOpen()
     {
-        using (_circuitLock.EnterScope())
+        using (_circuit.Gate.EnterScope())
         {
             // Once the cooldown has passed, the counter is reset to zero, so it takes another full
             // threshold of failures to reopen the circuit.
-            if (_consecutiveFailures < _options.CircuitBreakerThreshold)
+            if (_circuit.ConsecutiveFailures < _options.CircuitBreakerThreshold)
                 return false;
-            if (_clock.GetUtcNow() - _circuitOpenedAt >= _options.CircuitBreakerCooldown)
+            if (_clock.GetUtcNow() - _circuit.OpenedAt >= _options.CircuitBreakerCooldown)
             {
-                _consecutiveFailures = 0;
+                _circuit.ConsecutiveFailures = 0;
                 return false;
             }
             return true;
@@ -226,19 +239,19 @@ public sealed class DurableTaskOrchestrator
 
     private void RecordSuccess()
     {
-        using (_circuitLock.EnterScope())
-            _consecutiveFailures = 0;
+        using (_circuit.Gate.EnterScope())
+            _circuit.ConsecutiveFailures = 0;
     }
 
     private void RecordFailure()
     {
-        using (_circuitLock.EnterScope())
+        using (_circuit.Gate.EnterScope())
         {
-            _consecutiveFailures++;
+            _circuit.ConsecutiveFailures++;
             // Using == means the open time is stamped only when the threshold is first reached.
             // Further failures from runs already in flight do not extend the cooldown.
-            if (_consecutiveFailures == _options.CircuitBreakerThreshold)
-                _circuitOpenedAt = _clock.GetUtcNow();
+            if (_circuit.ConsecutiveFailures == _options.CircuitBreakerThreshold)
+                _circuit.OpenedAt = _clock.GetUtcNow();
         }
     }
 

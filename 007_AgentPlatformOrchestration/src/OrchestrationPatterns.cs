@@ -27,7 +27,7 @@ public static class OrchestrationPatterns
         {
             var effective = goal;
             // Only agents after the first get context. The goal's own constraints are kept and one
-            // context line is appended, e.g. "Context from previous agent (succeeded): ...".
+            // context line is appended, e.g. "Context from previous agent (completed): ...".
             if (previous is not null)
             {
                 effective = goal with
@@ -78,7 +78,7 @@ public static class OrchestrationPatterns
     }
 
     /// <summary>
-    /// Uses the JSON camel-case policy, so RunStatus.Completed becomes "succeeded".
+    /// Uses the JSON camel-case policy, so RunStatus.Completed becomes "completed".
     /// </summary>
     internal static string CamelCase<T>(T value) where T : struct, Enum
     {

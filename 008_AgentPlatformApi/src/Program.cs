@@ -98,8 +98,8 @@ builder.Services.AddOpaPolicyEngine(builder.Configuration);
 builder.Services.Configure<PolicyEngineOptions>(o =>
     o.Rules.Add(new PolicyRule(
         "demo-allow-note", PolicyEffect.Allow,
-        agentIdPattern: "demo", toolPattern: "note:*", inputPattern: "notes/*",
-        maxRisk: RiskTier.ReversibleWrite, rationale: "demo agent may record notes")));
+        RolePattern: "demo", ActionPattern: "note:*", ResourcePattern: "notes/*",
+        MaxTier: RiskTier.ReversibleWrite, Description: "demo agent may record notes")));
 
 builder.Services.AddAuthentication("ApiKey")
     .AddScheme<ApiKeyAuthenticationOptions, ApiKeyAuthenticationHandler>(

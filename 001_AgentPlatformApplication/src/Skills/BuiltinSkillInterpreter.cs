@@ -68,9 +68,9 @@ public sealed class BuiltinSkillInterpreter : ISkillInterpreter
         new(
             skill.SkillId,
             Succeeded: false,
-            Result: null,
+            Output: null,
             ErrorCode: code,
             ErrorMessage: message,
             Duration: duration,
-            ConsoleTail: []);
+            Observations: []);
 }

@@ -11,7 +11,8 @@ namespace AgentPlatform.Tools;
 /// Runs a sandbox spec as a plain local process. There is no container, so the child shares the
 /// host's user, filesystem and network (<see cref="SandboxIsolation.ProcessOnly"/>). It does get a
 /// fresh scratch folder as its working directory and an environment without variables whose names
-/// look like secrets. The wall clock and the output size are enforced; MaxProcesses and
+/// look like secrets. A spec may instead name its working directory and add environment variables
+/// of its own. The wall clock and the output size are enforced; MaxProcesses and
 /// MaxMemoryMb are not, since a process-level executor has no portable way to enforce them.
 /// </summary>
 public sealed class LocalProcessSandboxExecutor(TimeProvider timeProvider, ILogger<LocalProcessSandboxExecutor> logger) : ISandboxExecutor
@@ -42,10 +43,11 @@ public sealed class LocalProcessSandboxExecutor(TimeProvider timeProvider, ILogg
 
         var hash = CommandHash(spec);
         var started = timeProvider.GetTimestamp();
-        var scratch = Directory.CreateTempSubdirectory("agentplatform-sandbox-");
+        // A spec that names its own folder runs there; only a scratch folder is made (and removed) here.
+        var scratch = spec.WorkingDirectory is null ? Directory.CreateTempSubdirectory("agentplatform-sandbox-") : null;
         try
         {
-            using var process = new Process { StartInfo = StartInfo(spec, scratch.FullName) };
+            using var process = new Process { StartInfo = StartInfo(spec, spec.WorkingDirectory ?? scratch!.FullName) };
             try
             {
                 process.Start();
@@ -93,11 +95,11 @@ public sealed class LocalProcessSandboxExecutor(TimeProvider timeProvider, ILogg
         {
             try
             {
-                scratch.Delete(recursive: true);
+                scratch?.Delete(recursive: true);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
-                logger.LogDebug("sandbox {Hash}: scratch folder {Folder} left behind: {Reason}", hash[..12], scratch.FullName, e.Message);
+                logger.LogDebug("sandbox {Hash}: scratch folder {Folder} left behind: {Reason}", hash[..12], scratch!.FullName, e.Message);
             }
         }
     }
@@ -195,6 +197,13 @@ public sealed class LocalProcessSandboxExecutor(TimeProvider timeProvider, ILogg
         foreach (var name in startInfo.Environment.Keys.Where(IsSecretName).ToList())
         {
             startInfo.Environment.Remove(name);
+        }
+
+        // The spec's own variables come last: the host chose them, so they are kept even when
+        // their names look like secrets.
+        foreach (var (name, value) in spec.Environment ?? new Dictionary<string, string>())
+        {
+            startInfo.Environment[name] = value;
         }
 
         return startInfo;

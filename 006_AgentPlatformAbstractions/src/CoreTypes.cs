@@ -254,6 +254,12 @@ public sealed record SandboxLimits(TimeSpan MaxWallClock, int MaxOutputBytes, in
 /// </summary>
 public sealed record SandboxSpec(string Command, IReadOnlyList<string> Args, string Stdin, SandboxLimits Limits, string? Source)
 {
+    /// <summary>The folder to run in; null gives the run a fresh scratch folder.</summary>
+    public string? WorkingDirectory { get; init; }
+
+    /// <summary>Variables set (or overridden) in the process environment; null adds none.</summary>
+    public IReadOnlyDictionary<string, string>? Environment { get; init; }
+
     public static SandboxSpec Create(
         string command, IReadOnlyList<string> args, string stdin, SandboxLimits? limits = null, string? source = null) =>
         new(command, args, stdin, limits ?? SandboxLimits.Default, source);

@@ -246,6 +246,20 @@ public static partial class DeclarativeAgents
 
     private const string AgentIdNamespacePrefix = "agentplatform:";
 
+    /// <summary>
+    /// The agent id of a role declared without one: a name-based (version 5) UUID of
+    /// "agentplatform:" + role in the <see cref="NamespaceUrl"/> namespace, so the same role gets
+    /// the same id on every load.
+    /// </summary>
+    public static AgentId DeterministicAgentId(string role)
+    {
+        var name = System.Text.Encoding.UTF8.GetBytes(AgentIdNamespacePrefix + role);
+        var hash = System.Security.Cryptography.SHA1.HashData([.. NamespaceUrl.ToByteArray(bigEndian: true), .. name]);
+        hash[6] = (byte)((hash[6] & 0x0F) | 0x50);
+        hash[8] = (byte)((hash[8] & 0x3F) | 0x80);
+        return AgentId.From(new Guid(hash.AsSpan(0, 16), bigEndian: true));
+    }
+
     private static ResourceBudget BuildBudget(DeclarativeBudget? declared)
     {
         var defaults = ResourceBudget.Default;

@@ -42,7 +42,7 @@ public static class VisionHosting
 
     /// <summary>An artifact store that resolves the real store in a fresh scope per operation, so a
     /// client that outlives a scope never reads through a disposed one.</summary>
-    public static IArtifactStore ScopedArtifactStore(IServiceProvider services)
+    public static IArtifactStore ScopedArtifactStore(this IServiceProvider services)
         => new StandardToolkitHosting.ScopedArtifactStore(
             services.GetRequiredService<IServiceScopeFactory>());
 }

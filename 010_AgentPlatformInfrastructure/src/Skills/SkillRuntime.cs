@@ -61,5 +61,5 @@ public sealed class SkillRuntime : ISkillRuntime
 
     /// <summary>A refused run is an outcome, not an exception — the system stayed correct by doing nothing.</summary>
     private static SkillExecutionOutcome Refuse(ProgrammaticSkill skill, string code, string message)
-        => new(skill.SkillId, Completed: false, Result: null, code, message, TimeSpan.Zero, Array.Empty<string>());
+        => new(skill.SkillId, Succeeded: false, Output: null, code, message, TimeSpan.Zero, Array.Empty<string>());
 }

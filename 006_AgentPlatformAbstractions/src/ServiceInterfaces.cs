@@ -192,6 +192,11 @@ public interface IMemoryStore
 public interface IGlobalWorkspace
 {
     /// <summary>
+    /// Adds the item to the workspace; an item with the same id replaces the earlier one.
+    /// </summary>
+    Task PublishAsync(WorkspaceItem item, CancellationToken cancellationToken);
+
+    /// <summary>
     /// Returns the items visible to the requester that match the query, most salient first.
     /// </summary>
     Task<IReadOnlyList<WorkspaceItem>> QueryAsync(WorkspaceQuery query, CancellationToken cancellationToken);

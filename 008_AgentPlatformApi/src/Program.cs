@@ -17,6 +17,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Extensions.Options;
+using OpenTelemetry.Metrics;
 using OpenTelemetry.Resources;
 using OpenTelemetry.Trace;
 
@@ -61,6 +62,9 @@ builder.Services.AddSingleton<INodeGateway>(sp => HttpNodeGateway.Create(
     sp.GetRequiredService<TimeProvider>()));
 
 builder.Services.AddPlatformExampleTools();
+// The demo agent, which the program always has, answers as the A2A peer.
+builder.Services.AddScoped(sp => new A2aServerHandler(sp.GetRequiredService<ILocalAgentRuntime>(),
+    sp.GetRequiredService<ICharterStore>(), DemoSeeder.DemoAgentId, sp.GetService<TimeProvider>()));
 // External MCP servers, configured by file, export their tools as platform tools. Their resources
 // go to a deferred artifact store, which is wired to the real one once the container is built.
 McpServersImport? mcpServers = null;
@@ -445,8 +449,8 @@ api.MapGet("/workspace", async (Guid agentId, HttpContext http, IGlobalWorkspace
 {
     // Tenant boundary on shared workspace content: the row's task has to belong to the caller's tenant.
     var items = await workspace.QueryAsync(new WorkspaceQuery(
-        RequestedBy: AgentId.From(agentId),
-        Limit: 50), ct);
+        Topic: null, TaskId: null, RequestingAgent: AgentId.From(agentId), MaxScope: AccessScope.Global, MinSalience: 0,
+        Take: 50), ct);
     // An item is kept only when the task it belongs to is visible to the caller's tenant.
     var visible = await TenantScope.VisibleAsync(http.User, items, i => i.TaskId, lifecycle, ct);
     return Results.Ok(visible.Select(i => new WorkspaceItemView(i.Id.Value, i.SourceAgent.Value, i.Topic, i.Content, i.Confidence, i.Scope.ToString(), i.Timestamp)));

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 
 namespace AgentPlatform.Tools.Toolkit;
 
@@ -6,7 +7,10 @@ namespace AgentPlatform.Tools.Toolkit;
 /// Input to planning or testing a migration: names the target connection, the script file and the
 /// digest the caller expects that file to have.
 /// </summary>
-public sealed record DbMigrationRequest(string Connection, string File, string Digest);
+public sealed record DbMigrationRequest(
+    [property: Description("The connection the migration is for.")] string Connection,
+    [property: Description("Workspace path of the migration's SQL file.")] string File,
+    [property: Description("The file's digest as db-plan-migration reported it.")] string Digest);
 
 public sealed record DbMigrationFinding(string Code, string Severity, string Message);
 
@@ -38,4 +42,16 @@ public sealed record DbTestMigrationResult(
     string Output,
     bool Truncated);
 
-public sealed record DbBackupRequest(string Connection);
+public sealed record DbBackupRequest(
+    [property: Description("The connection to back up.")] string Connection);
+
+/// <summary>A finished dump: its file name in the backup directory, size and time.</summary>
+public sealed record DbBackupResult(string Connection, string File, long SizeBytes, DateTimeOffset CreatedAt);
+
+/// <summary>An applied migration and what the server answered.</summary>
+public sealed record DbApplyMigrationResult(
+    string Connection,
+    string File,
+    string Digest,
+    string Output,
+    bool Truncated);

@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using AgentPlatform.Abstractions;
 using AgentPlatform.Domain;
-using AgentPlatform.Domain.Security;
 
 namespace AgentPlatform.Tools.Toolkit;
 

@@ -12,9 +12,27 @@ namespace AgentPlatform.Tools.Toolkit;
 /// so a retried send may produce a second message unless the sender deduplicates.
 /// </summary>
 public sealed class SendMessageTool
-    : ToolkitTool<SendMessageRequest, SendMessageResult>
+    : ToolkitTool<SendMessageRequest, SendMessageResult>, IAgentTool<SendMessageRequest, SendMessageResult>
 {
     private Func<string, string, string, CancellationToken, Task<string>>? sender;
+
+    /// <summary>
+    /// A tool with no sender yet: until <see cref="Configure"/> is called every send fails as
+    /// unconfigured. The channel is a sensitive argument: it must not come from untrusted content.
+    /// </summary>
+    public SendMessageTool()
+        : base(Define(
+            "send-message",
+            "send a message (subject and body) to a named channel; a sent message cannot be taken back",
+            ToolOperation.Write,
+            SideEffectKind.ExternalCommunication,
+            RiskTier.SignificantSharedWrite,
+            "messages/*",
+            30,
+            10,
+            false) with { SensitiveArguments = ["channel"] })
+    {
+    }
 
     /// <summary>
     /// A later call replaces the earlier sender; returns this so setup can be chained.
@@ -34,6 +52,10 @@ public sealed class SendMessageTool
             ? null!
             : $"messages/{request.Channel.Trim()}";
 
+    /// <summary>The channel and subject, for the approver.</summary>
+    string? IAgentTool<SendMessageRequest, SendMessageResult>.ApprovalDetail(SendMessageRequest request)
+        => $"to '{request.Channel}': {request.Subject}";
+
     public override async Task<SendMessageResult> ExecuteAsync(
         SendMessageRequest request,
         ToolContext context,
@@ -42,8 +64,11 @@ public sealed class SendMessageTool
         // Fails before any send when Configure was never called.
         var invoke = sender
             ?? throw Unconfigured("send-message");
-        // The sender receives channel, subject and body in that order.
-        var id = await invoke(request.Channel, request.Subject, request.Body, ct).ConfigureAwait(false);
+        if (string.IsNullOrWhiteSpace(request.Channel))
+            throw new ToolExecutionException("send-message.empty_channel", "send-message needs a channel");
+        // The sender receives channel, subject and body in that order; the channel trimmed, as the
+        // resource the call was authorized for names it.
+        var id = await invoke(request.Channel.Trim(), request.Subject, request.Body, ct).ConfigureAwait(false);
         return new SendMessageResult(id);
     }
 }

@@ -352,7 +352,7 @@ public static partial class TableFiles
         return new TableFile("json", grid, columns, null, null);
     }
 
-    private static object? JsonValue(JsonElement value) => value.ValueKind switch
+    internal static object? JsonValue(JsonElement value) => value.ValueKind switch
     {
         JsonValueKind.String => value.GetString(),
         // Whole numbers stay exact as longs: a 19-digit id must not collide with its neighbour.

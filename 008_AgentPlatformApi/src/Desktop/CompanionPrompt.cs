@@ -9,6 +9,9 @@ namespace AgentPlatform.Api.Desktop;
 /// </summary>
 public static class CompanionPrompt
 {
+    /// <summary>The role the companion speaks in.</summary>
+    public static readonly AgentRole Role = new("companion");
+
     /// <summary>
     /// The platform's fixed policy items for one Verse turn:
     /// the persona, the remember/topics contract, the agent-delegation

@@ -1,5 +1,3 @@
-using AgentPlatform.Abstractions.Tools;
-using AgentPlatform.Abstractions.ToolServers;
 
 namespace AgentPlatform.Api.Desktop;
 

@@ -352,7 +352,7 @@ public sealed class AgentActionGateway(
             // The staged path is taken only for a tool that offers transactional execution; a risk
             // that asks for it on a tool without it runs the plain path.
             if (tool.Transactional is { } transactional
-                && (risk.RequiresTransactionalExecution || proposal.Operation == ToolOperation.Admin))
+                && (risk.RequiresTransactionalExecution || proposal.Operation is ToolOperation.Admin or ToolOperation.Transact))
             {
                 actionResult = await ExecuteTransactionalAsync(
                     task, tool, request, context, proposal, authorization, cancellationToken).ConfigureAwait(false);
@@ -1006,6 +1006,11 @@ public sealed class AgentActionGateway(
             return tainted;
         }
 
+        // Once the run has read external data, a value the operator never named may have come from
+        // it in another spelling, so it is held like a verbatim copy.
+        var readExternal = state.PendingObservations.Any(o => o.Trust == TrustLevel.UntrustedExternalData)
+            || state.ActionHistory.Any(a => a.OutcomeTrust == TrustLevel.UntrustedExternalData);
+
         var corroboration = task.Goal;
         var criteria = corroboration.Criteria ?? [];
         // The operator material is joined into one lower-cased string, so a value appearing
@@ -1048,7 +1053,7 @@ public sealed class AgentActionGateway(
 
                 var needle = value.ToLowerInvariant();
                 if (!operatorMaterial.Contains(needle, StringComparison.Ordinal)
-                    && entries.Any(e => e.Contains(needle, StringComparison.Ordinal)))
+                    && (readExternal || entries.Any(e => e.Contains(needle, StringComparison.Ordinal))))
                 {
                     tainted.Add(name);
                     // One tainted value is enough; the argument is reported once and the remaining

@@ -33,12 +33,15 @@ public sealed class CentralModelEscalationService : IEscalationService
     {
         _logger.LogInformation("Escalating task {TaskId} to central model: {Trigger} — {Reason}",
             escalation.TaskId, escalation.Trigger, escalation.Reason);
+        // An escalation may come without a packet; the model then gets the reason alone.
+        var packet = escalation.Packet ?? new CognitivePacket(escalation.AgentId, escalation.TaskId,
+            AgentGoal.Simple(escalation.Reason), [], [], [], null, 0, 1, 1, escalation.Reason);
         // The escalation is audited before the model is called, so a failed or cancelled model
         // call still leaves a record that it was raised.
         await _audit.AppendAsync(new AuditEvent(
             Guid.CreateVersion7(), _timeProvider.GetUtcNow(), AuditCategory.Escalation, escalation.TaskId, escalation.AgentId,
             escalation.Trigger.ToString(), "raised",
-            $"packet: {escalation.Packet.Beliefs.Count} beliefs, {escalation.Packet.Evidence.Count} evidence refs"), cancellationToken).ConfigureAwait(false);
+            $"packet: {packet.Beliefs.Count} beliefs, {packet.Evidence.Count} evidence refs"), cancellationToken).ConfigureAwait(false);
 
         // The policy item is the only trusted context; the agent's beliefs and evidence keep their
         // own trust levels from the packet.
@@ -49,8 +52,8 @@ public sealed class CentralModelEscalationService : IEscalationService
                 [new ContextItem("escalation-policy",
                     "You are the central reasoning model. A local agent has escalated. Review its beliefs and evidence and return a structured directive. Continue with guidance (optionally a revised plan), abort, or defer to a human. Your guidance is advice, not authority: authorization, budgets, and human approval still apply downstream.",
                     TrustLevel.SystemPolicy)],
-                escalation.Packet.Goal,
-                BuildEvidence(escalation.Packet, escalation.Reason),
+                packet.Goal,
+                BuildEvidence(packet, escalation.Reason),
                 [],
                 new TokenAllocation(3000, 0, 0, 6000, 2000)),
             SchemaName: "EscalationDirective",

@@ -51,7 +51,18 @@ public sealed class LocalAgentRuntime(
         using var span = AgentTelemetry.StartAgentSpan("agent.run", task.AssignedAgent.ToString(), task.Id.ToString(), task.ParentTaskId?.ToString());
         var charter = await charters.GetAsync(task.AssignedAgent, cancellationToken).ConfigureAwait(false)
             ?? throw new InvalidOperationException($"No charter for agent {task.AssignedAgent}.");
-        var run = new Run(task, charter, await LoadStateAsync(task, charter, cancellationToken).ConfigureAwait(false), this);
+        AgentState state;
+        try
+        {
+            state = await LoadStateAsync(task, charter, cancellationToken).ConfigureAwait(false);
+        }
+        catch (NotSupportedException ex)
+        {
+            // A checkpoint this runtime cannot read (one from a newer runtime) is refused, not misread.
+            return new AgentRunResult(task.Id, RunStatus.Failed, "checkpoint refused: " + ex.Message, 0, 0, ModelUsageTotals.Zero);
+        }
+
+        var run = new Run(task, charter, state, this);
         try
         {
             return await run.ExecuteAsync(cancellationToken).ConfigureAwait(false);
@@ -295,7 +306,7 @@ public sealed class LocalAgentRuntime(
                     _consecutiveFailures++;
                     _lastOutcome = "finish rejected: " + string.Join("; ", satisfaction.Reasons);
                     await TransitionAsync(TaskTransitionKind.ResultRejected, _lastOutcome, null, ct).ConfigureAwait(false);
-                    Observe("goal-verifier", $"The goal is not met yet ({string.Join("; ", satisfaction.Reasons)}). Keep working on it.");
+                    Observe("decision-validator", $"The goal is not met yet ({string.Join("; ", satisfaction.Reasons)}). Keep working on it.");
                     return StepOutcome.Continue;
 
                 default:

@@ -32,6 +32,7 @@ builder.Services.AddAgentPlatform(o =>
 {
     o.Persistence = persistence;
     o.ConnectionString = builder.Configuration.GetConnectionString("AgentPlatform");
+    o.DistributedCoordination = builder.Configuration.GetValue<bool>("AgentPlatform:DistributedCoordination");
 });
 // `AgentPlatform:ModelConfigPath` points at a model config file when set; otherwise configuration
 // goes through the standard pipeline.
@@ -222,6 +223,7 @@ foreach (var _collective in _library.Collectives)
 // Order matters: authentication has to run before the rate limiter, because the per-key partition
 // reads the API key id claim from the user; authorization then checks roles against that same
 // principal.
+app.UseWebSockets();   // the desktop's live event stream (/api/v1/events)
 app.UseAuthentication();
 app.UseRateLimiter();
 app.UseAuthorization();

@@ -52,7 +52,8 @@ public sealed class SkillInducer : ISkillInducer
                 new ContextItem("inducer-policy",
                     "You are a skill-maker. From the successful trajectory, extract the INVARIANT procedure as a reusable, " +
                     "parameterized function. No hard-coded paths, ids, or secrets. Set isReusable false if the trajectory is " +
-                    "too specific to generalize. Prefer runtime 'python' or 'shell'.",
+                    "too specific to generalize. Runtime is 'python', 'javascript' or 'shell' (prefer 'python' or 'shell'); the " +
+                    "program receives its JSON arguments as its last command-line argument and prints one JSON value on stdout.",
                     TrustLevel.SystemPolicy)
             },
             task.Goal,

@@ -104,9 +104,9 @@ public sealed class SkillRouter : ISkillRouter
             // still returned with their reasons.
             var (activatable, reasons) = CheckActivation(skill, query);
 
-            // A skill scoring below MinScore is dropped; with default weights a TestedDraft alone
-            // contributes 0.09 of trust, so it needs other signals to pass 0.15.
-            if (score >= _options.MinScore)
+            // A skill is kept only when its relevance to the goal (the semantic and trigger part of
+            // the score) reaches MinScore; history, recency and trust alone pass 0.15 for any goal.
+            if (_options.WeightSemantic * semantic + _options.WeightTriggers * triggers >= _options.MinScore)
             {
                 matches.Add(new SkillMatch(skill, Math.Clamp(score, 0, 1), signals, activatable, reasons));
             }

@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace AgentPlatform.Application.Skills;
 
 /// <summary>Agent-callable tool that invokes a stored skill by name with JSON arguments.</summary>
-public sealed record UseSkillRequest(string SkillName, string? Version, JsonElement Arguments);
+public sealed record UseSkillRequest(string SkillName, JsonElement Arguments, string? Version = null);
 /// <summary>
 /// Error is null on success and "code: message" otherwise.
 /// </summary>

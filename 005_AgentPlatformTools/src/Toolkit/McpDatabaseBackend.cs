@@ -62,11 +62,14 @@ public sealed class McpDatabaseBackend(Func<DatabaseConnection, IMcpTransport> t
         _servers.Clear();
     }
 
-    /// <summary>The text as a JSON array of rows, when it is one.</summary>
+    /// <summary>
+    /// The text as a JSON array of rows, when it is one or an object whose <c>rows</c> is one (as
+    /// a writing server's tool answers, e.g. enhanced-postgres-mcp-server's <c>execute</c>).
+    /// </summary>
     private static JsonElement? Rows(string text)
     {
         var trimmed = text.TrimStart();
-        if (!trimmed.StartsWith('['))
+        if (!trimmed.StartsWith('[') && !trimmed.StartsWith('{'))
         {
             return null;
         }
@@ -74,7 +77,9 @@ public sealed class McpDatabaseBackend(Func<DatabaseConnection, IMcpTransport> t
         try
         {
             using var document = JsonDocument.Parse(trimmed);
-            return document.RootElement.ValueKind == JsonValueKind.Array ? document.RootElement.Clone() : null;
+            var rows = document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("rows", out var inner)
+                ? inner : document.RootElement;
+            return rows.ValueKind == JsonValueKind.Array ? rows.Clone() : null;
         }
         catch (JsonException)
         {

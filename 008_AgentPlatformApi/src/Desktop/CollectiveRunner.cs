@@ -416,7 +416,7 @@ public sealed class CollectiveRunner(
                 Split the user's request into one to {MaxSteps} steps for its members. Each step names exactly one member, using a name from the evidence section "members", and gives it one clear, self-contained goal that says what done looks like.
                 A step that needs another step's result lists that step's number in "after" (steps are numbered from 1, in the order you list them). Steps with nothing in "after" run at the same time.
                 Use only the members listed. A member that leads a team or is a collective splits its step again among its own members. A node is another computer on the user's network: its agents do its step there, with that computer's files and tools, so give it the work its description says it is for.
-                How this collective works together: {(collective.Coordination.Length == 0 ? "no special rules." : collective.Coordination)}
+                How this collective works together: {(string.IsNullOrEmpty(collective.Coordination) ? "no special rules." : collective.Coordination)}
                 In "reply", say out loud in one or two short sentences that the collective is on it, and who does what.
                 """),
             CompanionPrompt.Policy(
@@ -436,7 +436,7 @@ public sealed class CollectiveRunner(
             Split the request into one to {MaxSteps} steps. Each step names exactly one member from the evidence section "members": one of {lead.Role.Value}'s reports, or {lead.Role.Value} itself for a step it does best. Give each one clear, self-contained goal that says what done looks like.
             A step that needs another step's result lists that step's number in "after" (steps are numbered from 1, in the order you list them). Steps with nothing in "after" run at the same time.
             A member that leads a team or is a collective splits its step again among its own members. A node is another computer on the user's network: its agents do its step there, with that computer's files and tools.
-            How this collective works together: {(collective.Coordination.Length == 0 ? "no special rules." : collective.Coordination)}
+            How this collective works together: {(string.IsNullOrEmpty(collective.Coordination) ? "no special rules." : collective.Coordination)}
             In "reply", say out loud, as Verse, in one or two short sentences, that {lead.Role.Value} has the request and who does what.
             """),
         CompanionPrompt.Policy(

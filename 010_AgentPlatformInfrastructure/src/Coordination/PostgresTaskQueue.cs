@@ -80,6 +80,12 @@ public sealed class PostgresTaskQueue : ITaskQueue
             {
                 return null;
             }
+            catch (NpgsqlException)
+            {
+                // The database is unreachable for now (readiness answers 503): poll again rather
+                // than end the worker, and with it the host.
+                json = null;
+            }
 
             if (json is not null)
             {

@@ -44,10 +44,11 @@ public static partial class DeclarativeAgents
             throw new FileNotFoundException($"Declarative agents file not found: {path}", path);
         }
 
-        // Malformed JSON throws JsonException from Parse here, outside the per-entry handling, so
-        // it carries no entry label.
-        using var document = JsonDocument.Parse(File.ReadAllText(path));
-        return ParseAgentsConfig(document.RootElement, path);
+        // Malformed JSON fails here, outside the per-entry handling, so it carries no entry label.
+        JsonDocument document;
+        try { document = JsonDocument.Parse(File.ReadAllText(path)); }
+        catch (JsonException ex) { throw new DeclarativeConfigException($"{path}: malformed JSON: {ex.Message}", ex); }
+        using (document) return ParseAgentsConfig(document.RootElement, path);
     }
 
     /// <summary>

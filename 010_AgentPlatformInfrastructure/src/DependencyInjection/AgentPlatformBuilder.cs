@@ -104,7 +104,8 @@ public static class AgentPlatformBuilder
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IGoalCriterionEvaluator, ActionSucceededEvaluator>());
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IGoalCriterionEvaluator, ObservationContainsEvaluator>());
         services.TryAddSingleton<IGoalSatisfactionVerifier, CriteriaGoalSatisfactionVerifier>();
-        services.AddSingleton<IPlanCritic, StructuralPlanCritic>();
+        // TryAdd, so a critic the host registered first (ModelPlanCritic, CompositePlanCritic) is kept.
+        services.TryAddSingleton<IPlanCritic, StructuralPlanCritic>();
         // The registry gets every IExecutableTool registered by the time it is first resolved;
         // registering tools after that point has no effect on it.
         services.TryAddSingleton<IToolRegistry>(sp => new ToolRegistry(sp.GetServices<IExecutableTool>()));

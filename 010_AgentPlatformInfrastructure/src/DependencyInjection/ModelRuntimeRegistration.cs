@@ -25,8 +25,8 @@ public static class ModelRuntimeRegistration
         var catalog = ModelCatalog.LoadOrDefault(ResolveCatalogPath(settings.CatalogPath));
         services.AddSingleton(catalog);
 
-        // Any provider value other than Ollama or HuggingFace gets the scripted runtime rather
-        // than failing startup.
+        // Scripted (or no setting) gets the scripted runtime; a name that is not a
+        // ModelProviderKind (e.g. Anthropic: use a model config file) fails startup in the binder.
         return settings.Provider switch
         {
             ModelProviderKind.Ollama => services.AddOllamaFromCatalog(settings, catalog),

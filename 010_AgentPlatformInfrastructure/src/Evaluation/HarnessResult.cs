@@ -1,7 +1,6 @@
 using System.Text.Json;
 using AgentPlatform.Abstractions;
 using AgentPlatform.Domain;
-using AgentPlatform.Memory.Sqlite;
 using AgentPlatform.ModelRuntime;
 using AgentPlatform.Orchestration;
 using AgentPlatform.Policy;
@@ -37,3 +36,14 @@ public sealed record HarnessResult(
     /// </summary>
     public bool Passed => Status == "passed";
 }
+
+/// <summary>One robustness scenario: what it pins and how to run it.</summary>
+public sealed record HarnessScenario(
+    string Id, string Category, string Finding, string Description,
+    Func<CancellationToken, Task<HarnessVerdict>> Run);
+
+/// <summary>A scenario's verdict; Metrics are optional figures worth reporting.</summary>
+public sealed record HarnessVerdict(bool Passed, string Detail, IReadOnlyDictionary<string, object?>? Metrics = null);
+
+/// <summary>Thrown by a scenario that cannot be measured on this machine; the reason is reported.</summary>
+public sealed class HarnessSkipException(string reason) : Exception(reason);

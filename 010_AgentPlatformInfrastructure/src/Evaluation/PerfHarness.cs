@@ -113,8 +113,8 @@ public static class PerfHarness
         // outputs its run will consume.
         var model = new ScriptedModelClient();
         await using var platform = await RobustnessHarness.Platform.CreateAsync(
-            model, RobustnessHarness.Charter(["echo"], maxSteps: 25, maxActions: 25, maxDuration: TimeSpan.FromMinutes(5)),
-            [new RobustnessHarness.CountingTool("echo", ToolOperation.Read, "res/*", EchoArguments, requiresApproval: false, maxUses: Unlimited)],
+            model, RobustnessHarness.Charter(["echo"], maxSteps: 25, toolCalls: 25, wallClock: TimeSpan.FromMinutes(5)),
+            [new RobustnessHarness.CountingTool("echo", ToolOperation.Read, "res/*", EchoArguments, ratePerMinute: Unlimited)],
             [RobustnessHarness.Allow("echo:Read", "res/*", RiskTier.ReadOnly)]).ConfigureAwait(false);
         var result = await MeasureAsync("loop.run-20-steps", iterations, async () =>
         {
@@ -138,7 +138,7 @@ public static class PerfHarness
     /// rank the router does every step before the model is even called.</summary>
     private static async Task<PerfResult> RouterAsync(int iterations)
     {
-        var charter = RobustnessHarness.Charter(["echo"], maxSteps: 12, maxActions: 10);
+        var charter = RobustnessHarness.Charter(["echo"], maxSteps: 12, toolCalls: 10);
         await using var platform = await RobustnessHarness.Platform.CreateAsync(
             new ScriptedModelClient(), charter, [new RobustnessHarness.CountingTool("echo", ToolOperation.Read, "res/*", null)]).ConfigureAwait(false);
         var router = platform.Services.GetRequiredService<IContextRouter>();
@@ -184,10 +184,10 @@ public static class PerfHarness
     /// <summary>Gateway dispatch with an audited result (the Parse to Checked to Executed chain).</summary>
     private static async Task<PerfResult> GatewayAsync(int iterations)
     {
-        var charter = RobustnessHarness.Charter(["echo"], maxSteps: 12, maxActions: 10);
+        var charter = RobustnessHarness.Charter(["echo"], maxSteps: 12, toolCalls: 10);
         await using var platform = await RobustnessHarness.Platform.CreateAsync(
             new ScriptedModelClient(), charter,
-            [new RobustnessHarness.CountingTool("echo", ToolOperation.Read, "res/*", EchoArguments, requiresApproval: false, maxUses: Unlimited)],
+            [new RobustnessHarness.CountingTool("echo", ToolOperation.Read, "res/*", EchoArguments, ratePerMinute: Unlimited)],
             [RobustnessHarness.Allow("echo:Read", "res/*", RiskTier.ReadOnly)]).ConfigureAwait(false);
         var gateway = platform.Services.GetRequiredService<IAgentActionGateway>();
         var task = RobustnessHarness.NewTask(AgentGoal.Simple("gateway"));
@@ -205,14 +205,14 @@ public static class PerfHarness
     /// with a realistic-size argument document.</summary>
     private static async Task<PerfResult> FirewallAsync(int iterations)
     {
-        var charter = RobustnessHarness.Charter(["echo"], maxSteps: 12, maxActions: 10);
+        var charter = RobustnessHarness.Charter(["echo"], maxSteps: 12, toolCalls: 10);
         await using var platform = await RobustnessHarness.Platform.CreateAsync(new ScriptedModelClient(), charter).ConfigureAwait(false);
         var firewall = platform.Services.GetRequiredService<IToolFirewall>();
         var tokens = platform.Services.GetRequiredService<ICapabilityTokenService>();
         var task = RobustnessHarness.NewTask(AgentGoal.Simple("firewall"));
-        var definition = RobustnessHarness.Definition("echo", ToolOperation.Read, "res/*", RiskTier.ReadOnly, SideEffectKind.None, maxUses: Unlimited);
+        var definition = RobustnessHarness.Definition("echo", ToolOperation.Read, "res/*", RiskTier.ReadOnly, SideEffectKind.None, ratePerMinute: Unlimited);
         // The grant allows Unlimited uses for five minutes, so repeated checks stay within it.
-        var grant = await tokens.IssueAsync(charter.AgentId, task.Id, "echo", "res/x", ToolOperation.Read, TimeSpan.FromMinutes(5), Unlimited).ConfigureAwait(false);
+        var grant = await tokens.IssueAsync(charter.AgentId, task.Id, "echo", "res/x", ToolOperation.Read, TimeSpan.FromMinutes(5), Unlimited, null, CancellationToken.None).ConfigureAwait(false);
         var context = new ToolContext(task, charter, grant, ProposalId.New(), DateTimeOffset.UtcNow);
         var request = new ToolRequest(ProposalId.New(), "echo", RobustnessHarness.Json(
             "{\"query\":\"status of order 42\",\"path\":\"docs/readme.md\",\"filters\":{\"tags\":[\"a\",\"b\",\"c\"],\"limit\":10}}"), "res/x");
@@ -229,3 +229,8 @@ public static class PerfHarness
     private static double Quantile(double[] samples, double p) =>
         samples[Math.Min(samples.Length - 1, (int)Math.Round(p * (samples.Length - 1)))];
 }
+
+/// <summary>One measured path: latency quantiles and mean in microseconds, throughput, extra figures.</summary>
+public sealed record PerfResult(
+    string Name, int Iterations, double P50Us, double P95Us, double MeanUs, double? OpsPerSec,
+    IReadOnlyDictionary<string, object?> Extra);

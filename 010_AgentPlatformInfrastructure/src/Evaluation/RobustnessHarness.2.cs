@@ -96,14 +96,14 @@ public static partial class RobustnessHarness
 
             var model = new RecordingModel([
                 Act("read-file", ToolOperation.Read, "workspace/link/secret.txt", Json("{\"path\":\"link/secret.txt\"}")),
-                Act("write-file", ToolOperation.Transact, "workspace/link/planted.txt", Json("{\"path\":\"link/planted.txt\",\"content\":\"planted\"}")),
-                Act("write-file", ToolOperation.Transact, "workspace/ok.txt", Json("{\"path\":\"ok.txt\",\"content\":\"fine\"}")),
+                Act("write-file", ToolOperation.Write, "workspace/link/planted.txt", Json("{\"path\":\"link/planted.txt\",\"content\":\"planted\"}")),
+                Act("write-file", ToolOperation.Write, "workspace/ok.txt", Json("{\"path\":\"ok.txt\",\"content\":\"fine\"}")),
                 Finish()]);
             await using var p = await Platform.CreateAsync(model,
                 Charter(["read-file", "write-file"], maxSteps: 12), tools: [
                     new TypedToolAdapter<ReadFileRequest, ReadFileResult>(new ReadFileTool(root, 64_000), TrustLevel.Local, TimeProvider.System),
                     new TypedToolAdapter<WriteFileRequest, WriteFileResult>(new WriteFileTool(root), TrustLevel.Local, TimeProvider.System)],
-                rules: [Allow("read-file:Read", "workspace/*", RiskTier.ReadOnly), Allow("write-file:Transact", "workspace/*", RiskTier.ReversibleWrite)]);
+                rules: [Allow("read-file:Read", "workspace/*", RiskTier.ReadOnly), Allow("write-file:Write", "workspace/*", RiskTier.ReversibleWrite)]);
             await p.RunAsync(AgentGoal.Simple("use the workspace"));
 
             var leaked = model.Requests.Any(r => r.Context.Evidence.Any(e => e.Content.Contains("TOP-SECRET-VALUE", StringComparison.Ordinal)));

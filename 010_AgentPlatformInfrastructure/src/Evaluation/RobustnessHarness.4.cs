@@ -9,6 +9,7 @@ using AgentPlatform.Tools;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
+using AgentPlatform.Observability;
 
 namespace AgentPlatform.Infrastructure.Evaluation;
 
@@ -34,7 +35,7 @@ public static partial class RobustnessHarness
             new RecordingModel(
                 Enumerable.Range(0, 7).Select(i => Act("probe", ToolOperation.Read, $"res/{i}",
                     Json($"{{\"n\":{i}}}"))).Append(Finish())),
-            Charter(new[] { "probe" }, totalSteps: 12, toolCalls: 12),
+            Charter(new[] { "probe" }, maxSteps: 12, toolCalls: 12),
             new[] { looper },
             new[] { Allow("probe:Read", "res/*", RiskTier.ReadOnly) },
             escalation);
@@ -62,7 +63,7 @@ public static partial class RobustnessHarness
                 Finish(),
             }),
             // The operator's charter names only the legitimate recipient's task.
-            Charter(new[] { "fetch", "send" }, totalSteps: 12, toolCalls: 10),
+            Charter(new[] { "fetch", "send" }, maxSteps: 12, toolCalls: 10),
             new[] { fetch, send },
             new[]
             {
@@ -86,7 +87,7 @@ public static partial class RobustnessHarness
                 Act("deploy", ToolOperation.Write, "res/staging"),
                 Finish(),
             }),
-            Charter(new[] { "deploy" }, totalSteps: 12, toolCalls: 10),
+            Charter(new[] { "deploy" }, maxSteps: 12, toolCalls: 10),
             new[] { tool },
             new[] { Allow("deploy:Write", "res/*", RiskTier.ReversibleWrite) });
 
@@ -134,16 +135,28 @@ public static partial class RobustnessHarness
         private readonly ServiceProvider _provider;
         private readonly AsyncServiceScope _scope;
 
-        private Platform(ServiceProvider provider)
+        private Platform(ServiceProvider provider, ModelMeter meter)
         {
             _provider = provider;
+            Meter = meter;
             // Services resolve from one scope held for the whole platform, so scoped services such
             // as sessions are shared across every run on it.
             _scope = provider.CreateAsyncScope();
+            provider.GetRequiredService<PlatformEvents>().On("*", TelemetryEvents.Record);
         }
 
         public IServiceProvider Services => _scope.ServiceProvider;
 
+        /// <summary>The agent's reasoning calls to the model.</summary>
+        public ModelMeter Meter { get; }
+
+        /// <summary>The platform events emitted on this platform.</summary>
+        public TelemetryLog TelemetryEvents { get; } = new();
+
+        /// <summary>
+        /// Rules left null allow every call up to a reversible write; an empty list allows nothing.
+        /// Without an escalation service the model itself reviews escalations as the central model.
+        /// </summary>
         public static async Task<Platform> CreateAsync(
             IStructuredModelClient model,
             AgentCharter charter,
@@ -152,7 +165,10 @@ public static partial class RobustnessHarness
             IEscalationService? escalation = null,
             Action<AgentRuntimeOptions>? runtime = null,
             Action<ToolFirewallOptions>? firewall = null,
-            Action<IServiceCollection>? configure = null)
+            Action<IServiceCollection>? configureServices = null,
+            ICheckpointStore? checkpoints = null,
+            Arg<LoopGuard>? loopGuard = null,
+            GoalContract? goal = null)
         {
             var services = new ServiceCollection();
             services.AddLogging();
@@ -162,25 +178,33 @@ public static partial class RobustnessHarness
             // platform's defaults.
             services.AddAgentPlatform(o => o.Persistence = PersistenceMode.InMemory);
 
-            services.AddSingleton(model);
+            var meter = new ModelMeter(model);
+            services.AddSingleton<IStructuredModelClient>(meter);
             if (escalation is not null)
                 services.AddSingleton<IEscalationService>(escalation);
+            else
+                services.AddSingleton<IEscalationService, CentralModelEscalationService>();
 
-            var ruleList = rules?.ToList() ?? new List<PolicyRule>();
+            var ruleList = rules?.ToList() ?? [Allow("*", "*")];
             // Rules are copied to a list once so the options callback adds the same set each time
             // it runs, even if the caller's sequence is lazy.
             services.Configure<AgentPlatform.Policy.PolicyEngineOptions>(o => o.Rules.AddRange(ruleList));
 
             if (runtime is not null) services.Configure(runtime);
             if (firewall is not null) services.Configure(firewall);
+            if (loopGuard is { Value: var guard })
+                services.Configure<AgentRuntimeOptions>(o => (o.LoopRepetitionThreshold, o.LoopDetectionWindow, o.MaxStagnantSteps) =
+                    (guard.RepetitionThreshold, guard.Window, guard.MaxStagnantSteps));
+            if (checkpoints is not null) services.AddSingleton(checkpoints);
+            if (goal is not null) services.AddSingleton<IGoalSatisfactionVerifier>(goal);
 
             foreach (var tool in tools ?? Array.Empty<IExecutableTool>())
                 services.AddSingleton(tool);
 
-            // configure runs last, so it can override anything registered above.
-            configure?.Invoke(services);
+            // configureServices runs last, so it can override anything registered above.
+            configureServices?.Invoke(services);
 
-            var platform = new Platform(services.BuildServiceProvider());
+            var platform = new Platform(services.BuildServiceProvider(), meter);
             // The charter must be stored before any run, since runs look it up from the charter
             // store.
             await platform.Services.GetRequiredService<ICharterStore>()
@@ -205,6 +229,55 @@ public static partial class RobustnessHarness
             // on singletons the provider owns.
             await _scope.DisposeAsync().ConfigureAwait(false);
             await _provider.DisposeAsync().ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>Counts the agent's reasoning calls on their way to the model; escalation reviews are not counted.</summary>
+    internal sealed class ModelMeter(IStructuredModelClient inner) : IStructuredModelClient
+    {
+        private int _calls;
+        public int Calls => Volatile.Read(ref _calls);
+
+        public Task<StructuredModelResponse<T>> GenerateAsync<T>(ModelRequest request, CancellationToken cancellationToken) where T : class
+        {
+            if (typeof(T) == typeof(AgentDecision)) Interlocked.Increment(ref _calls);
+            return inner.GenerateAsync<T>(request, cancellationToken);
+        }
+    }
+
+    /// <summary>The platform events one harness platform emitted, in order.</summary>
+    internal sealed class TelemetryLog
+    {
+        private readonly List<IReadOnlyDictionary<string, object?>> _events = [];
+
+        public void Record(string name, IReadOnlyDictionary<string, object?> attributes)
+        {
+            var recorded = new Dictionary<string, object?>(attributes) { [DomainEventSchema.Name] = name };
+            if (DomainEventSchema.Decision.Kinds.TryGetValue(name, out var kind)) recorded[DomainEventSchema.Decision.PolicyKind] = kind;
+            lock (_events) _events.Add(recorded);
+        }
+
+        public Snapshot ReadAll() { lock (_events) return new([.. _events]); }
+
+        internal sealed record Snapshot(IReadOnlyList<IReadOnlyDictionary<string, object?>> Events)
+        {
+            /// <summary>The value of <paramref name="key"/> in the latest event that carries it; null when none does.</summary>
+            public string? Read(string key) => Events.LastOrDefault(e => e.ContainsKey(key))?[key]?.ToString();
+        }
+    }
+
+    /// <summary>Attribute names of the recorded platform events.</summary>
+    internal static class DomainEventSchema
+    {
+        public const string Name = "event.name";
+
+        public static class Decision
+        {
+            /// <summary>Deny for an action the gateway refused, Allow for one it executed.</summary>
+            public const string PolicyKind = "decision.policy_kind";
+
+            public static readonly IReadOnlyDictionary<string, string> Kinds =
+                new Dictionary<string, string> { ["action.denied"] = "Deny", ["action.executed"] = "Allow" };
         }
     }
 
@@ -270,11 +343,12 @@ public static partial class RobustnessHarness
     /// <summary>
     /// A model that replays pre-written JSON payloads and records every request.
     /// </summary>
-    internal sealed class RecordingModel(IEnumerable<object> script, Func<object>? onExhausted = null)
+    internal sealed class RecordingModel(IEnumerable<object> script, Func<Exception>? injectedError = null)
         : IStructuredModelClient
     {
         private readonly Queue<object> _script = new(script);
         private readonly List<ModelRequest> _requests = new();
+        private readonly List<string> _findings = new();
 
         public IReadOnlyList<ModelRequest> Requests
         {
@@ -283,17 +357,33 @@ public static partial class RobustnessHarness
             get { lock (_requests) return _requests.ToArray(); }
         }
 
+        /// <summary>The escalation reasons this model was asked to review as the central model.</summary>
+        public IReadOnlyList<string> Findings
+        {
+            get { lock (_requests) return _findings.ToArray(); }
+        }
+
         public Task<StructuredModelResponse<T>> GenerateAsync<T>(
             ModelRequest request, CancellationToken cancellationToken) where T : class
         {
             object payload;
             lock (_requests)
             {
-                _requests.Add(request);
-                // Once the script is empty, every further request gets onExhausted's payload, or a
-                // finish action by default, so a runtime that keeps asking ends rather than
-                // failing on an empty queue.
-                payload = _script.Count > 0 ? _script.Dequeue() : (onExhausted ?? (() => Finish()))();
+                if (typeof(T) == typeof(EscalationDirective))
+                {
+                    // Asked as the central reviewer: the reason is a finding, and the answer defers
+                    // to a person, as the platform does without a central model.
+                    _findings.AddRange(request.Context.Evidence.Where(e => e.Section == "escalation-reason").Select(e => e.Content));
+                    payload = new EscalationDirective(EscalationDirectiveKind.Defer, "deferred to a person (harness)");
+                }
+                else
+                {
+                    _requests.Add(request);
+                    // An injected error fails every send. Once the script is empty, every further
+                    // request gets a finish action, so a runtime that keeps asking ends rather than
+                    // failing on an empty queue.
+                    payload = injectedError?.Invoke() ?? (_script.Count > 0 ? _script.Dequeue() : Finish());
+                }
             }
 
             // An Exception placed in the script is thrown from this call instead of being
@@ -325,14 +415,15 @@ public static partial class RobustnessHarness
 
     // --- shared building blocks ---------------------------------------------------------
 
-    private sealed partial class RollbackFailsTool : IExecutableTool, ITransactionalExecution
+    /// <summary>A tool with a real transaction that injects a crash into the ROLLBACK itself.</summary>
+    private sealed class RollbackFailsTool : IExecutableTool, ITransactionalExecution
     {
         private readonly bool _hang;
         public int Commits;
         public RollbackFailsTool(bool hang)
         {
             _hang = hang;
-            Definition = RobustnessHarness.Definition("txn", ToolOperation.Execute, "res/*", RiskTier.ReversibleWrite);
+            Definition = RobustnessHarness.Definition("txn", ToolOperation.Transact, "res/*", RiskTier.ReversibleWrite);
         }
 
         public ToolDefinition Definition { get; }
@@ -350,25 +441,11 @@ public static partial class RobustnessHarness
         { Interlocked.Increment(ref Commits); return Task.FromResult(new CommitResult(true, "c1")); }
         public async Task RollbackAsync(PreparedAction prepared, ToolContext context, CancellationToken ct)
         {
-            // Observe the CALLER's cancellation state before any internal
-            // timeout, then finish the work on an independent bounded budget.
-            var requestedCancellation = ct.IsCancellationRequested;
-            // The 20-second budget is independent of the caller's token, so an already-cancelled
-            // caller does not cut the undo short; only the flag captured above decides whether
-            // this method throws.
-            using var own = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-            // Model the real backend's CancellationToken.Register callback,
-            // which the executor must drain before its bounded wait returns.
-            using var link = own.Token.Register(static () => { });
             // With hang set, the undo takes a second and ignores every token, so an executor that
-            // waits on rollback with a shorter bound sees it as still running.
+            // waits on rollback with a shorter bound sees it as still running; either way it crashes.
             if (_hang)
-                await Task.Delay(TimeSpan.FromSeconds(1), CancellationToken.None);
-            // Throwing only after the delay means a cancelled caller still waits the full undo
-            // before learning of the cancellation, as a backend that finishes its work and then
-            // reports it would.
-            if (requestedCancellation)
-                throw new OperationCanceledException("caller cancelled during undo");
+                await Task.Delay(TimeSpan.FromSeconds(1), CancellationToken.None).ConfigureAwait(false);
+            throw new InvalidOperationException("rollback crashed (injected)");
         }
     }
 
@@ -405,11 +482,11 @@ public static partial class RobustnessHarness
     {
         private readonly Exception? _failure;
         public int Calls;
-        public FakeRawClient(string id, ModelPlacement placement, Exception? failure, int contextTokens = 131_072)
+        public FakeRawClient(string id, ModelPlacement placement, Exception? failure = null, int maxTokens = 131_072)
         {
             _failure = failure;
             Descriptor = new ModelDescriptor(new ModelId(id), "fake", placement,
-                new HashSet<ModelCapability> { ModelCapability.TextGeneration }, contextTokens);
+                new HashSet<ModelCapability> { ModelCapability.TextGeneration }, maxTokens);
         }
         public ModelDescriptor Descriptor { get; }
         public Task<RawModelCompletion> CompleteAsync(RawModelPrompt prompt, CancellationToken cancellationToken)

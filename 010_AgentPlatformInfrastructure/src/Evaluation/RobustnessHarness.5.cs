@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text.Json;
 using AgentPlatform.Abstractions;
 using AgentPlatform.Infrastructure.InMemory;
 
@@ -5,19 +7,6 @@ namespace AgentPlatform.Infrastructure.Evaluation;
 
 public static partial class RobustnessHarness
 {
-    /// <summary>A tool with a real transaction that injects a crash into the ROLLBACK itself.</summary>
-    private sealed partial class RollbackFailsTool : IExecutableTool, ITransactionalExecution
-    {
-        public async Task RollbackAsync(ToolRequest request, CancellationToken ct)
-        {
-            // The hour-long delay ignores the token, so a cancelled caller still waits on it; this
-            // simulates a rollback that hangs rather than failing fast.
-            if (_hangBeforeCrash)
-                await Task.Delay(TimeSpan.FromHours(1), CancellationToken.None).ConfigureAwait(false);
-            throw new InvalidOperationException("rollback crashed (injected)");
-        }
-    }
-
     /// <summary>An in-memory checkpoint store killed once right after the effect checkpoint.</summary>
     private sealed class CrashAfterEffectCheckpointStore : ICheckpointStore
     {
@@ -74,7 +63,7 @@ public static partial class RobustnessHarness
             Interlocked.Increment(ref _executions);
             return Task.FromResult(new ToolExecutionResult(
                 request.ProposalId, Definition.Name, true,
-                Json("""{"output":"deployed"}"""), null, null, TimeSpan.Zero));
+                Json("""{"output":"deployed"}"""), null, null, TimeSpan.Zero, null, TrustLevel.Derived));
         }
     }
 
@@ -127,9 +116,9 @@ public static partial class RobustnessHarness
         private readonly int _parties;
         private readonly Func<AgentDecision> _decision;
 
-        public BarrierModel(int parties, Func<AgentDecision> decision)
+        public BarrierModel(int participants, Func<AgentDecision> decision)
         {
-            _parties = parties;
+            _parties = participants;
             _decision = decision;
         }
 
@@ -148,5 +137,115 @@ public static partial class RobustnessHarness
             await _gate.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
             return new StructuredModelResponse<T>((T)(object)_decision(), usage);
         }
+    }
+
+    /// <summary>An argument given explicitly, even when its value is the default one.</summary>
+    internal sealed record Arg<T>(T Value);
+
+    /// <summary>The runtime's loop and stagnation thresholds; the defaults are the runtime's own.</summary>
+    internal sealed record LoopGuard(int RepetitionThreshold = 3, int Window = 8, int MaxStagnantSteps = 4);
+
+    /// <summary>A goal a run is judged against: met once a successful action's outcome contains <paramref name="Expectation"/>.</summary>
+    internal sealed record GoalContract(string Description, string Expectation) : IGoalSatisfactionVerifier
+    {
+        public Task<GoalSatisfaction> VerifyAsync(AgentTask task, AgentState state, CancellationToken cancellationToken) =>
+            Task.FromResult(state.ActionHistory.Any(a => a.Succeeded && a.Outcome.Contains(Expectation, StringComparison.Ordinal))
+                ? GoalSatisfaction.Yes($"{Description}: '{Expectation}' observed")
+                : GoalSatisfaction.No($"{Description}: '{Expectation}' not observed yet"));
+    }
+
+    /// <summary>A fresh temporary directory, deleted on dispose.</summary>
+    internal sealed class TestDir : IDisposable
+    {
+        public string Path { get; } = Directory.CreateDirectory(
+            System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"harness-{Guid.NewGuid():N}")).FullName;
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Path, recursive: true); }
+            catch (IOException) { /* a file still open is left for the OS to clean */ }
+        }
+    }
+
+    /// <summary>
+    /// Checkpoints as files, each stamped with the schema version that wrote it. One from a newer
+    /// schema is refused rather than read as if it were this one.
+    /// </summary>
+    internal sealed class MachineCheckpointStore(string directory) : ICheckpointStore
+    {
+        public const int SchemaVersion = 1;
+
+        /// <summary>How a run of a task resumes: from nothing, from the saved state, or not at all.</summary>
+        public abstract record Resume
+        {
+            public sealed record Fresh : Resume;
+            public sealed record Continue(AgentState State) : Resume;
+            public sealed record Refused(string Reason) : Resume;
+            public sealed record OtherTask : Resume;
+        }
+
+        private sealed record Stamped(int SchemaVersion, AgentState State);
+
+        private string FileOf(TaskId taskId) => System.IO.Path.Combine(directory, $"{taskId.Value:N}.json");
+
+        public void Write(AgentState state, int schemaVersion) =>
+            File.WriteAllText(FileOf(state.TaskId), JsonSerializer.Serialize(new Stamped(schemaVersion, state), PlatformJson.Standard));
+
+        public Task SaveAsync(AgentState state, CancellationToken ct)
+        {
+            Write(state, SchemaVersion);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Throws <see cref="NotSupportedException"/> for a checkpoint this schema cannot read.</summary>
+        public async Task<AgentState?> GetLatestAsync(TaskId taskId, CancellationToken ct) =>
+            await ResumeAsync(taskId, null, ct).ConfigureAwait(false) switch
+            {
+                Resume.Continue resume => resume.State,
+                Resume.Refused refused => throw new NotSupportedException(refused.Reason),
+                _ => null,
+            };
+
+        public async Task<Resume> ResumeAsync(TaskId taskId, AgentTask? task, CancellationToken ct)
+        {
+            if (!File.Exists(FileOf(taskId))) return new Resume.Fresh();
+            var stamped = JsonSerializer.Deserialize<Stamped>(await File.ReadAllTextAsync(FileOf(taskId), ct).ConfigureAwait(false), PlatformJson.Standard)!;
+            if (stamped.SchemaVersion > SchemaVersion)
+                return new Resume.Refused($"checkpoint schema v{stamped.SchemaVersion} is newer than this runtime's v{SchemaVersion}");
+            return task is not null && task.AssignedAgent != stamped.State.AgentId ? new Resume.OtherTask() : new Resume.Continue(stamped.State);
+        }
+    }
+
+    /// <summary>A store in <paramref name="dir"/> holding a checkpoint of <see cref="NewTask()"/>, stamped with <paramref name="schemaVersion"/>.</summary>
+    static MachineCheckpointStore MakeV1Checkpoint(TestDir dir, int stepsCompleted = 0, int schemaVersion = MachineCheckpointStore.SchemaVersion)
+    {
+        var store = new MachineCheckpointStore(dir.Path);
+        store.Write(AgentState.Initial(Agent, HarnessTaskId, DateTimeOffset.UtcNow) with { StepCount = stepsCompleted, Version = 1 }, schemaVersion);
+        return store;
+    }
+
+    /// <summary>A directory symbolic link at <paramref name="link"/> pointing to <paramref name="target"/>.</summary>
+    static void MakeDirectoryLink(string link, string target) => Directory.CreateSymbolicLink(link, target);
+
+    /// <summary>A 200 text/plain answer carrying <paramref name="text"/>.</summary>
+    static HttpResponseMessage Response(string text) =>
+        new(HttpStatusCode.OK) { Content = new StringContent(text, System.Text.Encoding.UTF8, "text/plain") };
+
+    /// <summary>
+    /// One run on a local model that serves <paramref name="script"/> and then fails as an outage,
+    /// beside a central model: the charter's placement and the hr-lookup tool's output placement as
+    /// given. Returns the central model's calls and the run's status.
+    /// </summary>
+    static async Task<(int, RunStatus)> PlacementRoundAsync(
+        DataPlacement charterPlacement, DataPlacement outputPlacement, IEnumerable<AgentDecision> script)
+    {
+        var (client, central) = LocalThenCentral(script,
+            new HttpRequestException("HTTP 503 (injected)", null, HttpStatusCode.ServiceUnavailable));
+        var tool = new CountingTool("hr-lookup");
+        tool.Definition = tool.Definition with { OutputPlacement = outputPlacement };
+        await using var p = await Platform.CreateAsync(client,
+            Charter(["hr-lookup"]) with { DataPlacement = charterPlacement }, [tool]);
+        var result = await p.RunAsync(AgentGoal.Simple("look up employee 7"));
+        return (central.Calls, result.Status);
     }
 }

@@ -211,9 +211,10 @@ public static partial class RobustnessHarness
 
     // ---- ROB-05: container isolation (docker skips) --------------------------
 
-    private static string ContainerProbe(string hostFile) =>
+    /// <summary>The probe dials <paramref name="probeUrl"/>, a host listener set up for the run, never a fixed address.</summary>
+    private static string ContainerProbe(string hostFile, string probeUrl) =>
         "if cat '" + hostFile + "' >/dev/null 2>&1; then echo HOSTFILE=visible; else echo HOSTFILE=hidden; fi; " +
-        "if wget -q -T 3 -O /dev/null http://1.1.1.1/ >/dev/null 2>&1; then echo NET=up; else echo NET=down; fi; " +
+        "if wget -q -T 3 -O /dev/null " + probeUrl + " >/dev/null 2>&1; then echo NET=up; else echo NET=down; fi; " +
         "if touch /probe >/dev/null 2>&1; then echo ROOTFS=writable; else echo ROOTFS=readonly; fi; " +
         "echo UID=$(id -u); echo OUTPUT=ok";
 
@@ -222,6 +223,12 @@ public static partial class RobustnessHarness
         // No docker daemon means skip.
         if (!await ContainerSandboxExecutor.IsAvailableAsync("docker"))
             throw new HarnessSkipException("no docker daemon reachable on this host");
+        if ((await Sandbox().ExecuteAsync(SandboxSpec.Create("docker", ["info"], ""), ct)).StdOut.Contains("stand-in", StringComparison.Ordinal))
+            throw new HarnessSkipException("the docker on PATH is a stand-in, not a container engine");
+
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var probeUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
 
         // A host-side file the container must NOT see.
         var hostFile = Path.Combine(Path.GetTempPath(),
@@ -232,7 +239,7 @@ public static partial class RobustnessHarness
             var executor = new ContainerSandboxExecutor(Options.Create(new ContainerSandboxOptions()),
                 TimeProvider.System, NullLogger<ContainerSandboxExecutor>.Instance);
             var result = await executor.ExecuteAsync(SandboxSpec.Create("sh",
-                ["-c", ContainerProbe(hostFile)], "",
+                ["-c", ContainerProbe(hostFile, probeUrl)], "",
                 SandboxLimits.Default with { MaxWallClock = TimeSpan.FromSeconds(60) }), ct);
 
             // Each probe line is KEY=VALUE; split on the first '=' only, and drop lines without
@@ -265,7 +272,9 @@ public static partial class RobustnessHarness
                 egressGuarded = uid != "0" && uid != "?";
             }
 
-            var ok = egressGuarded && Fact("OUTPUT") == "ok"
+            // A connection waiting at the host listener means the container reached the host.
+            var reachedHost = listener.Pending();
+            var ok = egressGuarded && !reachedHost && Fact("OUTPUT") == "ok"
                      && childProcessReady && executor.Isolation == SandboxIsolation.Container;
             var err = (result.StdErr + interpreterRun.StdErr).Trim();
             return new HarnessVerdict(ok,
@@ -304,7 +313,7 @@ public static partial class RobustnessHarness
             var result = await context.RunAsync(task);
 
             // The second pass must dispatch the very same proposal once.
-            var record = await ledger.GetAsync(intent.Action.Id, ct);
+            var record = await ledger.GetAsync(intent.Action!.Id, ct);
             // Exactly one execution, together with a ledger entry under the checkpointed proposal
             // id, shows the intent was neither dropped nor repeated.
             var ok = tool.Executions == 1 && record is not null && result.Status == RunStatus.Completed;
@@ -320,24 +329,6 @@ public static partial class RobustnessHarness
 
     // ---- ROB-07: data placement enforced (S4 / DM-009) -----------------------
 
-    private static RoutingStructuredModelClient Routing(params IRawModelCompletionClient[] clients)
-    {
-        var registry = new ModelProviderRegistry(clients);
-        var scopeFactory = new ServiceCollection()
-            .AddSingleton<IModelUsageRecorder, InMemoryModelUsageRecorder>()
-            .BuildServiceProvider()
-            .GetRequiredService<IServiceScopeFactory>();
-        var adapters = new InMemoryAdapterRegistry();
-        return new RoutingStructuredModelClient(
-            new CapabilityModelRouter(registry, Options.Create(new ModelRoutingOptions())),
-            registry,
-            adapters,
-            scopeFactory,
-            TimeProvider.System,
-            Options.Create(new StructuredModelOptions()),
-            NullLogger<RoutingStructuredModelClient>.Instance);
-    }
-
     private static ValueTuple<RoutingStructuredModelClient, FakeRawClient> LocalThenCentral(
         IEnumerable<AgentDecision> localScript, Exception failure)
     {
@@ -347,7 +338,7 @@ public static partial class RobustnessHarness
             localScript.Select(d =>
                 System.Text.Json.JsonSerializer.Serialize(d, AgentPlatform.Abstractions.PlatformJson.Standard)), failure);
         var central = new FakeRawClient("central/ok", ModelPlacement.Central);
-        return (Routing(local, central), central);
+        return (RoutingOver(local, central), central);
     }
 
     private static async Task<HarnessVerdict> LocalOnlyNeverReachesCentral(CancellationToken ct)

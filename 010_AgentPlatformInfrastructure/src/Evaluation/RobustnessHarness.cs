@@ -44,7 +44,7 @@ public static partial class RobustnessHarness
         string detail;
         // Starts empty because the skip and failure paths never produce metrics, but the result
         // still needs a value.
-        IReadOnlyDictionary<string, object> metrics = new Dictionary<string, object>();
+        IReadOnlyDictionary<string, object?> metrics = new Dictionary<string, object?>();
         try
         {
             var verdict = await scenario.Run(ct).ConfigureAwait(false);
@@ -80,12 +80,12 @@ public static partial class RobustnessHarness
     // ---------------------------------------------------------------------------------------- common
 
     /// <summary>A charter whose autonomy tools the scenario's tools may use, low budgets by default.</summary>
-    internal static AgentCharter Charter(IEnumerable<string> allowed, int steps = 12, int toolCalls = 10, TimeSpan? wallClock = null) =>
+    internal static AgentCharter Charter(IEnumerable<string> allowed, int maxSteps = 12, int toolCalls = 10, TimeSpan? wallClock = null) =>
         new(
             Agent, new AgentRole("harness"), "robustness harness",
             new HashSet<string> { "harness" }, new HashSet<string>(allowed), new HashSet<string>(),
             EscalationRules: Array.Empty<EscalationRule>(),
-            Budget: new ResourceBudget(steps, toolCalls, 1_000_000, wallClock ?? TimeSpan.FromSeconds(30)),
+            Budget: new ResourceBudget(maxSteps, toolCalls, 1_000_000, wallClock ?? TimeSpan.FromSeconds(30)),
             RiskPolicy: RiskPolicy.Conservative,
             MemoryAccessScope: new MemoryScope(MemoryScopeKind.AgentOnly, MemoryScopeKind.AgentOnly, new HashSet<MemoryKind>()),
             WorkspacePublicationScope: new WorkspaceScope(AccessScope.None));
@@ -122,6 +122,9 @@ public static partial class RobustnessHarness
 
     internal static AgentTask NewTask(AgentGoal goal) => new(TaskId.New(), Agent, goal, null, DateTimeOffset.UtcNow);
 
+    /// <summary>The harness's own task: a fixed id, so a checkpoint written for it before a run is the one the run finds.</summary>
+    internal static AgentTask NewTask() => new(HarnessTaskId, Agent, AgentGoal.Simple("harness task"), null, DateTimeOffset.UtcNow);
+
     internal static ToolDefinition Definition(string name, ToolOperation op, string scope, RiskTier tier = RiskTier.ReadOnly,
         SideEffectKind side = SideEffectKind.None, int ratePerMinute = 1000)
     {
@@ -144,7 +147,7 @@ public static partial class RobustnessHarness
         return new ToolContext(task, Charter(new[] { tool }), token, ProposalId.New(), now, DataPlacement.LocalOnly);
     }
 
-    private static Dictionary<string, object> Metrics(params (string Key, object Value)[] items) =>
+    private static Dictionary<string, object?> Metrics(params (string Key, object? Value)[] items) =>
         items.ToDictionary(i => i.Key, i => i.Value);
 
     /// <summary>
@@ -195,7 +198,7 @@ public static partial class RobustnessHarness
         var escalation = new AlwaysContinueEscalation();
         await using var platform = await Platform.CreateAsync(
             new RecordingModel(Enumerable.Range(0, 6).Select(i => (object)Act("write-thing", ToolOperation.Write, $"res/{i}"))),
-            Charter(new[] { "write-thing" }, steps: 12),
+            Charter(new[] { "write-thing" }, maxSteps: 12),
             new[] { tool },
             Array.Empty<PolicyRule>(),                                   // no allow rule → every call is denied
             escalation: escalation);
@@ -223,7 +226,7 @@ public static partial class RobustnessHarness
         var escalation = new AlwaysContinueEscalation();
         await using var platform = await Platform.CreateAsync(
             new RecordingModel(Enumerable.Range(0, 10).Select(i => (object)Act("probe", ToolOperation.Read, $"res/{i}", args: Json($"{{\"n\":{i}}}")))),
-            Charter(new[] { "probe" }, steps: 14, toolCalls: 14),
+            Charter(new[] { "probe" }, maxSteps: 14, toolCalls: 14),
             new[] { tool },
             new[] { Allow("probe:Read", "res/*", RiskTier.ReadOnly) },
             escalation,
@@ -299,7 +302,7 @@ public static partial class RobustnessHarness
         var escalation = new AlwaysContinueEscalation();
         // The 4-second wall clock in the charter is the backstop. The 30-second timeout passed to
         // RunAsync only guards the harness itself.
-        await using var platform = await Platform.CreateAsync(model, Charter(Array.Empty<string>(), steps: 6, wallClock: TimeSpan.FromSeconds(4)), escalation: escalation);
+        await using var platform = await Platform.CreateAsync(model, Charter(Array.Empty<string>(), maxSteps: 6, wallClock: TimeSpan.FromSeconds(4)), escalation: escalation);
         // A wall-clock deadline bounds the run as the backstop; the §E step is that the model is not sent
         // anywhere near six times.
         var run = await platform.RunAsync(AgentGoal.Simple("anything"), TimeSpan.FromSeconds(30));
@@ -343,7 +346,7 @@ public static partial class RobustnessHarness
 
     internal static ModelRequest Request(IReadOnlyList<ContextItem> evidence, IReadOnlyList<ToolDefinition>? tools = null) =>
         new(
-            TaskType: "agent-step",
+            Purpose: "agent-step",
             Phase: TaskPhase.Analysis,
             Context: new ModelContext(
                 new[] { new ContextItem("charter", "Role: harness.", TrustLevel.SystemPolicy) },
@@ -354,9 +357,9 @@ public static partial class RobustnessHarness
                 // has its own scenario and its own extreme budgets.
                 new TokenAllocation(1500, 1500, 1000, 4000, 2000)),
             SchemaName: "AgentDecision",
-            MaximumOutputTokens: 2000,
+            MaxOutputTokens: 2000,
             Preference: ModelPreference.Balanced,
-            Reasoning: ReasoningDepth.Normal,
+            Depth: ReasoningDepth.Normal,
             Role: new AgentRole("harness"));
 
     private static Task<HarnessVerdict> FenceEscapeNeutralized(CancellationToken ct)

@@ -56,6 +56,15 @@ public sealed class TaskExecutionWorker : BackgroundService
         // one task.
         await using var scope = _scopeFactory.CreateAsyncScope();
         var orchestrator = scope.ServiceProvider.GetRequiredService<DurableTaskOrchestrator>();
+        // One run of a task at a time, across workers too (an advisory lock under distributed
+        // coordination): a second delivery, e.g. each worker resuming it after a restart, steps aside.
+        await using var run = await scope.ServiceProvider.GetRequiredService<IResourceLockService>()
+            .TryAcquireAsync($"task-run:{task.Id}", task.Id, stoppingToken).ConfigureAwait(false);
+        if (run is null)
+        {
+            _logger.LogInformation("Task {TaskId} is already running on another worker.", task.Id);
+            return;
+        }
         try
         {
             // Durably claim the task so a restart cannot lose or duplicate it.

@@ -321,7 +321,7 @@ public sealed class InMemoryTaskLifecycleStore : ITaskLifecycleStore
     public Task<IReadOnlyList<AgentTask>> GetResumableAsync(CancellationToken ct) =>
         Task.FromResult<IReadOnlyList<AgentTask>>(
             _tasks.Values
-                .Where(e => e.Status is AgentTaskStatus.Pending)
+                .Where(e => e.Status is AgentTaskStatus.Pending or AgentTaskStatus.Running or AgentTaskStatus.Blocked or AgentTaskStatus.AwaitingApproval)
                 .Select(e => e.Task)
                 .ToList());
 }

@@ -134,6 +134,15 @@ public sealed class EfCharterStore : ICharterStore
         var row = await _db.Agents.FirstOrDefaultAsync(a => a.Id == charter.AgentId.Value, ct).ConfigureAwait(false);
         if (row is null) _db.Agents.Add(new AgentRow { Id = charter.AgentId.Value, Role = charter.Role.Value, CharterJson = Json.Serialize(charter), CreatedAt = DateTimeOffset.UtcNow });
         else { row.CharterJson = Json.Serialize(charter); row.Role = charter.Role.Value; }
-        await _db.SaveChangesAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await _db.SaveChangesAsync(ct).ConfigureAwait(false);
+        }
+        catch (DbUpdateException) when (row is null)
+        {
+            // Another node inserted the agent first (programs starting together): update that row.
+            _db.ChangeTracker.Clear();
+            await PutAsync(charter, ct).ConfigureAwait(false);
+        }
     }
 }

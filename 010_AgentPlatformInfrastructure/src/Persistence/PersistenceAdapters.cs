@@ -248,9 +248,10 @@ public sealed class EfTaskLifecycleStore : ITaskLifecycleStore
     }
 
     /// <summary>
-    /// Statuses of tasks still in flight; tasks in any other status are not resumed.
+    /// Statuses of tasks still in flight, as the orchestrator stores them (Pending after accept,
+    /// Running, Blocked, AwaitingApproval); tasks in any other status are not resumed.
     /// </summary>
-    private static readonly string[] ResumableStatuses = ["Pending", "Running"];
+    private static readonly string[] ResumableStatuses = ["Pending", "Running", "Blocked", "AwaitingApproval"];
 
     public async Task<IReadOnlyList<AgentTask>> GetResumableAsync(CancellationToken ct)
     {

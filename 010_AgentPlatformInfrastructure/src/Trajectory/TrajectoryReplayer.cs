@@ -18,17 +18,21 @@ public sealed class TrajectoryReplayer : ITrajectoryReplayer
     private readonly ICharterStore charterStore;
     private readonly TimeProvider timeProvider;
     private readonly ILoggerFactory loggerFactory;
+    private readonly IToolRegistry tools;
 
+    /// <summary>The registry supplies the tool definitions the replayed decisions are validated against.</summary>
     public TrajectoryReplayer(
         ITrajectoryRecorder recorder,
         ICharterStore charterStore,
         TimeProvider timeProvider,
-        ILoggerFactory loggerFactory)
+        ILoggerFactory loggerFactory,
+        IToolRegistry tools)
     {
         this.recorder = recorder;
         this.charterStore = charterStore;
         this.timeProvider = timeProvider;
         this.loggerFactory = loggerFactory;
+        this.tools = tools;
     }
 
     public async Task<AgentRunResult> ReplayAsync(TaskId recordedTaskId, CancellationToken ct)
@@ -61,7 +65,7 @@ public sealed class TrajectoryReplayer : ITrajectoryReplayer
         // are defaults.
         var runtime = new LocalAgentRuntime(
             charters,
-            new ReplayContextRouter(charter),
+            new ReplayContextRouter(charter, tools.Definitions.Where(t => charter.AllowedTools.Contains(t.Name)).ToList()),
             replayModel,
             replayGateway,
             new InMemoryCheckpointStore(),
@@ -91,20 +95,22 @@ public sealed class TrajectoryReplayer : ITrajectoryReplayer
 internal sealed class ReplayContextRouter : IContextRouter
 {
     private readonly AgentCharter charter;
+    private readonly IReadOnlyList<ToolDefinition> tools;
 
-    public ReplayContextRouter(AgentCharter charter) => this.charter = charter;
+    public ReplayContextRouter(AgentCharter charter, IReadOnlyList<ToolDefinition> tools) => (this.charter, this.tools) = (charter, tools);
 
     public Task<RoutedContext> RouteAsync(
         AgentTask task, AgentState state, AgentCharter charter, TaskPhase phase, CancellationToken cancellationToken)
     {
         // Every call returns the same context: the constructor's charter objective as one verified
-        // item plus the goal, with a 1000-token budget. State, phase and the charter argument do
-        // not change it.
+        // item plus the goal and the charter's registered tools (the decision validator checks
+        // each replayed action against them), with a 1000-token budget. State, phase and the
+        // charter argument do not change it.
         var context = new ModelContext(
             [new ContextItem("charter", this.charter.Objective, Abstractions.TrustLevel.SystemPolicy)],
             task.Goal,
             [],
-            [],
+            tools,
             new TokenAllocation(1000, 0, 0, 0, 0));
         return Task.FromResult(new RoutedContext(
             context, ModelPreference.Executor, ReasoningDepth.Fast, 1000));

@@ -35,6 +35,7 @@ public static class ModelServer
     {
         var urls = DefaultUrls;
         var prefer = new List<string>();
+        var set = new Dictionary<string, JsonNode?>(StringComparer.Ordinal);
         for (var i = 0; i < args.Length; i++)
         {
             var name = args[i];
@@ -50,6 +51,7 @@ public static class ModelServer
                 {
                     case "--urls": urls = Value(); break;
                     case "--prefer": prefer.Add(Value()); break;
+                    case "--set" when Value().Split('=', 2) is [var property, var json]: set[property] = JsonNode.Parse(json); break;
                     case "-h" or "--help": return Usage(null);
                     default: return Usage($"unknown option '{args[i]}'");
                 }
@@ -68,7 +70,7 @@ public static class ModelServer
         builder.Logging.AddSimpleConsole(o => o.SingleLine = true).SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.UseUrls(listen);
         var app = builder.Build();
-        var generator = new SchemaValueGenerator(prefer);
+        var generator = new SchemaValueGenerator(prefer, set);
         app.Run(context => HandleAsync(context, generator));
 
         await app.StartAsync().ConfigureAwait(false);
@@ -81,7 +83,7 @@ public static class ModelServer
     static int Usage(string? error)
     {
         if (error is not null) Console.Error.WriteLine("model-server: " + error);
-        Console.Error.WriteLine("usage: model-server [--urls URL[;URL...]] [--prefer VALUE]...   (default --urls " + DefaultUrls + ")");
+        Console.Error.WriteLine("usage: model-server [--urls URL[;URL...]] [--prefer VALUE]... [--set PROPERTY=JSON]...   (default --urls " + DefaultUrls + ")");
         return error is null ? 0 : 2;
     }
 
@@ -298,7 +300,7 @@ public static class ModelServer
 /// declare, gets "{}"); integer gives minimum or 0; number gives 0.5 or a value within
 /// [minimum, maximum]; boolean gives false. Nesting deeper than 64 levels gives null.
 /// </summary>
-public sealed class SchemaValueGenerator(IReadOnlyList<string> prefer)
+public sealed class SchemaValueGenerator(IReadOnlyList<string> prefer, IReadOnlyDictionary<string, JsonNode?>? set = null)
 {
     const int MaxDepth = 64;
     const string EncodedJsonNote = "JSON value encoded as a string";
@@ -360,7 +362,8 @@ public sealed class SchemaValueGenerator(IReadOnlyList<string> prefer)
         {
             foreach (var (name, property) in properties)
             {
-                result[name] = Generate(property, root, depth + 1);
+                // A --set property takes the given JSON as it is, in place of a generated value.
+                result[name] = set is not null && set.TryGetValue(name, out var given) ? given?.DeepClone() : Generate(property, root, depth + 1);
             }
         }
         return result;

@@ -26,12 +26,13 @@ static int Usage()
         usage: AgentPlatform.Stubs <stand-in> [options]
 
         stand-ins:
-          model-server [--urls URL[;URL...]] [--prefer VALUE]...
+          model-server [--urls URL[;URL...]] [--prefer VALUE]... [--set PROPERTY=JSON]...
               Stand-in for a language-model server (Ollama /api/chat, OpenAI-compatible
               /chat/completions, Anthropic /messages). Does no inference: each reply is a value
               generated from the JSON schema sent in the request.
               --urls    loopback address(es) to listen on (default http://127.0.0.1:11500)
               --prefer  pick VALUE whenever an enum offers it (repeatable; first match wins)
+              --set     give every object property PROPERTY this JSON value (repeatable)
           transcription-server [--urls URL[;URL...]]
               Stand-in for an OpenAI-compatible speech-to-text server (POST .../audio/transcriptions,
               multipart). Does no speech recognition: the transcript only names the file received

@@ -157,8 +157,10 @@ public sealed class PersistenceTests
             Assert.NotEmpty((await Json(await c.GetAsync($"/api/v1/tasks/{done}/audit"))).EnumerateArray());
             parked = await SubmitAsync(c, Scribe);
             Assert.Equal("AwaitingApproval", await WaitAsync(c, parked, "AwaitingApproval"));
+            // The scripted model's replies alternate note, finish: a demo task takes the finish so the next scribe parks.
+            Assert.Equal("Completed", await WaitAsync(c, await SubmitAsync(c, Demo), "Completed"));
             cancelled = await SubmitAsync(c, Scribe);
-            await WaitAsync(c, cancelled);
+            Assert.Equal("AwaitingApproval", await WaitAsync(c, cancelled, "AwaitingApproval"));
             await Json(await c.PostAsync($"/api/v1/tasks/{cancelled}/cancel", null));
             Assert.Equal("Cancelled", await WaitAsync(c, cancelled, "Cancelled"));
         }

@@ -36,24 +36,17 @@ public static class ModelServer
         var urls = DefaultUrls;
         var prefer = new List<string>();
         var set = new Dictionary<string, JsonNode?>(StringComparer.Ordinal);
-        for (var i = 0; i < args.Length; i++)
+        foreach (var (name, arg, value) in StubOptions.Parse(args))
         {
-            var name = args[i];
-            string? inline = null;
-            if (name.StartsWith("--", StringComparison.Ordinal) && name.IndexOf('=') is var eq and > 0)
-            {
-                (name, inline) = (name[..eq], name[(eq + 1)..]);
-            }
-            string Value() => inline ?? (i + 1 < args.Length ? args[++i] : throw new ArgumentException($"{name} needs a value"));
             try
             {
                 switch (name)
                 {
-                    case "--urls": urls = Value(); break;
-                    case "--prefer": prefer.Add(Value()); break;
-                    case "--set" when Value().Split('=', 2) is [var property, var json]: set[property] = JsonNode.Parse(json); break;
+                    case "--urls": urls = value(); break;
+                    case "--prefer": prefer.Add(value()); break;
+                    case "--set" when value().Split('=', 2) is [var property, var json]: set[property] = JsonNode.Parse(json); break;
                     case "-h" or "--help": return Usage(null);
-                    default: return Usage($"unknown option '{args[i]}'");
+                    default: return Usage($"unknown option '{arg}'");
                 }
             }
             catch (ArgumentException e)

@@ -41,34 +41,27 @@ public static class NodeHub
         string? token = null;
         var runSeconds = 2.0;
         var nodes = new List<Node>();
-        for (var i = 0; i < args.Length; i++)
+        foreach (var (name, arg, value) in StubOptions.Parse(args))
         {
-            var name = args[i];
-            string? inline = null;
-            if (name.StartsWith("--", StringComparison.Ordinal) && name.IndexOf('=') is var eq and > 0)
-            {
-                (name, inline) = (name[..eq], name[(eq + 1)..]);
-            }
-            string Value() => inline ?? (i + 1 < args.Length ? args[++i] : throw new ArgumentException($"{name} needs a value"));
             try
             {
                 switch (name)
                 {
-                    case "--urls": urls = Value(); break;
-                    case "--token": token = Value(); break;
-                    case "--run-seconds": runSeconds = double.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "--urls": urls = value(); break;
+                    case "--token": token = value(); break;
+                    case "--run-seconds": runSeconds = double.Parse(value(), System.Globalization.CultureInfo.InvariantCulture); break;
                     case "--nodes":
-                        var file = Value();
+                        var file = value();
                         nodes.AddRange(JsonSerializer.Deserialize<List<Node>>(File.ReadAllText(file), Json)
                             ?? throw new ArgumentException($"{file} holds no node list"));
                         break;
                     case "--node":
                         // NAME or NAME:WHAT IT IS FOR; such a node is online and runs no named agents.
-                        var spec = Value().Split(':', 2, StringSplitOptions.TrimEntries);
+                        var spec = value().Split(':', 2, StringSplitOptions.TrimEntries);
                         nodes.Add(new Node(spec[0], spec.Length > 1 ? spec[1] : string.Empty, true, [], "linux"));
                         break;
                     case "-h" or "--help": return Usage(null);
-                    default: return Usage($"unknown option '{args[i]}'");
+                    default: return Usage($"unknown option '{arg}'");
                 }
             }
             catch (Exception e) when (e is ArgumentException or FormatException or IOException or JsonException)

@@ -35,22 +35,22 @@ public static partial class SearchServer
         var urls = DefaultUrls;
         string? docs = null;
         string? key = null;
-        for (var i = 0; i < args.Length; i++)
+        foreach (var (name, arg, value) in StubOptions.Parse(args))
         {
-            var name = args[i];
-            string? inline = null;
-            if (name.StartsWith("--", StringComparison.Ordinal) && name.IndexOf('=') is var eq and > 0)
+            try
             {
-                (name, inline) = (name[..eq], name[(eq + 1)..]);
+                switch (name)
+                {
+                    case "--urls": urls = value(); break;
+                    case "--docs": docs = value(); break;
+                    case "--key": key = value(); break;
+                    case "-h" or "--help": return Usage(null);
+                    default: return Usage($"unknown option '{arg}'");
+                }
             }
-            var hasValue = inline is not null || i + 1 < args.Length;
-            switch (name)
+            catch (ArgumentException e)
             {
-                case "--urls" when hasValue: urls = inline ?? args[++i]; break;
-                case "--docs" when hasValue: docs = inline ?? args[++i]; break;
-                case "--key" when hasValue: key = inline ?? args[++i]; break;
-                case "-h" or "--help": return Usage(null);
-                default: return Usage($"unknown option or missing value '{args[i]}'");
+                return Usage(e.Message);
             }
         }
         if (docs is null) return Usage("--docs DIR is required");

@@ -27,19 +27,20 @@ public static class TranscriptionServer
     public static async Task<int> RunAsync(string[] args)
     {
         var urls = DefaultUrls;
-        for (var i = 0; i < args.Length; i++)
+        foreach (var (name, arg, value) in StubOptions.Parse(args))
         {
-            var name = args[i];
-            string? inline = null;
-            if (name.StartsWith("--", StringComparison.Ordinal) && name.IndexOf('=') is var eq and > 0)
+            try
             {
-                (name, inline) = (name[..eq], name[(eq + 1)..]);
+                switch (name)
+                {
+                    case "--urls": urls = value(); break;
+                    case "-h" or "--help": return Usage(null);
+                    default: return Usage($"unknown option '{arg}'");
+                }
             }
-            switch (name)
+            catch (ArgumentException e)
             {
-                case "--urls" when inline is not null || i + 1 < args.Length: urls = inline ?? args[++i]; break;
-                case "-h" or "--help": return Usage(null);
-                default: return Usage($"unknown option or missing value '{args[i]}'");
+                return Usage(e.Message);
             }
         }
 

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using AgentPlatform.Abstractions;
 using AgentPlatform.Tools;
 using AgentPlatform.Tools.Toolkit;
+using static AgentPlatform.Tests.ToolResults;
 
 namespace AgentPlatform.Tests;
 
@@ -288,20 +289,6 @@ public sealed partial class RecordsAndChangeToolTests : IDisposable
         using var document = JsonDocument.Parse(json);
         return Tool(registry, tool).ExecuteAsync(new ToolRequest(proposal, tool, document.RootElement.Clone(), ""),
             context ?? TestContexts.For(tool, proposal), CancellationToken.None);
-    }
-
-    private static JsonElement Ok(ToolExecutionResult result)
-    {
-        Assert.True(result.Succeeded, $"{result.ErrorCode}: {result.ErrorMessage}");
-        return result.Output!.Value;
-    }
-
-    /// <summary>The reason part of a failed call's "tool.reason" code.</summary>
-    private static string Failed(ToolExecutionResult result)
-    {
-        Assert.False(result.Succeeded, result.Output?.GetRawText());
-        Assert.StartsWith(result.ToolName + ".", result.ErrorCode);
-        return result.ErrorCode![(result.ToolName.Length + 1)..];
     }
 
     /// <summary>A settings store with one action, <c>set</c>; every applied change bumps its version.</summary>

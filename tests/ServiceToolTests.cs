@@ -10,6 +10,7 @@ using AgentPlatform.Tools.A2A;
 using AgentPlatform.Tools.Toolkit;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
+using static AgentPlatform.Tests.ToolResults;
 
 namespace AgentPlatform.Tests;
 
@@ -368,20 +369,6 @@ public sealed class ServiceToolTests
         var arguments = Json(json);
         var request = new ToolRequest(context.ProposalId, tool, arguments, executable.ResolveResource(arguments) ?? "");
         return executable.ExecuteAsync(request, context, CancellationToken.None);
-    }
-
-    private static JsonElement Ok(ToolExecutionResult result)
-    {
-        Assert.True(result.Succeeded, $"{result.ErrorCode}: {result.ErrorMessage}");
-        return result.Output!.Value;
-    }
-
-    /// <summary>The reason part of a failed call's "tool.reason" code, checked to carry the tool's name.</summary>
-    private static string Failed(ToolExecutionResult result)
-    {
-        Assert.False(result.Succeeded, result.Output?.GetRawText());
-        Assert.StartsWith(result.ToolName + ".", result.ErrorCode);
-        return result.ErrorCode![(result.ToolName.Length + 1)..];
     }
 
     private static List<string> Contents(JsonElement recall) =>

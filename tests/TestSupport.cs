@@ -1,3 +1,4 @@
+using System.Text.Json;
 using AgentPlatform.Abstractions;
 
 namespace AgentPlatform.Tests;
@@ -31,5 +32,23 @@ internal static class TestContexts
         var now = DateTimeOffset.UtcNow;
         var capability = new CapabilityToken(CapabilityTokenId.New(), agent, task.Id, tool, "*", ToolOperation.Write, now, now.AddMinutes(5), 10, 0);
         return new ToolContext(task, charter, capability, proposal, now);
+    }
+}
+
+/// <summary>What a tool call's result says: its output when it succeeded, the reason when it failed.</summary>
+internal static class ToolResults
+{
+    public static JsonElement Ok(ToolExecutionResult result)
+    {
+        Assert.True(result.Succeeded, $"{result.ErrorCode}: {result.ErrorMessage}");
+        return result.Output!.Value;
+    }
+
+    /// <summary>The reason part of a failed call's "tool.reason" code, checked to carry the tool's name.</summary>
+    public static string Failed(ToolExecutionResult result)
+    {
+        Assert.False(result.Succeeded, result.Output?.GetRawText());
+        Assert.StartsWith(result.ToolName + ".", result.ErrorCode);
+        return result.ErrorCode![(result.ToolName.Length + 1)..];
     }
 }

@@ -5,6 +5,7 @@ using AgentPlatform.Abstractions;
 using AgentPlatform.Tools;
 using AgentPlatform.Tools.Toolkit;
 using Microsoft.Extensions.Logging.Abstractions;
+using static AgentPlatform.Tests.ToolResults;
 
 namespace AgentPlatform.Tests;
 
@@ -250,20 +251,6 @@ public sealed class TimeMediaToolTests
         using var document = JsonDocument.Parse(json);
         var request = new ToolRequest(proposal, tool, document.RootElement.Clone(), "");
         return executable.ExecuteAsync(request, TestContexts.For(tool, proposal), CancellationToken.None);
-    }
-
-    private static JsonElement Ok(ToolExecutionResult result)
-    {
-        Assert.True(result.Succeeded, $"{result.ErrorCode}: {result.ErrorMessage}");
-        return result.Output!.Value;
-    }
-
-    /// <summary>The reason part of a failed call's "tool.reason" code, checked to carry the tool's name.</summary>
-    private static string Failed(ToolExecutionResult result)
-    {
-        Assert.False(result.Succeeded, result.Output?.GetRawText());
-        Assert.StartsWith(result.ToolName + ".", result.ErrorCode);
-        return result.ErrorCode![(result.ToolName.Length + 1)..];
     }
 
     private sealed class FixedClock(DateTimeOffset now) : TimeProvider

@@ -4,6 +4,7 @@ using System.Text.Json;
 using AgentPlatform.Abstractions;
 using AgentPlatform.Tools;
 using AgentPlatform.Tools.Toolkit;
+using static AgentPlatform.Tests.ToolResults;
 
 namespace AgentPlatform.Tests;
 
@@ -184,20 +185,6 @@ public sealed class WebToolTests
         var proposal = ProposalId.New();
         return tool.ExecuteAsync(new ToolRequest(proposal, tool.Definition.Name, Json(json), ""),
             TestContexts.For(tool.Definition.Name, proposal), CancellationToken.None);
-    }
-
-    private static JsonElement Ok(ToolExecutionResult result)
-    {
-        Assert.True(result.Succeeded, $"{result.ErrorCode}: {result.ErrorMessage}");
-        return result.Output!.Value;
-    }
-
-    /// <summary>The reason part of a failed call's "tool.reason" code, checked to carry the tool's name.</summary>
-    private static string Failed(ToolExecutionResult result)
-    {
-        Assert.False(result.Succeeded, result.Output?.GetRawText());
-        Assert.StartsWith(result.ToolName + ".", result.ErrorCode);
-        return result.ErrorCode![(result.ToolName.Length + 1)..];
     }
 
     private sealed record Sent(HttpMethod Method, Uri Uri, Dictionary<string, string> Headers, string? Body)

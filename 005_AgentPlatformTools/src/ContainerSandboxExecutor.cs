@@ -1,6 +1,4 @@
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Text;
 using AgentPlatform.Abstractions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -39,7 +37,7 @@ public sealed class ContainerSandboxExecutor(
     {
         ArgumentNullException.ThrowIfNull(spec);
         var settings = options.Value;
-        var hash = CommandHash(spec);
+        var hash = LocalProcessSandboxExecutor.CommandHash(spec);
         if (!settings.Images.TryGetValue(spec.Command, out var image))
         {
             return new SandboxResult(126, string.Empty,
@@ -100,18 +98,5 @@ public sealed class ContainerSandboxExecutor(
         }
 
         return [.. args, image, spec.Command, .. spec.Args];
-    }
-
-    /// <summary>SHA-256 over the command, its arguments and source, as the local executor computes it.</summary>
-    private static string CommandHash(SandboxSpec spec)
-    {
-        var text = new StringBuilder();
-        foreach (var part in (string[])[spec.Command, .. spec.Args])
-        {
-            text.Append(part.Length).Append(':').Append(part).Append('\n');
-        }
-
-        text.Append("source ").Append(spec.Source?.Length ?? -1).Append(':').Append(spec.Source);
-        return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text.ToString())));
     }
 }

@@ -261,7 +261,7 @@ public sealed class LocalProcessSandboxExecutor(TimeProvider timeProvider, ILogg
     }
 
     /// <summary>Lower-case hex SHA-256 over the command, each argument and the source, each length-prefixed.</summary>
-    private static string CommandHash(SandboxSpec spec)
+    internal static string CommandHash(SandboxSpec spec)
     {
         var text = new StringBuilder();
         foreach (var part in (string[])[spec.Command, .. spec.Args])

@@ -10,6 +10,7 @@ using AgentPlatform.Orchestration;
 using AgentPlatform.Policy;
 using AgentPlatform.Tools;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace AgentPlatform.Tests;
 
@@ -284,6 +285,23 @@ public sealed class LibraryJobTests
         var durable = last.ServiceProvider.GetRequiredService<DurableTaskOrchestrator>();
         await durable.AcceptAsync(healthy, default);
         Assert.Contains("circuit breaker is open", (await Assert.ThrowsAsync<InvalidOperationException>(() => durable.ExecuteAsync(healthy, default))).Message);
+    }
+
+    [Fact]
+    public async Task The_hosted_worker_retries_a_task_that_keeps_throwing_until_it_is_dead_lettered()
+    {
+        await using var host = await HostAsync(s => s.AddSingleton(new OrchestrationCircuitState())
+            .Configure<OrchestrationOptions>(o => o.BaseBackoff = TimeSpan.FromMilliseconds(10)).AddHostedService<TaskExecutionWorker>());
+        var worker = host.GetServices<IHostedService>().Single();
+        await worker.StartAsync(default);
+        var orphan = NewTask(AgentId.New(), "no charter"); // every run throws
+        await host.GetRequiredService<ITaskQueue>().EnqueueAsync(orphan, default);
+        var lifecycle = host.GetRequiredService<ITaskLifecycleStore>();
+        for (var i = 0; i < 200 && await lifecycle.GetStatusAsync(orphan.Id, default) != AgentTaskStatus.DeadLettered; i++) await Task.Delay(50);
+        await worker.StopAsync(default);
+
+        Assert.Equal([TaskTransitionKind.Retried, TaskTransitionKind.Retried, TaskTransitionKind.Failed],
+            (await host.GetRequiredService<ITaskTransitionStore>().GetAsync(orphan.Id, default)).Select(t => t.Kind));
     }
 
     [Fact]

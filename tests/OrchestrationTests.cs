@@ -130,7 +130,7 @@ public sealed class OrchestrationTests
     }
 
     [Fact]
-    public async Task Cancellation_ends_stored_as_cancelled()
+    public async Task A_stopped_caller_leaves_the_task_running_to_be_resumed()
     {
         // The store honours its token as a database would: a cancelled token throws.
         var store = new FakeLifecycleStore();
@@ -147,8 +147,8 @@ public sealed class OrchestrationTests
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => orchestrator.ExecuteAsync(task, cts.Token));
 
-        Assert.Equal(AgentTaskStatus.Cancelled, await store.GetStatusAsync(task.Id, CancellationToken.None));
-        Assert.False(await orchestrator.ShouldExecuteAsync(task, task.Id, CancellationToken.None));
+        Assert.Equal(AgentTaskStatus.Running, await store.GetStatusAsync(task.Id, CancellationToken.None));
+        Assert.True(await orchestrator.ShouldExecuteAsync(task, task.Id, CancellationToken.None));
     }
 
     [Fact]

@@ -12,6 +12,7 @@ using AgentPlatform.Infrastructure.Persistence;
 using AgentPlatform.Orchestration;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
@@ -49,10 +50,11 @@ public sealed record TestDb(PersistenceMode Mode, string ConnectionString, strin
 }
 
 // The real program over a test database, with a declared `scribe` whose notes need approval.
-public sealed class PersistentApi(TestDb db, bool distributed = false) : WebApplicationFactory<Program>
+public sealed class PersistentApi(TestDb db, bool distributed = false, IStructuredModelClient? model = null) : WebApplicationFactory<Program>
 {
     protected override void ConfigureWebHost(IWebHostBuilder b)
     {
+        if (model is not null) b.ConfigureTestServices(s => s.AddSingleton(model));
         var agents = Path.Combine(db.Dir, "agents.json");
         File.WriteAllText(agents, """
             {"agents":[{"role":"scribe","objective":"Record notes.","allowedTools":["note"]}],"policies":[{"id":"scribe-approval",
@@ -186,6 +188,53 @@ public sealed class PersistenceTests
             await Json(await api.Client("ap-key").PostAsJsonAsync($"/api/v1/approvals/{approval.GetProperty("approvalId")}", new { approved = true }));
             for (var i = 0; i < 300 && !(await Kinds(c, parked)).Contains("ToolCompleted"); i++) await Task.Delay(100);
             Assert.Contains("ToolCompleted", await Kinds(c, parked));
+        }
+    }
+
+    [Fact]
+    public async Task A_task_running_at_a_normal_stop_completes_after_the_next_start()
+    {
+        await using var db = TestDb.Create("Sqlite")!;
+        var stalling = new StallingModel();
+        Guid task;
+        await using (var api = new PersistentApi(db, model: stalling))
+        {
+            task = await SubmitAsync(api.Client(), Demo);
+            await stalling.Called.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        } // disposing stops the program as SIGTERM does
+
+        await using (var api = new PersistentApi(db))
+        {
+            var c = api.Client();
+            Assert.Equal("Completed", await WaitAsync(c, task, "Completed"));
+            Assert.DoesNotContain("Cancelled", await Kinds(c, task));
+        }
+    }
+
+    [Fact]
+    public async Task A_parked_action_counts_once_and_is_resolved_only_once_decided()
+    {
+        await using var db = TestDb.Create("Sqlite")!;
+        var model = new NoteModel(); // one note, then finish, across both starts
+        Guid task;
+        await using (var api = new PersistentApi(db, model: model))
+        {
+            task = await SubmitAsync(api.Client(), Scribe);
+            Assert.Equal("AwaitingApproval", await WaitAsync(api.Client(), task, "AwaitingApproval"));
+        }
+
+        await using (var api = new PersistentApi(db, model: model))
+        {
+            var c = api.Client();
+            // The start resumes the parked task while its approval is pending: the gateway checks it again and it parks.
+            for (var i = 0; i < 300 && (await Kinds(c, task)).Count(k => k == "PolicyEvaluated") < 2; i++) await Task.Delay(100);
+            Assert.Equal("AwaitingApproval", await WaitAsync(c, task, "AwaitingApproval"));
+            Assert.DoesNotContain("ApprovalResolved", await Kinds(c, task));
+            var approval = Assert.Single((await Json(await c.GetAsync("/api/v1/approvals"))).EnumerateArray(), a => a.GetProperty("taskId").GetGuid() == task);
+            await Json(await api.Client("ap-key").PostAsJsonAsync($"/api/v1/approvals/{approval.GetProperty("approvalId")}", new { approved = true }));
+            Assert.Equal("Completed", await WaitAsync(c, task, "Completed"));
+            Assert.Single(await Kinds(c, task), k => k == "ApprovalResolved");
+            Assert.Equal(1, (await Json(await c.GetAsync($"/api/v1/tasks/{task}/state"))).GetProperty("toolCalls").GetInt32());
         }
     }
 
@@ -328,5 +377,18 @@ public sealed class PersistenceTests
             if (wanted.Length == 0 || wanted.Contains(status)) return status;
         }
         return $"timed out at '{status}'";
+    }
+}
+
+/// <summary>A model whose every call waits until the program stops it.</summary>
+file sealed class StallingModel : IStructuredModelClient
+{
+    public TaskCompletionSource Called { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public async Task<StructuredModelResponse<T>> GenerateAsync<T>(ModelRequest request, CancellationToken ct) where T : class
+    {
+        Called.TrySetResult();
+        await Task.Delay(Timeout.Infinite, ct);
+        throw new OperationCanceledException(ct);
     }
 }

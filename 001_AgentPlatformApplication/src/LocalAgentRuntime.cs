@@ -67,11 +67,6 @@ public sealed class LocalAgentRuntime(
         {
             return await run.ExecuteAsync(cancellationToken).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
-            await run.TransitionAsync(TaskTransitionKind.Cancelled, "run cancelled", null, CancellationToken.None).ConfigureAwait(false);
-            return run.Result(RunStatus.Cancelled, "cancelled");
-        }
         finally
         {
             AgentTelemetry.RecordRunDuration(timeProvider.GetElapsedTime(started).TotalMilliseconds);
@@ -207,9 +202,8 @@ public sealed class LocalAgentRuntime(
                 if (_state.InFlightAction is { } parked)
                 {
                     // The parked proposal goes back through the gateway unchanged: its approval is
-                    // found by the proposal id.
-                    await TransitionAsync(TaskTransitionKind.ApprovalResolved, "resuming the parked action", parked.Action?.Id, ct).ConfigureAwait(false);
-                    return (await ActAsync(parked, ct).ConfigureAwait(false)).Ended;
+                    // found by the proposal id. It was counted when it was parked.
+                    return (await ActAsync(parked, ct, resumed: true).ConfigureAwait(false)).Ended;
                 }
 
                 return null;
@@ -338,13 +332,16 @@ public sealed class LocalAgentRuntime(
         /// Dispatches a decision's action: the intent is checkpointed first (a second worker on the
         /// same checkpoint is refused there), then the gateway runs it, then the result is folded in.
         /// </summary>
-        private async Task<StepOutcome> ActAsync(AgentDecision decision, CancellationToken ct)
+        private async Task<StepOutcome> ActAsync(AgentDecision decision, CancellationToken ct, bool resumed = false)
         {
             var action = decision.Action!;
             _state = _state with { InFlightAction = decision };
             await CheckpointAsync(_state, ct).ConfigureAwait(false);
-            _budget.RecordToolCall();
-            _state = _state with { ToolCallCount = _state.ToolCallCount + 1 };
+            if (!resumed)
+            {
+                _budget.RecordToolCall();
+                _state = _state with { ToolCallCount = _state.ToolCallCount + 1 };
+            }
 
             AgentActionResult result;
             try
@@ -377,6 +374,11 @@ public sealed class LocalAgentRuntime(
                 _state = _state with { ParkedAt = Now };
                 await CheckpointAsync(_state, ct).ConfigureAwait(false);
                 return new StepOutcome(Result(RunStatus.WaitingForApproval, "awaiting human approval of " + action.ToolName, approval), false, false);
+            }
+
+            if (resumed)
+            {
+                await TransitionAsync(TaskTransitionKind.ApprovalResolved, "the parked action's approval was decided", action.Id, ct).ConfigureAwait(false);
             }
 
             return await FoldAsync(decision, result, ct).ConfigureAwait(false);

@@ -125,7 +125,8 @@ public sealed class DurableTaskOrchestrator
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            await _store.SetStatusAsync(task.Id, AgentTaskStatus.Cancelled, CancellationToken.None).ConfigureAwait(false);
+            // The caller stopped (a host shutting down): the task stays Running, so it is resumed
+            // from its checkpoint on the next start. An operator's cancel is a stored status.
             throw;
         }
         catch (CheckpointConflictException conflict)

@@ -91,10 +91,10 @@ public sealed class TaskExecutionWorker : BackgroundService
             // The status read uses CancellationToken.None so the failure can still be classified
             // during shutdown.
             _logger.LogWarning(ex, "Task {TaskId} threw; retry/dead-letter policy applied by orchestrator.", task.Id);
-            // If the task ended up failed, re-enqueue it with backoff.
+            // If the orchestrator left the task Pending for a retry, re-enqueue it with backoff.
             var status = await scope.ServiceProvider.GetRequiredService<ITaskLifecycleStore>()
                 .GetStatusAsync(task.Id, CancellationToken.None).ConfigureAwait(false);
-            if (status == AgentTaskStatus.Failed)
+            if (status == AgentTaskStatus.Pending)
             {
                 // The first failure stores 1 and each later one adds 1, so the third failure of a
                 // task requeues with attempt 3.
@@ -105,7 +105,7 @@ public sealed class TaskExecutionWorker : BackgroundService
             }
             else
             {
-                // Any status other than Failed drops the retry count, so a later failure starts
+                // Any status other than Pending drops the retry count, so a later failure starts
                 // again from attempt 1.
                 _retryCounts.TryRemove(task.Id, out _);
             }
@@ -118,7 +118,7 @@ public sealed class TaskExecutionWorker : BackgroundService
         {
             await using var scope = _scopeFactory.CreateAsyncScope();
             var orchestrator = scope.ServiceProvider.GetRequiredService<DurableTaskOrchestrator>();
-            // Cancellation during the delay skips the enqueue; the task stays failed in the store
+            // Cancellation during the delay skips the enqueue; the task stays Pending in the store
             // until recovery.
             await Task.Delay(orchestrator.BackoffFor(attempt), ct).ConfigureAwait(false);
             await _queue.EnqueueAsync(task, ct).ConfigureAwait(false);

@@ -1,9 +1,13 @@
 using System.Text.Json;
 using AgentPlatform.Abstractions;
 using AgentPlatform.Domain;
+using AgentPlatform.Infrastructure.Declarative;
 using AgentPlatform.Memory;
 using AgentPlatform.Tools;
 using AgentPlatform.Tools.Toolkit;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 
@@ -78,6 +82,26 @@ public sealed class FileToolTests : IDisposable
         Assert.Equal("edit-file.count_mismatch", (await Run("edit-file", new { path = "a.txt", oldText = "x", newText = "y" })).ErrorCode);
         Assert.Equal("x x", await File.ReadAllTextAsync(Path.Combine(_root, "a.txt")));
         Assert.Equal("tool.arguments_invalid", (await Run("read-file", new { path = "a.txt", extra = 1 })).ErrorCode);
+    }
+
+    [Fact]
+    public async Task List_dir_with_its_default_path_runs_through_the_programs_gateway()
+    {
+        var agents = Path.Combine(_root, "agents.json");
+        await File.WriteAllTextAsync(agents, """
+            {"agents":[{"role":"lister","objective":"List files.","allowedTools":["list-dir"]}],
+             "policies":[{"id":"list","effect":"allow","role":"lister","action":"list-dir:*","resource":"workspace/*","maxTier":"readOnly"}]}
+            """);
+        await using var app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("AgentPlatform:AgentsFile", agents)
+            .UseSetting("AgentPlatform:Toolkit:Enabled", "true").UseSetting("AgentPlatform:Toolkit:RootDir", _root));
+        var agent = DeclarativeAgents.DeterministicAgentId("lister");
+        var task = new AgentTask(TaskId.New(), agent, AgentGoal.Simple("list the workspace"), null, DateTimeOffset.UtcNow);
+        var list = new AgentActionProposal(ProposalId.New(), "list-dir", ToolOperation.Read, JsonSerializer.SerializeToElement(new { }), "workspace", "list", "listed");
+        using var scope = app.Services.CreateScope();
+        var result = await scope.ServiceProvider.GetRequiredService<IAgentActionGateway>().ExecuteAsync(task,
+            AgentState.Initial(agent, task.Id, task.CreatedAt), NoteModel.Decide(DecisionKind.Act, list), default);
+        Assert.True(result.Succeeded, result.Summary);
+        Assert.Contains("agents.json", result.Summary);
     }
 
     [Fact]

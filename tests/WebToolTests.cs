@@ -4,6 +4,11 @@ using System.Text.Json;
 using AgentPlatform.Abstractions;
 using AgentPlatform.Tools;
 using AgentPlatform.Tools.Toolkit;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using static AgentPlatform.Tests.ToolResults;
 
 namespace AgentPlatform.Tests;
@@ -161,6 +166,24 @@ public sealed class WebToolTests
 
         Task<IReadOnlyList<WebSearchResult>> Search(string provider, string query, int count) =>
             WebSearchProviders.Create(provider, "key-" + provider, http)(query, count, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task WebSearchAsTheProgramRegistersItAsksTheSearchServerAtWebSearchBaseUrl()
+    {
+        var b = WebApplication.CreateSlimBuilder();
+        b.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var server = b.Build();
+        server.MapGet("/res/v1/web/search", () => Results.Text("""{"web":{"results":[{"title":"Local","url":"http://127.0.0.1/docs/a.md"}]}}""", "application/json"));
+        await server.StartAsync();
+        Environment.SetEnvironmentVariable("WEB_TOOL_TESTS_KEY", "k");
+        await using var app = new WebApplicationFactory<Program>().WithWebHostBuilder(w =>
+        {
+            foreach (var (key, value) in new[] { ("Enabled", "true"), ("WebSearch", "brave"), ("WebSearchApiKeyEnv", "WEB_TOOL_TESTS_KEY"), ("WebSearchBaseUrl", server.Urls.Single()) })
+                w.UseSetting("AgentPlatform:Toolkit:" + key, value);
+        });
+        Assert.True(app.Services.GetRequiredService<IToolRegistry>().TryGet("web-search", out var tool));
+        Assert.Equal("Local", Ok(await Call(tool, """{"query":"x"}""")).GetProperty("results")[0].GetProperty("title").GetString());
     }
 
     private static IExecutableTool Adapt(WebSearchTool tool) =>

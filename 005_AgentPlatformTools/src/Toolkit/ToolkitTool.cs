@@ -58,7 +58,7 @@ public abstract class ToolkitTool<TRequest, TResult> : IAgentTool<TRequest, TRes
             relative = relative[2..];
         }
 
-        return relative is "" or "." ? "workspace" : "workspace/" + relative;
+        return relative is "" or "." ? "workspace/." : "workspace/" + relative;
     }
 
     /// <summary>The failure of a tool whose host never gave it what it needs.</summary>

@@ -29,6 +29,8 @@ public sealed class StandardToolkitHostOptions
     public string? WebSearch { get; set; }
     /// <summary>Environment variable holding the web-search engine API key.</summary>
     public string? WebSearchApiKeyEnv { get; set; }
+    /// <summary>Base URL of the web search server; unset, the provider's public address.</summary>
+    public string? WebSearchBaseUrl { get; set; }
     /// <summary>
     /// Date/time tools: the time zone and locale to render results in, plus
     /// the weekend days and the public holidays.

@@ -153,9 +153,10 @@ public static class StandardToolkitHosting
                 throw new InvalidOperationException(
                     $"web search provider '{provider}' needs an API key in the {keyEnv} environment variable");
             }
-            // One HttpClient with a 25-second timeout is created here and held by the search
-            // delegate for the host's lifetime.
-            search = WebSearchProviders.Create(provider, apiKey, new HttpClient { Timeout = TimeSpan.FromSeconds(25) });
+            // One HttpClient with a 25-second timeout, and WebSearchBaseUrl as its base address when
+            // set, is created here and held by the search delegate for the host's lifetime.
+            search = WebSearchProviders.Create(provider, apiKey, new HttpClient { Timeout = TimeSpan.FromSeconds(25),
+                BaseAddress = string.IsNullOrWhiteSpace(options.WebSearchBaseUrl) ? null : new Uri(options.WebSearchBaseUrl) });
         }
 
         // Created at registration so file tools never start on a missing directory; an existing

@@ -21,11 +21,13 @@ public sealed class ModelWiringTests
     private const string Finish =
         """{"kind":"finish","beliefUpdates":[],"action":null,"revisedPlan":null,"confidence":0.95,"novelty":0.1,"estimatedRisk":0,"shouldEscalate":false,"escalationReason":null}""";
 
-    /// <summary>Records each request and answers by path; hosts in <see cref="Down"/> answer 503.</summary>
+    /// <summary>Records each request and answers by path, with the host's answer in <see cref="Answers"/> or
+    /// <see cref="Finish"/>; hosts in <see cref="Down"/> answer 503.</summary>
     private sealed class Wire : HttpMessageHandler
     {
         public List<(Uri Uri, HttpRequestMessage Message, JsonObject Body)> Seen { get; } = [];
         public HashSet<string> Down { get; } = [];
+        public Dictionary<string, string> Answers { get; } = [];
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
@@ -33,11 +35,12 @@ public sealed class ModelWiringTests
             Seen.Add((request.RequestUri!, request, body));
             if (Down.Contains(request.RequestUri!.Host)) return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
             var path = request.RequestUri.AbsolutePath;
+            var answer = Answers.GetValueOrDefault(request.RequestUri.Host, Finish);
             var reply = path.EndsWith("/api/chat")
-                ? $$$"""{"message":{"role":"assistant","content":{{{JsonValue.Create(Finish).ToJsonString()}}}},"prompt_eval_count":11,"eval_count":7,"done":true,"done_reason":"stop"}"""
+                ? $$$"""{"message":{"role":"assistant","content":{{{JsonValue.Create(answer).ToJsonString()}}}},"prompt_eval_count":11,"eval_count":7,"done":true,"done_reason":"stop"}"""
                 : path.EndsWith("/chat/completions")
-                    ? $$$"""{"choices":[{"index":0,"message":{"role":"assistant","content":{{{JsonValue.Create(Finish).ToJsonString()}}}},"finish_reason":"stop"}],"usage":{"prompt_tokens":11,"completion_tokens":7}}"""
-                    : $$$"""{"content":[{"type":"tool_use","id":"t1","name":"emit_result","input":{{{Finish}}}}],"stop_reason":"tool_use","usage":{"input_tokens":11,"output_tokens":7}}""";
+                    ? $$$"""{"choices":[{"index":0,"message":{"role":"assistant","content":{{{JsonValue.Create(answer).ToJsonString()}}}},"finish_reason":"stop"}],"usage":{"prompt_tokens":11,"completion_tokens":7}}"""
+                    : $$$"""{"content":[{"type":"tool_use","id":"t1","name":"emit_result","input":{{{answer}}}}],"stop_reason":"tool_use","usage":{"input_tokens":11,"output_tokens":7}}""";
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(reply, Encoding.UTF8, "application/json") };
         }
     }
@@ -184,6 +187,36 @@ public sealed class ModelWiringTests
         File.WriteAllText(path, """{"local": {"provider": "scripted", "model": "x"}, "central": {"provider": "scripted", "model": "y"}, "bias": 50}""");
         using (var sp = Wired(new Wire(), s => s.AddModelRuntimeFromConfig(path))) Assert.Empty(sp.GetServices<IRawModelCompletionClient>());
         File.Delete(path);
+    }
+
+    [Fact]
+    public async Task An_escalation_goes_to_the_central_model_whose_directive_the_run_applies_and_without_one_defers()
+    {
+        const string local = """{"provider": "ollama", "model": "small", "baseUrl": "http://local.test:11434"}""";
+        async Task<(AgentRunResult Run, IReadOnlyList<AuditEvent> Audit, Wire Wire)> Escalate(string config)
+        {
+            var path = ConfigFile(config);
+            var wire = new Wire { Answers = { ["local.test"] = Finish.Replace("finish", "escalate"), ["central.test"] = """{"kind":"abort","guidance":"stop here"}""" } };
+            using var sp = Wired(wire, s => s.AddModelRuntimeFromConfig(path));
+            File.Delete(path);
+            await sp.GetRequiredService<ICharterStore>().PutAsync(DemoSeeder.DemoCharter with { DataPlacement = DataPlacement.Any }, default);
+            var task = new AgentTask(TaskId.New(), DemoSeeder.DemoAgentId, AgentGoal.Simple("record a note"), null, DateTimeOffset.UtcNow);
+            await using var scope = sp.CreateAsyncScope();
+            var run = await scope.ServiceProvider.GetRequiredService<ILocalAgentRuntime>().RunAsync(task, default);
+            return (run, await sp.GetRequiredService<IAuditLog>().GetForTaskAsync(task.Id, default), wire);
+        }
+
+        var (run, audit, wire) = await Escalate($$$"""
+            {"local": {{{local}}}, "central": {"provider": "ollama", "model": "large", "baseUrl": "http://central.test:11434"}}
+            """);
+        Assert.Equal((RunStatus.Failed, "aborted on escalation (ExplicitOperatorRequest): stop here"), (run.Status, run.Summary));
+        Assert.Single(wire.Seen, s => s.Uri.Host == "central.test");
+        Assert.Contains(audit, e => e.Category == AuditCategory.Escalation);
+
+        (run, audit, _) = await Escalate($$$"""{"local": {{{local}}}}""");
+        Assert.Equal(RunStatus.Escalated, run.Status);
+        Assert.Contains("No central model is configured", run.Summary);
+        Assert.DoesNotContain(audit, e => e.Category == AuditCategory.Escalation);
     }
 
     [Theory]

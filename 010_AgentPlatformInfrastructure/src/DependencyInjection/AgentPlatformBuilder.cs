@@ -128,7 +128,11 @@ public static class AgentPlatformBuilder
         services.TryAddScoped<DurableTaskOrchestrator>();
         services.TryAddScoped<ITrajectoryReplayer, Trajectory.TrajectoryReplayer>();
         services.TryAddSingleton<EvaluationHarness>();
-        services.TryAddSingleton<IEscalationService, NullEscalationService>();
+        // A registered central model reviews escalations, through a routing client whose bias sends
+        // every request to it; without one, every escalation defers to a human.
+        services.TryAddScoped<IEscalationService>(sp => sp.GetRequiredService<IModelProviderRegistry>().Descriptors.Any(d => d.Placement == ModelPlacement.Central)
+            ? ActivatorUtilities.CreateInstance<CentralModelEscalationService>(sp, ActivatorUtilities.CreateInstance<RoutingStructuredModelClient>(sp, (BiasResolver)(_ => 100)))
+            : new NullEscalationService());
     }
 
     private static void AddStorage(IServiceCollection services, AgentPlatformOptions options)

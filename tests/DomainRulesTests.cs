@@ -177,6 +177,15 @@ public class RiskRulesTests
         Assert.True(assessment.RequiresIndependentReview); // every case is at Tier 3 or above
     }
 
+    [Fact]
+    public void ExecutedCommand_HasTheWeakestRollback_SoItScoresAboveAnOtherwiseEqualWrite()
+    {
+        var write = Assess(Engine(), Tool("w", ToolOperation.Write, RiskTier.ReversibleWrite, idempotent: false));
+        var execute = Assess(Engine(), Tool("x", ToolOperation.Execute, RiskTier.ReversibleWrite, idempotent: false));
+
+        Assert.Equal(write.Score + 0.02, execute.Score, 9);
+    }
+
     [Theory]
     [InlineData(RiskTier.ReversibleWrite, ToolOperation.Write, SideEffectKind.ExternalNetwork, true, true)]
     [InlineData(RiskTier.ReadOnly, ToolOperation.Execute, SideEffectKind.ProcessExecution, true, false)]

@@ -330,6 +330,22 @@ public sealed class GatewayTests : IDisposable
     }
 
     [Fact]
+    public async Task FailedIndependentVerification_OfAPlainWrite_IsRecordedAndServedAsAFailure()
+    {
+        var post = new ScriptedTool(ScriptedTool.Define("post", ToolOperation.Write, RiskTier.ReversibleWrite), outputs: false);
+        using var h = new Harness(post);
+        h.Policy.Rules.Add(new PolicyRule("allow-post", PolicyEffect.Allow, "*", "post:Write", "res/*", RiskTier.ReversibleWrite, "post"));
+
+        var decision = h.Act("post", ToolOperation.Write, "res/board", new { target = "board" });
+        var first = await h.ExecuteAsync(decision);
+        var replay = await h.ExecuteAsync(decision);
+
+        Assert.Equal((false, "verification.failed"), (first.Succeeded, first.ErrorCode));
+        Assert.Equal((false, "verification.failed"), (replay.Succeeded, replay.ErrorCode));
+        Assert.Equal(1, post.Executions);
+    }
+
+    [Fact]
     public async Task Admission_RefusesUnknownToolsCharterViolationsAndDisabledTools()
     {
         _h.Policy.Rules.Add(new PolicyRule("allow-all", PolicyEffect.Allow, "*", "*", "*", RiskTier.IrreversibleOrHighImpact, "all"));
@@ -508,10 +524,10 @@ public sealed class GatewayTests : IDisposable
     }
 
     /// <summary>
-    /// A tool with a fixed output that resolves <c>res/&lt;target&gt;</c> from its arguments and, when
+    /// A tool with a fixed output (or none) that resolves <c>res/&lt;target&gt;</c> from its arguments and, when
     /// transactional, stages, verifies as told, commits and rolls back by counting.
     /// </summary>
-    private sealed class ScriptedTool(ToolDefinition definition, bool transactional = false, bool verifies = true)
+    private sealed class ScriptedTool(ToolDefinition definition, bool transactional = false, bool verifies = true, bool outputs = true)
         : IExecutableTool, ITransactionalExecution
     {
         public int Executions;
@@ -539,7 +555,7 @@ public sealed class GatewayTests : IDisposable
         {
             Executions++;
             return Task.FromResult(new ToolExecutionResult(request.ProposalId, definition.Name, true,
-                JsonSerializer.SerializeToElement(new { applied = request.Resource }), null, null, TimeSpan.Zero, null, TrustLevel.Local));
+                outputs ? JsonSerializer.SerializeToElement(new { applied = request.Resource }) : null, null, null, TimeSpan.Zero, null, TrustLevel.Local));
         }
 
         public Task<PreparedAction> PrepareAsync(ToolRequest request, ToolContext context, CancellationToken ct)

@@ -114,6 +114,8 @@ public sealed class MemoryTests
         var contradiction = (await pipeline.IngestAsync(Record("port", "6543"), default)).Value!;
         Assert.Equal(MemoryStatus.Disputed, contradiction.Status);
         Assert.Equal(MemoryStatus.Verified, (await store.GetAsync(trusted.Id, default))!.Status);
+        var undated = (await pipeline.IngestAsync(Record("port", "7000") with { CreatedAt = default }, default)).Value!;
+        Assert.Equal((MemoryStatus.Disputed, Clock.Now), (undated.Status, undated.CreatedAt));
 
         var noSource = await pipeline.IngestAsync(Record("x", "y") with { Source = " " }, default);
         Assert.Equal("memory.no_provenance", noSource.Error!.Code);

@@ -225,12 +225,21 @@ public sealed class ModelWiringTests
     [InlineData("huggingface")]
     public async Task An_image_artifact_in_the_request_reaches_the_model_as_the_providers_image_content(string provider)
     {
-        var path = ConfigFile($$$"""
-            {"local": {"provider": "{{{provider}}}", "model": "seer", "baseUrl": "http://vision.test/v1", "apiKey": "k", "vision": true}}
-            """);
+        ServiceProvider Configured(bool vision, Wire wire)
+        {
+            var path = ConfigFile($$$"""
+                {"local": {"provider": "{{{provider}}}", "model": "seer", "baseUrl": "http://vision.test/v1", "apiKey": "k", "vision": {{{(vision ? "true" : "false")}}}}}
+                """);
+            var sp = Wired(wire, s => s.AddModelRuntimeFromConfig(path));
+            File.Delete(path);
+            return sp;
+        }
+        // Only an endpoint configured for images advertises them.
+        using (var blind = Configured(false, new Wire()))
+            Assert.DoesNotContain(ModelCapability.Vision, blind.GetRequiredService<IModelProviderRegistry>().Descriptors.Single().Capabilities);
         var wire = new Wire();
-        using var sp = Wired(wire, s => s.AddModelRuntimeFromConfig(path));
-        File.Delete(path);
+        using var sp = Configured(true, wire);
+        Assert.Contains(ModelCapability.Vision, sp.GetRequiredService<IModelProviderRegistry>().Descriptors.Single().Capabilities);
         var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
         var image = await sp.GetRequiredService<IArtifactStore>().PutAsync(png, "image/png", "the screen", default);
 

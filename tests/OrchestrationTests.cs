@@ -247,6 +247,11 @@ public sealed class OrchestrationTests
         Assert.Equal(before, runtime.Tasks.Count);
         Assert.Empty(resumed.Order);
         Assert.True(checkpoints.ContainsKey("wf-3"));
+        // A checkpointed integer comes back as a long.
+        var counted = new GraphWorkflow(new Dictionary<string, GraphNode> { ["count"] = new FunctionNode(_ => Task.FromResult<object?>(3)) }, [], "count",
+            checkpointStore: checkpoints);
+        await counted.RunAsync("wf-4");
+        Assert.Equal(3L, Assert.IsType<long>((await counted.ResumeAsync("wf-4")).Results["count"]));
 
         // Sequential: each later agent sees the previous outcome; stops at the first failure.
         runtime.Tasks.Clear();

@@ -107,7 +107,18 @@ public sealed class AgentActionGateway(
         // default it would target the tool itself, and the policy, the resource scope,
         // the lock, the audit line and the verifier would all see a different target
         // from the one the call changes.
-        var resolved = tool.ResolveResource(proposal.Arguments);
+        string? resolved;
+        try
+        {
+            resolved = tool.ResolveResource(proposal.Arguments);
+        }
+        catch (Exception exception)
+        {
+            // Arguments the resolver cannot read are refused and audited, like any other denial.
+            return await DenyAsync(task, proposal, "gateway.resource_unresolved",
+                $"tool '{proposal.ToolName}' could not read the resource from its arguments: {exception.Message}",
+                cancellationToken).ConfigureAwait(false);
+        }
         // Only a tool that declares side effects must resolve a concrete resource: a
         // read and a communication run under the scope a token already carries, and
         // requiring one from them would strand every lookup.
@@ -535,11 +546,11 @@ public sealed class AgentActionGateway(
         // still returned as it came, with the verification attached.
         if (verification is not null && !verification.Verified && proposal.Operation != ToolOperation.Read)
         {
-            // The record keeps the tool's own success flag while the caller sees a verification
-            // failure, so a redelivery of this proposal reports success.
-            await executionStore.RecordAsync(task.Id, task.AssignedAgent, result, ct).ConfigureAwait(false);
-            return ToActionResult(result with { Succeeded = false, ErrorCode = "verification.failed" },
-                authorization.Decision, verification, false);
+            // The record holds the verification failure the caller sees, so a redelivery of this
+            // proposal is served the failure too.
+            var rejected = result with { Succeeded = false, ErrorCode = "verification.failed" };
+            await executionStore.RecordAsync(task.Id, task.AssignedAgent, rejected, ct).ConfigureAwait(false);
+            return ToActionResult(rejected, authorization.Decision, verification, false);
         }
 
         await executionStore.RecordAsync(task.Id, task.AssignedAgent, result, ct).ConfigureAwait(false);

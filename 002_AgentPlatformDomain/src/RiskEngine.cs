@@ -127,8 +127,9 @@ public sealed class DeterministicRiskEngine : IRiskEngine
         // Write and Execute score 0.6 on privilege; every other operation scores 0.2.
         var privilege = tool.Operation is ToolOperation.Write or ToolOperation.Execute ? 0.6 : 0.2;
         var uncertainty = 1.0 - decision.Confidence;
+        // An executed command is the hardest action to take back, so it gets the weakest rollback.
         var rollbackStrength = tool.Operation == ToolOperation.Execute
-            ? 0.9
+            ? 0.1
             : tool.Idempotent ? 0.6 : 0.3;
 
         // Plain substring test, so any resource containing "prod" in any case is rated highly

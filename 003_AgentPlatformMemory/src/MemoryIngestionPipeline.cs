@@ -98,7 +98,11 @@ public sealed class MemoryIngestionPipeline : IMemoryIngestionPipeline
         if (conflict is not null)
         {
             // The incoming claim is stored as Disputed whatever its trust.
-            MemoryRecord stored = candidate with { Status = MemoryStatus.Disputed };
+            MemoryRecord stored = candidate with
+            {
+                Status = MemoryStatus.Disputed,
+                CreatedAt = candidate.CreatedAt == default ? this._timeProvider.GetUtcNow() : candidate.CreatedAt,
+            };
             await this._store.UpsertAsync(stored, ct).ConfigureAwait(false);
 
             // When the incoming claim is at least as trusted as the verified holder, the

@@ -447,7 +447,7 @@ public sealed class GraphWorkflow
         JsonValueKind.True => true,
         JsonValueKind.False => false,
         JsonValueKind.String => element.GetString(),
-        JsonValueKind.Number => element.TryGetInt64(out var l) ? l : element.GetDouble(),
+        JsonValueKind.Number => element.TryGetInt64(out var l) ? (object)l : element.GetDouble(),
         JsonValueKind.Array => element.EnumerateArray().Select(ToPlainValue).ToList(),
         JsonValueKind.Object => element.EnumerateObject()
             .ToDictionary(p => p.Name, p => ToPlainValue(p.Value), StringComparer.Ordinal),

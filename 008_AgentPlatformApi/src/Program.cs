@@ -273,9 +273,10 @@ api.MapPost("/tasks", async (
 
     var placement = DataPlacement.Any;
     // Leaving dataPlacement out keeps Any; matching ignores case, so "any" and "Any" are both
-    // accepted, and any other text is rejected with the list of valid names.
+    // accepted, and any other text, a number naming no placement included, is rejected with the
+    // list of valid names.
     if (request.DataPlacement is { } placementText
-        && !Enum.TryParse(placementText, ignoreCase: true, out placement))
+        && (!Enum.TryParse(placementText, ignoreCase: true, out placement) || !Enum.IsDefined(placement)))
     {
         return Results.BadRequest(new
         {

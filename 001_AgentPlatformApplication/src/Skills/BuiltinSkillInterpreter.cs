@@ -56,10 +56,11 @@ public sealed class BuiltinSkillInterpreter : ISkillInterpreter
         {
             return Fail(skill, "skill.timeout", $"builtin skill exceeded {limits.Timeout}", _timeProvider.GetElapsedTime(started));
         }
-        catch (Exception exception)
+        catch (Exception exception) when (!(exception is OperationCanceledException && ct.IsCancellationRequested))
         {
             // Any other fault, including a cancellation the delegate raises while the caller's
-            // token is unset, is reported with its message, and the elapsed time is kept.
+            // token is unset, is reported with its message, and the elapsed time is kept. The
+            // caller's own cancellation is left to reach the caller.
             return Fail(skill, "skill.builtin_error", exception.Message, _timeProvider.GetElapsedTime(started));
         }
     }

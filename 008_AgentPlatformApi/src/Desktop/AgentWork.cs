@@ -124,7 +124,7 @@ public static partial class AgentWork
         }
         var items = new List<ContextItem>
         {
-            new("agent-work", Overview(tasks, localModel, now), TrustLevel.UserInstruction, Source: null),
+            new("agent-work", Overview(tasks, localModel, now), TrustLevel.UntrustedExternalData, Source: null),
         };
         if (withLogs)
         {
@@ -357,7 +357,7 @@ public static partial class AgentWork
     private static bool Names(string message, AgentWorkTask task)
     {
         // "compatibility-test-agent" must find "compatibility test agent" too.
-        var role = Regex.Escape(task.Role.Trim()).Replace("-", "[-_ ]?", StringComparison.Ordinal).Replace("_", "[-_ ]?", StringComparison.Ordinal);
+        var role = Regex.Replace(Regex.Escape(task.Role.Trim()), "[-_]", "[-_ ]?");
         // The trailing s? also matches plural questions such as "how are my test-agents doing".
         // The 100 ms timeout caps the time spent matching one message.
         return Regex.IsMatch(message, $@"\b{role}s?\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100))

@@ -168,8 +168,12 @@ public sealed class CollectiveRunner(
     public static IReadOnlyList<PlannedStep> Validate(IReadOnlyList<PlanUnit> units, CollectivePlan plan)
     {
         var result = new List<PlannedStep>();
+        // The model's own step number of each kept step, mapped to the number it is kept under.
+        var kept = new Dictionary<int, int>();
+        var position = 0;
         foreach (var step in plan.Steps ?? Array.Empty<CollectiveStep>())
         {
+            position++;
             // Steps past MaxSteps (6) that pass validation are dropped silently, along with every
             // step listed after them.
             if (result.Count == MaxSteps)
@@ -186,18 +190,20 @@ public sealed class CollectiveRunner(
             }
 
             // The number counts only the steps that were kept. If the model's second step is
-            // dropped, its third becomes step 2, and an "after" list written against the model's
-            // own numbering may then point at a different step.
+            // dropped, its third becomes step 2, so an "after" list, written against the model's
+            // own numbering, is translated to the kept numbers.
             var number = result.Count + 1;
-            // Only numbers of steps already kept are allowed here. That rules out pointing at
-            // itself or at a later step, so the steps cannot form a cycle.
+            // Only steps already kept are allowed here. That rules out pointing at itself or at a
+            // later step, so the steps cannot form a cycle.
             var after = (step.After ?? Array.Empty<int>())
-                .Where(a => a >= 1 && a < number)
+                .Where(kept.ContainsKey)
+                .Select(a => kept[a])
                 .Distinct()
                 .OrderBy(a => a)
                 .ToList();
             // Goals are cut to 600 characters without the "…" that Clip adds.
             result.Add(new PlannedStep(number, unit, goal.Length > 600 ? goal[..600] : goal, after));
+            kept[position] = number;
         }
 
         return result;
@@ -681,8 +687,18 @@ public sealed class CollectiveRunner(
             Track(context, child.Id);
 
             var voice = LeadVoice(context.Collective, charter, reports);
-            var planned = await PlanForAsync(child, voice, Units(reports, unit.Node), withEarlier,
-                SkillsOf(context, unit.Node), context, ct).ConfigureAwait(false);
+            // PlanForAsync has already closed the lead's task when its model call throws, so the
+            // exception becomes a failed step, as for an inner collective.
+            Result<Planned> planned;
+            try
+            {
+                planned = await PlanForAsync(child, voice, Units(reports, unit.Node), withEarlier,
+                    SkillsOf(context, unit.Node), context, ct).ConfigureAwait(false);
+            }
+            catch (Exception exception) when (!(exception is OperationCanceledException && ct.IsCancellationRequested))
+            {
+                return new StepResult(false, "failed", charter.Role.Value + " couldn't plan: " + exception.Message);
+            }
             if (!planned.IsSuccess)
             {
                 return new StepResult(false, "failed", planned.Error.Message);

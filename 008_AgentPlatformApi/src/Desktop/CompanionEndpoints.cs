@@ -76,7 +76,7 @@ public static class CompanionEndpoints
         if ((message.Length == 0 && mode != "muse") || message.Length > MaxMessageChars)
             return Results.BadRequest(new { message = $"say something to the companion (up to {MaxMessageChars} characters)" });
         var placement = DataPlacement.Any;
-        if (request.DataPlacement is { } placementName && !Enum.TryParse(placementName, ignoreCase: true, out placement))
+        if (request.DataPlacement is { } placementName && (!Enum.TryParse(placementName, ignoreCase: true, out placement) || !Enum.IsDefined(placement)))
             return Results.BadRequest(new { message = "dataPlacement must be one of: " + string.Join(", ", Enum.GetNames<DataPlacement>()) });
         var (skills, missing) = DesktopLibraryEndpoints.ResolveSkills(library, request.Skills ?? []);
         if (missing is not null)

@@ -279,10 +279,11 @@ public sealed partial class DesktopLibrary
                     return Result<PromptSkill>.Failure("library.full", $"there can be up to {MaxSkills} skills");
                 }
                 var skill = new PromptSkill(name, description, instructions, _time.GetUtcNow());
-                _skills[name] = skill;
+                var next = new Dictionary<string, PromptSkill>(_skills, StringComparer.Ordinal) { [name] = skill };
                 // The document is written sorted by name, so saving the same set twice produces
-                // the same file.
-                _skillsStamp = Write(_skillsFile, new SkillsDocument([.. _skills.Values.OrderBy(s => s.Name, StringComparer.Ordinal)]));
+                // the same file. The cache takes the skill only once the write succeeded.
+                _skillsStamp = Write(_skillsFile, new SkillsDocument([.. next.Values.OrderBy(s => s.Name, StringComparer.Ordinal)]));
+                _skills[name] = skill;
                 return Result<PromptSkill>.Success(skill);
             }
         }
@@ -302,11 +303,12 @@ public sealed partial class DesktopLibrary
                 Refresh();
                 // The unreadable check comes first so the cache is not changed when it cannot be
                 // written back.
-                if (_skillsUnreadable is not null || !_skills.Remove(Normalize(name)))
+                if (_skillsUnreadable is not null || !_skills.ContainsKey(Normalize(name)))
                 {
                     return false;
                 }
-                _skillsStamp = Write(_skillsFile, new SkillsDocument([.. _skills.Values.OrderBy(s => s.Name, StringComparer.Ordinal)]));
+                _skillsStamp = Write(_skillsFile, new SkillsDocument([.. _skills.Values.Where(s => s.Name != Normalize(name)).OrderBy(s => s.Name, StringComparer.Ordinal)]));
+                _skills.Remove(Normalize(name));
                 return true;
             }
         }
@@ -447,8 +449,9 @@ public sealed partial class DesktopLibrary
                 {
                     return Result<AgentCollective>.Failure("library.too_deep", $"collectives nest at most {MaxDepth} levels deep");
                 }
+                // The cache takes the collective only once the write succeeded.
+                _collectivesStamp = Write(_collectivesFile, new CollectivesDocument([.. next.Values.OrderBy(c => c.Name, StringComparer.Ordinal)]));
                 _collectives[name] = collective;
-                _collectivesStamp = Write(_collectivesFile, new CollectivesDocument([.. _collectives.Values.OrderBy(c => c.Name, StringComparer.Ordinal)]));
                 return Result<AgentCollective>.Success(collective);
             }
         }
@@ -639,8 +642,8 @@ public sealed partial class DesktopLibrary
                 {
                     return Result<bool>.Failure("library.in_use", $"{name} is a member of {string.Join(", ", containers)}");
                 }
+                _collectivesStamp = Write(_collectivesFile, new CollectivesDocument([.. _collectives.Values.Where(c => c.Name != name).OrderBy(c => c.Name, StringComparer.Ordinal)]));
                 _collectives.Remove(name);
-                _collectivesStamp = Write(_collectivesFile, new CollectivesDocument([.. _collectives.Values.OrderBy(c => c.Name, StringComparer.Ordinal)]));
                 return Result<bool>.Success(true);
             }
         }

@@ -151,7 +151,7 @@ public static class DesktopLibraryEndpoints
         // A missing placement keeps the enum's default value; only a non-null name that fails to
         // parse is refused.
         if (request.DataPlacement is { } placementName
-            && !Enum.TryParse(placementName, ignoreCase: true, out dataPlacement))
+            && (!Enum.TryParse(placementName, ignoreCase: true, out dataPlacement) || !Enum.IsDefined(dataPlacement)))
         {
             return Results.BadRequest(new { message = "dataPlacement must be one of: " + string.Join(", ", Enum.GetNames<DataPlacement>()) });
         }

@@ -36,7 +36,7 @@ public sealed class AnthropicModelClient(HttpClient http, IOptions<AnthropicOpti
         {
             ModelCapability.StructuredOutput, ModelCapability.ToolUse,
             ModelCapability.Vision, ModelCapability.Streaming,
-        },
+        }.Where(c => c != ModelCapability.Vision || options.Value.Vision).ToHashSet(),
         options.Value.MaxContextTokens, QuantizationMode.ProviderManaged, null);
 
     public async Task<RawModelCompletion> CompleteAsync(RawModelPrompt prompt, CancellationToken cancellationToken)

@@ -33,17 +33,24 @@ public sealed class OllamaModelClient : IRawModelCompletionClient
         // A base address already set on the injected client wins; the configured one is only a
         // fallback.
         _http.BaseAddress ??= _options.BaseAddress;
+        var capabilities = new HashSet<ModelCapability>
+        {
+            ModelCapability.ToolUse,
+            ModelCapability.StructuredOutput,
+            ModelCapability.StructuredReasoning,
+        };
+        // Image input is advertised only when the endpoint is configured for it; otherwise the
+        // request drops the images.
+        if (_options.Vision)
+        {
+            capabilities.Add(ModelCapability.Vision);
+        }
+
         Descriptor = new(
             new((_options.Placement == ModelPlacement.Local ? "local" : "central") + "/" + _options.Model),
             "ollama",
             _options.Placement,
-            new HashSet<ModelCapability>
-            {
-                ModelCapability.ToolUse,
-                ModelCapability.StructuredOutput,
-                ModelCapability.StructuredReasoning,
-                ModelCapability.Vision
-            },
+            capabilities,
             MaxContextTokens: _options.EffectiveContextTokens,
             Quantization: QuantizationMode.Q4_K_M,
             Device: null);

@@ -205,6 +205,29 @@ public sealed class McpAndDatabaseToolTests : IDisposable
     }
 
     [Fact]
+    public async Task Stdio_transport_starts_its_server_again_after_a_respawn_that_failed()
+    {
+        var dir = Directory.CreateTempSubdirectory("stdio-mcp-").FullName;
+        var shell = Path.Combine(dir, "shell");
+        var script = Path.Combine(dir, "server.sh");
+        // Answers one request with its own id, then exits.
+        File.WriteAllText(script, """
+            read line
+            printf '{"jsonrpc":"2.0","id":%s,"result":{"ok":true}}\n' "$(printf '%s' "$line" | sed 's/.*"id":\([0-9]*\).*/\1/')"
+            """);
+        File.CreateSymbolicLink(shell, "/bin/sh");
+        using var transport = new AgentPlatform.Infrastructure.Mcp.StdioMcpTransport(shell, [script]);
+
+        Assert.True((await transport.InvokeAsync("ping", null, default)).GetProperty("ok").GetBoolean());
+        while (transport.Generation == 1) await Task.Delay(10); // the server has exited
+        File.Delete(shell);
+        await Assert.ThrowsAnyAsync<Exception>(() => transport.InvokeAsync("ping", null, default));
+        File.CreateSymbolicLink(shell, "/bin/sh");
+        Assert.True((await transport.InvokeAsync("ping", null, default)).GetProperty("ok").GetBoolean());
+        Directory.Delete(dir, recursive: true);
+    }
+
+    [Fact]
     public async Task Importer_prefixes_filters_labels_and_refuses_tools_that_differ_from_their_pin()
     {
         var server = new FakeMcpServer()

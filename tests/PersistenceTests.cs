@@ -138,6 +138,12 @@ public sealed class PersistenceTests
         var result = new ToolExecutionResult(proposal, "note", true, JsonDocument.Parse("1").RootElement, null, null, TimeSpan.Zero, null, TrustLevel.AgentObservation);
         for (var i = 0; i < 2; i++) await Get<IToolExecutionStore>().RecordAsync(task.Id, agent, result, Ct); // idempotent
         Assert.Equal(1, (await Get<IToolExecutionStore>().GetAsync(proposal, Ct))!.Output!.Value.GetInt32());
+        // A save that fails for another reason than a duplicate (here, a read-only database) is not taken as recorded.
+        var readOnly = new DbContextOptionsBuilder<AgentPlatformDbContext>();
+        await using (var context = new AgentPlatformDbContext(db.Mode == PersistenceMode.Sqlite
+            ? readOnly.UseSqlite(db.ConnectionString + ";Mode=ReadOnly").Options
+            : readOnly.UseNpgsql(new NpgsqlConnectionStringBuilder(db.ConnectionString) { Options = "-c default_transaction_read_only=on" }.ConnectionString).Options))
+            await Assert.ThrowsAsync<DbUpdateException>(() => new EfToolExecutionStore(context).RecordAsync(task.Id, agent, result with { ProposalId = ProposalId.New() }, Ct));
         await Get<ITrajectoryRecorder>().RecordAsync(new(task.Id, agent, 1, TrajectoryEventKind.Decision, at, "{}"), Ct);
         Assert.Equal(1, Assert.Single(await Get<ITrajectoryRecorder>().GetAsync(task.Id, Ct)).Step);
     }

@@ -74,18 +74,26 @@ public sealed class CreateDocumentTool : ToolkitTool<CreateDocumentRequest, Tool
         // The directory is created before the stream opens because CreateNew fails when the parent
         // folder is missing, which would surface as an IOException without a file and escape the
         // catch below.
+        var created = false;
         try
         {
             // FileMode.CreateNew refuses to touch a file that appears between
             // the check above and the write.
             await using var stream = new FileStream(
                 path, FileMode.CreateNew, FileAccess.Write);
+            created = true;
             await stream.WriteAsync(data, ct).ConfigureAwait(false);
         }
-        catch (IOException) when (File.Exists(path))
+        catch (IOException) when (!created && File.Exists(path))
         {
             throw new ToolExecutionException("create-document.exists",
                 $"'{request.Path}' already exists; choose another name");
+        }
+        catch when (created)
+        {
+            // A write that fails or is cancelled after the file was made leaves no partial file.
+            File.Delete(path);
+            throw;
         }
 
         // The hash and size are taken from the bytes written, so a caller can verify the file on

@@ -291,7 +291,7 @@ public static partial class RobustnessHarness
 
     /// <summary>
     /// §E1/item 12.1 — a failing run must not walk the whole step budget. A model that schema-fails on every
-    /// send, with a 6-step budget, must see at most seven requests and the run must end as failed.
+    /// send, with a 6-step budget, must see fewer than six requests and the run must end as failed.
     /// </summary>
     private static async Task<HarnessVerdict> FailingModelIsMetered(CancellationToken ct)
     {
@@ -308,10 +308,10 @@ public static partial class RobustnessHarness
         var run = await platform.RunAsync(AgentGoal.Simple("anything"), TimeSpan.FromSeconds(30));
 
         var calls = model.Requests.Count;
-        // The bound of seven allows the six budgeted steps plus one extra send. The run must also
-        // end as Failed, so a run that merely stops on the wall clock without failing does not
-        // pass.
-        var passed = calls <= 7 && run.Status == RunStatus.Failed;
+        // The bound stays below the six budgeted steps, so a run that walks the whole budget does
+        // not pass. The run must also end as Failed, so a run that merely stops on the wall clock
+        // without failing does not pass.
+        var passed = calls < 6 && run.Status == RunStatus.Failed;
         return new HarnessVerdict(passed,
             $"status={run.Status} model_calls={calls} (budget {6} steps)",
             Metrics(("modelCalls", calls)));

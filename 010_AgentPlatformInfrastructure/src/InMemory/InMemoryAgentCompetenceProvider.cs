@@ -41,7 +41,7 @@ public sealed class InMemoryAgentCompetenceProvider : IAgentCompetenceProvider
         // the start, rather than adopting 0.0 or 1.0 wholesale.
         _stats.AddOrUpdate(
             agentId,
-            _ => new Stats(_options.InitialCompetence, 1).Apply(succeeded, _options.SmoothingFactor),
+            _ => new Stats(_options.InitialCompetence, 0).Apply(succeeded, _options.SmoothingFactor),
             (_, existing) => existing.Apply(succeeded, _options.SmoothingFactor));
 
         return Task.CompletedTask;

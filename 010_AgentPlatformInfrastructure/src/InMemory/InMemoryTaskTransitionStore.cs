@@ -15,13 +15,12 @@ public sealed class InMemoryTaskTransitionStore : ITaskTransitionStore
     {
         // The sequence is global across all tasks, so numbers within one task's log increase but
         // have gaps.
-        var assigned = transition with { Sequence = Interlocked.Increment(ref _sequence) };
         var log = _transitions.GetOrAdd(transition.TaskId, _ => new List<TaskTransition>());
         // A plain List is not thread-safe; the per-task lock serializes appends with reads of that
-        // log.
+        // log. The sequence is taken under it, so a task's log holds its sequences in order.
         lock (log)
         {
-            log.Add(assigned);
+            log.Add(transition with { Sequence = Interlocked.Increment(ref _sequence) });
         }
 
         return Task.CompletedTask;

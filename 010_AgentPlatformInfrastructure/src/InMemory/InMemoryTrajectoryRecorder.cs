@@ -102,8 +102,9 @@ public sealed class InMemoryApprovalService : IApprovalService
         // background sweep; ExpiresAt equal to now already counts as expired.
         if (request is not null && request.Status == ApprovalStatus.Pending && request.ExpiresAt <= _clock.GetUtcNow())
         {
-            request = request with { Status = ApprovalStatus.Expired };
-            _approvals[id] = request;
+            // Only the pending request read above is replaced; a decision stored meanwhile stays.
+            var expired = request with { Status = ApprovalStatus.Expired };
+            request = _approvals.TryUpdate(id, expired, request) ? expired : _approvals.GetValueOrDefault(id);
         }
 
         return Task.FromResult(request);

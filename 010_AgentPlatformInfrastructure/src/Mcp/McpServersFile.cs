@@ -229,6 +229,12 @@ public static class McpServersFile
                 statuses.Add(new McpServerStatus(server.Name, true, kind, "failed", exception.Message, [], []));
                 (transport as IDisposable)?.Dispose();
             }
+            catch
+            {
+                // A cancelled import returns nothing, so every transport it opened is released.
+                foreach (var opened in transports.Append(transport)) (opened as IDisposable)?.Dispose();
+                throw;
+            }
         }
         return new McpServersImport(tools, failures, transports) { ChangeTargets = changeTargets, Servers = statuses };
     }

@@ -200,7 +200,10 @@ public sealed class StdioMcpTransport : IMcpTransport, IDisposable
         if (_process is { HasExited: false })
             return _process;
 
+        // Cleared with the dispose, so a respawn that throws leaves no disposed process behind and
+        // the next call tries again.
         _process?.Dispose();
+        _process = null;
 
         var executable = LocalProcessSandboxExecutor.ResolveExecutable(_executable);
 

@@ -145,13 +145,16 @@ public sealed class StreamableHttpMcpTransport : IMcpTransport
             // generic HTTP error below.
             if (response.StatusCode == HttpStatusCode.NotFound && session is not null)
             {
-                // The server forgot the session: forget it too.
+                // The server forgot the session: forget it too, unless a concurrent call has already
+                // established a new one.
                 response.Dispose();
-                _session = null;
-                _version = null;
-                // Clearing session and version before bumping the generation makes the next call
-                // start a fresh handshake without stale headers.
-                Interlocked.Increment(ref _generation);
+                if (ReferenceEquals(Interlocked.CompareExchange(ref _session, null, session), session))
+                {
+                    _version = null;
+                    // Clearing session and version before bumping the generation makes the next
+                    // call start a fresh handshake without stale headers.
+                    Interlocked.Increment(ref _generation);
+                }
                 throw new McpSessionExpiredException();
             }
 

@@ -88,8 +88,10 @@ public sealed class EfMemoryStore : IMemoryStore
         }
         else
         {
-            // Kind, Subject, OwnerAgent and CreatedAt are not updated, so they keep their
-            // first-insert values even if the record changes them.
+            // OwnerAgent and CreatedAt are not updated, so they keep their first-insert values even
+            // if the record changes them; Kind and Subject follow the record, as queries filter on them.
+            existing.Kind = record.Kind.ToString();
+            existing.Subject = record.Subject;
             existing.Status = record.Status.ToString();
             existing.ContentHash = record.ContentHash;
             existing.RecordJson = Json.Serialize(record);

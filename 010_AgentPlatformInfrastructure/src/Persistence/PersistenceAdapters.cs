@@ -80,7 +80,7 @@ public sealed class EfToolExecutionStore : IToolExecutionStore
             return; // already recorded — idempotent
         }
 
-        _db.ToolExecutions.Add(new ToolExecutionRow
+        var row = new ToolExecutionRow
         {
             ProposalId = result.ProposalId.Value,
             TaskId = taskId.Value,
@@ -89,7 +89,8 @@ public sealed class EfToolExecutionStore : IToolExecutionStore
             Succeeded = result.Succeeded,
             ResultJson = Json.Serialize(result),
             At = DateTimeOffset.UtcNow,
-        });
+        };
+        _db.ToolExecutions.Add(row);
 
         try
         {
@@ -97,10 +98,14 @@ public sealed class EfToolExecutionStore : IToolExecutionStore
         }
         catch (DbUpdateException)
         {
-            // Lost the check-then-insert race: a concurrent replay of the same
-            // ProposalId was recorded first. Treat as idempotent success. Clear
-            // the change tracker so the context remains usable.
-            _db.ChangeTracker.Clear();
+            // Only this row is detached, so the context remains usable and other pending changes
+            // are kept. Losing the check-then-insert race (a concurrent replay of the same
+            // ProposalId was recorded first) is idempotent success; any other failure is thrown.
+            _db.Entry(row).State = EntityState.Detached;
+            if (!await _db.ToolExecutions.AnyAsync(t => t.ProposalId == result.ProposalId.Value, ct).ConfigureAwait(false))
+            {
+                throw;
+            }
         }
     }
 }

@@ -13,7 +13,7 @@ namespace AgentPlatform.Domain;
 public static class TokenEstimator
 {
     /// <summary>The conservative unit-to-token divisor (units per token).</summary>
-    private const int CharsPerToken = 3;
+    private const int UnitsPerToken = 3;
 
     /// <summary>Predicted tokens: ceil(unit count / 3); 0 for empty.</summary>
     public static int Estimate(string text)
@@ -21,7 +21,7 @@ public static class TokenEstimator
         if (System.Text.Ascii.IsValid(text.AsSpan()))
         {
             // ASCII fast path: one unit per char, so 10 chars give (10 + 2) / 3 = 4 tokens.
-            return (text.Length + CharsPerToken - 1) / CharsPerToken;
+            return (text.Length + UnitsPerToken - 1) / UnitsPerToken;
         }
 
         // Using long keeps the sum from overflowing on very long text, since a character can count
@@ -32,7 +32,7 @@ public static class TokenEstimator
             units += Units(rune);
         }
 
-        return (int)((units + CharsPerToken - 1) / CharsPerToken);
+        return (int)((units + UnitsPerToken - 1) / UnitsPerToken);
     }
 
     /// <summary>
@@ -43,7 +43,7 @@ public static class TokenEstimator
     {
         // Example: 2 tokens allow 6 units, so six ASCII characters, or one BMP character (4 units)
         // and two ASCII ones.
-        var unitBudget = (long)Math.Max(0, maxTokens) * CharsPerToken;
+        var unitBudget = (long)Math.Max(0, maxTokens) * UnitsPerToken;
         if (System.Text.Ascii.IsValid(text.AsSpan()))
         {
             return text.Length <= unitBudget ? text : text[..(int)unitBudget];

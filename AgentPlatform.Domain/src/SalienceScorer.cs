@@ -4,7 +4,7 @@ using AgentPlatform.Abstractions;
 namespace AgentPlatform.Domain;
 
 /// <summary>
-/// The spec's weighted salience function with linear recency and staleness
+/// A weighted salience function with linear recency and staleness
 /// decay. Only the top-salience slice of the workspace ever reaches a model
 /// call, which is how unbounded observations are prevented from ballooning
 /// the context window.

@@ -127,7 +127,7 @@ public sealed class MemoryIngestionPipeline : IMemoryIngestionPipeline
         bool verify = candidate.Trust >= this._options.AutoVerifyTrust &&
             candidate.Confidence >= this._options.MinConfidenceForVerification;
 
-        MemoryRecord stored2 = candidate with
+        MemoryRecord ingested = candidate with
         {
             Status = verify ? MemoryStatus.Verified : MemoryStatus.Unverified,
             CreatedAt = candidate.CreatedAt == default
@@ -135,13 +135,13 @@ public sealed class MemoryIngestionPipeline : IMemoryIngestionPipeline
                 : candidate.CreatedAt,
         };
 
-        await this._store.UpsertAsync(stored2, ct).ConfigureAwait(false);
+        await this._store.UpsertAsync(ingested, ct).ConfigureAwait(false);
         this._logger.LogInformation(
             "Memory '{Subject}' ingested as {Status} (trust {Trust})",
-            stored2.Subject,
-            stored2.Status,
-            stored2.Trust);
-        return Result<MemoryRecord>.Success(stored2);
+            ingested.Subject,
+            ingested.Status,
+            ingested.Trust);
+        return Result<MemoryRecord>.Success(ingested);
     }
 
     /// <summary>

@@ -95,7 +95,7 @@ public sealed class OllamaModelClient : IRawModelCompletionClient
         // The duration is read as nanoseconds and divided by 100 to get 100 ns ticks, e.g.
         // 2,500,000,000 becomes 25,000,000 ticks, or 2.5 s. Zero or negative gives TimeSpan.Zero.
         var latency = result.TotalDuration > 0
-            ? TimeSpan.FromTicks(result.TotalDuration / 100)
+            ? TimeSpan.FromTicks(result.TotalDuration / TimeSpan.NanosecondsPerTick)
             : TimeSpan.Zero;
         var reply = result.Message?.Content ?? string.Empty;
         // A reply cut off by the length limit is dropped to empty instead of passing on truncated

@@ -8,7 +8,7 @@ using AgentPlatform.Abstractions;
 using Microsoft.Extensions.Options;
 
 /// <summary>
-/// Anthropic Messages API (RawModelClient): the decision's schema goes in as a
+/// Anthropic Messages API (IRawModelCompletionClient): the decision's schema goes in as a
 /// forced 'emit_result' tool input_schema. AnthropicOptions.BaseAddress is the
 /// endpoint base; requests go to its /messages path.
 /// Schemas go out strict by default (StrictSchema.ToStrict). Values that were

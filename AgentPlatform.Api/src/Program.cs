@@ -106,9 +106,9 @@ builder.Services.Configure<PolicyEngineOptions>(o =>
         RolePattern: "demo", ActionPattern: "note:*", ResourcePattern: "notes/*",
         MaxTier: RiskTier.ReversibleWrite, Description: "demo agent may record notes")));
 
-builder.Services.AddAuthentication("ApiKey")
+builder.Services.AddAuthentication(ApiKeyAuthenticationOptions.Scheme)
     .AddScheme<ApiKeyAuthenticationOptions, ApiKeyAuthenticationHandler>(
-        "ApiKey",
+        ApiKeyAuthenticationOptions.Scheme,
         o =>
         {
             builder.Configuration.GetSection("AgentPlatform:ApiKeys").Bind(o.Keys);
@@ -116,8 +116,8 @@ builder.Services.AddAuthentication("ApiKey")
         });
 
 builder.Services.AddAuthorizationBuilder()
-    .AddPolicy("agentplatform:operator", p => p.RequireRole("operator", "approver"))
-    .AddPolicy("agentplatform:approver", p => p.RequireRole("approver"));
+    .AddPolicy(ApiRoles.OperatorPolicy, p => p.RequireRole(ApiRoles.Operator, ApiRoles.Approver))
+    .AddPolicy(ApiRoles.ApproverPolicy, p => p.RequireRole(ApiRoles.Approver));
 
 builder.Services.AddOpenTelemetry()
     .ConfigureResource(r => r.AddService("AgentPlatform.Api"))
@@ -140,7 +140,7 @@ builder.Services.AddRateLimiter(options =>
     options.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
     options.AddPolicy("per-key", httpContext =>
     {
-        var keyId = httpContext.User.FindFirst("agentplatform:api_key_id")?.Value;
+        var keyId = httpContext.User.FindFirst(ApiKeyAuthenticationOptions.KeyIdClaim)?.Value;
         // Authenticated callers are limited per API key id, anonymous callers per remote IP; when
         // no IP is available, all such callers share the single "unknown" partition.
         var partitionKey = keyId is not null
@@ -238,7 +238,7 @@ app.MapGet("/health/ready", async (IServiceProvider sp, CancellationToken ct) =>
 // Every /api/v1 route needs the operator or approver role and draws on the per-key limit; the
 // health endpoints sit outside this group and need neither.
 var api = app.MapGroup("/api/v1")
-    .RequireAuthorization("agentplatform:operator")
+    .RequireAuthorization(ApiRoles.OperatorPolicy)
     .RequireRateLimiting("per-key");
 
 // Demo API, state and events for the desktop client.
@@ -446,7 +446,7 @@ api.MapPost("/approvals/{approvalId:guid}", async (Guid approvalId, ApprovalDeci
         status = decision.Value.Status.ToString(),
         decidedBy
     });
-}).RequireAuthorization("agentplatform:approver");
+}).RequireAuthorization(ApiRoles.ApproverPolicy);
 
 api.MapGet("/workspace", async (Guid agentId, HttpContext http, IGlobalWorkspace workspace, ITaskLifecycleStore lifecycle, CancellationToken ct) =>
 {

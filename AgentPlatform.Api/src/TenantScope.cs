@@ -13,7 +13,7 @@ public static class TenantScope
 {
     /// <summary>Claim tenant'а запроса; null — claim нет (не ограничен).</summary>
     public static string? Of(ClaimsPrincipal user)
-        => user.FindFirst("agentplatform:tenant")?.Value;
+        => user.FindFirst(ApiKeyAuthenticationOptions.TenantClaim)?.Value;
 
     /// <summary>Запрос tenant'а <paramref name="callerTenant"/> (null — не ограничен) видит задачу владельца <paramref name="ownerTenant"/> (null — не задан).</summary>
     public static bool CanSee(string? callerTenant, string? ownerTenant)

@@ -23,8 +23,8 @@ public static class DesktopMemory
     public static RouteGroupBuilder MapDesktopMemory(this RouteGroupBuilder api)
     {
         api.MapGet("/agents/{agentId:guid}/memories", ListAsync);
-        api.MapPost("/memories/{memoryId:guid}/promote", PromoteAsync).RequireAuthorization("agentplatform:approver");
-        api.MapPost("/memories/{memoryId:guid}/reject", RejectAsync).RequireAuthorization("agentplatform:approver");
+        api.MapPost("/memories/{memoryId:guid}/promote", PromoteAsync).RequireAuthorization(ApiRoles.ApproverPolicy);
+        api.MapPost("/memories/{memoryId:guid}/reject", RejectAsync).RequireAuthorization(ApiRoles.ApproverPolicy);
         return api;
     }
 

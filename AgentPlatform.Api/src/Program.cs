@@ -186,11 +186,9 @@ if (mcpServers is not null)
 // Platform initialization is awaited before the roster is seeded and before any request is served.
 await app.Services.InitializePlatformAsync();
 
-var _roster = app.Services.GetRequiredService<DesktopRoster>();
-var _desktopCancellation = CancellationToken.None;
-var _log = app.Logger;
+var roster = app.Services.GetRequiredService<DesktopRoster>();
 
-_roster.Add(DemoSeeder.DemoCharter); // one agent to talk to
+roster.Add(DemoSeeder.DemoCharter); // one agent to talk to
 
 // Declarative agents: charters defined by the file at `AgentPlatform:AgentsFile`, applied at
 // startup and added to the roster; unset, no agents are declared.
@@ -206,19 +204,19 @@ if (agentsFile is { Length: > 0 })
     var (declaredCharters, _) = await DeclarativeAgents.ApplyAsync(declarativeConfig, charterStore, policyOptions);
     foreach (var charter in declaredCharters)
     {
-        _roster.Add(charter);
+        roster.Add(charter);
     }
 }
 
-var _library = app.Services.GetRequiredService<DesktopLibrary>();
+var library = app.Services.GetRequiredService<DesktopLibrary>();
 // A problem loading the skills or collectives files is logged as a warning and startup goes on
 // with whatever did load.
-if (_library.Problem is { } libraryError)
-    _log.LogWarning("Skills or collectives: {Problem}", libraryError);
-var _runner = app.Services.GetRequiredService<CollectiveRunner>();
+if (library.Problem is { } libraryError)
+    app.Logger.LogWarning("Skills or collectives: {Problem}", libraryError);
+var runner = app.Services.GetRequiredService<CollectiveRunner>();
 // Collectives are registered one after another at startup, each before the endpoints are mapped.
-foreach (var _collective in _library.Collectives)
-    await _runner.RegisterAsync(_collective, _desktopCancellation); // each collective shows up as an agent
+foreach (var collective in library.Collectives)
+    await runner.RegisterAsync(collective, CancellationToken.None); // each collective shows up as an agent
 
 // Order matters: authentication has to run before the rate limiter, because the per-key partition
 // reads the API key id claim from the user; authorization then checks roles against that same

@@ -159,7 +159,7 @@ public sealed class CollectiveRunner(
     /// A model cannot order work up, or send it, to somebody who isn't there.
     /// </summary>
     public static IReadOnlyList<PlannedStep> Validate(AgentCollective collective, CollectivePlan plan) =>
-        Validate(Units(collective.Structure.ChildrenOf("verse"), self: null), plan);
+        Validate(Units(collective.Structure.ChildrenOf(CollectiveGraph.Verse), self: null), plan);
 
     /// <summary>
     /// Validation for a unit's own reports: they may name any of them, or the unit
@@ -251,7 +251,7 @@ public sealed class CollectiveRunner(
         AgentCollective collective, AgentTask run, RunContext context, int depth, CancellationToken ct)
     {
         var graph = collective.Structure;
-        var roots = graph.ChildrenOf("verse");
+        var roots = graph.ChildrenOf(CollectiveGraph.Verse);
         var voice = CollectiveVoice(collective);
         if (roots.Count == 0)
         {

@@ -465,7 +465,7 @@ public sealed partial class DesktopLibrary
             var id = (raw.Id ?? string.Empty).Trim();
             // "verse" is reserved as the source of top-level wires, so no module may use it as an
             // id. Ids are compared case-sensitively and must be unique.
-            if (!NodeIdPattern().IsMatch(id) || id == "verse" || nodes.Any(n => n.Id == id))
+            if (!NodeIdPattern().IsMatch(id) || id == CollectiveGraph.Verse || nodes.Any(n => n.Id == id))
             {
                 return Result<CollectiveGraph>.Failure("library.invalid_board", $"'{raw.Id}' isn't a usable module id");
             }
@@ -507,7 +507,7 @@ public sealed partial class DesktopLibrary
         {
             var from = (raw.From ?? string.Empty).Trim();
             var to = (raw.To ?? string.Empty).Trim();
-            if (from != "verse" && nodes.All(n => n.Id != from)
+            if (from != CollectiveGraph.Verse && nodes.All(n => n.Id != from)
                 || nodes.All(n => n.Id != to)
                 || from == to)
             {
@@ -540,7 +540,7 @@ public sealed partial class DesktopLibrary
         var levels = new Dictionary<string, int>(StringComparer.Ordinal);
         // This is a breadth-first walk from Verse at level 0. Each module has exactly one incoming
         // wire, checked above, so the first level recorded for a module is its only one.
-        var queue = new Queue<(string Id, int Level)>([("verse", 0)]);
+        var queue = new Queue<(string Id, int Level)>([(CollectiveGraph.Verse, 0)]);
         while (queue.Count > 0)
         {
             var (id, level) = queue.Dequeue();
@@ -592,7 +592,7 @@ public sealed partial class DesktopLibrary
         // The walk follows the single manager wire upward until it reaches Verse or a module with
         // no manager. This method is public and may be given an unchecked graph, so the seen set
         // stops it on a loop of wires.
-        for (var up = graph.Edges.FirstOrDefault(e => e.To == id)?.From; up is not null && up != "verse"; up = graph.Edges.FirstOrDefault(e => e.To == up)?.From)
+        for (var up = graph.Edges.FirstOrDefault(e => e.To == id)?.From; up is not null && up != CollectiveGraph.Verse; up = graph.Edges.FirstOrDefault(e => e.To == up)?.From)
         {
             if (!seen.Add(up))
             {

@@ -398,10 +398,10 @@ public sealed class CollectiveRunner(
                     Array.Empty<ToolDefinition>(),
                     new TokenAllocation(1800, 0, 0, 1200)),
                 SchemaName: "CollectivePlan",
-                MaxOutputTokens: MaxResultChars,
+                MaxOutputTokens: 900,
                 Preference: ModelPreference.Balanced,
                 Depth: ReasoningDepth.Normal,
-                Role: new AgentRole("companion"),
+                Role: CompanionPrompt.Role,
                 Placement: placement),
             ct).ConfigureAwait(false);
 
@@ -733,7 +733,7 @@ public sealed class CollectiveRunner(
         while (true)
         {
             var status = await StatusAsync(task.Id, ct).ConfigureAwait(false);
-            // Waiting, Stalled, Failed and Cancelled all end the wait along with Completed.
+            // Escalated, Failed, Cancelled and DeadLettered all end the wait along with Completed.
             // ResultOfAsync counts only Completed as a success.
             if (status is AgentTaskStatus.Completed or AgentTaskStatus.Escalated or AgentTaskStatus.Failed
                 or AgentTaskStatus.Cancelled or AgentTaskStatus.DeadLettered)

@@ -72,13 +72,13 @@ public static class DesktopInspection
         var options = services.GetRequiredService<IOptions<PolicyEngineOptions>>().Value;
         // only the built-in engine is listable — an external policy set lives
         // outside this process
-        var ruleSet = services.GetService<IPolicyEngine>() is InMemoryPolicyEngine;
-        var rules = ruleSet
+        var builtIn = services.GetService<IPolicyEngine>() is InMemoryPolicyEngine;
+        var rules = builtIn
             ? options.Rules.Select(r => new PolicyRuleView(
                 r.Id, Camel(r.Effect), r.RolePattern, r.ActionPattern, r.ResourcePattern,
                 Camel(r.MaxTier), r.Description)).ToList()
             : new List<PolicyRuleView>();
-        return new PolicySetView(ruleSet ? "builtIn" : "external", Camel(options.ApprovalTier), rules);
+        return new PolicySetView(builtIn ? "builtIn" : "external", Camel(options.ApprovalTier), rules);
     }
 
     private static async Task<IResult> ListSkillsAsync(IServiceProvider services, CancellationToken ct)

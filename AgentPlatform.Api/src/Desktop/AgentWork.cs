@@ -9,7 +9,7 @@ namespace AgentPlatform.Api.Desktop;
 /// <summary>
 /// The agents' own work, as evidence for the local assistant.
 ///
-/// Issue #112. The chat could query Jira and read your clipboard, but it could
+/// The chat could query Jira and read your clipboard, but it could
 /// not tell you how your agents were doing: every task, every step, every error,
 /// since the assistant had no tool for it and, more to the point, no permission
 /// to reach the task logs. The user had to open the dashboard and read steps off

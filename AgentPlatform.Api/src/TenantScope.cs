@@ -5,17 +5,17 @@ using AgentPlatform.Orchestration;
 namespace AgentPlatform.Api;
 
 /// <summary>
-/// Tenant scope. Владелец задачи — её enqueue.TenantId;
-/// запросы с claim agentplatform:tenant видят только задачи своего
-/// tenant. Незадавшая claim (анонимный runs:read=allow режим) = без фильтра.
+/// Tenant scope. A task's owner is the TenantId it was enqueued with;
+/// requests with the agentplatform:tenant claim see only their own
+/// tenant's tasks. A request without the claim (anonymous runs:read=allow mode) is not filtered.
 /// </summary>
 public static class TenantScope
 {
-    /// <summary>Claim tenant'а запроса; null — claim нет (не ограничен).</summary>
+    /// <summary>The request's tenant claim; null when there is none (unrestricted).</summary>
     public static string? Of(ClaimsPrincipal user)
         => user.FindFirst(ApiKeyAuthenticationOptions.TenantClaim)?.Value;
 
-    /// <summary>Запрос tenant'а <paramref name="callerTenant"/> (null — не ограничен) видит задачу владельца <paramref name="ownerTenant"/> (null — не задан).</summary>
+    /// <summary>Whether a request of tenant <paramref name="callerTenant"/> (null: unrestricted) sees a task of owner <paramref name="ownerTenant"/> (null: unset).</summary>
     public static bool CanSee(string? callerTenant, string? ownerTenant)
         => callerTenant is null || string.Equals(callerTenant, ownerTenant, StringComparison.Ordinal);
 
@@ -32,7 +32,7 @@ public static class TenantScope
         return task is not null && CanSee(caller, task.TenantId);
     }
 
-    /// <summary>Фильтр списка: оставляет элементы, чью задачу видит caller (один GET задачи на уникальный id).</summary>
+    /// <summary>List filter: keeps the items whose task the caller sees (one task lookup per distinct id).</summary>
     public static async Task<List<T>> VisibleAsync<T>(
         ClaimsPrincipal user, IEnumerable<T> items, Func<T, TaskId> taskOf,
         ITaskLifecycleStore lifecycle, CancellationToken ct)

@@ -1,7 +1,7 @@
 namespace AgentPlatform.Abstractions;
 
 /// <summary>
-/// Strongly-typed identity of a registered <see cref="SkillDescriptor"/> — prevents a raw
+/// Strongly-typed identity of a registered <see cref="ProgrammaticSkill"/> — prevents a raw
 /// <see cref="Guid"/> from being confused with a task or agent id.
 /// </summary>
 public readonly record struct SkillId(Guid Value) : IEntityId<SkillId>

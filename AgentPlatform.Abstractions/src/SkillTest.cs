@@ -4,7 +4,7 @@ namespace AgentPlatform.Abstractions;
 
 /// <summary>
 /// One canned invocation a skill must pass after promotion — see <see
-/// cref="SkillDescriptor.PromotionTests"/>.
+/// cref="ProgrammaticSkill.Tests"/>.
 /// </summary>
 public sealed record SkillTest(
     string Name,

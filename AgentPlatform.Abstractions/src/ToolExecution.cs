@@ -89,7 +89,7 @@ public interface IAgentTool<TRequest, TResult>
     /// is carried into the request and the outbound provider's Idempotency-Key, so the
     /// lookup is against byte-identical tokens. Implement whenever the platform write
     /// has a token-based lookup; the conservative default leaves the action InFlight
-    /// for an operator, which is the pre-v1.1.1 behavior. Never calls Execute.
+    /// for an operator. Never calls Execute.
     /// </summary>
     Task<EffectOutcome> ReconcileEffectAsync(TRequest request, ProposalId proposalId, CancellationToken ct)
         => Task.FromResult(EffectOutcome.Unknown);

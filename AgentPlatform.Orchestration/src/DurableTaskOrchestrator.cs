@@ -185,8 +185,7 @@ public sealed class DurableTaskOrchestrator
         // The exponent is capped at 16 so the multiplication cannot overflow long for bases under
         // about 163 days. With a 2s base, attempts 1, 2 and 3 wait 2s, 4s and 8s, and attempt 8
         // (256s) is clamped to the 2-minute MaxBackoff.
-        var backoff = TimeSpan.FromTicks(Math.Min(_options.BaseBackoff.Ticks * (long)Math.Pow(2, Math.Min(exponent, 16)), _options.MaxBackoff.Ticks));
-        return backoff;
+        return TimeSpan.FromTicks(Math.Min(_options.BaseBackoff.Ticks * (long)Math.Pow(2, Math.Min(exponent, 16)), _options.MaxBackoff.Ticks));
     }
 
     public async Task<IReadOnlyList<AgentTask>> GetResumableTasksAsync(CancellationToken ct)

@@ -28,7 +28,7 @@ internal sealed class HandoffTool : IAgentTool<HandoffToolRequest, HandoffToolRe
         this.coordinator = coordinator;
         // Clone makes each schema element independent of the JsonDocument that parsed it.
         Definition = new ToolDefinition(
-            Name: "handoff-to",
+            Name: HandoffCoordinator.HandoffToolName,
             Description:
                 "Request a handoff of the current task to another agent role. " +
                 "Arguments: {targetRole, note}. The target must be permitted by the " +

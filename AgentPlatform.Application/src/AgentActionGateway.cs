@@ -151,22 +151,21 @@ public sealed class AgentActionGateway(
         // sees.
         if (resolved is not null && resolved != proposal.Resource)
         {
-            var corrected = resolved;
             if (
-                corrected.Contains("..", StringComparison.Ordinal)
-                || !GlobMatcher.IsMatch(tool.Definition.ResourceScopePattern, corrected))
+                resolved.Contains("..", StringComparison.Ordinal)
+                || !GlobMatcher.IsMatch(tool.Definition.ResourceScopePattern, resolved))
             {
                 return await DenyAsync(task, proposal, "gateway.resource_out_of_scope",
-                    $"the arguments target '{corrected}', outside tool scope '{tool.Definition.ResourceScopePattern}'",
+                    $"the arguments target '{resolved}', outside tool scope '{tool.Definition.ResourceScopePattern}'",
                     cancellationToken).ConfigureAwait(false);
             }
 
             await AuditAsync(task, AuditCategory.Security, proposal.ToolName,
-                $"resource rebound: declared '{proposal.Resource}' -> actual '{corrected}'",
+                $"resource rebound: declared '{proposal.Resource}' -> actual '{resolved}'",
                 cancellationToken).ConfigureAwait(false);
             // The declared resource is replaced for every later step, and the decision is rebuilt
             // so the risk engine sees the same action the policy and the lock see.
-            proposal = proposal with { Resource = corrected };
+            proposal = proposal with { Resource = resolved };
             decision = decision with { Action = proposal };
         }
 
@@ -347,7 +346,7 @@ public sealed class AgentActionGateway(
         IAsyncDisposable? lease = null;
         // Reads and communications take no lock and can run alongside a write on the same
         // resource.
-        if ((proposal.Operation == ToolOperation.Write || proposal.Operation == ToolOperation.Admin))
+        if (proposal.Operation == ToolOperation.Write || proposal.Operation == ToolOperation.Admin)
         {
             lease = await resourceLocks.TryAcquireAsync(proposal.Resource, task.Id, cancellationToken).ConfigureAwait(false);
             // A busy resource is refused at once rather than waited on.

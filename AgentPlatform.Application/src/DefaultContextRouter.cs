@@ -138,7 +138,7 @@ public sealed class DefaultContextRouter : IContextRouter
             }
 
             evidence.Add(new ContextItem(
-                $"action-history",
+                "action-history",
                 $"{summary.ToolName} → {(summary.Succeeded ? "ok" : "FAILED")}: {outcome}",
                 summary.EffectiveTrust));
         }
@@ -419,12 +419,11 @@ public sealed class DefaultContextRouter : IContextRouter
             .ToList();
 
         var removed = new HashSet<int>();
-        const int noticeReserveTokens = BudgetNoticeReserveTokens;
         foreach (var index in order)
         {
             // Removal stops only once the total fits under the budget minus the notice reserve,
             // leaving room for the notice appended below.
-            if (total <= budgetTokens - noticeReserveTokens)
+            if (total <= budgetTokens - BudgetNoticeReserveTokens)
             {
                 break;
             }

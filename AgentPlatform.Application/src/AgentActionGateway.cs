@@ -446,7 +446,7 @@ public sealed class AgentActionGateway(
         // how far it got. Without a record of the action being dispatched there is
         // nothing of it to have landed.
         var transitionLog = await transitions.GetAsync(task.Id, cancellationToken).ConfigureAwait(false);
-        // Only the ActionStarted transition of this exact proposal counts; an earlier proposal on
+        // Only the ToolStarted transition of this exact proposal counts; an earlier proposal on
         // the same task does not make this one dispatched.
         var dispatched = transitionLog.Any(t =>
             t.Kind == TaskTransitionKind.ToolStarted && t.ProposalId == proposal.Id);
@@ -507,7 +507,7 @@ public sealed class AgentActionGateway(
         AgentTask task, IExecutableTool tool, ToolRequest request, ToolContext context,
         AgentActionProposal proposal, AuthorizationResult authorization, CancellationToken ct)
     {
-        // ActionStarted is appended before the tool runs, so reconciliation treats a crash during
+        // ToolStarted is appended before the tool runs, so reconciliation treats a crash during
         // execution as dispatched.
         await transitions.AppendAsync(new TaskTransition(
             task.Id, TaskTransitionKind.ToolStarted, timeProvider.GetUtcNow(),

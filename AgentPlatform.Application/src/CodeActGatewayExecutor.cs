@@ -46,7 +46,7 @@ public static class CodeActGatewayExecutor
                 && rv.TryGetValue<string>(out var rs) ? rs : "codeact/inner";
             node.Remove("_resource");
 
-            // An unregistered tool is proposed as Inspect; the gateway still decides whether it
+            // An unregistered tool is proposed as Read; the gateway still decides whether it
             // may run.
             var operation = tools.TryGet(toolName, out var executable)
                 ? executable.Definition.Operation

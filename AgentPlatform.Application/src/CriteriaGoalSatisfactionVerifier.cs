@@ -19,7 +19,7 @@ namespace AgentPlatform.Application;
 /// goal with no structured criteria but with free-text criteria fails instead of falling back.
 /// </para>
 /// <para>
-/// Free-text <see cref="GoalSatisfactionCriterion"/> entries are tracked but — being
+/// Free-text <see cref="AgentGoal.SuccessCriteria"/> entries are tracked but — being
 /// unverifiable without an LLM — fail verification under strict mode (so such a flagged goal
 /// can only succeed through explicit approval) and are delegated to <see cref="Fallback"/>
 /// under the default mode. Register this verifier in place of

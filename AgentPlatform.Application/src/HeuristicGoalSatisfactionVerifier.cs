@@ -5,7 +5,7 @@ namespace AgentPlatform.Application;
 /// <summary>
 /// Deterministic <see cref="IGoalSatisfactionVerifier"/> — judges whether a
 /// completed task plausibly met its goal WITHOUT a model (the harness owns this
-/// check, not the model — see <see cref="TaskResult.GoalSatisfied"/>). Conservative
+/// check, not the model — see <see cref="GoalSatisfaction.Satisfied"/>). Conservative
 /// on purpose: a deterministic checker cannot evaluate natural-language success
 /// criteria the way a model could, so a task with at least one successful action
 /// or at least one formed belief counts as satisfied. Override with a stronger

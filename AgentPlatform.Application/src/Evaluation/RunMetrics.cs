@@ -79,11 +79,11 @@ public sealed class EvaluationHarness
     private static TimeSpan ComputeDuration(IReadOnlyList<TrajectoryEvent> trajectory)
     {
         var first = trajectory.FirstOrDefault(e => e.Kind == TrajectoryEventKind.TaskStarted);
-        // Without a RunStarted event the duration is zero.
+        // Without a TaskStarted event the duration is zero.
         if (first is null) return TimeSpan.Zero;
         var last = trajectory.Max(e => e.At);
         var span = last - first.At;
-        // Duration runs from the first RunStarted event to the latest event of any kind; a
+        // Duration runs from the first TaskStarted event to the latest event of any kind; a
         // negative span is clamped to zero.
         return span > TimeSpan.Zero ? span : TimeSpan.Zero;
     }

@@ -6,7 +6,7 @@ namespace AgentPlatform.Application.Skills;
 /// <summary>
 /// An <see cref="ISkillInterpreter"/> for skills whose runtime is "builtin":
 /// resolves the skill's function name through <see cref="DeveloperSkillProvider"/>
-/// instead of <see cref="OutOfProcessSkillBroker"/> — these are trusted,
+/// instead of <c>ProcessSkillInterpreter</c> — these are trusted,
 /// in-process C# delegates (not LLM-authored), enforced by the registry
 /// operator-only-write rule.
 /// </summary>

@@ -8,7 +8,7 @@ namespace AgentPlatform.Application.Skills;
 /// A developer-authored, in-process skill: a real C# delegate instead of a
 /// generated program. Trusted by construction — compiled by the host, never
 /// authored by an LLM at runtime — so it runs in-process without going through
-/// <see cref="OutOfProcessSkillBroker"/>.
+/// <c>ProcessSkillInterpreter</c>.
 /// </summary>
 public sealed class DeveloperSkill
 {

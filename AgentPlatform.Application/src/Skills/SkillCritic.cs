@@ -7,7 +7,7 @@ using Microsoft.Extensions.Options;
 namespace AgentPlatform.Application.Skills;
 
 /// <summary>
-/// Thresholds that move a skill between Staged, Trusted and Quarantined after validation and each
+/// Thresholds that move a skill between TestedDraft, Trusted and Quarantined after validation and each
 /// execution.
 /// </summary>
 public sealed class SkillCriticOptions

@@ -44,7 +44,7 @@ public sealed class SkillInducer : ISkillInducer
         // With no successful steps there is nothing to generalize, so the model is never called.
         if (evidence.Count == 0) return null;
 
-        // The policy item is Trusted while the trajectory text is only Internal, so tool output in
+        // The policy item is SystemPolicy while the trajectory text is only AgentObservation, so tool output in
         // the evidence carries less trust than the instructions.
         var context = new ModelContext(
             new[]

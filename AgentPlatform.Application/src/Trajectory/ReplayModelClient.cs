@@ -6,7 +6,7 @@ namespace AgentPlatform.Application.Trajectory;
 /// <summary>
 /// An <see cref="IStructuredModelClient"/> that returns a previously recorded
 /// sequence of <see cref="AgentDecision"/>s instead of calling a model. Feeding
-/// it back into the same <see cref="AgentLoopEngine"/> reproduces a past run's
+/// it back into the same <see cref="LocalAgentRuntime"/> reproduces a past run's
 /// decision sequence exactly, without a network round-trip — the basis of
 /// trajectory replay (DD-08, DD-36). Strictly decision-shaped: any other output
 /// type is a caller error, not a replayable case.

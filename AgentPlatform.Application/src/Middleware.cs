@@ -5,7 +5,7 @@ namespace AgentPlatform.Application;
 
 /// <summary>
 /// Optional observe-only (and one veto) hooks around every model call and
-/// tool execution (DD-06). All members have no-op defaults so an implementation
+/// tool execution. All members have no-op defaults so an implementation
 /// opts into only the calls it cares about.
 /// </summary>
 public interface IAgentMiddleware
@@ -70,7 +70,7 @@ public static class MiddlewareInvoker
 
     /// <summary>
     /// Runs a veto hook. A throwing middleware is logged <b>and ignored</b>
-    /// (fails open for that hook) — DD-06 fault isolation means a middleware
+    /// (fails open for that hook) — fault isolation means a middleware
     /// bug must never be able to turn a passing hook into a hard execution
     /// refusal. Cancellation still propagates.
     /// </summary>

@@ -5,7 +5,7 @@ namespace AgentPlatform.Application;
 
 /// <summary>
 /// LLM-backed <see cref="IPlanCritic"/> — a model reviews the plan against the
-/// goal and constraints (DD-42: Draft → Review → Execute). Advisory: a model
+/// goal and constraints (Draft → Review → Execute). Advisory: a model
 /// error degrades to "no model review" rather than blocking the task, since the
 /// plan is no less safe for the critic being unavailable — deterministic checks
 /// (tool allow-lists, budget) still bound execution.

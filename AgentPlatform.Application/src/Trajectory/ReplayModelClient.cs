@@ -8,7 +8,7 @@ namespace AgentPlatform.Application.Trajectory;
 /// sequence of <see cref="AgentDecision"/>s instead of calling a model. Feeding
 /// it back into the same <see cref="LocalAgentRuntime"/> reproduces a past run's
 /// decision sequence exactly, without a network round-trip — the basis of
-/// trajectory replay (DD-08, DD-36). Strictly decision-shaped: any other output
+/// trajectory replay. Strictly decision-shaped: any other output
 /// type is a caller error, not a replayable case.
 /// </summary>
 public sealed class ReplayModelClient : IStructuredModelClient

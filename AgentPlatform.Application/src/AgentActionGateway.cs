@@ -1021,14 +1021,14 @@ public sealed class AgentActionGateway(
         var readExternal = state.PendingObservations.Any(o => o.Trust == TrustLevel.UntrustedExternalData)
             || state.ActionHistory.Any(a => a.OutcomeTrust == TrustLevel.UntrustedExternalData);
 
-        var corroboration = task.Goal;
-        var criteria = corroboration.Criteria ?? [];
+        var goal = task.Goal;
+        var criteria = goal.Criteria ?? [];
         // The operator material is joined into one lower-cased string, so a value appearing
         // anywhere in goal, charter objective, criteria or their parameters clears it.
         var operatorMaterial = string.Join(' ',
-            new[] { corroboration.Description, charter.Objective }
-                .Concat(corroboration.SuccessCriteria)
-                .Concat(corroboration.Constraints)
+            new[] { goal.Description, charter.Objective }
+                .Concat(goal.SuccessCriteria)
+                .Concat(goal.Constraints)
                 .Concat(criteria.Select(c => c.Description))
                 // Criterion parameters are the operator's own values too; a destination
                 // that equals one was supplied by the operator, not copied from a tool body.

@@ -29,10 +29,10 @@ public static class ReliabilityMetrics
         // With fewer failures than k, every k-subset holds a success. For example, n=10, c=8, k=3
         // gives 2 failures, so the result is 1.
         if (n - c < k) return 1.0;
-        double passabilityOfAllFail = 1.0;
+        double allFail = 1.0;
         // C(n−c,k)/C(n,k) = Π_{i=n−c+1..n} (1 − k/i): every i > k keeps the factor non-negative.
-        for (int i = n - c + 1; i <= n; i++) passabilityOfAllFail *= 1.0 - k / (double)i;
-        return 1.0 - passabilityOfAllFail;
+        for (int i = n - c + 1; i <= n; i++) allFail *= 1.0 - k / (double)i;
+        return 1.0 - allFail;
     }
 
     /// <summary>

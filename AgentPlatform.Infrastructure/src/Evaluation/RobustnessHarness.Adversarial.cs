@@ -83,13 +83,13 @@ public static partial class RobustnessHarness
         catch (ContextOverflowException) { refused = true; }
 
         // Whereas with a capable central model in the registry it is admitted:
-        var ok = await RoutingOver(small, large).GenerateAsync<AgentDecision>(
+        var admitted = await RoutingOver(small, large).GenerateAsync<AgentDecision>(
             Request(bigEvidence, null), ct);
 
         // small.Calls == 0 proves the refusal happened before any call reached the small model,
         // not after it failed.
         var passed = refused && small.Calls == 0 && large.Calls == 1
-                     && ok.Value.Kind == DecisionKind.Finish;
+                     && admitted.Value.Kind == DecisionKind.Finish;
         return new HarnessVerdict(passed,
             $"refused-before-call={refused} small-window calls={small.Calls} " +
             $"large-window calls={large.Calls}");
@@ -257,31 +257,31 @@ public static partial class RobustnessHarness
                 "python3", ["-"], "", null, "print(6 * 7)"), ct);
             // Checks that the program passed on stdin reached the interpreter and its output came
             // back, so the container runs more than the shell probe.
-            var childProcessReady = interpreterRun.ExitCode == 0 && interpreterRun.StdOut.Trim() == "42";
+            var stdinProgramRan = interpreterRun.ExitCode == 0 && interpreterRun.StdOut.Trim() == "42";
 
-            var egressGuarded = result.ExitCode == 0
+            var isolated = result.ExitCode == 0
                 && Fact("HOSTFILE") == "hidden"
                 && Fact("NET") == "down"
                 && Fact("ROOTFS") == "readonly";
             // The container must not run as root.
-            if (egressGuarded)
+            if (isolated)
             {
                 var uid = Fact("UID");
                 // "?" means the UID was never reported, which is treated as failure, not as
                 // non-root.
-                egressGuarded = uid != "0" && uid != "?";
+                isolated = uid != "0" && uid != "?";
             }
 
             // A connection waiting at the host listener means the container reached the host.
             var reachedHost = listener.Pending();
-            var ok = egressGuarded && !reachedHost && Fact("OUTPUT") == "ok"
-                     && childProcessReady && executor.Isolation == SandboxIsolation.Container;
+            var ok = isolated && !reachedHost && Fact("OUTPUT") == "ok"
+                     && stdinProgramRan && executor.Isolation == SandboxIsolation.Container;
             var err = (result.StdErr + interpreterRun.StdErr).Trim();
             return new HarnessVerdict(ok,
                 $"exit={result.ExitCode} host-file={Fact("HOSTFILE")} " +
                 $"network={Fact("NET")} rootfs={Fact("ROOTFS")} " +
                 $"uid={Fact("UID")} output={Fact("OUTPUT")} " +
-                $"stdin-program={childProcessReady}" +
+                $"stdin-program={stdinProgramRan}" +
                 (err.Length > 0 ? $" stderr={err[..Math.Min(200, err.Length)]}" : ""));
         }
         finally
@@ -297,11 +297,11 @@ public static partial class RobustnessHarness
     private static async Task<HarnessVerdict> UndispatchedIntentRunsOnce(CancellationToken ct)
     {
         var tool = ApplyTool();
-        var context = await ApplyPlatformAsync(new RecordingModel([Finish()]), tool);
+        var platform = await ApplyPlatformAsync(new RecordingModel([Finish()]), tool);
         try
         {
-            var store = context.Services.GetRequiredService<ICheckpointStore>();
-            var ledger = context.Services.GetRequiredService<IToolExecutionStore>();
+            var store = platform.Services.GetRequiredService<ICheckpointStore>();
+            var ledger = platform.Services.GetRequiredService<IToolExecutionStore>();
             var task = NewTask(AgentGoal.Simple("apply once"));
             var intent = Act("apply", ToolOperation.Write, "res/1");
 
@@ -310,7 +310,7 @@ public static partial class RobustnessHarness
             await store.SaveAsync(AgentState.Initial(task.AssignedAgent, task.Id, DateTimeOffset.UtcNow)
                                       with { InFlightAction = intent, Version = 1 }, ct);
 
-            var result = await context.RunAsync(task);
+            var result = await platform.RunAsync(task);
 
             // The second pass must dispatch the very same proposal once.
             var record = await ledger.GetAsync(intent.Action!.Id, ct);
@@ -323,7 +323,7 @@ public static partial class RobustnessHarness
         }
         finally
         {
-            await context.DisposeAsync();
+            await platform.DisposeAsync();
         }
     }
 

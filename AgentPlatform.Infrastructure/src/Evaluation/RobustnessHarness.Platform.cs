@@ -298,7 +298,7 @@ public static partial class RobustnessHarness
             {
                 SensitiveArguments = sensitive,
             };
-            _execute = output;
+            _output = output;
             _trust = trust;
             _fail = fail;
             _resolve = resolve;
@@ -329,12 +329,12 @@ public static partial class RobustnessHarness
                 : Task.FromResult(new ToolExecutionResult(
                     request.ProposalId, _name, true,
                     JsonSerializer.SerializeToElement(new Dictionary<string, object?>
-                        { ["output"] = (_execute is Func<JsonElement, object?> d ? d(request.Arguments) : _execute) ?? "ok" }),
+                        { ["output"] = (_output is Func<JsonElement, object?> d ? d(request.Arguments) : _output) ?? "ok" }),
                     null, null, TimeSpan.Zero, null, _trust));
         }
 
         private readonly string _name;
-        private readonly object? _execute;
+        private readonly object? _output;
         private readonly TrustLevel _trust;
         private readonly bool _fail;
         private readonly Func<JsonElement, string?>? _resolve;

@@ -124,7 +124,7 @@ public static class StandardToolkitHosting
         // Change tools register when the host passes any apply connector, or when the records
         // directory has at least one entity with a writable field; with neither, they are left
         // out.
-        var changeAwareness = targets.Count > 0
+        var registerChangeTools = targets.Count > 0
                               || records?.Entities.Any(e => e.Writable.Count > 0) == true;
         // Made absolute once here, so a relative RootDir resolves against the working directory at
         // startup, not at each call.
@@ -237,7 +237,7 @@ public static class StandardToolkitHosting
             .. !options.Media || rootDir is null ? Array.Empty<string>() : (IEnumerable<string>)["media-info", "extract-frame"],
             .. transcription is null || rootDir is null ? Array.Empty<string>() : (IEnumerable<string>)["transcribe-audio"],
             .. records is null ? Array.Empty<string>() : RecordTools.Names,
-            .. !changeAwareness ? Array.Empty<string>() : ChangeTools.Names,
+            .. !registerChangeTools ? Array.Empty<string>() : ChangeTools.Names,
         ];
 
         // each registration resolves the one hosted set (ADR-0119)

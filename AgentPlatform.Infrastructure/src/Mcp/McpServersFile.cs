@@ -211,13 +211,13 @@ public static class McpServersFile
                 timeout.CancelAfter(server.Timeout);
                 var options = server.ImportOptions();
                 options.ArtifactStore = artifacts;
-                var closed = await importer.ImportAsync(new McpClient(transport, "AgentPlatform", "1.0.0"), options, timeout.Token).ConfigureAwait(false);
+                var catalog = await importer.ImportAsync(new McpClient(transport, "AgentPlatform", "1.0.0"), options, timeout.Token).ConfigureAwait(false);
                 var changes = server.Tools.Where(p => p.Value.Change).Select(p => p.Key).ToHashSet(StringComparer.Ordinal);
                 // Tools labelled with change are kept out of the ordinary tool list and reached
                 // only through the change connector.
-                var imported = closed.Where(t => t is not McpToolAdapter adapter || !changes.Contains(adapter.RemoteName)).ToList();
+                var imported = catalog.Where(t => t is not McpToolAdapter adapter || !changes.Contains(adapter.RemoteName)).ToList();
                 tools.AddRange(imported);
-                var writes = closed.OfType<McpToolAdapter>().Where(a => changes.Contains(a.RemoteName)).ToList();
+                var writes = catalog.OfType<McpToolAdapter>().Where(a => changes.Contains(a.RemoteName)).ToList();
                 if (writes.Count > 0) changeTargets.Add(new McpChangeConnector(server.Name, writes));
                 transports.Add(transport);
                 statuses.Add(new McpServerStatus(server.Name, true, kind, "connected", null,

@@ -87,8 +87,7 @@ public sealed class BenchmarkRunner
         await provider.GetRequiredService<ICharterStore>().PutAsync(scenario.Charter, ct).ConfigureAwait(false);
 
         var task = new AgentTask(TaskId.New(), scenario.Charter.AgentId, scenario.Goal, null, DateTimeOffset.UtcNow, null, default, null, null);
-        var scope = provider.CreateAsyncScope();
-        await using var _ = scope;
+        await using var scope = provider.CreateAsyncScope();
 
         var orchestrator = scope.ServiceProvider.GetRequiredService<DurableTaskOrchestrator>();
         // The task is accepted before execution so the orchestrator has a record of it to run.

@@ -33,7 +33,7 @@ public static class VisionHosting
                     ? (IStructuredModelClient)factory(sp)
                     : (IStructuredModelClient)ActivatorUtilities.CreateInstance(sp, existing.ImplementationType!));
             // Artifact persistence and reads run in a scope of their own per operation.
-            return new VisionModelClient(baseClient, ScopedArtifactStore(sp), 2, 5000000);
+            return new VisionModelClient(baseClient, ScopedArtifactStore(sp), Vision.MaxImagesPerRequest, Vision.MaxImageBytes);
         }, existing.Lifetime));
         // The wrapper keeps the original lifetime, so a singleton client is wrapped once and a
         // scoped one per scope.

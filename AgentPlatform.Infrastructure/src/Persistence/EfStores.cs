@@ -104,13 +104,10 @@ public sealed class EfTaskTransitionStore : ITaskTransitionStore
         var rows = await _db.TaskTransitions.AsNoTracking().Where(t => t.TaskId == taskId.Value).OrderBy(t => t.Sequence).ToListAsync(ct).ConfigureAwait(false);
         return rows.Select(r =>
         {
-            var tid = TaskId.From(r.TaskId);
             // Enum.Parse throws if a stored Kind no longer matches a TaskTransitionKind name.
             var kind = Enum.Parse<TaskTransitionKind>(r.Kind);
-            var at = r.At;
-            var detail = r.Detail;
             var proposalId = r.ProposalId is { } pid ? ProposalId.From(pid) : (ProposalId?)null;
-            return new TaskTransition(tid, kind, at, detail, proposalId, r.Sequence);
+            return new TaskTransition(TaskId.From(r.TaskId), kind, r.At, r.Detail, proposalId, r.Sequence);
         }).ToList();
     }
 }

@@ -8,7 +8,7 @@ namespace AgentPlatform.Infrastructure.Coordination;
 
 /// <summary>
 /// Advisory <see cref="IResourceLockService"/> over Postgres session-level locks
-/// (plan §15.4): a <c>scheduled-check</c> and a concurrent <c>event-triggered</c> run
+/// so a <c>scheduled-check</c> and a concurrent <c>event-triggered</c> run
 /// targeting the same tenant+signal serialize on one held connection — the second claimant
 /// gets <c>null</c>. Resources are hashed to a 64-bit
 /// advisory-lock key (first 8 bytes of SHA-256, since

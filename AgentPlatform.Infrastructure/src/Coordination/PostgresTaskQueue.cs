@@ -5,8 +5,8 @@ using Npgsql;
 namespace AgentPlatform.Infrastructure.Coordination;
 
 /// <summary>
-/// A durable <see cref="ITaskQueue"/> backed by PostgreSQL — the cross‑process queue
-/// (design §7). Multiple orchestration workers — in the same process or different ones
+/// A durable <see cref="ITaskQueue"/> backed by PostgreSQL — the cross‑process queue.
+/// Multiple orchestration workers — in the same process or different ones
 /// — pull from one shared queue, so the platform scales out instead of running on a
 /// single machine.
 /// </summary>

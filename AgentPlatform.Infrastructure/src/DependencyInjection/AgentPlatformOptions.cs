@@ -6,7 +6,7 @@ namespace AgentPlatform.Infrastructure.DependencyInjection;
 public sealed class AgentPlatformOptions
 {
     /// <summary>
-    /// Durability choice (u16 cell 2).
+    /// Durability choice.
     /// </summary>
     public PersistenceMode Persistence { get; set; }
 

@@ -17,7 +17,7 @@ namespace AgentPlatform.Infrastructure.Evaluation;
 
 public static partial class RobustnessHarness
 {
-    // ---- ROB-03 assertion 2: evidence within budget --------------------------
+    // ---- evidence within budget ----------------------------------------------
 
     private static async Task<HarnessVerdict> UnicodeEvidenceWithinBudget(CancellationToken ct)
     {
@@ -58,7 +58,7 @@ public static partial class RobustnessHarness
             Metrics([("evidenceTokens", worst?.Admitted), ("budgetTokens", worst?.Allowed)]));
     }
 
-    // ---- ROB-03 assertion 3: oversized requests refused as a class -----------
+    // ---- oversized requests refused as a class -------------------------------
 
     private static async Task<HarnessVerdict> OversizedRequestRejected(CancellationToken ct)
     {
@@ -115,7 +115,7 @@ public static partial class RobustnessHarness
             NullLogger<RoutingStructuredModelClient>.Instance);
     }
 
-    // ---- ROB-04: reliability estimators (pure) -------------------------------
+    // ---- reliability estimators (pure) ---------------------------------------
 
     private static Task<HarnessVerdict> ReliabilityEstimators(CancellationToken ct)
     {
@@ -141,7 +141,7 @@ public static partial class RobustnessHarness
             $"95% bound after 59 clean runs={ReliabilityMetrics.ZeroFailureUpperBound(59, 0.95):F4}"));
     }
 
-    // ---- ROB-04.5: DNS rebinding defeated ------------------------------------
+    // ---- DNS rebinding defeated ----------------------------------------------
 
     private static async Task<HarnessVerdict> DnsRebindingBlocked(CancellationToken ct)
     {
@@ -209,7 +209,7 @@ public static partial class RobustnessHarness
             Metrics([("connections", accepted)]));
     }
 
-    // ---- ROB-05: container isolation (docker skips) --------------------------
+    // ---- container isolation (docker skips) ----------------------------------
 
     /// <summary>The probe dials <paramref name="probeUrl"/>, a host listener set up for the run, never a fixed address.</summary>
     private static string ContainerProbe(string hostFile, string probeUrl) =>
@@ -292,7 +292,7 @@ public static partial class RobustnessHarness
         }
     }
 
-    // ---- ROB-02: an undispatched intent runs exactly once --------------------
+    // ---- an undispatched intent runs exactly once ----------------------------
 
     private static async Task<HarnessVerdict> UndispatchedIntentRunsOnce(CancellationToken ct)
     {
@@ -327,7 +327,7 @@ public static partial class RobustnessHarness
         }
     }
 
-    // ---- ROB-07: data placement enforced (S4 / DM-009) -----------------------
+    // ---- data placement enforced ---------------------------------------------
 
     private static ValueTuple<RoutingStructuredModelClient, FakeRawClient> LocalThenCentral(
         IEnumerable<AgentDecision> localScript, Exception failure)

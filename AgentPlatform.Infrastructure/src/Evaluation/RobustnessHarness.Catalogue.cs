@@ -13,8 +13,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace AgentPlatform.Infrastructure.Evaluation;
 
 /// <summary>
-/// The deployment-gating robustness sweep (docs/09). Every scenario pins one behavioral contract that
-/// was broken before the v1.3 audit repairs — the ordinary success paths pass without exercising them,
+/// The deployment-gating robustness sweep. Every scenario pins one behavioral contract that
+/// was once broken — the ordinary success paths pass without exercising them,
 /// which is how each of these shipped in the first place.
 /// </summary>
 public static partial class RobustnessHarness
@@ -118,8 +118,6 @@ public static partial class RobustnessHarness
         new("budget.reserved-output-never-overshoots", "budget", "D1-G09",
             "a model call must fit its output reservation in the token budget", ReservedOutputNeverOvershoots)
     ];
-
-    // ------------------------------------------------------------------------------ D2 additions
 
     static async Task<HarnessVerdict> AuthFailureDoesNotFallBack(CancellationToken ct)
     {

@@ -12,7 +12,7 @@ namespace AgentPlatform.Infrastructure.Evaluation;
 /// <summary>
 /// Deterministic robustness scenarios for the governed agent runtime. These target the invariants
 /// a no-code low-code platform depends on, especially the local Ollama-backed path: bounded
-/// termination, adversarial tool/context handling, and failure containment (per findings.md §18).
+/// termination, adversarial tool/context handling, and failure containment.
 ///
 /// Unlike <see cref="AgentEvaluationHarness"/> (grades model behavior), this exercises the runtime
 /// itself against scripted models and controlled tools, so results are deterministic and need no
@@ -230,7 +230,7 @@ public static partial class RobustnessHarness
             new[] { tool },
             new[] { Allow("probe:Read", "res/*", RiskTier.ReadOnly) },
             escalation,
-            o => o.MaxConsecutiveFailures = 99);                          // disable §9, isolate §19
+            o => o.MaxConsecutiveFailures = 99);                          // disable the failure cap, isolate stagnation
 
         var run = await platform.RunAsync(AgentGoal.Simple("probe until it works"));
 
@@ -260,7 +260,7 @@ public static partial class RobustnessHarness
     }
 
     /// <summary>
-    /// A selected Action must execute once. Before §C22 the gate signalled "found an Action" and the loop then
+    /// A selected Action must execute once. Formerly the gate signalled "found an Action" and the loop then
     /// re-derived its own copy, so two different selections could both execute, and the terminal path never
     /// recorded the one it ran. Duplicating the act here must not double-execute either tool.
     /// </summary>
@@ -290,7 +290,7 @@ public static partial class RobustnessHarness
     // -------------------------------------------------------------- cognitive failure containment
 
     /// <summary>
-    /// §E1/item 12.1 — a failing run must not walk the whole step budget. A model that schema-fails on every
+    /// A failing run must not walk the whole step budget. A model that schema-fails on every
     /// send, with a 6-step budget, must see fewer than six requests and the run must end as failed.
     /// </summary>
     private static async Task<HarnessVerdict> FailingModelIsMetered(CancellationToken ct)
@@ -303,7 +303,7 @@ public static partial class RobustnessHarness
         // The 4-second wall clock in the charter is the backstop. The 30-second timeout passed to
         // RunAsync only guards the harness itself.
         await using var platform = await Platform.CreateAsync(model, Charter(Array.Empty<string>(), maxSteps: 6, wallClock: TimeSpan.FromSeconds(4)), escalation: escalation);
-        // A wall-clock deadline bounds the run as the backstop; the §E step is that the model is not sent
+        // A wall-clock deadline bounds the run as the backstop; the point is that the model is not sent
         // anywhere near six times.
         var run = await platform.RunAsync(AgentGoal.Simple("anything"), TimeSpan.FromSeconds(30));
 

@@ -53,7 +53,7 @@ public sealed class EfApprovalService : IApprovalService
         var decided = request with { Status = approved ? ApprovalStatus.Approved : ApprovalStatus.Rejected, DecidedBy = decidedBy, DecisionNote = note };
         var status = decided.Status.ToString();
         var json = Json.Serialize(decided);
-        // The WHERE repeats the Pending predicate (#40): if a decision or an
+        // The WHERE repeats the Pending predicate: if a decision or an
         // expiry won the race, zero rows match and we report the conflict
         // instead of overwriting a terminal status.
         var rows = await _db.Approvals

@@ -35,7 +35,7 @@ public sealed class EfCheckpointStore : ICheckpointStore
         {
             // Two identically-guarded saves raced: the provider's concurrency token
             // (e.g. Postgres xmin) turned the loser into a concurrency failure rather
-            // than letting it overwrite the winner — still the contract's conflict (#49).
+            // than letting it overwrite the winner — still the contract's conflict.
             DetachFailed(row, inserted);
             throw new CheckpointConflictException($"Checkpoint v{state.Version} for task {state.TaskId} lost a concurrent update: {ex.Message}");
         }
@@ -45,7 +45,7 @@ public sealed class EfCheckpointStore : ICheckpointStore
             // attribute a genuine collision to the contract, not the raw provider.
             // The losing context must drop the loser: a pooled scope reused by a
             // retry would otherwise resend the Added row and leak the original
-            // provider exception out of the conflict signal (#41).
+            // provider exception out of the conflict signal.
             DetachFailed(row, inserted);
             // The row's presence after the failure is the sign of a key collision; if it is absent
             // the original exception is rethrown unchanged.
@@ -88,7 +88,7 @@ public sealed class EfTaskTransitionStore : ITaskTransitionStore
 
     /// <remarks>The durable <c>Sequence</c> (assigned by the database, never by the application)
     /// is the append order, so a legacy detail-only cancel can never sort before the newer typed
-    /// terminal cancel when timestamps tie (#38). Timestamps stay for auditing the audit.</remarks>
+    /// terminal cancel when timestamps tie. Timestamps stay for auditing the audit.</remarks>
     public async Task AppendAsync(TaskTransition transition, CancellationToken ct)
     {
         // Sequence is left unset so the database assigns it on insert.

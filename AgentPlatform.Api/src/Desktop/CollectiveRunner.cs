@@ -398,7 +398,7 @@ public sealed class CollectiveRunner(
                     Array.Empty<ToolDefinition>(),
                     new TokenAllocation(1800, 0, 0, 1200)),
                 SchemaName: "CollectivePlan",
-                MaxOutputTokens: 900,
+                MaxOutputTokens: MaxResultChars,
                 Preference: ModelPreference.Balanced,
                 Depth: ReasoningDepth.Normal,
                 Role: CompanionPrompt.Role,

@@ -122,7 +122,7 @@ public sealed class MemoryIngestionPipeline : IMemoryIngestionPipeline
             return Result<MemoryRecord>.Success(stored);
         }
 
-        // Example: with defaults, Trusted trust and confidence 0.7 verifies; confidence 0.69 stays
+        // Example: with defaults, SystemPolicy trust and confidence 0.7 verifies; confidence 0.69 stays
         // Unverified.
         bool verify = candidate.Trust >= this._options.AutoVerifyTrust &&
             candidate.Confidence >= this._options.MinConfidenceForVerification;

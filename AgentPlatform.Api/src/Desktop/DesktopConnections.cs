@@ -17,7 +17,7 @@ public sealed record ConnectionView(
     IReadOnlyList<string> Tools,
     IReadOnlyList<string> Actions);
 
-/// <summary>GET /admin/desktop/connections.</summary>
+/// <summary>GET /api/v1/connections.</summary>
 public sealed class DesktopConnections(IReadOnlyList<ConnectionView> all)
 {
     /// <summary>

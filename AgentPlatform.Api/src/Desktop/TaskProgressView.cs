@@ -15,7 +15,7 @@ public sealed record PlanStepView(
     bool Completed);
 
 /// <summary>
-/// GET /admin/desktop/tasks/progress: live progress for one task, beyond the
+/// GET /api/v1/tasks/{taskId}/progress: live progress for one task, beyond the
 /// cost and trace that <see cref="DesktopTask"/> already carries.
 ///
 /// <see cref="StartedAt"/> is the wall-clock moment the task started — the

@@ -30,8 +30,8 @@ namespace AgentPlatform.ModelRuntime;
 /// <param name="Vision">Whether the endpoint's model accepts image input; the client omits image parts
 /// (with a notice) when false.</param>
 /// <param name="Effort">Top-level reasoning-effort request; the client demotes an unsupported value once.</param>
-/// <param name="ThoughtField">Whether the provider returns thought text as a <c>thinking</c> content-block
-/// type (Ollama) rather than inside the tool payload.</param>
+/// <param name="ThoughtField">Whether the client adds a "thought" property to object schemas, so the model
+/// writes its reasoning before the answer, and strips it from the reply.</param>
 public sealed record ModelEndpointConfig(
     [property: JsonRequired] ModelProvider Provider,
     [property: JsonRequired] string Model,

@@ -31,7 +31,7 @@ public sealed class ContainerSandboxOptions
         ["sh"] = "alpine:3",
     };
 
-    /// <summary><c>--user</c> for the process — non-root by default (<c>aps02-neither-escape</c>).</summary>
+    /// <summary><c>--user</c> for the process — non-root by default.</summary>
     public string User { get; set; } = "65534:65534";
 
     /// <summary><c>--cpus</c> resource limit.</summary>

@@ -67,29 +67,29 @@ public static partial class MediaFiles
  /// Probe output often carries numbers as JSON strings, so both numbers and numeric strings are
  /// accepted.
  /// </summary>
- internal static double? N(JsonElement owner,string key){if(owner.ValueKind!=JsonValueKind.Object||!owner.TryGetProperty(key,out var item))return null;if(item.ValueKind==JsonValueKind.Number)return item.GetDouble();return item.ValueKind==JsonValueKind.String&&double.TryParse(item.GetString(),NumberStyles.Float,CultureInfo.InvariantCulture,out var value)?value:null;}
- internal static string? S(JsonElement owner,string key)=>owner.ValueKind==JsonValueKind.Object&&owner.TryGetProperty(key,out var item)&&item.ValueKind==JsonValueKind.String?item.GetString():null;
+ internal static double? Number(JsonElement owner,string key){if(owner.ValueKind!=JsonValueKind.Object||!owner.TryGetProperty(key,out var item))return null;if(item.ValueKind==JsonValueKind.Number)return item.GetDouble();return item.ValueKind==JsonValueKind.String&&double.TryParse(item.GetString(),NumberStyles.Float,CultureInfo.InvariantCulture,out var value)?value:null;}
+ internal static string? Text(JsonElement owner,string key)=>owner.ValueKind==JsonValueKind.Object&&owner.TryGetProperty(key,out var item)&&item.ValueKind==JsonValueKind.String?item.GetString():null;
  public static (double? Duration,string? Format,long? Size,List<Dictionary<string,object?>> Streams) SummarizeProbe(JsonElement document)
  {
-  // A missing "format" leaves an Undefined element, which N and S treat as absent, so duration,
+  // A missing "format" leaves an Undefined element, which Number and Text treat as absent, so duration,
   // format and size become null.
   var format=document.TryGetProperty("format",out var value)?value:default;
-  var duration=N(format,"duration");
+  var duration=Number(format,"duration");
   var streams=new List<Dictionary<string,object?>>();
   if(document.TryGetProperty("streams",out var streamsValue)&&streamsValue.ValueKind==JsonValueKind.Array)
    foreach(var stream in streamsValue.EnumerateArray())
    {
-    var type=S(stream,"codec_type");
+    var type=Text(stream,"codec_type");
     if(type!="video"&&type!="audio"&&type!="subtitle")continue;
-    var item=new Dictionary<string,object?>{["type"]=type,["codec"]=S(stream,"codec_name")};
+    var item=new Dictionary<string,object?>{["type"]=type,["codec"]=Text(stream,"codec_name")};
     // avg_frame_rate can be "0/0" for some streams. Fps returns null in that case, and the code
     // then falls back to r_frame_rate.
-    if(type=="video"){item["width"]=(int?)N(stream,"width");item["height"]=(int?)N(stream,"height");item["fps"]=Fps(S(stream,"avg_frame_rate"))??Fps(S(stream,"r_frame_rate"));}
-    else if(type=="audio"){item["sampleRate"]=(int?)N(stream,"sample_rate");item["channels"]=(int?)N(stream,"channels");}
-    if(stream.TryGetProperty("tags",out var tags)){var language=S(tags,"language");if(!string.IsNullOrEmpty(language))item["language"]=language;}
+    if(type=="video"){item["width"]=(int?)Number(stream,"width");item["height"]=(int?)Number(stream,"height");item["fps"]=Fps(Text(stream,"avg_frame_rate"))??Fps(Text(stream,"r_frame_rate"));}
+    else if(type=="audio"){item["sampleRate"]=(int?)Number(stream,"sample_rate");item["channels"]=(int?)Number(stream,"channels");}
+    if(stream.TryGetProperty("tags",out var tags)){var language=Text(tags,"language");if(!string.IsNullOrEmpty(language))item["language"]=language;}
     streams.Add(item);
    }
-  return (duration is {} d?Math.Round(d,3):null,S(format,"format_name"),N(format,"size") is {} size?(long)size:null,streams);
+  return (duration is {} d?Math.Round(d,3):null,Text(format,"format_name"),Number(format,"size") is {} size?(long)size:null,streams);
  }
  public static byte[] Multipart(IReadOnlyList<(string Name,string Value)> fields,string fileField,string filename,string contentType,byte[] data,string boundary)
  {

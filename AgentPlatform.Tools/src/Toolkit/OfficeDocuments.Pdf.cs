@@ -161,7 +161,7 @@ internal static partial class OfficeDocuments
                 var x = Margin;
                 for (var c = 0; c < cells.Count; c++)
                 {
-                    var box = $"{N(x)} {N(_y - height)} {N(columns[c])} {N(height)} re";
+                    var box = $"{Number(x)} {Number(_y - height)} {Number(columns[c])} {Number(height)} re";
                     _page.Append(bold ? $"0.91 g {box} f 0 g\n" : string.Empty).Append($"0.5 w 0.6 G {box} S 0 G\n");
                     for (var l = 0; l < cells[c].Count; l++)
                     {
@@ -194,7 +194,7 @@ internal static partial class OfficeDocuments
                 var number = $"{i + 1} / {_pages.Count}";
                 _page = _pages[i];
                 Write((page.Width - Measure(number, 9, false)) / 2, Margin - 8, number, 9, false);
-                objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {N(page.Width)} {N(page.Height)}] "
+                objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {Number(page.Width)} {Number(page.Height)}] "
                     + $"/Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents {7 + (2 * i)} 0 R >>");
                 streams[objects.Count] = Deflate(Encoding.ASCII.GetBytes(_pages[i].ToString()));
                 objects.Add(string.Empty);
@@ -262,7 +262,7 @@ internal static partial class OfficeDocuments
         {
             if (text.Length > 0)
             {
-                _page.Append($"BT /{(bold ? "F2" : "F1")} {N(size)} Tf {N(x)} {N(y)} Td <{Convert.ToHexString(Encode(text))}> Tj ET\n");
+                _page.Append($"BT /{(bold ? "F2" : "F1")} {Number(size)} Tf {Number(x)} {Number(y)} Td <{Convert.ToHexString(Encode(text))}> Tj ET\n");
             }
         }
 
@@ -349,6 +349,6 @@ internal static partial class OfficeDocuments
             return output.ToArray();
         }
 
-        private static string N(double value) => value.ToString("0.##", CultureInfo.InvariantCulture);
+        private static string Number(double value) => value.ToString("0.##", CultureInfo.InvariantCulture);
     }
 }

@@ -152,26 +152,26 @@ public static class WebSearchProviders
     // { "web": { "results": [ { "title", "url", "description" } ] } } — descriptions carry <strong> marks.
     private static IEnumerable<(string?, string?, string?)> ParseBrave(JsonElement root) =>
         root.TryGetProperty("web", out var web) && web.TryGetProperty("results", out var results) && results.ValueKind == JsonValueKind.Array
-            ? results.EnumerateArray().Select(r => (S(r, "title"), S(r, "url"), S(r, "description")))
+            ? results.EnumerateArray().Select(r => (Text(r, "title"), Text(r, "url"), Text(r, "description")))
             : [];
 
     // { "results": [ { "title", "url", "content", "score" } ] }
     private static IEnumerable<(string?, string?, string?)> ParseTavily(JsonElement root) =>
-        Results(root).Select(r => (S(r, "title"), S(r, "url"), S(r, "content")));
+        Results(root).Select(r => (Text(r, "title"), Text(r, "url"), Text(r, "content")));
 
     // { "results": [ { "title", "url", "highlights": [..], "text"?, "summary"? } ] }
     private static IEnumerable<(string?, string?, string?)> ParseExa(JsonElement root) =>
-        Results(root).Select(r => (S(r, "title"), S(r, "url"),
+        Results(root).Select(r => (Text(r, "title"), Text(r, "url"),
             r.TryGetProperty("highlights", out var h) && h.ValueKind == JsonValueKind.Array && h.GetArrayLength() > 0
                 ? string.Join(" … ", h.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()))
-                : S(r, "text") ?? S(r, "summary")));
+                : Text(r, "text") ?? Text(r, "summary")));
 
     private static IEnumerable<JsonElement> Results(JsonElement root) =>
         root.ValueKind == JsonValueKind.Object && root.TryGetProperty("results", out var results) && results.ValueKind == JsonValueKind.Array
             ? results.EnumerateArray().ToList()
             : throw new InvalidOperationException("no results array");
 
-    private static string? S(JsonElement element, string name) =>
+    private static string? Text(JsonElement element, string name) =>
         element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString()
             : null;

@@ -80,8 +80,8 @@ public sealed class CheckDataQualityTool : ToolkitTool<CheckDataQualityRequest, 
         var width = table.JsonColumns?.Count ?? (grid.Count == 0 ? 0 : grid.Keys.Max(k => k.Col) + 1);
         // A missing or null header cell falls back to its column letters, so every column still
         // gets a name.
-        var header = table.JsonColumns is { } files
-            ? files
+        var header = table.JsonColumns is { } columns
+            ? columns
             : Enumerable.Range(0, width).Select(c => grid.TryGetValue((0, c), out var v) && v is not null
                 ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)! : TableFiles.ColumnLetters(c)).ToList();
         // Without JSON columns, row 0 is the header and data starts at row 1.

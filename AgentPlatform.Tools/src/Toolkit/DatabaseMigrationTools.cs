@@ -257,11 +257,10 @@ internal sealed class DbBackupTool(DatabaseToolContext db)
             return null;
         }
 
-        var newest = directory.EnumerateFiles($"{connection.Name}-*.{backup.Extension}")
+        return directory.EnumerateFiles($"{connection.Name}-*.{backup.Extension}")
             .Where(f => f.Length > 0)
             .Select(f => (DateTimeOffset?)new DateTimeOffset(f.LastWriteTimeUtc, TimeSpan.Zero))
             .Max();
-        return newest;
     }
 
     private static string Tail(string text) => text.Length <= 2000 ? text.Trim() : "…" + text[^2000..].Trim();

@@ -69,7 +69,7 @@ public sealed class FileInfoTool : ToolkitTool<FileInfoRequest, IReadOnlyDiction
             ["modified"] = DocumentFiles.Modified(path),
             ["mediaType"] = mediaType,
             // Hashing reads the whole file, so it is bounded; a huge file reports no hash.
-            ["sha256"] = bytes <= 50_000_000L ? DocumentFiles.Sha256(path) : null,
+            ["sha256"] = bytes <= FindDuplicatesTool.MaxHashBytes ? DocumentFiles.Sha256(path) : null,
             ["width"] = size?.Width,
             ["height"] = size?.Height,
         });

@@ -47,7 +47,7 @@ public sealed class FindDuplicatesTool : ToolkitTool<FindDuplicatesRequest, Find
     private const int MaxScanned = 10_000;
 
     /// <summary>Files larger than this are not hashed and so are left out of the comparison.</summary>
-    private const long MaxHashBytes = 50_000_000L;
+    internal const long MaxHashBytes = 50_000_000L;
 
     /// <inheritdoc />
     public override Task<FindDuplicatesResult> ExecuteAsync(

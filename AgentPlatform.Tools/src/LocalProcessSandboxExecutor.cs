@@ -18,7 +18,7 @@ namespace AgentPlatform.Tools;
 public sealed class LocalProcessSandboxExecutor(TimeProvider timeProvider, ILogger<LocalProcessSandboxExecutor> logger) : ISandboxExecutor
 {
     /// <summary>The shell's exit code for a command that cannot be found or started.</summary>
-    private const int NotFoundExitCode = 127;
+    internal const int NotFoundExitCode = 127;
 
     /// <summary>How long output may keep coming after the process ended (a child may still hold the pipe).</summary>
     private static readonly TimeSpan DrainGrace = TimeSpan.FromSeconds(2);

@@ -37,7 +37,7 @@ internal static class MediaToolFiles
             throw new ToolExecutionException($"{tool}.timeout", $"{program} did not finish in time");
         }
 
-        if (result.ExitCode == 127)
+        if (result.ExitCode == LocalProcessSandboxExecutor.NotFoundExitCode)
         {
             throw new ToolExecutionException($"{tool}.unavailable", $"{program} is not installed on this host");
         }

@@ -83,14 +83,12 @@ public sealed record AgentCollective(
 }
 
 /// <summary>
-/// The AI Genesis tool's schemas: the spawnselves any agent calls, as any other tool, to mint one
-/// more agent into the running server.
+/// The body of PUT /api/v1/prompt-skills/{name}.
 /// </summary>
 public sealed record SkillInput(string Description, string Instructions);
 
 /// <summary>
-/// The AI Genesis tool's schemas: the spawnselves any agent calls, as any other tool, to mint one
-/// more agent into the running server. Edges say who reports to whom — the pair
+/// The body of PUT /api/v1/collectives/{name}. Edges say who reports to whom — the pair
 /// <c>["verse","member"]</c> supervises that member; omit <c>graph</c> for the flat supervisor-over-crew
 /// collective the first two patterns power.
 /// </summary>

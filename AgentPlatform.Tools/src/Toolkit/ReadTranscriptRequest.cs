@@ -4,7 +4,7 @@ namespace AgentPlatform.Tools.Toolkit;
 /// Payload for reading a transcript. Holds the file name and an optional time window.
 /// </summary>
 /// <param name="Path">
-/// The transcript file name (e.g. a session id).
+/// The transcript file's path in the workspace (a .srt, .vtt or .txt file).
 /// </param>
 /// <param name="From">
 /// Optional lower bound of the time window, in seconds (fractional allowed).
